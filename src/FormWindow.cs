@@ -1,0 +1,11 @@
+using System.Windows;using System.Windows.Controls;
+namespace StokDepo;
+public class FormWindow:Window{public readonly StackPanel Fields=new();public readonly WrapPanel Actions=new();public readonly TextBlock Message=Ui.Note("");public readonly Button SaveButton;public Func<Task>? OnSave;public bool Busy{get;private set;}
+private bool completed;
+public FormWindow(string title,double width=720,double height=740){Ui.Size(this,title,width,height);var g=new DockPanel{Margin=new(26)};Content=g;var top=new StackPanel();top.Children.Add(Ui.Text(title,24,true));top.Children.Add(Message);DockPanel.SetDock(top,Dock.Top);g.Children.Add(top);SaveButton=Ui.Button("Kaydet",async(_,_)=>await Save(),true);SaveButton.IsDefault=true;Actions.Children.Add(SaveButton);Actions.Children.Add(Ui.Button("Vazgeç",(_,_)=>Close(),false));DockPanel.SetDock(Actions,Dock.Bottom);g.Children.Add(Actions);g.Children.Add(new ScrollViewer{Content=Fields,VerticalScrollBarVisibility=ScrollBarVisibility.Auto,HorizontalScrollBarVisibility=ScrollBarVisibility.Disabled,Padding=new(0,0,12,10)});Closing+=(_,e)=>{if(Busy)e.Cancel=true;};}
+public void Field(string label,FrameworkElement input){Fields.Children.Add(new TextBlock{Text=label,FontWeight=FontWeights.SemiBold,Margin=new(0,10,0,6)});input.Margin=new(0,0,0,6);Fields.Children.Add(input);}
+public TextBox Input(string label,string value="",bool multiline=false){var box=new TextBox{Text=value,AcceptsReturn=multiline,TextWrapping=multiline?TextWrapping.Wrap:TextWrapping.NoWrap,MinHeight=multiline?78:39};Field(label,box);return box;}
+public ComboBox Select(string label,IEnumerable<string> choices,string value,bool editable=false){var combo=Ui.Combo(choices,value,editable);Field(label,combo);return combo;}
+public DatePicker Date(string label,DateTime? value){var date=new DatePicker{SelectedDate=value};Field(label,date);return date;}
+public CheckBox Check(string label,bool value){var check=new CheckBox{Content=label,IsChecked=value};Fields.Children.Add(check);return check;}
+public async Task Save(){if(Busy||completed)return;Busy=true;Actions.IsEnabled=false;Fields.IsEnabled=false;Message.Text="Kaydediliyor…";try{if(OnSave!=null)await OnSave();completed=true;Busy=false;DialogResult=true;}catch(Exception ex){Message.Text=ex.Message;}finally{Busy=false;Actions.IsEnabled=true;Fields.IsEnabled=true;}}}

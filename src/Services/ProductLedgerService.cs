@@ -1,0 +1,3 @@
+namespace StokDepo;
+
+public sealed record LedgerResult(Page<LedgerRow> Page, decimal Opening, decimal Increase, decimal Decrease, decimal Closing);

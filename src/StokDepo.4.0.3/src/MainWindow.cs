@@ -1,0 +1,115 @@
+using System.Collections.ObjectModel;
+using System.IO;
+using System.Windows;
+using System.Windows.Controls;
+
+namespace StokDepo;
+
+/// <summary>Ana stok ve cari ekranı.</summary>
+public partial class MainWindow : Window
+{
+    private static int IntegerValue(TextBox input, string field)
+    {
+        if(!int.TryParse(input.Text,out var value)) throw new InvalidOperationException($"{field} tam sayı olmalı.");
+        return value;
+    }
+
+    private List<Party> AllParties() => Database.ReadAll<Party>(page=>db.Parties("",page,500));
+
+    private List<Document> AllDocuments() => Database.ReadAll<Document>(page=>db.Documents("",page,500));
+
+    private async void SearchDelay_Tick(object? a,EventArgs b)
+    { searchDelay.Stop(); await LoadRows(); }
+
+    private async void Window_Loaded(object a,RoutedEventArgs b)
+    {
+        await Navigate("Özet");
+        CheckLicense();
+        licenseTimer.Start();
+        if(!db.IsTesting) CheckUpdates(false);
+    }
+
+    private async void LicenseTimer_Tick(object? a,EventArgs b)
+    { await CheckLicense(); }
+
+    private void Window_Closing(object? a,System.ComponentModel.CancelEventArgs e)
+    {
+        if(busy)
+        {
+            e.Cancel=true;
+            Notify("Kayıt veya çıktı işlemi tamamlandıktan sonra pencereyi kapatabilirsiniz.");
+        }
+    }
+
+    private void Window_Closed(object? a,EventArgs b)
+    {
+        generation++;
+        searchDelay.Stop();
+        licenseTimer.Stop();
+        updater?.Dispose();
+        db.Trial.Save();
+    }
+
+    private static void Section(StackPanel body,string title,string description,params Button[] buttons)
+    {
+        var panel=new StackPanel();
+        panel.Children.Add(Ui.Text(title,19,true));
+        panel.Children.Add(Ui.Note(description));
+        foreach(var button in buttons) panel.Children.Add(new ContentControl{Content=button,HorizontalAlignment=HorizontalAlignment.Left});
+        var card=Ui.Card(panel);
+        card.Margin=new Thickness(0,0,0,16);
+        body.Children.Add(card);
+    }
+
+    private async void CompanyButton_Click(object a, RoutedEventArgs b)
+    {
+        var s = db.ReadSettings();
+        var f = new FormWindow("İşletmem", 720, 740) { Owner = this };
+        var name = f.Input("Kendi işletmenizin adı", s.Company);
+        var phone = f.Input("Telefon", s.Phone);
+        var address = f.Input("Adres", s.Address, true);
+        var tax = f.Input("Vergi dairesi / numarası", s.TaxInfo);
+        var rate = f.Input("Yeni ürünlerde varsayılan KDV (%)", N.Qty(s.DefaultTax));
+        var cost = f.Select("Stok değerleme yöntemi", new ObservableCollection<string> { "Ortalama", "FIFO", "LIFO" }, s.CostMethod);
+        var cari = f.Check("Müşteri / tedarikçi borç ve alacak takibini göster", s.Cari);
+        var currency = f.Check("Döviz seçeneklerini göster", s.Currency);
+        f.OnSave=async()=>{
+            s.Company=name.Text.Trim(); s.Phone=phone.Text.Trim(); s.Address=address.Text.Trim(); s.TaxInfo=tax.Text.Trim();
+            s.DefaultTax=Ui.DecimalValue(rate,"KDV"); s.CostMethod=cost.Text; s.Cari=cari.IsChecked==true; s.Currency=currency.IsChecked==true;
+            await Task.Run(()=>db.SaveSettings(s));
+        };
+        if(f.ShowDialog()==true){ CompanyLabel.Text=s.Company; await Refresh(); }
+    }
+
+    private void LogoButton_Click(object a, RoutedEventArgs b) => new CompanyLogoWindow(db){Owner=this}.ShowDialog();
+    private void WorkOptionsButton_Click(object a, RoutedEventArgs b) => WorkOptions();
+    private void WarehousesButton_Click(object a, RoutedEventArgs b) => StorageDefinitions(false);
+    private void SecondWarehouseButton_Click(object a, RoutedEventArgs b) => StorageDefinitions(true);
+    private void DefinitionsButton_Click(object a, RoutedEventArgs b) => Definitions();
+    private void UsersButton_Click(object a, RoutedEventArgs b) => UsersWindow();
+    private void RecoveryButton_Click(object a, RoutedEventArgs b) => RecoverySettings();
+
+    private async void BackupButton_Click(object a, RoutedEventArgs b) => await Run(()=>Task.Run(()=>db.Backup(Path.Combine(db.Paths.Backups,"stok_"+DateTime.Now.ToString("yyyyMMdd_HHmmss")+".zip"))),"Yedek alındı.");
+
+    private void OpenBackupFolderButton_Click(object a, RoutedEventArgs b)
+    {
+        try{ OpenBackupFolder(); }
+        catch(Exception e){ Ui.Error(this,e); }
+    }
+
+    private async void CheckBackup()
+    { var folder=db.ReadSettings().BackupFolder.Trim(); await Run(()=>Task.Run(()=>db.OptionalBackup(folder.Length==0?db.Paths.Backups:folder)),"Yedek kontrolü tamamlandı."); }
+    private async void RestoreButton_Click(object sender, RoutedEventArgs e)
+    {
+        var open=new Microsoft.Win32.OpenFileDialog{Title="Geri yüklenecek yedeği seçin",Filter="Stok Depo yedekleri (*.zip)|*.zip",InitialDirectory=db.Paths.Backups};
+        if(open.ShowDialog(this)!=true||MessageBox.Show(this,"Seçtiğiniz yedek geri yüklenecek, şu anki hesap otomatik olarak yedeklenecektir. Devam edilsin mi?","Yedek geri yükle",MessageBoxButton.YesNo,MessageBoxImage.Warning)!=MessageBoxResult.Yes) return;
+        await Run(()=>Task.Run(()=>db.Restore(open.FileName)),"Yedek geri yüklendi.");
+    }
+    private void PeriodButton_Click(object a, RoutedEventArgs b) => PeriodSettings();
+    private async void UpdateButton_Click(object a, RoutedEventArgs b) => await CheckUpdates(true);
+    private void UpdateSettingsButton_Click(object a, RoutedEventArgs b) => UpdateSettings();
+    private async void PlanButton_Click(object a, RoutedEventArgs b) => await SupportSettings();
+    private void ResetButton_Click(object a, RoutedEventArgs b) => ResetSettings();
+    private void HistoryButton_Click(object a, RoutedEventArgs b) => new HistoryWindow(db){Owner=this}.ShowDialog();
+    private async void PaymentButton_Click(object a,RoutedEventArgs b)=> await OpenPayment();
+}

@@ -1,0 +1,165 @@
+using System.Windows;
+using System.Windows.Controls;
+
+namespace StokDepo;
+
+public sealed class TradeDeliveryWindow : FormWindow
+{
+    private sealed class DeliveryForm
+    {
+        public Database db;
+        public TradeDeliveryWindow window;
+        public TradeFile order;
+        public DataGrid grid;
+        public System.Collections.Generic.List<TradeReceipt> rows;
+        public DataGrid remaining;
+        public DatePicker date;
+        public CheckBox paid;
+        public ComboBox account;
+        public TextBox payment;
+        public string request;
+
+        internal void RefreshGrid()
+        {
+            grid.ItemsSource = rows.ToList();
+        }
+
+        internal void AddLine(object sender, RoutedEventArgs e)
+        {
+            try
+            {
+                LineEntry entry = new LineEntry();
+                entry.form = this;
+                entry.source = (remaining.SelectedItem as TradeLine) ?? throw new InvalidOperationException("Önce yukarıdan malzeme seçin.");
+                if (entry.source.Amount.ProductId.Length == 0)
+                {
+                    throw new InvalidOperationException("Bu serbest malzeme için sipariş ekranına dönüp Serbest malzemeyi ürüne bağla düğmesini kullanın.");
+                }
+                entry.product = db.GetProduct(entry.source.Amount.ProductId) ?? throw new InvalidOperationException("Ürün bulunamadı.");
+                entry.left = entry.source.Remaining - rows.Where(entry.IsSameLine).Sum(static r => r.Line.Quantity);
+                if (entry.left <= 0m)
+                {
+                    throw new InvalidOperationException("Bu kalemin kalan miktarı listeye eklendi.");
+                }
+                entry.f = new FormWindow("Teslim miktarı ve konumu", 600, 740) { Owner = window };
+                entry.qty = entry.f.Input("Miktar · " + entry.source.Amount.Unit, N.Qty(entry.product.Tracking == "Seri" ? Math.Min(1m, entry.left) : entry.left), false);
+                entry.warehouse = new ComboBox
+                {
+                    ItemsSource = db.Warehouses(false),
+                    DisplayMemberPath = "Name",
+                    SelectedValuePath = "Id",
+                    SelectedValue = entry.source.Amount.WarehouseId
+                };
+                entry.f.Field("Depo", entry.warehouse);
+                entry.shelf = entry.f.Input("Raf", entry.source.Amount.Shelf, false);
+                entry.lot = entry.f.Input("Lot · lot takipli üründe zorunlu", "", false);
+                entry.serial = entry.f.Input("Seri · seri takipli üründe miktar 1", "", false);
+                entry.expiry = entry.f.Date("Son kullanma tarihi", default);
+                entry.pick = order.Kind == "Satış siparişi" ? entry.f.Select("Stok seçimi", ["Elle", "FIFO", "FEFO"], db.ReadSettings().PickingMethod, false) : null;
+                if (order.Kind == "Satış siparişi")
+                {
+                    entry.f.Fields.Children.Add(Ui.Button("Mevcut konumu seç", entry.PickBin, false));
+                }
+                entry.f.OnSave = entry.AddToList;
+                entry.f.ShowDialog();
+            }
+            catch (Exception ex)
+            {
+                window.Message.Text = ex.Message;
+            }
+        }
+
+        internal void RemoveLine(object sender, RoutedEventArgs e)
+        {
+            if (grid.SelectedItem is TradeReceipt row)
+            {
+                rows.Remove(row);
+                RefreshGrid();
+                return;
+            }
+            window.Message.Text = "Önce aşağıdaki teslim listesinden satır seçin.";
+        }
+
+        internal async Task SaveAsync()
+        {
+            DateTime? selectedDate = date.SelectedDate;
+            if (!selectedDate.HasValue)
+            {
+                throw new InvalidOperationException("Teslim tarihi seçin.");
+            }
+            DateTime when = selectedDate.Value;
+            Settlement settlement = new Settlement
+            {
+                Enabled = paid.IsChecked == true,
+                AccountId = account.SelectedValue?.ToString() ?? "cash",
+                Amount = string.IsNullOrWhiteSpace(payment.Text) ? null : N.Parse(payment.Text)
+            };
+            List<TradeReceipt> selected = rows.ToList();
+            await Task.Run(() => db.ReceiveTrade(request, order.Id, order.Revision, when, selected, settlement));
+        }
+    }
+
+    private sealed class LineEntry
+    {
+        public TradeLine source;
+        public FormWindow f;
+        public Product product;
+        public ComboBox warehouse;
+        public TextBox shelf;
+        public TextBox lot;
+        public TextBox serial;
+        public DatePicker expiry;
+        public TextBox qty;
+        public decimal left;
+        public ComboBox pick;
+        public DeliveryForm form;
+
+        internal bool IsSameLine(TradeReceipt r) => r.OrderLineId == source.Id;
+
+        internal void PickBin(object sender, RoutedEventArgs e)
+        {
+            StockBin item = new Picker<StockBin>(f, "Konum seç", FindBins, [("Konum", nameof(StockBin.Label), -1), ("SKT", nameof(StockBin.ExpiryText), 120)], null, true).Pick();
+            if (item != null)
+            {
+                warehouse.SelectedValue = item.WarehouseId;
+                shelf.Text = item.Shelf;
+                lot.Text = item.Lot;
+                serial.Text = item.Serial;
+                expiry.SelectedDate = item.Expiry;
+            }
+        }
+
+        internal Task<Page<StockBin>> FindBins(string q, int p)
+        {
+            List<StockBin> all = form.db.StockBins(product.Id, "", q, 5000);
+            return Task.FromResult(new Page<StockBin>([.. all.Skip(p * 50).Take(50)], all.Count, p, 50));
+        }
+
+        internal Task AddToList()
+        {
+            decimal amount = N.Parse(qty.Text);
+            if (amount <= 0 || amount > left)
+            {
+                throw new InvalidOperationException("Miktar pozitif ve kalan miktardan küçük / eşit olmalı.");
+            }
+            N.Q(amount);
+            Line req = source.Amount.Copy();
+            req.Quantity = amount;
+            req.WarehouseId = warehouse.SelectedValue?.ToString() ?? "main";
+            req.Shelf = shelf.Text.Trim();
+            req.Lot = lot.Text.Trim();
+            req.Serial = serial.Text.Trim();
+            req.Expiry = expiry.SelectedDate;
+            List<Line> suggestions = pick?.Text is "FIFO" or "FEFO"
+                ? form.db.SuggestStock(req, form.date.SelectedDate ?? DateTime.Today, pick.Text, "", [.. form.rows.Select(static r => r.Line)])
+                : [req];
+            foreach (Line suggestion in suggestions)
+            {
+                form.rows.Add(new TradeReceipt(source.Id, suggestion));
+            }
+
+            form.RefreshGrid();
+            return Task.CompletedTask;
+        }
+    }
+}

@@ -1,0 +1,77 @@
+using System.Text.Json;
+using System.Windows;
+using System.Windows.Controls;
+
+namespace StokDepo;
+
+public sealed class LoginWindow : FormWindow
+{
+    private sealed class LoginForm
+    {
+        public Database db;
+        public LoginWindow window;
+        public TextBox user;
+        public PasswordBox password;
+        public TextBox company;
+        public bool setup;
+        public PasswordBox repeat;
+        public string setupCode;
+
+        internal void Recover(object sender, RoutedEventArgs e)
+        {
+            RecoveryWindow w = new(db, user.Text) { Owner = window };
+            if (w.ShowDialog() == true)
+            {
+                user.Text = w.RecoveredUser ?? user.Text;
+                password.Clear();
+                window.Message.Text = "Şifreniz yenilendi. Yeni şifrenizle giriş yapın.";
+            }
+        }
+        internal async Task SaveAsync()
+        {
+            string name = user.Text.Trim();
+            string pass = password.Password;
+            string firm = company?.Text ?? "";
+            N.Text(name, "Kullanıcı adı", 60);
+            if (setup)
+            {
+                N.Text(firm, "Firma adı", 200);
+                Database.ValidatePassword(pass);
+                if (repeat.Password != pass)
+                {
+                    throw new InvalidOperationException("Şifreler aynı değil.");
+                }
+
+                if (new RecoveryCodeWindow(name, setupCode) { Owner = window }.ShowDialog() != true)
+                {
+                    throw new InvalidOperationException("Kurulumu tamamlamak için kurtarma kodunuzu saklayın.");
+                }
+
+                await Task.Run(() => db.Setup(firm, name, pass, setupCode));
+            }
+            else
+            {
+                await Task.Run(() => db.Login(name, pass));
+                if (!await Task.Run(db.HasRecoveryCode))
+                {
+                    string code = Database.NewRecoveryCode();
+                    if (new RecoveryCodeWindow(db.Session.Name, code) { Owner = window }.ShowDialog() == true)
+                    {
+                        await Task.Run(() => db.SetRecoveryCode(pass, code));
+                    }
+                }
+            }
+        }
+        internal void FocusFirst(object sender, RoutedEventArgs e)
+        {
+            if (setup)
+            {
+                company.Focus();
+                return;
+            }
+
+            user.Focus();
+        }
+    }
+
+}

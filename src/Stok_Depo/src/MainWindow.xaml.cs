@@ -1,0 +1,58 @@
+// stok_depo/src/MainWindow.xaml.cs
+using PdfSharp.Drawing; using PdfSharp.Drawing.Layout; using PdfSharp.Fonts; using PdfSharp.Pdf;
+using System; using System.Collections; using System.Collections.ObjectModel; using System.IO; using System.Linq; using System.Threading.Tasks;
+using System.Net; using System.Net.Http; using System.Net.Http.Json; using System.Net.Mail;
+using System.Printing; using System.Text.Json; using System.Text.Json.Serialization; using System.Windows;
+using System.Windows.Controls; using System.Windows.Controls.Primitives; using System.Windows.Data; using System.Windows.Documents;
+using System.Windows.Media; using System.Windows.Media.Animation; using System.Windows.Input; using System.Windows.Threading;
+using System.Diagnostics; using System.Text; using System.Text.RegularExpressions;
+using ZXing; using ZXing.Common; using Microsoft.Win32;
+namespace StokDepo;
+public partial class MainWindow : Window {
+    ScrollViewer controlsView; TextBox find; WrapPanel tools;
+    void ControlsSizeChanged(object a, SizeChangedEventArgs b) { controlsView.MaxHeight = Math.Clamp(ActualHeight - 440 - (UpdateBanner.IsVisible ? 44 : 0), 80, 340); }
+    void Search(object a, TextChangedEventArgs b) { search = find.Text; page = 0; searchDelay.Stop(); searchDelay.Start(); }
+    async void Keys(object a, KeyEventArgs e) { if ((e.Key == Key.F || e.Key == Key.E || e.Key == Key.U || e.Key == Key.H || e.Key == Key.A || e.Key == Key.P || e.Key == Key.C || e.Key == Key.L) && (Keyboard.FocusedElement is TextBox || Keyboard.FocusedElement is DataGridCell)) return; if (pane != "Stoklar") { if (e.Key == Key.F5) await Refresh(); return; } switch (e.Key) { case Key.F: find.Focus(); e.Handled = true; break; case Key.N: await OpenProduct(false); e.Handled = true; break; case Key.E: await OpenProduct(true); e.Handled = true; break; case Key.I: await Input(); e.Handled = true; break; case Key.O: await Output(); e.Handled = true; break; case Key.T: await StockTransfer(); e.Handled = true; break; case Key.R: await RepeatLast(); e.Handled = true; break; case Key.P: await TogglePin(); e.Handled = true; break; case Key.B: await Barcode(); e.Handled = true; break; case Key.L: Ledger(); e.Handled = true; break; case Key.S: SalesWindow(); e.Handled = true; break; case Key.U: await Sell(); e.Handled = true; break; case Key.H: OpenBuilder(); e.Handled = true; break; case Key.W: Quick("Sayım", Count); e.Handled = true; break; case Key.M: Ledger(); e.Handled = true; break; case Key.Escape: find.Text = ""; e.Handled = true; break; case Key.F5: await Refresh(); e.Handled = true; break; default: if ((e.Key == Key.Delete || e.Key == Key.Back) && session.CanWrite) { await Receipt(); e.Handled = true; } break; } }
+    void Act(string text, RoutedEventHandler action, bool allowed = true, bool primary = false) { var b = Ui.Button(text, async (o, e) => { Product? p = null; if (text is "Düzenle" or "Fotoğraf" or "Arşivle" or "Stok işlemi" or "Sil / arşivle" or "Hesap dökümü" or "Aç / düzenle" or "Belgeyi yazdır" or "İptal et" or "Hareket dökümü") { p = table.SelectedItem as Product; if (p == null) { ShowSelectionHint(); return; } if (!Warns(p)) return; } try { await Run(() => { action(o, e); return Task.CompletedTask; }, text); if (text is "Düzenle" or "Fotoğraf" or "Arşivle" or "Kaydet" or "Sil / arşivle" or "Aç / düzenle" or "Doğrula" or "Rolü kaydet" or "Onayla" or "Dosyadan seç") await Refresh(); if (text == "Temizle") find.Focus(); } catch (Exception ex) { await Busy(false, "Hata", ex); } }, primary); b.IsEnabled = allowed; b.VerticalAlignment = VerticalAlignment.Top; if (!allowed) { b.ToolTip = db.Trial.Active ? "Bu işlem için yönetici veya kayıt yetkisi gerekir." : "Yeni kayıt ve düzenleme için Aylık kullanım bölümünden lisansınızı yenileyin."; ToolTipService.SetShowOnDisabled(b, true); } tools.Children.Add(b); }
+    void Ledger(object? a = null, RoutedEventArgs? b = null) { if ((table.SelectedItem as Product) is Product p) new LedgerWindow(db, p.Id, p.Name, true) { Owner = this }.ShowDialog(); }
+    async void Edit(object a, RoutedEventArgs b) => await OpenProduct(true);
+    async void Pin(object a, RoutedEventArgs b) => await TogglePin();
+    void Photo(object a, RoutedEventArgs b) { if (table.SelectedItem is Product p) CatalogForms.ShowImage(this, db.Image(p.ImageId)); }
+    async void Archive(object a, RoutedEventArgs b) => await ProductArchive();
+    async Task OpenStockWorkspace() { new StockWorkspaceWindow(db) { Owner = this }.ShowDialog(); await Refresh(); }
+    async Task OpenArchiveWindow(bool flag) { new ArchiveWindow(db, flag) { Owner = this }.ShowDialog(); await Refresh(); }
+    async Task OpenBulkPrice() { var list = table.SelectedItems.Cast<Product>().ToList(); new BulkPriceWindow(db, list) { Owner = this }.ShowDialog(); await Refresh(); }
+    async Task OpenProductOptions() { if (table.SelectedItem is not Product p) { ShowSelectionHint(); return; } new ProductOptionsWindow(db, p) { Owner = this }.ShowDialog(); await Refresh(); }
+    async Task OpenMoneyTransfers() { new MoneyTransfersWindow(db) { Owner = this }.ShowDialog(); await Refresh(); }
+    async Task ReturnSelectedDocument() { if (table.SelectedItem is not Document d) { ShowSelectionHint(); return; } var doc = await Task.Run(() => db.CreateReturn(d.Id)); await EditDocument(doc, "sale"); }
+    RoutedEventHandler ActionHandler(Func<Task> action) => async (a, b) => await Run(action, "");
+    RoutedEventHandler NavigationHandler(string name) => async (a, b) => { if (name == "Paketler ve ödeme") await OpenPayment(); else await Navigate(name); };
+    sealed class DefinitionEditor {
+        readonly MainWindow owner; readonly Window w; readonly DataGrid grid; readonly bool money; bool editing;
+        public DefinitionEditor(MainWindow owner, Window w, DataGrid grid, bool money) { this.owner = owner; this.w = w; this.grid = grid; this.money = money; }
+        public void Load() { grid.ItemsSource = money ? (IEnumerable)owner.db.MoneyAccounts() : owner.db.Warehouses(false).Concat(owner.db.Warehouses(true)).ToList(); }
+        public void Edit(bool create) {
+            if (editing) return;
+            editing = true;
+            try {
+                object? chosen = create ? null : grid.SelectedItem;
+                if (!create && chosen == null) { MessageBox.Show(w, "Önce kayıt seçin."); return; }
+                var form = new FormWindow(money ? "Para hesabı" : "Depo tanımı", 560, 420) { Owner = w };
+                var name = form.Input("Ad", chosen switch { Warehouse x => x.Name, MoneyAccount x => x.Name, _ => "" }, false);
+                var kind = money ? form.Select("Tür", ["Nakit", "Banka", "Kart"], (chosen as MoneyAccount)?.Kind ?? "Nakit", false) : null;
+                var closed = money ? null : form.Check("Depoyu kapat · stok sıfır olmalı", (chosen as Warehouse)?.Archived ?? false);
+                form.OnSave = async () => {
+                    var n = name.Text.Trim(); var k = kind?.Text ?? ""; var close = closed?.IsChecked ?? false;
+                    await Task.Run(() => {
+                        if (money) { owner.db.SaveMoneyAccount(new MoneyAccount((chosen as MoneyAccount)?.Id ?? N.Id(), n, k, false, 0m)); return; }
+                        owner.db.SaveWarehouse(new Warehouse((chosen as Warehouse)?.Id ?? N.Id(), n, close));
+                    });
+                };
+                if (form.ShowDialog() == true) Load();
+            } finally { editing = false; }
+        }
+        public void New(object a, RoutedEventArgs b) => Edit(true);
+        public void Change(object a, RoutedEventArgs b) => Edit(false);
+        public void Close(object a, RoutedEventArgs b) => w.Close();
+    }
+}

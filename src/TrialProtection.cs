@@ -1,0 +1,10 @@
+using System.IO;using System.Security.Cryptography;using System.Text;using System.Text.Json;using Microsoft.Win32;
+namespace StokDepo;
+public sealed class Trial{readonly string file;readonly bool testing;readonly bool useRegistry;readonly Func<DateTimeOffset>clock;State state;static readonly byte[]Entropy=Encoding.UTF8.GetBytes("VelteRel.StokDepo.Trial.v1");public Func<bool>PaidActive{get;set;}=()=>false;
+public Trial(string root,bool test,Func<DateTimeOffset>? time=null,bool registry=true){testing=test;useRegistry=registry;clock=time??(()=>DateTimeOffset.UtcNow);Directory.CreateDirectory(root);file=Path.Combine(root,"deneme.bin");var now=clock().ToUnixTimeSeconds();var values=new List<State>();var existing=false;if(!test)foreach(var read in new Func<byte[]?>[]{()=>File.Exists(file)?File.ReadAllBytes(file):null,()=>{if(!useRegistry)return null;using var k=Registry.CurrentUser.OpenSubKey(@"Software\VelteRel\StokDepo");return k?.GetValue("Trial")as byte[];}}){try{var bytes=read();if(bytes==null)continue;existing=true;var s=JsonSerializer.Deserialize<State>(ProtectedData.Unprotect(bytes,Entropy,DataProtectionScope.CurrentUser));if(s!=null)values.Add(s);}catch{existing=true;}}
+state=values.Count>0?new State(values.Min(s=>s.Started),Math.Max(now,values.Max(s=>s.Seen))):new(existing?now-950400:now,now);Save();}
+public int Days=>Math.Max(0,(int)Math.Ceiling((state.Started+864000-Math.Max(state.Seen,clock().ToUnixTimeSeconds()))/86400d));
+public bool Active=>testing||Days>0||PaidActive();public string Label=>PaidActive()?"Kullanım açık":Days>0?"Kullanım açık":"Görüntüleme modu";
+public void Save(){if(testing)return;state=state with{Seen=Math.Max(state.Seen,clock().ToUnixTimeSeconds())};var bytes=ProtectedData.Protect(JsonSerializer.SerializeToUtf8Bytes(state),Entropy,DataProtectionScope.CurrentUser);var temp=file+".tmp";File.WriteAllBytes(temp,bytes);File.Move(temp,file,true);if(!useRegistry)return;using var k=Registry.CurrentUser.CreateSubKey(@"Software\VelteRel\StokDepo");k.SetValue("Trial",bytes,RegistryValueKind.Binary);}
+private record State(long Started,long Seen);
+}

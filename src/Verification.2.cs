@@ -1,0 +1,325 @@
+using Microsoft.Data.Sqlite;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Http;
+using System.Net.Http.Json;
+using System.Security.Cryptography;
+using System.Text.Json;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using System.Windows;
+
+namespace StokDepo;
+
+public static partial class Verification
+{
+    internal static async Task wait(Func<bool> done)
+    {
+        var started = Stopwatch.StartNew();
+        while (!done())
+        {
+            if (started.Elapsed.TotalSeconds > 15) throw new TimeoutException("Arama tamamlanmadı.");
+            await Task.Delay(25);
+        }
+    }
+
+    internal static void license(bool valid, string message = "Lisans doğrulaması başarısız")
+    {
+        if (!valid) throw new Exception(message);
+    }
+
+    internal static void assertStock(bool value)
+    {
+        if (!value) throw new Exception("Ürün stok kontrolü başarısız.");
+    }
+
+    internal static void mustFail(Action action)
+    {
+        try { action(); } catch (InvalidOperationException) { return; } catch (UnauthorizedAccessException) { return; }
+        throw new Exception("İşlem reddedilmeliydi.");
+    }
+
+    internal static Product product(Database db, decimal opening = 0m)
+    {
+        var product = new Product { Name = "Özel takım", Unit = "Takım", Buy = 12.5m, Tax = 20m };
+        db.SaveProduct(product, null, opening);
+        return product;
+    }
+
+    internal static void assertUi(bool value, string message = "Stok arayüz kontrolü başarısız")
+    {
+        if (!value) throw new Exception(message);
+    }
+
+    internal static TextBox field(FormWindow f, string prefix)
+    {
+        var label = f.Fields.Children.OfType<TextBlock>().Single(t => t.Text.StartsWith(prefix));
+        return (TextBox)f.Fields.Children[f.Fields.Children.IndexOf(label) + 1];
+    }
+
+    internal static async Task capture(Func<bool> show, Func<FormWindow, Task> action)
+    {
+        var done = new TaskCompletionSource();
+        Application.Current.Dispatcher.BeginInvoke(async () =>
+        {
+            FormWindow? w = null;
+            try
+            {
+                w = Application.Current.Windows.OfType<FormWindow>().Last();
+                await action(w);
+                done.TrySetResult();
+            }
+            catch (Exception error) { done.TrySetException(error); }
+            finally { if (w is { IsVisible: true, Busy: false }) w.Close(); }
+        }, System.Windows.Threading.DispatcherPriority.Background);
+        show();
+        await done.Task;
+    }
+
+    internal static void assertRecovery(bool value)
+    {
+        if (!value) throw new Exception("Kurtarma doğrulaması başarısız.");
+    }
+
+    internal static void guard(Action action)
+    {
+        try { action(); }
+        catch (UnauthorizedAccessException) { return; }
+        catch (InvalidOperationException) { return; }
+        throw new Exception("Kurtarma işlemi reddedilmeliydi.");
+    }
+
+    internal static void check(bool value, string why = "Rapor kontrolü başarısız")
+    {
+        if (!value) throw new Exception(why);
+    }
+
+    internal static void reject(Action action)
+    {
+        try
+        {
+            action();
+        }
+        catch (InvalidOperationException) { return; }
+        catch (UnauthorizedAccessException) { return; }
+        throw new Exception("Geçersiz işlem kabul edildi.");
+    }
+
+    internal static DateTime day(int day) => new(2024, 1, day);
+
+    internal static void check21Ui(bool value)
+    {
+        if (!value) throw new Exception("2.1 arayüz doğrulaması başarısız.");
+    }
+
+    internal static void check301(bool b, string why = "3.0.1 kontrolü başarısız")
+    {
+        if (!b) throw new Exception(why);
+    }
+
+    internal static void guard301(Action a)
+    {
+        try { a(); }
+        catch (Exception error) when (error is InvalidOperationException or UnauthorizedAccessException or SqliteException or IOException) { return; }
+        throw new Exception("İşlem reddedilmeliydi");
+    }
+
+    internal static string updateManifest(string version = "99.1.0", string url = "https://drive.google.com/file/d/test/view")
+    {
+        return JsonSerializer.Serialize(new
+        {
+            enabled = true,
+            version,
+            notes = "Yenilikler",
+            downloads = new
+            {
+                x64 = new { url, sha256 = new string('a', 64) },
+                x86 = new { url = "https://downloads.example/stock-x86.zip", sha256 = new string('b', 64) }
+            }
+        });
+    }
+
+    internal static void check301Ui(bool b, string why = "3.0.1 ekran kontrolü başarısız")
+    {
+        if (!b) throw new Exception(why);
+    }
+
+    internal static void checkUi(bool value, string message = "UI doğrulama başarısız")
+    {
+        if (!value) throw new Exception(message);
+    }
+
+    internal static async Task captureDialog(Func<bool> show, Func<FormWindow, Task> action)
+    {
+        var done = new TaskCompletionSource();
+        Application.Current.Dispatcher.BeginInvoke(async () =>
+        {
+            FormWindow? dialog = null;
+            try
+            {
+                dialog = Application.Current.Windows.OfType<FormWindow>().Last();
+                await action(dialog);
+                done.TrySetResult();
+            }
+            catch (Exception error) { done.TrySetException(error); }
+            finally { if (dialog is { IsVisible: true, Busy: false }) dialog.Close(); }
+        }, System.Windows.Threading.DispatcherPriority.Background);
+        show();
+        await done.Task;
+    }
+
+    internal static async Task closeRecoveryCode()
+    {
+        var done = new TaskCompletionSource();
+        Application.Current.Dispatcher.BeginInvoke(async () =>
+        {
+            try
+            {
+                RecoveryCodeWindow? dialog = null;
+                for (var i = 0; i < 160 && dialog == null; i++)
+                {
+                    dialog = Application.Current.Windows.OfType<RecoveryCodeWindow>().LastOrDefault();
+                    if (dialog == null) await Task.Delay(25);
+                }
+                if (dialog == null) throw new TimeoutException("Kod penceresi açılmadı.");
+                dialog.Close();
+                done.TrySetResult();
+            }
+            catch (Exception error) { done.TrySetException(error); }
+        });
+        await done.Task;
+    }
+
+    internal static TextBox dialogField(FormWindow f, string prefix)
+    {
+        var label = f.Fields.Children.OfType<TextBlock>().Single(t => t.Text.StartsWith(prefix));
+        return (TextBox)f.Fields.Children[f.Fields.Children.IndexOf(label) + 1];
+    }
+
+    internal static void assertVersion(bool condition)
+    {
+        if (!condition) throw new Exception("Sürüm geçişi doğrulanamadı.");
+    }
+
+    static JsonDocument readAccount(string path, byte[] entropy) => JsonDocument.Parse(ProtectedData.Unprotect(File.ReadAllBytes(path), entropy, DataProtectionScope.CurrentUser));
+
+    internal static void check30(bool value, string why = "3.0 doğrulaması başarısız")
+    {
+        if (!value) throw new Exception(why);
+    }
+
+    internal static void guard30(Action action)
+    {
+        try { action(); }
+        catch (InvalidOperationException) { return; }
+        catch (UnauthorizedAccessException) { return; }
+        throw new Exception("İşlem reddedilmeliydi.");
+    }
+
+    internal static Product product30(Database db, string name = "Ürün", decimal stock = 20m)
+    {
+        var product = new Product { Name = name, Buy = 10m, Sell = 120m, Tax = 20m };
+        db.SaveProduct(product, null, stock);
+        return product;
+    }
+
+    internal static Document doc30(Product p, string party = "", decimal quantity = 1m) => new()
+    {
+        PartyId = party,
+        Lines = [new Line { ProductId = p.Id, Name = p.Name, Price = 120m, Quantity = quantity, Tax = 20m, TaxIncluded = true }]
+    };
+
+    internal static void check30UI(bool value, string why = "3.0 ekran doğrulaması başarısız")
+    {
+        if (!value) throw new Exception(why);
+    }
+
+    internal static TextBox field30(FormWindow f, string prefix)
+    {
+        var label = f.Fields.Children.OfType<TextBlock>().Single(t => t.Text.StartsWith(prefix));
+        return (TextBox)f.Fields.Children[f.Fields.Children.IndexOf(label) + 1];
+    }
+
+    internal static async Task capture30(Func<bool> show, Func<FormWindow, Task> action)
+    {
+        var done = new TaskCompletionSource();
+        Application.Current.Dispatcher.BeginInvoke(async () =>
+        {
+            FormWindow? f = null;
+            try
+            {
+                f = Application.Current.Windows.OfType<FormWindow>().Last();
+                await action(f);
+                done.TrySetResult();
+            }
+            catch (Exception error) { done.TrySetException(error); }
+            finally { if (f is { IsVisible: true, Busy: false }) f.Close(); }
+        }, System.Windows.Threading.DispatcherPriority.Background);
+        show();
+        await done.Task;
+    }
+
+    internal static void c40(bool v, string message = "4.0 doğrulaması başarısız") { if (!v) throw new Exception(message); }
+    internal static void g40(Action a) { try { a(); } catch (InvalidOperationException) { return; } catch (UnauthorizedAccessException) { return; } throw new Exception("İşlem reddedilmeliydi."); }
+    internal static Product p40(Database d, decimal stock = 10) { var p = new Product { Name = "Çelik civata", Buy = 10, Sell = 20, Tax = 20 }; d.SaveProduct(p, null, stock); return p; }
+    internal static TradeFile t40(Product p) => new() { Kind = "Satın alma talebi", Title = "Bakım projesi", Project = "Proje A", Lines = [new TradeLine { Amount = new Line { ProductId = p.Id, Name = p.Name, Unit = p.Unit, Quantity = 6, Tax = 20 } }] };
+
+    internal static void c40174(bool value, string message = "4.0.1 kontrolü başarısız") { if (!value) throw new Exception(message); }
+    internal static void g40174(Action action) { try { action(); } catch (InvalidOperationException) { return; } catch (UnauthorizedAccessException) { return; } throw new Exception("İşlem reddedilmeliydi."); }
+    internal static void c40174Ui(bool b, string message = "4.0.1 ekran kontrolü başarısız") { if (!b) throw new Exception(message); }
+    internal static TextBox f40174(FormWindow f, string start) { var label = f.Fields.Children.OfType<TextBlock>().Single(t => t.Text.StartsWith(start)); return (TextBox)f.Fields.Children[f.Fields.Children.IndexOf(label) + 1]; }
+    internal static Button b40174(DependencyObject w, string text) => Descendants(w).OfType<Button>().Single(b => b.Content?.ToString() == text);
+
+    internal static async Task captureWindow<T>(Action launch, Func<T, Task> run) where T : Window
+    {
+        var before = Application.Current.Windows.Cast<Window>().ToHashSet();
+        var done = new TaskCompletionSource();
+        Application.Current.Dispatcher.BeginInvoke(async () =>
+        {
+            try { var window = Application.Current.Windows.Cast<Window>().Where(w => w is T && !before.Contains(w)).DefaultIfEmpty<Window>().Last(); await run((T)window!); done.TrySetResult(); }
+            catch (Exception error) { done.TrySetException(error); }
+            finally { if (Application.Current.Windows.Cast<Window>().LastOrDefault(w => w is T && !before.Contains(w)) is { IsVisible: true } last) last.Close(); }
+        }, System.Windows.Threading.DispatcherPriority.Background);
+        launch();
+        await done.Task;
+    }
+
+    static LicenseToken sign(LicenseToken t, RSA rsa, string device, string key) { var b = JsonSerializer.SerializeToUtf8Bytes(t); return LicenseService.Verify(Convert.ToBase64String(b), Convert.ToBase64String(rsa.SignData(b, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)), device, key); }
+    internal static void c4003(bool b, string message = "4.0.3 ekran kontrolü başarısız") { if (!b) throw new Exception(message); }
+    internal static TextBox f4003(FormWindow f, string prefix) { var label = f.Fields.Children.OfType<TextBlock>().Single(t => t.Text.StartsWith(prefix)); return (TextBox)f.Fields.Children[f.Fields.Children.IndexOf(label) + 1]; }
+    internal static async Task c4003w(Func<bool> show, Func<FormWindow, Task> action) { var done = new TaskCompletionSource(); Application.Current.Dispatcher.BeginInvoke(async () => { FormWindow? f = null; try { f = Application.Current.Windows.OfType<FormWindow>().Last(); await action(f); done.SetResult(); } catch (Exception error) { done.SetException(error); } finally { if (f is { IsVisible: true, Busy: false }) f.Close(); } }); show(); await done.Task; }
+    internal static void clickButton(Window w, string label) { Descendants(w).OfType<Button>().Single(b => b.Content?.ToString() == label).RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent)); }
+    internal static void assertInside(Window w, FrameworkElement e) { var p = e.TranslatePoint(new Point(), w); var inside = p.X >= 0 && p.Y >= 0 && p.X + e.ActualWidth <= w.ActualWidth + 1 && p.Y + e.ActualHeight <= w.ActualHeight + 1; c4003(inside, "Düğme pencere dışında: " + (e as Button)?.Content); }
+    internal static void c400(bool b) { if (!b) throw new Exception("4.0 sınır durumu doğrulanamadı."); }
+    internal static void g400(Action a) { try { a(); } catch (InvalidOperationException) { return; } throw new Exception("İşlem reddedilmeliydi."); }
+    internal static void c4003bt(bool b) { if (!b) throw new Exception("4.0.3 kontrolü başarısız."); }
+    internal static void g4003bt(Action action) { try { action(); } catch (InvalidOperationException) { return; } catch (UnauthorizedAccessException) { return; } throw new Exception("İşlem reddedilmedi."); }
+    internal static void c400b(bool b, string message = "4.0 işlem doğrulaması başarısız") { if (!b) throw new Exception(message); }
+    internal static void g400b(Action action) { try { action(); } catch (InvalidOperationException) { return; } catch (UnauthorizedAccessException) { return; } throw new Exception("İşlem reddedilmeliydi."); }
+    internal static void c400UI(bool b, string message = "4.0 ekran doğrulaması başarısız") { if (!b) throw new Exception(message); }
+    internal static async Task c400wait(Func<bool> show, Func<FormWindow, Task> action) { var done = new TaskCompletionSource(); Application.Current.Dispatcher.BeginInvoke(async () => { FormWindow? f = null; try { f = Application.Current.Windows.OfType<FormWindow>().Last(); await action(f); done.TrySetResult(); } catch (Exception error) { done.TrySetException(error); } finally { if (f is { IsVisible: true, Busy: false }) f.Close(); } }, System.Windows.Threading.DispatcherPriority.Background); show(); await done.Task; }
+    internal static TextBox f400(FormWindow f, string start) { var label = f.Fields.Children.OfType<TextBlock>().Single(t => t.Text.StartsWith(start)); return (TextBox)f.Fields.Children[f.Fields.Children.IndexOf(label) + 1]; }
+    private sealed class LicenseTransport : HttpMessageHandler
+    {
+        public LicenseReply Reply = new() { ok = true, price = 79m };
+        public string Request = "";
+        public bool Offline;
+        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken token) { Request = await request.Content!.ReadAsStringAsync(token); if (Offline) throw new HttpRequestException("İzole bağlantı kesintisi"); return new HttpResponseMessage(HttpStatusCode.OK) { Content = JsonContent.Create(Reply) }; }
+    }
+
+    private sealed class SlowLicenseTransport : HttpMessageHandler
+    {
+        public TaskCompletionSource? Hold;
+        public LicenseReply Reply = new() { ok = true, price = 79m, plans = new() { new LicensePlan { price = 79m }, new LicensePlan { id = "six_months", name = "6 aylık kullanım", price = 399m, months = 6 }, new LicensePlan { id = "annual", name = "Yıllık kullanım", price = 749m, months = 12 }, new LicensePlan { id = "lifetime", name = "Süresiz kullanım", price = 7000m, lifetime = true, terms = "Tek kişi/kurum ve bir bilgisayar. 4.x dahil. 30 günde bir doğrulama." } } };
+        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken) { if (Hold != null) await Hold.Task.WaitAsync(cancellationToken); return new HttpResponseMessage(HttpStatusCode.OK) { Content = JsonContent.Create(Reply) }; }
+    }
+    private sealed class UpdateTransport : HttpMessageHandler
+    {
+        public string Body = "{\"enabled\":false}";
+        public HttpStatusCode Status = HttpStatusCode.OK;
+        public int Requests;
+        public bool Offline;
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken token) { Requests++; if (Offline) throw new HttpRequestException(); return Task.FromResult(new HttpResponseMessage(Status) { Content = new StringContent(Body) }); }
+    }
+}
