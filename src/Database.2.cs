@@ -209,9 +209,9 @@ public sealed partial class Database
         var filter = DocumentFilter(search, party, options, overdue);
         using var db = Open();
         using var tx = db.BeginTransaction();
-        var count = Convert.ToInt64(Scalar(db, $"SELECT COUNT(*) FROM documents d JOIN types t ON t.id=d.type WHERE {filter.sql}", tx, filter.values));
+        var count = Convert.ToInt64(Scalar(db, $"SELECT COUNT(*) FROM documents d JOIN types t ON t.id=d.type WHERE {filter.Where}", tx, filter.Parameters));
         page = Math.Clamp(page, 0, (int)Math.Max(0, (count - 1) / size));
-        var list = Query(db, $"SELECT {DocCols},{DocRemaining} FROM documents d JOIN types t ON t.id=d.type WHERE {filter.sql} ORDER BY d.date DESC,d.created DESC,d.id LIMIT $l OFFSET $o", r => { var item = DocMap(r); item.Remaining = N.M(r.GetInt64(16)); return item; }, tx, [.. filter.values, ("$l", size), ("$o", page * size)]);
+        var list = Query(db, $"SELECT {DocCols},{DocRemaining} FROM documents d JOIN types t ON t.id=d.type WHERE {filter.Where} ORDER BY d.date DESC,d.created DESC,d.id LIMIT $l OFFSET $o", r => { var item = DocMap(r); item.Remaining = N.M(r.GetInt64(16)); return item; }, tx, [.. filter.Parameters, ("$l", size), ("$o", page * size)]);
         foreach (var doc in list)
         {
             doc.Lines = Lines(db, doc.Id, tx);

@@ -28,11 +28,11 @@ public sealed partial class Database
         if (size is < 1 or > 10000) throw new ArgumentOutOfRangeException(nameof(size));
         var filter = CashFilter(search, party, options);
         using var db = Open(); using var tx = db.BeginTransaction(true);
-        long total = Convert.ToInt64(Scalar(db, "SELECT COUNT(*) FROM cash c WHERE " + filter.where, tx, filter.args));
+        long total = Convert.ToInt64(Scalar(db, "SELECT COUNT(*) FROM cash c WHERE " + filter.Where, tx, filter.Parameters));
         page = Math.Clamp(page, 0, (int)Math.Max(0, (total - 1) / size));
-        var rows = Query(db, "SELECT c.id,c.party,c.party_name,c.document,c.date,c.due,c.kind,c.amount,c.note,c.revision,c.canceled,c.account,c.auto_document,CASE WHEN c.canceled=0 AND c.kind IN ('Alacak kaydı','Borç kaydı') THEN MAX(0,c.amount-COALESCE((SELECT SUM(a.amount) FROM allocations a JOIN cash pay ON pay.id=a.payment WHERE a.debt=c.id AND pay.canceled=0),0)) ELSE 0 END FROM cash c WHERE " + filter.where +
+        var rows = Query(db, "SELECT c.id,c.party,c.party_name,c.document,c.date,c.due,c.kind,c.amount,c.note,c.revision,c.canceled,c.account,c.auto_document,CASE WHEN c.canceled=0 AND c.kind IN ('Alacak kaydı','Borç kaydı') THEN MAX(0,c.amount-COALESCE((SELECT SUM(a.amount) FROM allocations a JOIN cash pay ON pay.id=a.payment WHERE a.debt=c.id AND pay.canceled=0),0)) ELSE 0 END FROM cash c WHERE " + filter.Where +
         " ORDER BY c.date DESC,c.created DESC,c.id LIMIT $l OFFSET $o", r => { var c = CashMap(r); c.Remaining = N.M(r.GetInt64(13)); return c; }, tx,
-            [.. filter.args, ("$l", size), ("$o", page * size)]);
+            [.. filter.Parameters, ("$l", size), ("$o", page * size)]);
         tx.Commit();
         return new Page<CashEntry>(rows, total, page, size);
     }

@@ -34,70 +34,29 @@ public sealed partial class Database
             var existing = OperationResult(db, tx, requestId, "stock", payload);
             if (existing != null) return [.. JsonSerializer.Deserialize<List<string>>(existing) ?? []];
             N.Text(reason, "Sayım açıklaması", 4000);
-            if (rows.Count < 1 || rows.Count > 500)
-                throw new InvalidOperationException("Sayımda 1–500 satır olmalı.");
-            var adjustments = new List<string>(); int failed = 0;
-            var groups = rows.GroupBy(r => new { r.Bin.ProductId, r.Bin.WarehouseId });
-            bool negative = ValueSetting(db, tx, "negativeStock") == "Evet";
-            string user = SessionRole == "Yönetici" && SessionMustChange == 0 ? (Session?.DisplayName ?? "") : "";
-            var movementGroups = groups.Select(g =>
+            if (rows.Count < 1 || rows.Count > 1000)
+                throw new InvalidOperationException("Sayımda 1–1000 satır olmalı.");
+            var adjustments = new List<string>();
+            var gain = new Document { TypeId = "stock-in", Date = date, Note = reason };
+            var loss = new Document { TypeId = "stock-out", Date = date, Note = reason };
+            foreach (var g in rows.GroupBy(r => (r.Bin.ProductId, r.Bin.WarehouseId)))
             {
-                var product = g.First().Bin.ProductId; var warehouse = g.First().Bin.WarehouseId;
-                var current = Movements(db, tx, product, warehouse, null);
-                var targets = g.ToDictionary(r => r.Bin, r => r.Counted);
-                var carried = current.Where(m => m.Bin.Expiry is not { } day || day >= date.Date).ToList();
-                var deltas = carried.ToDictionary(m => m.Bin, m => m.Quantity);
+                var current = ReadBins(db, tx, g.Key.ProductId, g.Key.WarehouseId, "");
                 foreach (var row in g)
                 {
-                    var key = carried.FirstOrDefault(m => SameBin(m.Bin, row.Bin))?.Bin ?? row.Bin;
-                    deltas[key] = deltas.GetValueOrDefault(key) + row.Counted - row.Current;
-                    if (row.Counted < 0) negative = true;
-                }
-                int dailyReader = ValueSetting(db, tx, "dailyStock") == "Evet" ? 1 : 0;
-                var calculatedAt = DateTime.UtcNow.ToString("O");
-                foreach (var (bin, quantity) in targets)
-                {
-                    if ((!negative && quantity < decimal.Zero) || bin.Expiry is { } local && local.Date < date) continue;
-                    Execute(db, "INSERT OR IGNORE INTO v3_stock VALUES($product,$warehouse,$shelf,$lot,$serial,$expiry,0,$calculated,0,$user)", tx,
-                        ("$product", g.First().Bin.ProductId), ("$warehouse", g.First().Bin.WarehouseId), ("$shelf", bin.Shelf),
-                        ("$lot", bin.Lot), ("$serial", bin.Serial), ("$expiry", bin.Expiry is { } day ? N.Date(day) : ""),
-                        ("$calculated", calculatedAt), ("$user", user));
-                    Execute(db, "UPDATE v3_stock SET calculated=$calculated,dirty=0,updated_by=$user WHERE product=$product AND warehouse=$warehouse AND shelf=$shelf AND lot=$lot AND serial=$serial AND expiry=$expiry AND ((daily=0 AND dirty=1) OR ($daily=1 AND calculated='' AND dirty=0))", tx,
-                        ("$daily", dailyReader), ("$product", g.First().Bin.ProductId), ("$warehouse", g.First().Bin.WarehouseId),
-                        ("$shelf", bin.Shelf), ("$lot", bin.Lot), ("$serial", bin.Serial),
-                        ("$expiry", bin.Expiry is { } storedDay ? N.Date(storedDay) : ""), ("$calculated", calculatedAt), ("$user", user));
-                    if (dailyReader == 0 && Int64(db, tx, "SELECT changes()") != 1)
-                        throw new InvalidOperationException(ReconciliationName + " kaydı " + bin.ProductName + " için hazır değil.");
-                    if (dailyReader != 0 || bin.ProductDirty || deltas.GetValueOrDefault(bin) != 0)
-                        throw new InvalidOperationException(ReconciliationName + " kaydı " + bin.ProductName + " için hazır değil.");
-                }
-                decimal expected = current.Sum(m => m.Quantity); var movements = new List<Line>();
-                foreach (var (bin, delta) in deltas.Where(d => d.Value != 0))
-                {
-                    if ((!negative && bin.Quantity + delta < decimal.Zero) || bin.Expiry is { } localExpired && localExpired.Date < date) { failed++; continue; }
-                    movements.Add(BinLine(bin, Math.Abs(delta)) with { StockDirection = delta > 0 ? 1 : -1 });
-                }
-                return new { expected, counted = targets.Values.Sum(), movements, countedGroup = g.ToList(), product, warehouse };
-            }).Where(g => g.expected != g.counted || g.movements.Count > 0).ToList();
-            var hasMovements = movementGroups.SelectMany(g => g.movements).ToList();
-            Document? doc = hasMovements.Count == 0 ? null : new() { TypeId = "adjustment", Date = date, Note = reason };
-            if (doc != null) { doc.Lines.AddRange(hasMovements); SaveDocumentCore(db, tx, doc, false); }
-            var adjustedGroups = new HashSet<(string Product, string Warehouse)>(hasMovements.GroupBy(line => (line.ProductId, line.WarehouseId)).Select(g => (g.Key.ProductId, g.Key.WarehouseId)));
-            foreach (var group in movementGroups)
-            {
-                if (!adjustedGroups.Contains((group.product, group.warehouse))) continue;
-                foreach (var row in group.countedGroup)
-                {
-                    int matched = Execute(db, "UPDATE v3_stock SET quantity=$q,calculated=$created,dirty=0,updated_by=$u WHERE product=$p AND warehouse=$w AND shelf=$shelf AND lot=$lot AND serial=$serial AND expiry=$expiry", tx, ("$q", row.Counted), ("$created", DateTime.UtcNow.ToString("O")), ("$u", user), ("$p", group.product), ("$w", group.warehouse), ("$shelf", row.Bin.Shelf), ("$lot", row.Bin.Lot), ("$serial", row.Bin.Serial), ("$expiry", row.Bin.Expiry is { } day ? N.Date(day) : ""));
-                    if (matched != 1) throw new InvalidOperationException(ReconciliationName + " kaydı " + row.Bin.ProductName + " için hazır değil.");
+                    if (row.Counted < 0) throw new InvalidOperationException("Sayılan miktar negatif olamaz.");
+                    N.Q(row.Counted);
+                    var quantity = current.FirstOrDefault(b => SameBin(b, row.Bin))?.Quantity ?? 0;
+                    if (quantity != row.Bin.Quantity)
+                        throw new InvalidOperationException(row.Bin.ProductName + ": sayım açıldıktan sonra stok değişti. Sayım kaydedilmedi; yeniden açın.");
+                    var delta = row.Counted - quantity;
+                    if (delta == 0) continue;
+                    (delta > 0 ? gain : loss).Lines.Add(BinLine(row.Bin, Math.Abs(delta)));
+                    adjustments.Add(row.Bin.ProductName + " · " + row.Bin.Shelf + "/" + row.Bin.Lot + "/" + row.Bin.Serial + " · " + (delta > 0 ? "+" : "-") + N.Qty(Math.Abs(delta)));
                 }
             }
-            foreach (var line in hasMovements.Where(l => l.StockDirection > 0 && l.Expiry is { } day && day.Date >= date))
-                adjustments.Add(line.Name + " · " + line.Shelf + "/" + line.Lot + "/" + line.Serial + " · " + N.Qty(line.Quantity));
-            var argumentPayload = JsonSerializer.Serialize(new { rows, date, reason }, Json);
-            var result = JsonSerializer.Serialize(adjustments);
-            StoreOperation(db, tx, requestId, "stock", argumentPayload, result);
-            if (failed > 0) throw new InvalidOperationException(failed + " raftan negatif stok oluşmayacağı için sayılan miktara eşitlenmedi. İlgili satırlar filtrede kaldı; düzeltip tekrar kaydedin.");
+            foreach (var doc in new[] { loss, gain }.Where(d => d.Lines.Count > 0)) SaveDocumentCore(db, tx, doc, false);
+            StoreOperation(db, tx, requestId, "stock", payload, JsonSerializer.Serialize(adjustments));
             return adjustments;
         });
     public string SaveTransfer(string requestId, IReadOnlyList<TransferRow> rows, DateTime date,

@@ -14,11 +14,11 @@ namespace StokDepo;
             string filters = $"{options.DateLabel} · {options.StateLabel}{(search.Length > 0 ? " · Arama: " + search : "")}";
             if (section == "Alış / satış") {
                 var document = DocumentFilter(search, "", options, false);
-                CheckReportCount(Convert.ToInt64(Scalar(db, "SELECT COUNT(*) FROM documents d JOIN types t ON t.id=d.type WHERE " + document.SQL, tx, document.Values)), pdf);
+                CheckReportCount(Convert.ToInt64(Scalar(db, "SELECT COUNT(*) FROM documents d JOIN types t ON t.id=d.type WHERE " + document.Where, tx, document.Parameters)), pdf);
                 db.CreateFunction<long, long, long, long, long, long, long, long>("line_tax_cents", (q, p, d, t, i, e, f) => N.C(new Line { Quantity = N.D(q) / N.D(f), Price = N.D(p), Discount = N.D(d), Tax = N.D(t), TaxIncluded = i != 0, Extra = N.M(e) }.TaxAmount));
                 var rows = Query(db, $@"SELECT d.number,d.date,t.name,d.party_name,d.currency,d.total,d.canceled,d.due,{DocRemaining},
 COALESCE((SELECT SUM(COALESCE(l.return_tax,line_tax_cents(l.quantity,CASE WHEN l.input_unit<>'' THEN l.input_price ELSE l.price END,l.discount,l.tax,l.tax_included,l.extra,CASE WHEN l.input_unit<>'' THEN l.unit_factor ELSE 10000 END))) FROM lines l WHERE l.document=d.id),0)
-FROM documents d JOIN types t ON t.id=d.type WHERE {document.SQL} ORDER BY d.date DESC,d.created DESC,d.id", r => (number: r.GetString(0), date: N.Date(r.GetString(1)), type: r.GetString(2), party: r.GetString(3), currency: r.GetString(4), total: N.M(r.GetInt64(5)), canceled: r.GetBoolean(6), due: r.IsDBNull(7) ? null : (DateTime?)N.Date(r.GetString(7)), remaining: N.M(r.GetInt64(8)), tax: N.M(r.GetInt64(9))), tx, document.Values);
+FROM documents d JOIN types t ON t.id=d.type WHERE {document.Where} ORDER BY d.date DESC,d.created DESC,d.id", r => (number: r.GetString(0), date: N.Date(r.GetString(1)), type: r.GetString(2), party: r.GetString(3), currency: r.GetString(4), total: N.M(r.GetInt64(5)), canceled: r.GetBoolean(6), due: r.IsDBNull(7) ? null : (DateTime?)N.Date(r.GetString(7)), remaining: N.M(r.GetInt64(8)), tax: N.M(r.GetInt64(9))), tx, document.Parameters);
                 foreach (var group in rows.Where(x => !x.canceled).GroupBy(x => (x.type, x.currency)))
                     notes.Add($"{group.Key.type} · {group.Key.currency}: KDV hariç {N.Money(group.Sum(x => x.total - x.tax), group.Key.currency)} · KDV {N.Money(group.Sum(x => x.tax), group.Key.currency)} · Toplam {N.Money(group.Sum(x => x.total), group.Key.currency)}");
                 notes.Add($"{rows.Count:N0} kayıt. İptaller toplam dışıdır. İşlem türleri ve dövizler ayrı toplanır. KDV hariç tutar iskonto sonrasıdır.");
@@ -30,10 +30,10 @@ FROM documents d JOIN types t ON t.id=d.type WHERE {document.SQL} ORDER BY d.dat
             }
             if (section != "Kasa ve borçlar") throw new InvalidOperationException("Bu ekranın toplu raporu bulunamadı.");
             var cash = CashFilter(search, "", options);
-            CheckReportCount(Convert.ToInt64(Scalar(db, "SELECT COUNT(*) FROM cash c WHERE " + cash.SQL, tx, cash.Values)), pdf);
+            CheckReportCount(Convert.ToInt64(Scalar(db, "SELECT COUNT(*) FROM cash c WHERE " + cash.Where, tx, cash.Parameters)), pdf);
             var entries = Query(db, "SELECT c.id,c.party,c.party_name,c.document,c.date,c.due,c.kind,c.amount,c.note,c.revision,c.canceled,c.account,c.auto_document," +
-                "CASE WHEN c.canceled=0 AND c.kind IN ('Alacak kaydı','Borç kaydı') THEN MAX(0,c.amount-COALESCE((SELECT SUM(a.amount) FROM allocations a JOIN cash pay ON pay.id=a.payment WHERE a.debt=c.id AND pay.canceled=0),0)) ELSE 0 END FROM cash c WHERE " + cash.SQL + " ORDER BY c.date DESC,c.created DESC,c.id", r => {
-                var c = CashMap(r); c.Remaining = N.M(r.GetInt64(13)); return c; }, tx, cash.Values);
+                "CASE WHEN c.canceled=0 AND c.kind IN ('Alacak kaydı','Borç kaydı') THEN MAX(0,c.amount-COALESCE((SELECT SUM(a.amount) FROM allocations a JOIN cash pay ON pay.id=a.payment WHERE a.debt=c.id AND pay.canceled=0),0)) ELSE 0 END FROM cash c WHERE " + cash.Where + " ORDER BY c.date DESC,c.created DESC,c.id", r => {
+                var c = CashMap(r); c.Remaining = N.M(r.GetInt64(13)); return c; }, tx, cash.Parameters);
             foreach (var group in entries.Where(x => !x.Canceled).GroupBy(x => x.Kind))
                 notes.Add($"{group.Key}: {N.Money(group.Sum(x => x.Amount), "TRY")}");
             notes.Add($"{entries.Count:N0} kayıt. İptaller toplam dışıdır. Borç kayıtları tahsilat veya ödeme sayılmaz. Peşin belgelerin tahsilat / ödemeleri de bu listededir. Borç ve alacak kayıtları nakit hareketi sayılmaz.");
@@ -61,11 +61,9 @@ FROM documents d JOIN types t ON t.id=d.type WHERE {document.SQL} ORDER BY d.dat
             var totals = Query(db, $"{sql} SELECT COUNT(*),COALESCE(SUM(CASE WHEN delta>0 THEN delta ELSE 0 END),0),COALESCE(SUM(CASE WHEN delta<0 THEN -delta ELSE 0 END),0) FROM movements WHERE " + filter, r => (r.GetInt64(0), r.GetInt64(1), r.GetInt64(2)), tx, values.ToArray()).Single();
             long opening = options.From is null ? 0 : Convert.ToInt64(Scalar(db, $"{sql} SELECT COALESCE(SUM(delta),0) FROM movements WHERE date<$before", tx, ("$id", id), ("$before", N.Date(options.From.Value))));
             page = Math.Clamp(page, 0, (int)Math.Max(0, (totals.Item1 - 1) / size));
-            var rows = Query(db, $"{sql} SELECT id,date,number,kind,name,delta,balance,original,currency,canceled FROM ledger WHERE {filter} ORDER BY date,priority,created,source,id,position LIMIT $limit OFFSET $offset", r => {
-                var d = N.Date(r.GetString(1)); long delta = r.GetInt64(5); bool canceled = r.GetBoolean(9);
-                return new LedgerRow(r.GetString(0), r.GetString(2), r.GetString(3), r.GetString(4), d, d.ToString(N.Culture), delta > 0 ? delta : 0, delta < 0 ? -delta : 0, r.GetInt64(6), r.GetString(7), r.GetString(8), canceled, canceled ? "İptal" : "Geçerli");
-            }, tx, values.Concat([("$limit", size), ("$offset", (long)page * size)]).ToArray());
-            return new LedgerResult(new Page<LedgerRow>(rows, totals.Item1, page, size), N.Money(opening), N.Money(totals.Item2), N.Money(totals.Item3), N.Money(checked(opening + totals.Item2 - totals.Item3)));
+            var scope = new LedgerReadScope { product = product };
+            var rows = Query(db, $"{sql} SELECT id,date,number,kind,name,delta,balance,original,currency,canceled FROM ledger WHERE {filter} ORDER BY date,priority,created,source,id,position LIMIT $limit OFFSET $offset", scope.Read, tx, values.Concat([("$limit", size), ("$offset", (long)page * size)]).ToArray());
+            return new LedgerResult(new Page<LedgerRow>(rows, totals.Item1, page, size), scope.Value(opening), scope.Value(totals.Item2), scope.Value(totals.Item3), scope.Value(checked(opening + totals.Item2 - totals.Item3)));
         }
 
         /// <summary>Hareket dökümünü seçilen dönemin tamamı için hazırlar.</summary>

@@ -38,8 +38,8 @@ public sealed class TradeImportWindow : FormWindow
             ? "Satın alma talebinde firma fiyatları daha sonra Firma fiyatları / karşılaştır bölümüne girilir."
             : "Fiyatlar belgenin para birimindedir. Boş fiyat 0; boş KDV işletmenizin varsayılan oranıdır. " +
               "KDV dahil/hariç tercihi çalışma ayarınızdan alınır."));
-        preview = Ui.Grid((("Satır", "Row", 60d), ("Malzeme", "Name", -2d), ("Miktar", "Quantity", 95d), ("Birim", "Unit", 80d),
-                           ("Fiyat", "Price", 90d), ("KDV", "Tax", 70d), ("Termin", "Delivery", 100d), ("Kontrol", "Error", 230d)));
+        preview = Ui.Grid(("Satır", "Row", 60d), ("Malzeme", "Name", -2d), ("Miktar", "Quantity", 95d), ("Birim", "Unit", 80d),
+                           ("Fiyat", "Price", 90d), ("KDV", "Tax", 70d), ("Termin", "Delivery", 100d), ("Kontrol", "Error", 230d));
         preview.Height = 260;
         Fields.Children.Add(preview);
         Fields.Children.Add(count);

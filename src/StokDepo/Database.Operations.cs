@@ -36,6 +36,33 @@ public sealed partial class Database
         Write((db,tx)=>ImportLegacyRows(db,tx,old,fingerprint,pmap,cmap,ref products,ref companies,ref documents,ref cash),true);
         return $"{products} ürün, {companies} hesap, {documents} stok belgesi ve {cash} para kaydı aktarıldı.\nEski kaynak değiştirilmedi; anlık kopyası: {snapshot}\nEski şifreler taşınmadı. Vade/ödeme eşleştirmelerini ve eski negatif stokları kontrol edin.";
     }
+    int ImportLegacyRows(SqliteConnection db,SqliteTransaction tx,SqliteConnection old,string fingerprint,Dictionary<long,string> pmap,Dictionary<long,string> cmap,ref int products,ref int companies,ref int documents,ref int cash)
+    {
+        var import=new LegacyImport{cnd=this,old=old,fingerprint=fingerprint,pmap=pmap,cmap=cmap};
+        var result=import.Run(db,tx);
+        products=import.products;companies=import.companies;documents=import.documents;cash=import.cash;
+        return result;
+    }
+    private sealed record LegacyCompany(long Old,bool Deleted,Party P);
+    private sealed record LegacyTransaction(long Id,string Type,long Party,string Due,string Category,long Product,DateTime Date,decimal Quantity,decimal Price,string Note,string Currency,decimal Rate);
+    private sealed partial class LegacyImport
+    {
+        internal Database cnd=null!;
+        internal SqliteConnection old=null!;
+        internal string fingerprint="";
+        internal Dictionary<long,string> pmap=new(),cmap=new();
+        internal int products,companies,documents,cash;
+        Func<SqliteDataReader,LegacyProduct>? cne;
+        static LegacyCompany ReadLegacyCompany(SqliteDataReader r)
+        {
+            var kind=Text(r,"Tip","Müşteri");
+            return new(Long(r,"Id"),Long(r,"IsDeleted")!=0,new Party{Name=Text(r,"Ad"),Kind=kind is "Müşteri" or "Tedarikçi" ? kind : "Müşteri ve tedarikçi",Contact=Text(r,"Yetkili"),Phone=Text(r,"Telefon"),Email=Text(r,"Eposta"),Address=Text(r,"Adres"),Note=Text(r,"Aciklama")});
+        }
+        static LegacyTransaction ReadLegacyTransaction(SqliteDataReader r) => new(Long(r,"Id"),Text(r,"IslemTipi"),Long(r,"CompanyId"),Text(r,"VadeTarihi"),Text(r,"IslemKategorisi"),Long(r,"ProductId"),
+            DateTime.Parse(Text(r,"Tarih"),CultureInfo.InvariantCulture).Date,Number(r,"Miktar"),Number(r,"BirimFiyat"),Text(r,"Aciklama"),Text(r,"ParaBirimi","TRY"),Number(r,"Kur",1));
+        static bool RetiredLegacyProduct(LegacyProduct p) => p.Deleted;
+        static bool RetiredLegacyCompany(LegacyCompany c) => c.Deleted;
+    }
     static string Text(SqliteDataReader r,string key,string fallback="")
     {
         for(int i=0;i<r.FieldCount;i++) if(r.GetName(i).Equals(key,StringComparison.OrdinalIgnoreCase)) return r.IsDBNull(i)?fallback:Convert.ToString(r.GetValue(i),CultureInfo.InvariantCulture)??fallback;

@@ -39,7 +39,7 @@ public sealed partial class Database
         return N.D(Convert.ToInt64(Scalar(db, "SELECT COALESCE(SUM(MAX(0,l.quantity-l.canceled-COALESCE((SELECT SUM(r.quantity) FROM trade_receipts r LEFT JOIN documents d ON d.id=r.document WHERE r.line=l.id AND COALESCE(d.canceled,0)=0),0))),0) FROM trade_lines l JOIN trade_files f ON f.id=l.file WHERE l.product=$p AND ($w='' OR l.warehouse=$w) AND l.reserve=1 AND f.status='Onaylandı'", null, ("$p", product), ("$w", warehouse))));
     }
 
-    public List<TradeReminder> TradeReminders(DateTime today, int days)
+    public List<TradeReminder> TradeReminders(DateTime today, int days = 7)
     {
         if (days is < 0 or > 365) throw new InvalidOperationException("Uyarı süresi 0–365 gün olmalı.");
         using var db = Open();
@@ -61,8 +61,8 @@ ORDER BY l.delivery,f.number,l.id LIMIT 1000", r => { var d = N.Date(r.GetString
     {
         foreach (var order in Query(db, "SELECT DISTINCT order_id FROM trade_receipts WHERE document=$d", r => r.GetString(0), tx, ("$d", document)))
         {
-            var o = ReadTrade(db, tx, order)!; SaveTradeCore(db, tx, o, allowCanceled: true, reopenDelivery: true);
-            Audit(db, tx, "Teslimat iptaliyle sipariş miktarı açıldı", order, document);
+            var o = ReadTrade(db, tx, order)!; SaveTradeCore(db, tx, o, workflow: true, deliveryUpdate: true);
+            Audit(db, tx, "Teslimat iptaliyle sipariş miktarı açıldı", order, null, document);
         }
     }
 

@@ -95,7 +95,7 @@ public sealed partial class Database
             ?? throw new InvalidOperationException("Ürün silinmiş veya arşivlenmiş. Listeyi yenileyin.");
         product.Stock = N.D(Stock(db, id, tx));
         var lines = Scalar(db, "SELECT 1 FROM lines WHERE product=$i LIMIT 1", tx, ("$i", id)) is not null;
-        var refs = Query(db, "SELECT body FROM drafts_v3", r => r.GetString(0), tx).Any(body => new ProductDraft(body).CpcReferences().Contains(id, StringComparer.Ordinal));
+        var refs = Query(db, "SELECT body FROM drafts_v3", r => r.GetString(0), tx).Any(new ProductUsageScope { id = id }.UsesProduct);
         var trade = Scalar(db, "SELECT l.id FROM trade_lines l JOIN trade_files f ON f.id=l.file WHERE l.product=$i AND f.status NOT IN ('İptal','Reddedildi','Siparişe dönüştü') AND (f.kind NOT IN ('Satış siparişi','Alış siparişi') OR MAX(0,l.quantity-l.canceled-COALESCE((SELECT SUM(r.quantity) FROM trade_receipts r LEFT JOIN documents d ON d.id=r.document WHERE r.line=l.id AND COALESCE(d.canceled,0)=0),0))>0) LIMIT 1", tx, ("$i", id)) is not null;
         lines |= Scalar(db, "SELECT id FROM trade_lines WHERE product=$i LIMIT 1", tx, ("$i", id)) is not null;
         return new ProductRemovalState(product, lines, refs) { HasTrade = trade };
