@@ -13,7 +13,7 @@ public sealed partial class Database
         if (f.Revision != revision || !IsOrder(f.Kind) || f.Status != "Onaylandı") throw new InvalidOperationException("Onaylı ve güncel siparişi açın.");
         if (f.Lines.All(l => l.Remaining == 0)) throw new InvalidOperationException("Siparişin açık miktarı yok.");
         foreach (var l in f.Lines) { l.Canceled += l.Remaining; l.Reason = reason; }
-        SaveTradeCore(db, tx, f);
+        SaveTradeCore(db, tx, f, true);
         return 0;
     }, true);
 
@@ -76,7 +76,7 @@ ORDER BY l.delivery,f.number,l.id LIMIT 1000", r => { var d = N.Date(r.GetString
         string unit = Query(db, "SELECT unit FROM products WHERE id=$i AND archived=0", r => r.GetString(0), tx, ("$i", productId)).SingleOrDefault() ?? throw new InvalidOperationException("Etkin ürün seçin veya ürün kartı oluşturun.");
         if (unit != l.Amount.Unit) throw new InvalidOperationException("Ürün birimi malzemenin birimiyle aynı olmalı: " + l.Amount.Unit);
         l.Amount.ProductId = productId;
-        SaveTradeCore(db, tx, f);
+        SaveTradeCore(db, tx, f, true);
         return 0;
     });
 
@@ -104,7 +104,7 @@ ORDER BY l.delivery,f.number,l.id LIMIT 1000", r => { var d = N.Date(r.GetString
             offer.Revision = (old?.Revision ?? 0) + 1;
             Execute(db, "INSERT INTO vendor_offers VALUES($i,$f,$l,$p,$r,$b,$u) ON CONFLICT(id) DO UPDATE SET revision=excluded.revision,body=excluded.body,updated=excluded.updated", tx, ("$i", offer.Id), ("$f", f.Id), ("$l", offer.LineId), ("$p", offer.PartyId), ("$r", offer.Revision), ("$b", JsonSerializer.Serialize(offer, Json)), ("$u", DateTime.UtcNow.ToString("O")));
             if (l.SelectedOffer == offer.Id) { l.SelectedOffer = ""; l.Reason = "Firma fiyatı yenilendi; yeniden seçim gerekiyor."; }
-            SaveTradeCore(db, tx, f);
+            SaveTradeCore(db, tx, f, true);
             HistoryTrade(db, tx, offer.Id, offer.Revision, "Firma fiyatı", offer);
             return 0;
         });
@@ -123,7 +123,7 @@ ORDER BY l.delivery,f.number,l.id LIMIT 1000", r => { var d = N.Date(r.GetString
             if (o.ValidUntil is not null && o.ValidUntil < DateTime.Today) throw new InvalidOperationException("Firma fiyatının geçerliliği dolmuş. Önce güncel fiyatı alın.");
             N.Text(reason, "Seçim gerekçesi");
             l.SelectedOffer = offer; l.Reason = reason.Trim();
-            SaveTradeCore(db, tx, f);
+            SaveTradeCore(db, tx, f, true);
             return 0;
         });
 
@@ -157,9 +157,9 @@ ORDER BY l.delivery,f.number,l.id LIMIT 1000", r => { var d = N.Date(r.GetString
                 }
             }
             else throw new InvalidOperationException("Satış teklifi veya satın alma talebi seçin.");
-            foreach (var x in targets) SaveTradeCore(db, tx, x);
+            foreach (var x in targets) SaveTradeCore(db, tx, x, true);
             f.Status = "Siparişe dönüştü";
-            SaveTradeCore(db, tx, f);
+            SaveTradeCore(db, tx, f, true);
             var ids = targets.Select(x => x.Id).ToList();
             StoreOperation(db, tx, requestId, "trade-convert", fp, JsonSerializer.Serialize(ids));
             return ids;
