@@ -13,7 +13,7 @@ public static class Outputs {
     public static List<PrintPage> Build(Settings company, Report report) {
         if (report.Widths.Length==0 || report.Widths.Any(w=>w<=0) || report.Widths.Length!=report.Headers.Length) throw new InvalidOperationException("Rapor sütunlarını kontrol edin.");
         using var doc = new PdfDocument(); using var measure = XGraphics.FromPdfPage(doc.AddPage()); var normal = new XFont("Segoe UI",9); var large = new XFont("Segoe UI",20,XFontStyleEx.Bold); var title = new XFont("Segoe UI",13,XFontStyleEx.Bold); var pages = new List<PrintPage>(); var cells = new List<PrintCell>(); double y=0, headerBottom=0;
-        double[] widths = report.Widths.Select(w=>w*511/report.Widths.Sum()).ToArray(); BitmapSource? logo = company.LogoBytes == null ? null : CompanyLogo.Decode(company.LogoBytes);
+        double[] widths = report.Widths.Select(w=>w*511/report.Widths.Sum()).ToArray(); using var logo = company.LogoBytes == null ? null : XImage.FromStream(new MemoryStream(company.LogoBytes,false));
         var notesHeight = report.Notes.Take(report.SummaryCount).Where(n=>!string.IsNullOrWhiteSpace(n)).Sum(n=>Wrap(n,501,normal).Count*15);
         void NewPage() {
             cells = new List<PrintCell>(); var page = new PrintPage(cells); pages.Add(page); y=40;
@@ -78,7 +78,7 @@ public static class Outputs {
     }
     static Outputs() {
         var worker = new Thread(() => { foreach (var action in Queue.GetConsumingEnumerable()) action(); }) { IsBackground = true, Name = "Stok Depo belge hazırlığı" };
-        worker.SetApartmentState(ApartmentState.STA); worker.Start();
+        worker.TrySetApartmentState(ApartmentState.STA); worker.Start();
     }
     /// <summary>Runs document preparation on a persistent STA thread.</summary>
     public static Task<T> Work<T>(Func<T> action) {
@@ -108,7 +108,7 @@ public static class Outputs {
         using var ms=new MemoryStream(); doc.Save(ms,false); return ms.ToArray();
     }
     public static DocumentPaginator Wpf(List<PrintPage> pages)=>new PreviewPaginator(pages);
-    sealed class PreviewPaginator : DocumentPaginator { List<PrintPage> pages; public override bool IsPageCountValid=>true; public override int PageCount=>pages.Count; public override IDocumentPaginatorSource? Source=>null; public override Size PageSize{get;set;}
+    sealed class PreviewPaginator : DocumentPaginator { List<PrintPage> pages; public PreviewPaginator(List<PrintPage> pages){ this.pages=pages; PageSize=new Size(595*96.0/72,842*96.0/72); } public override bool IsPageCountValid=>true; public override int PageCount=>pages.Count; public override IDocumentPaginatorSource? Source=>null; public override Size PageSize{get;set;}
         public override DocumentPage GetPage(int pageNumber){ if(pageNumber<0||pageNumber>=pages.Count)return DocumentPage.Missing; var host=new FixedPage{Width=595*96.0/72,Height=842*96.0/72,Background=Brushes.White};
             foreach(var image in pages[pageNumber].Images){ var visual=new System.Windows.Controls.Image{Source=CompanyLogo.Decode(image.Bytes),Width=image.Width*96/72,Height=image.Height*96/72,Stretch=Stretch.Uniform}; FixedPage.SetLeft(visual,image.X*96/72); FixedPage.SetTop(visual,image.Y*96/72); host.Children.Add(visual); }
             foreach(var c in pages[pageNumber].Cells){ var box=new System.Windows.Controls.Border{Width=c.Width*96/72,Height=c.Height*96/72,Background=c.Fill==null?null:Ui.Brush(c.Fill)}; if(c.Text.Length>0)box.Child=new System.Windows.Controls.TextBlock{Text=c.Text,FontFamily=new FontFamily("Segoe UI"),FontSize=c.Size*96/72,FontWeight=c.Bold?FontWeights.Bold:FontWeights.Normal,Foreground=Ui.Brush(c.Color),TextWrapping=TextWrapping.NoWrap,Margin=c.Fill!=null?new Thickness(5*96.0/72,7*96.0/72,0,0):new Thickness(0)}; FixedPage.SetLeft(box,c.X*96/72); FixedPage.SetTop(box,c.Y*96/72); host.Children.Add(box); }
