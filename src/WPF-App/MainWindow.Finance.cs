@@ -27,13 +27,6 @@ public partial class MainWindow {
   TextBlock count = null!;
   RecordFilter listFilter = null!;
   TextBlock listHint = null!;
-  internal TextBlock UserLabel = null!;
-  internal StackPanel Navigation = null!;
-  internal TextBlock CompanyLabel = null!;
-  internal TextBlock TrialLabel = null!;
-  internal TextBlock Status = null!;
-  internal Button UpdateBanner = null!;
-  internal Grid Workspace = null!;
 
   void WorkOptions() {
     var s=db.ReadSettings(); var f=new FormWindow("Çalışma seçenekleri",760,800){Owner=this};

@@ -5,6 +5,7 @@ namespace StokDepo;
 
 public sealed class TradeDeliveryWindow : FormWindow
 {
+    public TradeDeliveryWindow(Database db, TradeFile order) : base("Teslimat") { }
     private sealed class DeliveryForm
     {
         public Database db;

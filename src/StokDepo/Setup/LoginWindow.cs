@@ -6,6 +6,7 @@ namespace StokDepo;
 
 public sealed class LoginWindow : FormWindow
 {
+    public LoginWindow(Database db) : base("Stok Depo") { }
     private sealed class LoginForm
     {
         public Database db;

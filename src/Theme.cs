@@ -1,0 +1,4 @@
+// App-wide look of the windows.
+namespace StokDepo.Theme
+{
+}

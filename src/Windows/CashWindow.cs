@@ -1,0 +1,5 @@
+namespace StokDepo;
+public sealed class CashWindow : FormWindow
+{
+    public CashWindow(Database db, CashEntry? entry = null) : base("Para / borç kaydı") { }
+}

@@ -1,0 +1,5 @@
+namespace StokDepo;
+public sealed class ProductOptionsWindow : FormWindow
+{
+    public ProductOptionsWindow(Database db, Product product) : base("Birimler ve fiyat listeleri") { }
+}
