@@ -98,10 +98,10 @@ form.OnSave=async()=>{p.Name=name.Text.Trim();p.Kind=kind.Text;p.Contact=contact
 }
 public static Product? PickProduct(Window owner, Database db) =>
  new Picker<Product>(owner,"Ürün seç",async(q,p)=>await Task.Run(()=>db.Products(q,p,50,false)),
- new (string Title,string Path,double Width)[]{("Ürün kodu","Code",115),("Ürün / marka / model","Identity",-2),("Barkod","Barcode",140),("Stok","StockText",110),("Fiyat","PriceText",130)},w=>Product(w,db,null),canAdd:db.Session.CanWrite&&db.Trial.Active).Pick();
+ new (string Title,string Path,double Width)[]{("Ürün kodu","Code",115),("Ürün / marka / model","Identity",-2),("Barkod","Barcode",140),("Stok","StockText",110),("Fiyat","PriceText",130)},w=>Product(w,db,null),canCreate:db.Session.CanWrite&&db.Trial.Active).Pick();
 public static Party? PickParty(Window owner, Database db) =>
  new Picker<Party>(owner,"Müşteri / tedarikçi seç",async(q,p)=>await Task.Run(()=>db.Parties(q,p,50)),
- new (string Title,string Path,double Width)[]{("Ad / firma","Name",-2),("Telefon","Phone",140),("Borç / alacak","BalanceText",190)},w=>Party(w,db,null),canAdd:db.Session.CanWrite&&db.Trial.Active).Pick();
+ new (string Title,string Path,double Width)[]{("Ad / firma","Name",-2),("Telefon","Phone",140),("Borç / alacak","BalanceText",190)},w=>Party(w,db,null),canCreate:db.Session.CanWrite&&db.Trial.Active).Pick();
 public static byte[] NormalizePhoto(string path)
 {
 if(new FileInfo(path).Length>20*1024*1024)throw new InvalidOperationException("Fotoğraf en fazla 20 MB olabilir.");

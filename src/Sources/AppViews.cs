@@ -26,7 +26,7 @@ public sealed class MoneyTransfersWindow : Window
         root.Children.Add(top);
         var actions = new WrapPanel();
         top.Children.Add(actions);
-        grid = Ui.Grid(new[]
+        grid = Ui.Grid(new (string, string, double)[]
         {
             ("Tarih", nameof(TransferView.DateText), 110),
             ("Kaynak", nameof(TransferView.Source), 140),

@@ -74,10 +74,10 @@ public partial class MainWindow : Window
         var edit = db.Session.CanWrite && db.Trial.Active;
         if (section == "Ürünler")
         {
-            Button("Hareket dökümü", async (_, _) => { if (table?.SelectedItem is Product p) await Statement(p); else ShowSelectionHint(); }, true);
-            Button("+ Ürün ekle", async (_, _) => await EditProduct(new()), edit, true);
+            Button("Hareket dökümü", (_, _) => { if (table?.SelectedItem is Product) Ledger(); else ShowSelectionHint(); }, true);
+            Button("+ Ürün ekle", async (_, _) => await EditProduct(null), edit, true);
             Button("Düzenle", async (_, _) => { if (table?.SelectedItem is Product p) await EditProduct(p); else ShowSelectionHint(); }, edit);
-            Button("Fotoğraf", async (_, _) => { if (table?.SelectedItem is Product p) await EditProduct(p); else ShowSelectionHint(); }, true);
+            Button("Fotoğraf", (o, e) => { if (table?.SelectedItem is Product) Photo(o, e); else ShowSelectionHint(); }, true);
             Button("Excel’den aktar", async (_, _) => await ImportProducts(), edit);
             Button("Stok işlemi", async (_, _) => { if (table?.SelectedItem is Product p) await EditStock(p); else ShowSelectionHint(); }, edit);
             Button("Sil / arşivle", async (_, _) => { if (table?.SelectedItem is Product p) await RemoveProduct(p); else ShowSelectionHint(); }, db.Session.Admin && edit);
@@ -85,10 +85,10 @@ public partial class MainWindow : Window
         }
         else if (section == "Müşteriler ve tedarikçiler")
         {
-            Button("+ Hesap ekle", async (_, _) => await EditParty(new()), edit, true);
+            Button("+ Hesap ekle", async (_, _) => await EditParty(null), edit, true);
             Button("Düzenle", async (_, _) => { if (table?.SelectedItem is Party p) await EditParty(p); else ShowSelectionHint(); }, edit);
             Button("Hesap dökümü", async (_, _) => { if (table?.SelectedItem is Party p) await Statement(p); else ShowSelectionHint(); }, true);
-            Button("Arşivle", async (_, _) => await Archive(), db.Session.Admin && edit);
+            Button("Arşivle", ArchiveParty, db.Session.Admin && edit);
             table = Ui.Grid(("Ad / firma", nameof(Party.Name), -2), ("Tür", nameof(Party.Kind), 120), ("Telefon", nameof(Party.Phone), 150), ("İlgili kişi", nameof(Party.Contact), 150), ("Borç / alacak", nameof(Party.BalanceText), 190));
         }
         else if (section == "Alış / satış")
@@ -96,15 +96,15 @@ public partial class MainWindow : Window
             Button("+ Yeni işlem", async (_, _) => await EditDocument(null), edit, true);
             Button("Aç / düzenle", async (_, _) => { if (table?.SelectedItem is Document d) await OpenDocument(d); else ShowSelectionHint(); }, true);
             Button("Belgeyi yazdır", async (_, _) => { if (table?.SelectedItem is Document d) await Preview(d); else ShowSelectionHint(); }, true);
-            Button("İptal et", async (_, _) => await Cancel(), db.Session.Admin && edit);
+            Button("İptal et", CancelSelectedDocument, db.Session.Admin && edit);
             table = Ui.Grid(("Belge no", nameof(Document.Number), 155), ("İşlem", nameof(Document.TypeName), 140), ("Hesap", nameof(Document.PartyName), -1), ("Tarih", nameof(Document.Date), 120), ("Toplam", nameof(Document.TotalText), 140), ("Durum", nameof(Document.Status), 135));
             ((DataGridTextColumn)table.Columns[3]).Binding = new System.Windows.Data.Binding(nameof(Document.Date)) { StringFormat = "dd.MM.yyyy" };
         }
         else
         {
-            Button("+ Para / borç kaydı", async (_, _) => await EditCash(new() { Date = DateTime.Today.ToString("yyyy-MM-dd") }), edit, true);
+            Button("+ Para / borç kaydı", async (_, _) => await EditCash(new() { Date = DateTime.Today }), edit, true);
             Button("Düzenle", async (_, _) => { if (table?.SelectedItem is CashEntry c && db.Session.CanWrite) await EditCash(c); else ShowSelectionHint(); }, edit);
-            Button("İptal et", async (_, _) => await CancelCash(), db.Session.Admin && edit);
+            Button("İptal et", CancelSelectedCash, db.Session.Admin && edit);
             table = Ui.Grid(("Hesap", nameof(CashEntry.PartyName), -1), ("İşlem", nameof(CashEntry.Kind), 150), ("Tarih", nameof(CashEntry.Date), 130), ("Tutar", nameof(CashEntry.AmountText), 140), ("Kalan borç", nameof(CashEntry.RemainingText), 135), ("Açıklama", nameof(CashEntry.Note), -1), ("Durum", nameof(CashEntry.Status), 100));
             ((DataGridTextColumn)table.Columns[2]).Binding = new System.Windows.Data.Binding(nameof(CashEntry.Date)) { StringFormat = "dd.MM.yyyy" };
         }
@@ -177,12 +177,12 @@ public partial class MainWindow : Window
             }
             else if (type == "Alış / satış")
             {
-                var page = await Task.Run(() => db.Documents(s, p, filter: filter)); if (version != generation) return;
+                var page = await Task.Run(() => db.Documents(s, p, options: filter)); if (version != generation) return;
                 grid.ItemsSource = page.Rows; this.page = page.Number; count.Text = $"{page.Count:N0} belge · Sayfa {this.page + 1}";
             }
             else
             {
-                var page = await Task.Run(() => db.Cash(s, p, filter: filter)); if (version != generation) return;
+                var page = await Task.Run(() => db.Cash(s, p, options: filter)); if (version != generation) return;
                 grid.ItemsSource = page.Rows; this.page = page.Number; count.Text = $"{page.Count:N0} kayıt · Sayfa {this.page + 1}";
             }
             Notify(grid.Items.Count == 0 ? "Bu seçimde kayıt bulunamadı." : "Liste güncellendi.");
@@ -290,11 +290,7 @@ public partial class MainWindow : Window
         }
         else await Preview(d);
     }
-    async Task Preview(Document d) => await Run(async () =>
-    {
-        using var output = ReceiptPdf.Create(db, d, ReceiptPdf.A4);
-        WorkFile.Open(output.Path);
-    }, "İşlem tamamlandı.");
+    async Task Preview(Document d) => await Run(() => ShowDocumentOutput(d), "İşlem tamamlandı.");
     async Task ImportProducts()
     {
         if (new ImportWindow(db) { Owner = this }.ShowDialog() == true) await Refresh();
@@ -314,7 +310,7 @@ public partial class MainWindow : Window
     async Task PrintCurrent()
     {
         var s = section; var q = search; var f = listFilter;
-        await Run(async () => { await FinancialListPrinter.Print(db, s, q, f); });
+        await Run(async () => { await ShowReportOutput(s, q, f); });
     }
     void Help_Click(object sender, RoutedEventArgs e) => new HelpWindow { Owner = this }.ShowDialog();
     void ContactLink_Click(object sender, System.Windows.Navigation.RequestNavigateEventArgs e)

@@ -51,18 +51,19 @@ public partial class MainWindow {
     var rows=f.Input("A4 etiket satır sayısı · 1–12",s.LabelRows.ToString(),false);
     var footnote=f.Input("Çıktılarda dipnot",s.OutputNote,true);
     var printer=f.Input("Tercih edilen yazıcı adı · boşsa Windows varsayılanı",s.Printer,false);
-    f.OnSave=() => {db.Save(U.Save<DbSettings>("settings",table=>{
-      WriteReadV4(table,readV4);
-      U.SetF(table,"tax_included",included.IsChecked==true);U.SetF(table,"product_tax_entry",productTax.IsChecked==true);U.SetF(table,"warehouses",warehouse.IsChecked==true);
-      U.SetF(table,"batch_tracking",tracking.IsChecked==true);U.SetF(table,"labels_enabled",labels.IsChecked==true);
-      U.SetF(table,"payment_accounts",accounts.IsChecked==true);U.SetF(table,"advanced_products",details.IsChecked==true);U.SetF(table,"auto_backup",auto.IsChecked==true);
-      U.Set(table,"expiry_warning_days",U.Required(days,"Son kullanma uyarı süresi",0,3650).ToString());
-      U.Set(table,"backup_folder",path.Text.Trim());
-      U.Set(table,"backup_keep",U.Required(keep,"Saklanacak otomatik yedek sayısı",2,365).ToString());
-      U.Set(table,"label_columns",U.Required(columns,"Etiket sütunu",1,5).ToString());
-      U.Set(table,"label_rows",U.Required(rows,"Etiket satırı",1,12).ToString());
-      U.Set(table,"output_note",footnote.Text.Trim());U.Set(table,"printer",printer.Text.Trim());
-    }));return Task.CompletedTask;};
+    f.OnSave=async() => {
+      readV4();
+      s.TaxIncluded=included.IsChecked==true;s.ProductTaxEntry=productTax.IsChecked==true;s.Warehouses=warehouse.IsChecked==true;
+      s.Tracking=tracking.IsChecked==true;s.Labels=labels.IsChecked==true;
+      s.PaymentAccounts=accounts.IsChecked==true;s.AdvancedProducts=details.IsChecked==true;s.AutoBackup=auto.IsChecked==true;
+      s.ExpiryWarningDays=IntegerValue(days,"Son kullanma uyarı süresi");
+      s.BackupFolder=path.Text.Trim();
+      s.BackupKeep=IntegerValue(keep,"Saklanacak otomatik yedek sayısı");
+      s.LabelColumns=IntegerValue(columns,"Etiket sütunu");
+      s.LabelRows=IntegerValue(rows,"Etiket satırı");
+      s.OutputNote=footnote.Text.Trim();s.Printer=printer.Text.Trim();
+      await Task.Run(()=>db.SaveSettings(s));
+    };
     if(f.ShowDialog()==true){UpdateV4Navigation();SettingsPage();}
   }
 
@@ -71,40 +72,11 @@ public partial class MainWindow {
     var page=new DockPanel{Margin=new Thickness(24)};w.Content=page;
     var bar=new WrapPanel{};DockPanel.SetDock(bar,Dock.Bottom);page.Children.Add(bar);
     var grid=money ? Ui.Grid(("Hesap","Name",-2.0),("Tür","Kind",120.0),("Bakiye","BalanceText",150.0)) : Ui.Grid(("Depo","Name",-2.0),("Kapalı","Archived",100.0));
-    page.Children.Add(grid);bool editing=false;
-    string[] kinds={"CASH","BANK","CARD"},kindNames={"Nakit kasa","Banka","Kredi kartı"};
-    bar.Children.Add(Ui.Button("+ Ekle",(_,_)=>{editing=true;
-      if(money){var f=new FormWindow("Nakit / banka / kart hesabı",640,480){Owner=w};
-        var name=f.Input("Hesap adı *","",false);var kind=f.Select("Tür",new cd<string>(kindNames),"Nakit kasa",false);
-        var first=f.Input("Açılış bakiyesi","0",false);var note=f.Input("Not","",true);
-        f.OnSave=() => {var id=N.Id();db.Save(U.Save<Account>("accounts",table=>{
-          U.Id(table,id);U.Set(table,"name",name.Text.Trim());U.Set(table,"kind",kinds[kind.SelectedIndex]);U.Amt(table,"opening",textNumber(first,"Açılış bakiyesi"));U.Set(table,"note",note.Text.Trim());U.SetF(table,"archived",false);
-        }));return Task.CompletedTask;};
-        if(f.ShowDialog()==true)Load();
-      }else if(ag.Input(w,"Depolar","Yeni depo adı",out var n)){db.SaveWarehouse(n);Load();}
-    },true));
-    bar.Children.Add(Ui.Button("Düzenle",(_,_)=>{
-      if(money&&grid.SelectedItem is AccountRow a){var f=new FormWindow("Nakit / banka / kart hesabı",640,480){Owner=w};
-        var name=f.Input("Hesap adı *",a.Name,false);var kind=f.Select("Tür",new cd<string>(kindNames),a.Kind,false);
-        kind.IsEnabled=a.Account.Kind!="LEGACY";var first=f.Input("Açılış bakiyesi",textNumber(a.Account.Opening),false);var note=f.Input("Not",a.Account.Note,true);
-        f.OnSave=() => {db.Save(U.Save<Account>("accounts",table=>{var id=new Guid(a.Account.Id);U.Id(table,id);
-          foreach(var old in db.Row("SELECT name,kind,opening,note FROM accounts WHERE id=$i","$i",id))U.Change(db,table,"Nakit / banka / kart hesabı",id,a.Name,new[]{"name","kind","opening","note"},old,U.Str(table,"name"),U.Str(table,"kind"),U.Num(table,"opening"),U.Str(table,"note"));
-          U.Set(table,"name",name.Text.Trim());U.Set(table,"kind",kind.IsEnabled?kinds[kind.SelectedIndex]:a.Account.Kind);
-          U.Amt(table,"opening",textNumber(first,"Açılış bakiyesi"));U.Set(table,"note",note.Text.Trim());
-        }));return Task.CompletedTask;};
-        if(f.ShowDialog()==true)Load();}
-      else if(!money&&grid.SelectedItem is WarehouseRow wr){var (n,archived)=ag.Storage(this,wr);if(n!=null){db.SaveWarehouse(n,wr.Id,false,archived);Load();}}
-      else MessageBox.Show(w,"Önce düzenlemek istediğiniz kaydı listeden seçin.","Kayıt seçin");
-    },false));
-    bar.Children.Add(Ui.Button("Kapat",(_,_)=>{
-      if(money&&grid.SelectedItem is AccountRow a){
-        if(U.Two(this,"Kapat onayı",a.Name+" kapatılsın mı? Geçmiş hareketler korunur.","Hesap kapatılmadı.")){db.Save(U.Save<Account>("accounts",table=>{U.Id(table,new Guid(a.Account.Id));U.SetF(table,"archived",true);}));Load();}}
-      else if(!money&&grid.SelectedItem is WarehouseRow r){
-        if(U.Two(this,"Kapat onayı",r.Name+" kapatılsın mı? Stok raporlarda görünür.","Depo kapatılmadı.")){db.Save(U.Save<Warehouse>("warehouses",table=>{U.Id(table,new(r.Id));U.SetF(table,"archived",true);}));Load();}}
-      else MessageBox.Show(w,"Önce kapatmak istediğiniz kaydı listeden seçin.","Kayıt seçin");
-    },false));
-    void Load()=>grid.ItemsSource=money ? db.AccountRows() : db.WarehouseRows();
-    Load();
+    page.Children.Add(grid);var editor=new DefinitionEditor(this,w,grid,money);
+    bar.Children.Add(Ui.Button("+ Ekle",editor.New,true));
+    bar.Children.Add(Ui.Button("Düzenle",editor.Change,false));
+    bar.Children.Add(Ui.Button("Kapat",editor.Close,false));
+    editor.Load();
     w.ShowDialog();
   }
 
@@ -178,10 +150,10 @@ public partial class MainWindow {
       var row=new WrapPanel();foreach(var b in buttons)row.Children.Add(b);card.Children.Add(row);
       body.Children.Add(card);
     }
-    var company=Ui.Button("Firma bilgilerini ve tercihleri düzenle",(_,_)=>CompanySettings(),false);
+    var company=Ui.Button("Firma bilgilerini ve tercihleri düzenle",CompanyButton_Click,false);
     company.IsEnabled=db.Session.Admin&&db.Trial.Active;
     Section("İşletme bilgileri","Bu bilgiler belge başlıklarında kullanılır. Eski belgelerin işlem kuru ve satır tutarları değişmez.",company);
-    var logo=Ui.Button("Firma logosu",(_,_)=>LogoSettings(),false);
+    var logo=Ui.Button("Firma logosu",LogoButton_Click,false);
     logo.IsEnabled=company.IsEnabled;
     Section("Belge logosu","Teklif, sipariş ve diğer çıktılara kendi logonuzu ekleyin.",logo);
     var options=Ui.Button("Çalışma seçenekleri",(_,_)=>WorkOptions(),false);
@@ -198,14 +170,14 @@ public partial class MainWindow {
     users.IsEnabled=db.Session.Admin&&db.Trial.Active;
     Section("Kullanıcılar ve roller","Yönetici: tüm işlemler. Personel: günlük kayıtlar. İzleyici: görüntüleme ve raporlar. Şifreler özetlenerek saklanır.",users);
     Section("Hesabım ve kurtarma kodu","Şifrenizi unutursanız kurtarma kodunuzla yeni şifre belirleyebilirsiniz. Kodunuzu burada yenileyebilirsiniz; lisans süreniz bitse de bu işlem açıktır.",Ui.Button("Kurtarma kodumu oluştur / yenile",(_,_)=>RecoverySettings(),false));
-    var backup=Ui.Button("Tam yedek al",(_,_)=>Backup(),false);
+    var backup=Ui.Button("Tam yedek al",BackupButton_Click,false);
     backup.IsEnabled=db.Session.Admin;
-    var restore=Ui.Button("Yedeği geri yükle",(_,_)=>Restore(),false);
+    var restore=Ui.Button("Yedeği geri yükle",RestoreButton_Click,false);
     restore.IsEnabled=db.Session.Admin;
     Section("Yedekleme ve geri yükleme","Ürünler, fotoğraflar, belgeler, müşteri/tedarikçiler, kasa, ayarlar ve kullanıcılar tek dosyadadır. Geri yükleme mevcut kayıtların yerine geçer. Günlük otomatik yedekler aynı disktedir; ayrıca USB veya başka diske yedek alın.",backup,restore);
     var last=db.LastBackup();
     Section("Otomatik yedek durumu",last.Date.HasValue ? $"Son başarılı yedek: {last.Date:dd.MM.yyyy HH:mm} · {last.Path}" : last.Message,
-      Ui.Button("Yedek klasörünü aç",(_,_)=>OpenBackupFolder(),false),Ui.Button("Otomatik yedeği şimdi kontrol et",(_,_)=>CheckAutoBackup(),false));
+      Ui.Button("Yedek klasörünü aç",(_,_)=>OpenBackupFolder(),false),Ui.Button("Otomatik yedeği şimdi kontrol et",(_,_)=>CheckBackup(),false));
     var legacy=Ui.Button("Eski Doğu Stok verilerini aktar",(_,_)=>ImportLegacy(),false);
     legacy.IsEnabled=db.Session.Admin&&db.Trial.Active;
     Section("Eski programdan geçiş","Eski ürünler, müşteri/tedarikçiler ve hareketler taşınır. Eski düz metin şifreler taşınmaz; kullanıcıları burada yeniden oluşturun. Eski tahsilatların belge eşleştirmesi olmadığı için vadeleri ayrıca kontrol edin.",legacy);
@@ -219,10 +191,10 @@ public partial class MainWindow {
     var reset=Ui.Button("İşletmeyi güvenli sıfırla",(_,_)=>ResetSettings(),false);
     reset.IsEnabled=db.Session.Admin;
     Section("Baştan başlamak","Yönetici şifresi, yazılı onay ve doğrulanmış tam yedek gerekir. Lisans ve deneme süresi korunur.",reset);
-    var history=Ui.Button("İşlem geçmişini aç",(_,_)=>AuditLog(),false);
+    var history=Ui.Button("İşlem geçmişini aç",HistoryButton_Click,false);
     Section("İşlem geçmişi","Kimin hangi kaydı oluşturduğunu, düzelttiğini veya iptal ettiğini tarih ve aramayla bulun; CSV dosyası alın.",history);
     Section("Paketler ve ödeme",(db.License.Active ? db.License.Summary : db.Trial.Label)+". Süre bitince görüntüleme, dışa aktarma ve yedekleme açık kalır. Aylık, 6 aylık, yıllık ve süresiz paketleri ödeme ekranından inceleyebilirsiniz.",
-      Ui.Button("Paketleri incele / ödeme kontrolü",(_,_)=>Payments(),false));
+      Ui.Button("Paketleri incele / ödeme kontrolü",PaymentButton_Click,false));
     body.Children.Add(Ui.Note("Veri klasörü: "+db.Root));
   }
 
@@ -274,8 +246,8 @@ public partial class MainWindow {
       var f=new FormWindow("İşlem türü ekle",580,500){Owner=w};
       f.Message.Text="Adı siz belirleyin; stok ve hesap etkisini açıkça seçin. Kullanılan tür sonradan değiştirilmez.";
       var name=f.Input("Ad","",false);
-      var stock=f.Select("Stok etkisi",new cd<string>(new[]{"Stok artar","Stok azalır"}),"Stok artar",false);
-      var finance=f.Select("Borç / alacak etkisi",new cd<string>(new[]{"Hesaba etkisi yok","Alacağımız artar","Borcumuz artar"}),"Hesaba etkisi yok",false);
+      var stock=f.Select("Stok etkisi",new[]{"Stok artar","Stok azalır"},"Stok artar",false);
+      var finance=f.Select("Borç / alacak etkisi",new[]{"Hesaba etkisi yok","Alacağımız artar","Borcumuz artar"},"Hesaba etkisi yok",false);
       f.OnSave=() => {
         db.SaveType(new MovementType(N.Id(),name.Text,stock.SelectedIndex==0 ? 1 : -1,finance.SelectedIndex==0 ? 0 : finance.SelectedIndex==1 ? 1 : -1,false));
         return Task.CompletedTask;
@@ -298,5 +270,44 @@ public partial class MainWindow {
     bar.Children.Add(Ui.Button("Düzenle",(_,_)=>EditUser(w,grid),false));
     bar.Children.Add(Ui.Button("Hesabı kapat",(_,_)=>CloseUser(w,grid),false));
     w.ShowDialog();
+  }
+
+  static readonly (string Key,string Label)[] Permissions=[("catalog","Ürün ve müşteri / tedarikçi kartları"),("documents","Alış / satış"),("cash","Kasa ve borçlar"),("stock","Stok hareketleri")];
+
+  void AddUser(Window w,DataGrid grid)=>UserForm(w,grid,null);
+
+  void EditUser(Window w,DataGrid grid){if(grid.SelectedItem is User u)UserForm(w,grid,u);else MessageBox.Show(w,"Önce kullanıcıyı listeden seçin.","Kullanıcı seçin");}
+
+  void UserForm(Window w,DataGrid grid,User? user) {
+    var f=new FormWindow(user==null?"Yeni kullanıcı":"Kullanıcıyı düzenle",600,640){Owner=w};
+    f.Message.Text=user==null?"Şifre en az 8 karakter olmalı.":"Şifreyi boş bırakırsanız mevcut şifre korunur.";
+    var name=f.Input("Kullanıcı adı",user?.Name??"");
+    var role=f.Select("Rol",["Yönetici","Personel","İzleyici"],user?.Role??"Personel");
+    var password=new PasswordBox{MaxLength=200};f.Field("Şifre",password);
+    var allowed=user==null?Database.PermissionKeys.ToHashSet():db.UserPermissions(user.Id);
+    f.Fields.Children.Add(Ui.Note("Personel yetkileri"));
+    var checks=Permissions.Select(p=>(p.Key,Box:f.Check(p.Label,allowed.Contains(p.Key)))).ToList();
+    f.OnSave=async()=>{
+      var id=user?.Id??N.Id();var n=name.Text;var r=role.Text;var pass=password.Password;var keys=checks.Where(c=>c.Box.IsChecked==true).Select(c=>c.Key).ToArray();
+      await Task.Run(()=>db.SaveUser(id,n,pass,r,false,keys));
+    };
+    if(f.ShowDialog()==true)grid.ItemsSource=db.Users();
+  }
+
+  void CloseUser(Window w,DataGrid grid) {
+    if(grid.SelectedItem is not User u){MessageBox.Show(w,"Önce kapatılacak kullanıcıyı seçin.","Kullanıcı seçin");return;}
+    if(!Ui.Confirm(w,u.Name+" hesabı kapatılsın mı? Geçmiş kayıtlar korunur."))return;
+    try{db.SaveUser(u.Id,u.Name,"",u.Role,true);grid.ItemsSource=db.Users();}catch(Exception ex){Ui.Error(w,ex);}
+  }
+
+  async void ImportLegacy() {
+    var open=new Microsoft.Win32.OpenFileDialog{Title="Eski Doğu Stok veritabanını seçin",Filter="Doğu Stok veritabanı (*.db;*.sqlite)|*.db;*.sqlite|Tüm dosyalar|*.*"};
+    if(open.ShowDialog(this)!=true)return;
+    await Run(async()=>{
+      var file=open.FileName;var preview=await Task.Run(()=>db.PreviewLegacy(file));
+      if(!Ui.Confirm(this,preview+"\n\nAktarım başlatılsın mı?"))return;
+      var result=await Task.Run(()=>db.ImportLegacy(file));
+      MessageBox.Show(this,result,"Eski programdan geçiş");await Refresh();
+    },"");
   }
 }

@@ -14,7 +14,7 @@ public sealed class BulkPriceWindow : FormWindow
     public BulkPriceWindow(Database db, IReadOnlyList<Product> selected) : base("Toplu fiyat / KDV güncelle", 820, 790)
     {
         Message.Text = "Önce kapsamı ve oranları seçin. Geçmiş belgeler değişmez; KDV hariç satış fiyatı esas alınır.";
-        var scope = Select("Uygulanacak ürünler", new ComboItems<string>(new[] { "Seçili ürünler", "Kategori", "Tüm ürünler" }), selected.Count > 0 ? "Seçili ürünler" : "Kategori");
+        var scope = Select("Uygulanacak ürünler", new[] { "Seçili ürünler", "Kategori", "Tüm ürünler" }, selected.Count > 0 ? "Seçili ürünler" : "Kategori");
         var category = Select("Kategori", db.List("category"), db.List("category").FirstOrDefault() ?? "");
         var price = Input("Satış fiyatı değişimi (%) · boşsa değişmez");
         var tax = Input("Yeni KDV (%) · boşsa değişmez");
@@ -28,7 +28,7 @@ public sealed class BulkPriceWindow : FormWindow
         });
         grid.Height = 230;
         Fields.Children.Add(grid);
-        var confirm = Check("Gösterilen kapsamdaki ürünlerin güncellenmesini onaylıyorum.");
+        var confirm = Check("Gösterilen kapsamdaki ürünlerin güncellenmesini onaylıyorum.", false);
         SaveButton.Content = "Onayla ve uygula";
         SaveButton.IsEnabled = false;
         scope.SelectionChanged += (_, _) => Dispatcher.BeginInvoke(Clear);

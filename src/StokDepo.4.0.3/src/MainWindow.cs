@@ -89,7 +89,7 @@ public partial class MainWindow : Window
     private void UsersButton_Click(object a, RoutedEventArgs b) => UsersWindow();
     private void RecoveryButton_Click(object a, RoutedEventArgs b) => RecoverySettings();
 
-    private async void BackupButton_Click(object a, RoutedEventArgs b) => await Run(()=>Task.Run(()=>db.Backup(Path.Combine(db.Paths.Backups,"stok_"+DateTime.Now.ToString("yyyyMMdd_HHmmss")+".zip"))),"Yedek alındı.");
+    private async void BackupButton_Click(object a, RoutedEventArgs b) => await Run(()=>Task.Run(()=>db.Backup(Path.Combine(db.BackupDirectory(),"stok_"+DateTime.Now.ToString("yyyyMMdd_HHmmss")+".stokyedek"))),"Yedek alındı.");
 
     private void OpenBackupFolderButton_Click(object a, RoutedEventArgs b)
     {
@@ -98,10 +98,10 @@ public partial class MainWindow : Window
     }
 
     private async void CheckBackup()
-    { var folder=db.ReadSettings().BackupFolder.Trim(); await Run(()=>Task.Run(()=>db.OptionalBackup(folder.Length==0?db.Paths.Backups:folder)),"Yedek kontrolü tamamlandı."); }
+    { await Run(()=>Task.Run(db.DailyBackup),"Yedek kontrolü tamamlandı."); }
     private async void RestoreButton_Click(object sender, RoutedEventArgs e)
     {
-        var open=new Microsoft.Win32.OpenFileDialog{Title="Geri yüklenecek yedeği seçin",Filter="Stok Depo yedekleri (*.zip)|*.zip",InitialDirectory=db.Paths.Backups};
+        var open=new Microsoft.Win32.OpenFileDialog{Title="Geri yüklenecek yedeği seçin",Filter="Stok Depo yedekleri (*.stokyedek)|*.stokyedek",InitialDirectory=db.BackupDirectory()};
         if(open.ShowDialog(this)!=true||MessageBox.Show(this,"Seçtiğiniz yedek geri yüklenecek, şu anki hesap otomatik olarak yedeklenecektir. Devam edilsin mi?","Yedek geri yükle",MessageBoxButton.YesNo,MessageBoxImage.Warning)!=MessageBoxResult.Yes) return;
         await Run(()=>Task.Run(()=>db.Restore(open.FileName)),"Yedek geri yüklendi.");
     }

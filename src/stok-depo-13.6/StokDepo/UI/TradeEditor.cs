@@ -9,15 +9,15 @@ public sealed class TradeEditor : FormWindow
 {
     public TradeFile File { get; }
 
-    public TradeEditor(TradeFile file, Database db) : base(
-        (file.Kind, file.No) switch
+    public TradeEditor(Database db, TradeFile file) : base(
+        (file.Kind, file.Number) switch
         {
             ("Satın alma talebi", _) => "Satın alma talebi",
             ("Sipariş çıkmayan malzeme talebi", _) => "Sipariş çıkmayan malzeme talebi",
             ("Satış teklifi", _) => "Satış teklifi",
             ("Üretim akışı", _) => "Üretim akışı",
             ("Malzeme şablonu", _) => "Malzeme şablonu",
-            (_, { Length: > 0 }) => file.Kind + " · " + file.No,
+            (_, { Length: > 0 }) => file.Kind + " · " + file.Number,
             _ => file.Kind
         }, Math.Min(Ui.Screen.Right, 1180), Math.Min(Ui.Screen.Bottom, 760))
     {
@@ -47,7 +47,7 @@ public sealed class TradeEditor : FormWindow
         }
         var date = Date(leftDate, file.Date);
         var valid = Date(rightDate, file.ValidUntil);
-        var currency = Select("Para birimi", FormWindow.Currencies, file.Currency, false);
+        var currency = Select("Para birimi", db.List("currency"), file.Currency, false);
         var rate = Input("Döviz kuru", N.Qty(file.Rate), false);
         currency.SelectionChanged += delegate { if (currency.SelectedItem?.ToString() == "TRY") rate.Text = "1"; };
         var terms = Input("Teslim, ödeme ve özel şartlar", file.Terms, true);
@@ -99,9 +99,9 @@ public sealed class TradeEditor : FormWindow
             }
             catch (Exception exception) { Message.Text = exception.Message; }
         }
-        var addLine = Ui.Button("Kalem ekle", ActionRow.Add); addLine.Click += (_, _) => Edit(true);
-        var change = Ui.Button("Kalemi düzenle", ActionRow.Edit); change.Click += (_, _) => Edit(false);
-        var free = Ui.Button("Serbest malzeme kalemi ekle", ActionRow.Save); free.Click += (_, _) => {
+        var addLine = Ui.Button("Kalem ekle", (_, _) => Edit(true));
+        var change = Ui.Button("Kalemi düzenle", (_, _) => Edit(false));
+        var free = Ui.Button("Serbest malzeme kalemi ekle", (_, _) => {
             try
             {
                 if (File.Lines.Count >= 1000) throw new InvalidOperationException("Bir belge en fazla 1000 kalem içerebilir.");
@@ -110,9 +110,8 @@ public sealed class TradeEditor : FormWindow
                 if (TradeLineEditor.Edit(this, db, line, currency.Text, File.Kind is "Satın alma talebi" or "Malzeme şablonu")) { File.Lines.Add(line); Refresh(); }
             }
             catch (Exception exception) { Message.Text = exception.Message; }
-        };
-        var excel = Ui.Button("Excel'den aktar", ActionRow.Import);
-        excel.Click += delegate
+        });
+        var excel = Ui.Button("Excel'den aktar", delegate
         {
             var settings = db.ReadSettings();
             var isRequest = File.Kind is "Satın alma talebi" or "Malzeme şablonu";
@@ -121,11 +120,11 @@ public sealed class TradeEditor : FormWindow
             File.Lines.AddRange(dialog.Lines);
             Refresh();
             Message.Text = $"{dialog.Lines.Count} serbest malzeme eklendi. Kalıcı saklamak için Kaydet düğmesine basın.";
-        };
-        var remove = Ui.Button("Kaldır", ActionRow.Remove); remove.Click += delegate {
+        });
+        var remove = Ui.Button("Kaldır", delegate {
             if (grid.SelectedItem is TradeLine line) { File.Lines.Remove(line); Refresh(); }
             else Message.Text = "Önce kaldırılacak satırı seçin.";
-        };
+        });
         grid.MouseDoubleClick += (_, _) => Edit(false);
         Fields.Children.Add(new WrapPanel { Children = { addLine, change, free, excel, remove } });
         Field("Kalemler", grid);
