@@ -1,6 +1,10 @@
-using System.Windows;
+using System.Windows; using System.Windows.Controls;
 namespace StokDepo;
-public sealed class VendorComparisonWindow : Window
-{
-    public VendorComparisonWindow(Database db, string fileId) { }
-}
+/// <summary>Purchase request lines with their vendor prices: offer count, lowest TL total and the chosen vendor.</summary>
+public sealed class VendorComparisonWindow : Window{public sealed record Row(string Id,string Name,string QuantityText,int Offers,string BestText,string SelectedText);
+public VendorComparisonWindow(Database db,string fileId){var file=db.GetTrade(fileId);Ui.Size(this,file.Number+" · Firma fiyat karşılaştırması",1100,720);var root=new DockPanel{Margin=new Thickness(22)};Content=root;var title=new StackPanel();title.Children.Add(Ui.Text(file.Number+" · "+file.Title,23,true));var hint=Ui.Note("Satırı seçip Firma fiyatları ile teklifleri girin ve firmayı seçin. TL toplamı iskonto, KDV, ek gider ve kaydedilen kur dahildir.");title.Children.Add(hint);DockPanel.SetDock(title,Dock.Top);root.Children.Add(title);
+var actions=new WrapPanel();DockPanel.SetDock(actions,Dock.Bottom);root.Children.Add(actions);var grid=Ui.Grid(("Malzeme","Name",-2),("Miktar","QuantityText",110),("Fiyat veren firma","Offers",130),("En düşük TL toplam","BestText",-1),("Seçilen firma","SelectedText",-1));root.Children.Add(grid);
+void Load(){file=db.GetTrade(fileId);var offers=db.Offers(fileId);grid.ItemsSource=file.Lines.Select(l=>{var own=offers.Where(o=>o.LineId==l.Id).ToList();var best=own.MinBy(o=>o.BaseTotal);var chosen=own.FirstOrDefault(o=>o.Id==l.SelectedOffer);return new Row(l.Id,l.Name,l.QuantityText,own.Count,best==null?"Fiyat gelmedi":best.ComparisonText+" · "+best.PartyName,chosen==null?"—":chosen.PartyName+" · "+chosen.ComparisonText);}).ToList();}Load();
+void Action(string t,Action a,bool primary=false)=>actions.Children.Add(Ui.Button(t,(_,_)=>{try{a();}catch(Exception x){hint.Text=x.Message;}},primary));
+Action("Firma fiyatları",()=>{var r=grid.SelectedItem as Row??throw new InvalidOperationException("Önce malzeme satırını seçin.");new VendorLineWindow(db,fileId,r.Id){Owner=this}.ShowDialog();Load();},true);
+Action("Karşılaştırma PDF",()=>new OutputWindow(db.ReadSettings(),TradeOutputs.Comparison(file,db.Offers(fileId)),file.Number+"-Karsilastirma"){Owner=this}.ShowDialog());Action("Kapat",Close);}}
