@@ -5,7 +5,31 @@ namespace StokDepo;
 
 public sealed class TradeDeliveryWindow : FormWindow
 {
-    public TradeDeliveryWindow(Database db, TradeFile order) : base("Teslimat") { }
+    public TradeDeliveryWindow(Database db, TradeFile order) : base(order.Kind == "Alış siparişi" ? "Teslim al" : "Sevk et", 940, 860)
+    {
+        bool purchase = order.Kind == "Alış siparişi";
+        DeliveryForm form = new() { db = db, window = this, order = order, rows = [], request = N.Id() };
+        Message.Text = order.Number + " · " + order.PartyName + ". Yalnızca gerçekleşen miktarı girin; eksik teslimat açık kalır. Stok ve borç / " + (purchase ? "ödeme" : "tahsilat") + " bu adımda birlikte oluşur.";
+        form.remaining = Ui.Grid(("Malzeme", "Name", -2), ("Sipariş", "QuantityText", 120), ("Kalan", "RemainingText", 120), ("Ürün", "ProductLinkText", 130));
+        form.remaining.IsReadOnly = true; form.remaining.Height = 200; form.remaining.ItemsSource = order.Lines.Where(static l => l.Remaining > 0).ToList();
+        Field("Kalan sipariş kalemleri", form.remaining);
+        WrapPanel tools = new(); Fields.Children.Add(tools);
+        tools.Children.Add(Ui.Button(purchase ? "Seçili kalemi teslim al" : "Seçili kalemi sevk et", form.AddLine, false));
+        tools.Children.Add(Ui.Button("Satırı çıkar", form.RemoveLine, false));
+        form.grid = Ui.Grid(("Malzeme", "Line.Name", -2), ("Miktar", "Line.Quantity", 100), ("Birim", "Line.Unit", 80), ("Raf", "Line.Shelf", 90), ("Lot", "Line.Lot", 100), ("Seri", "Line.Serial", 110));
+        form.grid.Height = 180; Field(purchase ? "Teslim alınacaklar" : "Sevk edilecekler", form.grid);
+        form.date = Date("Teslim tarihi", DateTime.Today);
+        WrapPanel pay = new();
+        form.paid = new CheckBox { Content = purchase ? "Bu teslimatla birlikte ödeme kaydet" : "Bu sevkiyatla birlikte tahsilat kaydet", VerticalAlignment = VerticalAlignment.Center, Margin = new(0, 0, 10, 4) };
+        form.account = new ComboBox { ItemsSource = db.MoneyAccounts(), DisplayMemberPath = "Name", SelectedValuePath = "Id", SelectedValue = "cash", Width = 160, Margin = new(0, 0, 10, 4) };
+        if (!db.ReadSettings().PaymentAccounts) form.account.Visibility = Visibility.Collapsed;
+        form.payment = new TextBox { Width = 130, ToolTip = "Ödenen TL tutarı. Boş bırakırsanız tamamı ödenir.", Margin = new(0, 0, 10, 4) };
+        pay.Children.Add(form.paid); pay.Children.Add(form.account); pay.Children.Add(form.payment); pay.Children.Add(Ui.Text("TL · boşsa tamamı", 11));
+        Field("Ödeme / tahsilat", pay);
+        form.RefreshGrid();
+        SaveButton.Content = purchase ? "Teslimatı kaydet" : "Sevkiyatı kaydet";
+        OnSave = form.SaveAsync;
+    }
     private sealed class DeliveryForm
     {
         public Database db;

@@ -6,7 +6,21 @@ namespace StokDepo;
 
 public sealed class LoginWindow : FormWindow
 {
-    public LoginWindow(Database db) : base("Stok Depo") { }
+    public LoginWindow(Database db) : base("Stok Depo", 560, 680)
+    {
+        LoginForm form = new() { db = db, window = this, setup = db.NeedsSetup, setupCode = Database.NewRecoveryCode() };
+        ShowInTaskbar = true; WindowStartupLocation = WindowStartupLocation.CenterScreen;
+        Message.Text = form.setup ? "İlk kurulum: işletme adını ve yönetici hesabını oluşturun. Ardından verilen kurtarma kodunu saklayın." : "Kullanıcı adınız ve şifrenizle giriş yapın.";
+        if (form.setup) form.company = Input("Firma adı");
+        form.user = Input("Kullanıcı adı", form.setup ? "admin" : ""); form.user.MaxLength = 60;
+        form.password = new PasswordBox { MaxLength = 200 };
+        Field(form.setup ? "Şifre · en az 8 karakter" : "Şifre", form.password);
+        if (form.setup) { form.repeat = new PasswordBox { MaxLength = 200 }; Field("Şifre tekrar", form.repeat); }
+        else Actions.Children.Add(Ui.Button("Şifremi unuttum", form.Recover, false));
+        SaveButton.Content = form.setup ? "Kurulumu tamamla" : "Giriş yap";
+        OnSave = form.SaveAsync;
+        Loaded += form.FocusFirst;
+    }
     private sealed class LoginForm
     {
         public Database db;
