@@ -52,13 +52,13 @@ public static partial class Verification
         if (!value) throw new Exception(message);
     }
 
-    internal static TextBox field(FormWindow f, string prefix)
+    internal static TextBox TextField(FormWindow f, string prefix)
     {
         var label = f.Fields.Children.OfType<TextBlock>().Single(t => t.Text.StartsWith(prefix));
         return (TextBox)f.Fields.Children[f.Fields.Children.IndexOf(label) + 1];
     }
 
-    internal static async Task capture(Func<bool> show, Func<FormWindow, Task> action)
+    internal static async Task Drive(Func<bool> show, Func<FormWindow, Task> action)
     {
         var done = new TaskCompletionSource();
         Application.Current.Dispatcher.BeginInvoke(async () =>
@@ -82,20 +82,20 @@ public static partial class Verification
         if (!value) throw new Exception("Kurtarma doğrulaması başarısız.");
     }
 
-    internal static void guard(Action action)
+    internal static bool Throws(Action action)
     {
         try { action(); }
-        catch (UnauthorizedAccessException) { return; }
-        catch (InvalidOperationException) { return; }
+        catch (UnauthorizedAccessException) { return true; }
+        catch (InvalidOperationException) { return true; }
         throw new Exception("Kurtarma işlemi reddedilmeliydi.");
     }
 
-    internal static void check(bool value, string why = "Rapor kontrolü başarısız")
+    internal static void True(bool value, string why = "Rapor kontrolü başarısız")
     {
         if (!value) throw new Exception(why);
     }
 
-    internal static void reject(Action action)
+    internal static void Rejected(Action action)
     {
         try
         {
@@ -106,26 +106,26 @@ public static partial class Verification
         throw new Exception("Geçersiz işlem kabul edildi.");
     }
 
-    internal static DateTime day(int day) => new(2024, 1, day);
+    internal static DateTime Day(int day) => new(2024, 1, day);
 
     internal static void check21Ui(bool value)
     {
         if (!value) throw new Exception("2.1 arayüz doğrulaması başarısız.");
     }
 
-    internal static void check301(bool b, string why = "3.0.1 kontrolü başarısız")
+    internal static void Verify(bool b, string why = "3.0.1 kontrolü başarısız")
     {
         if (!b) throw new Exception(why);
     }
 
-    internal static void guard301(Action a)
+    internal static void Denied(Action a)
     {
         try { a(); }
         catch (Exception error) when (error is InvalidOperationException or UnauthorizedAccessException or SqliteException or IOException) { return; }
         throw new Exception("İşlem reddedilmeliydi");
     }
 
-    internal static string updateManifest(string version = "99.1.0", string url = "https://drive.google.com/file/d/test/view")
+    internal static string UpdateBody(string version = "99.1.0", string url = "https://drive.google.com/file/d/test/view")
     {
         return JsonSerializer.Serialize(new
         {
@@ -140,17 +140,17 @@ public static partial class Verification
         });
     }
 
-    internal static void check301Ui(bool b, string why = "3.0.1 ekran kontrolü başarısız")
+    internal static void RequireScreen(bool b, string why = "3.0.1 ekran kontrolü başarısız")
     {
         if (!b) throw new Exception(why);
     }
 
-    internal static void checkUi(bool value, string message = "UI doğrulama başarısız")
+    internal static void Assert(bool value, string message = "UI doğrulama başarısız")
     {
         if (!value) throw new Exception(message);
     }
 
-    internal static async Task captureDialog(Func<bool> show, Func<FormWindow, Task> action)
+    internal static async Task ShowDialogAsync(Func<bool> show, Func<FormWindow, Task> action)
     {
         var done = new TaskCompletionSource();
         Application.Current.Dispatcher.BeginInvoke(async () =>
@@ -191,7 +191,7 @@ public static partial class Verification
         await done.Task;
     }
 
-    internal static TextBox dialogField(FormWindow f, string prefix)
+    internal static TextBox Field(FormWindow f, string prefix)
     {
         var label = f.Fields.Children.OfType<TextBlock>().Single(t => t.Text.StartsWith(prefix));
         return (TextBox)f.Fields.Children[f.Fields.Children.IndexOf(label) + 1];
@@ -230,18 +230,18 @@ public static partial class Verification
         Lines = [new Line { ProductId = p.Id, Name = p.Name, Price = 120m, Quantity = quantity, Tax = 20m, TaxIncluded = true }]
     };
 
-    internal static void check30UI(bool value, string why = "3.0 ekran doğrulaması başarısız")
+    internal static void VerifyScreen(bool value, string why = "3.0 ekran doğrulaması başarısız")
     {
         if (!value) throw new Exception(why);
     }
 
-    internal static TextBox field30(FormWindow f, string prefix)
+    internal static TextBox SetField(FormWindow f, string prefix)
     {
         var label = f.Fields.Children.OfType<TextBlock>().Single(t => t.Text.StartsWith(prefix));
         return (TextBox)f.Fields.Children[f.Fields.Children.IndexOf(label) + 1];
     }
 
-    internal static async Task capture30(Func<bool> show, Func<FormWindow, Task> action)
+    internal static async Task ConfirmVisibleDialog(Func<bool> show, Func<FormWindow, Task> action)
     {
         var done = new TaskCompletionSource();
         Application.Current.Dispatcher.BeginInvoke(async () =>
@@ -260,13 +260,13 @@ public static partial class Verification
         await done.Task;
     }
 
-    internal static void c40(bool v, string message = "4.0 doğrulaması başarısız") { if (!v) throw new Exception(message); }
-    internal static void g40(Action a) { try { a(); } catch (InvalidOperationException) { return; } catch (UnauthorizedAccessException) { return; } throw new Exception("İşlem reddedilmeliydi."); }
+    internal static void Check(bool v, string message = "4.0 doğrulaması başarısız") { if (!v) throw new Exception(message); }
+    internal static void Fails(Action a) { try { a(); } catch (InvalidOperationException) { return; } catch (UnauthorizedAccessException) { return; } throw new Exception("İşlem reddedilmeliydi."); }
     internal static Product p40(Database d, decimal stock = 10) { var p = new Product { Name = "Çelik civata", Buy = 10, Sell = 20, Tax = 20 }; d.SaveProduct(p, null, stock); return p; }
     internal static TradeFile t40(Product p) => new() { Kind = "Satın alma talebi", Title = "Bakım projesi", Project = "Proje A", Lines = [new TradeLine { Amount = new Line { ProductId = p.Id, Name = p.Name, Unit = p.Unit, Quantity = 6, Tax = 20 } }] };
 
-    internal static void c40174(bool value, string message = "4.0.1 kontrolü başarısız") { if (!value) throw new Exception(message); }
-    internal static void g40174(Action action) { try { action(); } catch (InvalidOperationException) { return; } catch (UnauthorizedAccessException) { return; } throw new Exception("İşlem reddedilmeliydi."); }
+    internal static void Ensure(bool value, string message = "4.0.1 kontrolü başarısız") { if (!value) throw new Exception(message); }
+    internal static void Rejects(Action action) { try { action(); } catch (InvalidOperationException) { return; } catch (UnauthorizedAccessException) { return; } throw new Exception("İşlem reddedilmeliydi."); }
     internal static void c40174Ui(bool b, string message = "4.0.1 ekran kontrolü başarısız") { if (!b) throw new Exception(message); }
     internal static TextBox f40174(FormWindow f, string start) { var label = f.Fields.Children.OfType<TextBlock>().Single(t => t.Text.StartsWith(start)); return (TextBox)f.Fields.Children[f.Fields.Children.IndexOf(label) + 1]; }
     internal static Button b40174(DependencyObject w, string text) => Descendants(w).OfType<Button>().Single(b => b.Content?.ToString() == text);
@@ -285,7 +285,7 @@ public static partial class Verification
         await done.Task;
     }
 
-    static LicenseToken sign(LicenseToken t, RSA rsa, string device, string key) { var b = JsonSerializer.SerializeToUtf8Bytes(t); return LicenseService.Verify(Convert.ToBase64String(b), Convert.ToBase64String(rsa.SignData(b, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)), device, key); }
+    static LicenseToken VerifyToken(LicenseToken t, RSA rsa, string key, string device) { var b = JsonSerializer.SerializeToUtf8Bytes(t); return LicenseService.Verify(Convert.ToBase64String(b), Convert.ToBase64String(rsa.SignData(b, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)), device, key); }
     internal static void c4003(bool b, string message = "4.0.3 ekran kontrolü başarısız") { if (!b) throw new Exception(message); }
     internal static TextBox f4003(FormWindow f, string prefix) { var label = f.Fields.Children.OfType<TextBlock>().Single(t => t.Text.StartsWith(prefix)); return (TextBox)f.Fields.Children[f.Fields.Children.IndexOf(label) + 1]; }
     internal static async Task c4003w(Func<bool> show, Func<FormWindow, Task> action) { var done = new TaskCompletionSource(); Application.Current.Dispatcher.BeginInvoke(async () => { FormWindow? f = null; try { f = Application.Current.Windows.OfType<FormWindow>().Last(); await action(f); done.SetResult(); } catch (Exception error) { done.SetException(error); } finally { if (f is { IsVisible: true, Busy: false }) f.Close(); } }); show(); await done.Task; }
@@ -293,8 +293,8 @@ public static partial class Verification
     internal static void assertInside(Window w, FrameworkElement e) { var p = e.TranslatePoint(new Point(), w); var inside = p.X >= 0 && p.Y >= 0 && p.X + e.ActualWidth <= w.ActualWidth + 1 && p.Y + e.ActualHeight <= w.ActualHeight + 1; c4003(inside, "Düğme pencere dışında: " + (e as Button)?.Content); }
     internal static void c400(bool b) { if (!b) throw new Exception("4.0 sınır durumu doğrulanamadı."); }
     internal static void g400(Action a) { try { a(); } catch (InvalidOperationException) { return; } throw new Exception("İşlem reddedilmeliydi."); }
-    internal static void c4003bt(bool b) { if (!b) throw new Exception("4.0.3 kontrolü başarısız."); }
-    internal static void g4003bt(Action action) { try { action(); } catch (InvalidOperationException) { return; } catch (UnauthorizedAccessException) { return; } throw new Exception("İşlem reddedilmedi."); }
+    internal static void Expect(bool b) { if (!b) throw new Exception("4.0.3 kontrolü başarısız."); }
+    internal static void Fail(Action action) { try { action(); } catch (InvalidOperationException) { return; } catch (UnauthorizedAccessException) { return; } throw new Exception("İşlem reddedilmedi."); }
     internal static void c400b(bool b, string message = "4.0 işlem doğrulaması başarısız") { if (!b) throw new Exception(message); }
     internal static void g400b(Action action) { try { action(); } catch (InvalidOperationException) { return; } catch (UnauthorizedAccessException) { return; } throw new Exception("İşlem reddedilmeliydi."); }
     internal static void c400UI(bool b, string message = "4.0 ekran doğrulaması başarısız") { if (!b) throw new Exception(message); }

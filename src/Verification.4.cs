@@ -12,40 +12,40 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 namespace StokDepo;
 public static partial class Verification{
- private sealed partial class LoadRun{
+ private sealed partial class LoadScope{
   internal async Task VerifySearches(){
    var barcode=await gtg("barcode_search_ms",()=>db.Products("YUK-49999",0,50,false));
-   bps(barcode.Rows.Single().Stock==8m,"Yük testi doğrulaması başarısız");
-   bps((await gtg("turkish_product_search_ms",()=>db.Products("cig urun 49999",0,50,false))).Rows.Single().Id==barcode.Rows[0].Id,"Yük testi doğrulaması başarısız");
+   LoadCheck(barcode.Rows.Single().Stock==8m,"Yük testi doğrulaması başarısız");
+   LoadCheck((await gtg("turkish_product_search_ms",()=>db.Products("cig urun 49999",0,50,false))).Rows.Single().Id==barcode.Rows[0].Id,"Yük testi doğrulaması başarısız");
    var first=await gtg("product_first_page_ms",()=>db.Products("",0,50,false));
    var last=await gtg("product_last_page_ms",()=>db.Products("",999,50,false));
-   bps(first.Rows.Count==50&&last.Rows.Count==50&&last.Number==999,"Yük testi doğrulaması başarısız");
+   LoadCheck(first.Rows.Count==50&&last.Rows.Count==50&&last.Number==999,"Yük testi doğrulaması başarısız");
    var documents=await gtg("document_search_ms",()=>db.Documents("YUK-049999",0,50,"",false,null));
-   bps(documents.Rows.Single().Lines.Count==2&&documents.Rows[0].Total==30m,"Yük testi doğrulaması başarısız");
-   bps((await gtg("party_search_ms",()=>db.Parties("cig musteri 04999",0,50))).Rows.Single().Balance==299m,"Yük testi doğrulaması başarısız");
-   bps((await gtg("cash_search_ms",()=>db.Cash("cig musteri 04999",0,50,"",null))).Rows.Single().Amount==1m,"Yük testi doğrulaması başarısız");
+   LoadCheck(documents.Rows.Single().Lines.Count==2&&documents.Rows[0].Total==30m,"Yük testi doğrulaması başarısız");
+   LoadCheck((await gtg("party_search_ms",()=>db.Parties("cig musteri 04999",0,50))).Rows.Single().Balance==299m,"Yük testi doğrulaması başarısız");
+   LoadCheck((await gtg("cash_search_ms",()=>db.Cash("cig musteri 04999",0,50,"",null))).Rows.Single().Amount==1m,"Yük testi doğrulaması başarısız");
   }
   internal async Task VerifyInventory(){
    foreach(var method in new[]{"Ortalama","FIFO","LIFO"}){
     var values=await gtg("inventory_"+method+"_ms",()=>db.InventoryValues(method));
-    bps(values.Count==50_000&&values.Values.Sum()==4_000_000m,"Yük testi doğrulaması başarısız");
+    LoadCheck(values.Count==50_000&&values.Values.Sum()==4_000_000m,"Yük testi doğrulaması başarısız");
    }
    var overview=await gtg("overview_ms",()=>db.Overview());
-   bps(overview.Products==50_000L&&overview.Receivable==1_495_000m&&overview.Cash==5000m&&overview.Inventory==4_000_000m,"Yük testi doğrulaması başarısız");
+   LoadCheck(overview.Products==50_000L&&overview.Receivable==1_495_000m&&overview.Cash==5000m&&overview.Inventory==4_000_000m,"Yük testi doğrulaması başarısız");
   }
   internal async Task VerifyReports(){
    var filtered=await gtg("date_filtered_documents_ms",()=>db.Documents("",0,50,"",false,new RecordFilter(DateTime.Today,DateTime.Today,"sale","all")));
-   bps(filtered.Count==50_000&&filtered.Rows.Count==50,"Yük testi doğrulaması başarısız");
+   LoadCheck(filtered.Count==50_000&&filtered.Rows.Count==50,"Yük testi doğrulaması başarısız");
    var report=await gtg("report_50000_sales_ms",()=>db.ListReport("Alış / satış","",new RecordFilter(DateTime.Today,DateTime.Today,"sale","all"),false));
-   bps(report.Rows.Count==50_000&&report.Notes.Any(n=>n.Contains("1.500.000,00")),"Yük testi doğrulaması başarısız");
+   LoadCheck(report.Rows.Count==50_000&&report.Notes.Any(n=>n.Contains("1.500.000,00")),"Yük testi doğrulaması başarısız");
    var csv=Path.Combine(root,"50000-satis.csv");await Task.Run(()=>Tabular.Csv(csv,new[]{report.CsvHeaders??report.Headers}.Concat(report.CsvRows??report.Rows)));
-   bps(Tabular.Read(csv).Count==50_001,"Yük testi doğrulaması başarısız");
+   LoadCheck(Tabular.Read(csv).Count==50_001,"Yük testi doğrulaması başarısız");
    var refused=false;try{await Task.Run(()=>db.ListReport("Alış / satış","",new RecordFilter(null,null,"","all"),true));}catch(InvalidOperationException error){refused=error.Message.Contains("CSV");}
-   bps(refused,"");
+   LoadCheck(refused,"");
    var ledger=await gtg("account_ledger_ms",()=>db.Ledger("party-04999",false,new RecordFilter(null,null,"","all"),0,50));
-   bps(ledger.Page.Count==11&&ledger.Closing==299m,"Yük testi doğrulaması başarısız");
+   LoadCheck(ledger.Page.Count==11&&ledger.Closing==299m,"Yük testi doğrulaması başarısız");
    var stock=await gtg("product_ledger_ms",()=>db.Ledger("prod-49999",true,new RecordFilter(null,null,"","all"),0,50));
-   bps(stock.Closing==8m&&stock.Page.Count==3,"Yük testi doğrulaması başarısız");
+   LoadCheck(stock.Closing==8m&&stock.Page.Count==3,"Yük testi doğrulaması başarısız");
   }
   internal async Task VerifyManyLots(){
    var lots=new Database(Path.Combine(root,"many-lots"),true,null,null);
@@ -59,7 +59,7 @@ public static partial class Verification{
      transaction.Commit();
    });
    var fifo=await gtg("fifo_30000_lots_ms",()=>lots.InventoryValues("FIFO"));
-   bps(fifo[item.Id]==10m,"Yük testi doğrulaması başarısız");
+   LoadCheck(fifo[item.Id]==10m,"Yük testi doğrulaması başarısız");
   }
   internal async Task VerifyFullBackup(){
    var item=db.GetProduct("prod-00000");
@@ -72,13 +72,13 @@ public static partial class Verification{
    restored.Setup("Geçici işletme","admin","Load406406!",null);
    restored.SaveProduct(new Product{Name="Güvenlik yedeğinde kalacak"},null,0m);
    var safety=await gtg("full_restore_ms",()=>restored.Restore(backup));
-   bps(File.Exists(safety),"Yük testi doğrulaması başarısız");
+   LoadCheck(File.Exists(safety),"Yük testi doğrulaması başarısız");
    var after=await Task.Run(()=>ArchiveFingerprint(restored));
-   bps(before==after,"Yedekte kayıt içeriği değişti");
+   LoadCheck(before==after,"Yedekte kayıt içeriği değişti");
    restored.Login("admin","Load406406!");
-   bps(restored.Image(item.ImageId).SequenceEqual(new byte[]{9,8,7,6}),"Yük testi doğrulaması başarısız");
+   LoadCheck(restored.Image(item.ImageId).SequenceEqual(new byte[]{9,8,7,6}),"Yük testi doğrulaması başarısız");
    using var current=restored.Open(true,safety);
-   bps(Convert.ToInt32(Database.Scalar(current,"SELECT COUNT(*) FROM products",null))==1,"Yük testi doğrulaması başarısız");
+   LoadCheck(Convert.ToInt32(Database.Scalar(current,"SELECT COUNT(*) FROM products",null))==1,"Yük testi doğrulaması başarısız");
   }
   internal void Tick(object? sender,EventArgs e){
    var now=clock.Elapsed.TotalMilliseconds;
@@ -89,21 +89,21 @@ public static partial class Verification{
   internal void Capture(Window w,string name){w.UpdateLayout();var target=new RenderTargetBitmap((int)w.ActualWidth,(int)w.ActualHeight,96,96,PixelFormats.Pbgra32);target.Render(w);var encoder=new PngBitmapEncoder();encoder.Frames.Add(BitmapFrame.Create(target));using var stream=File.Create(Path.Combine(root,name+".png"));encoder.Save(stream);}
   internal async Task VerifyProductSearchUi(){
    await Navigate("Ürünler");
-   bps(Table().Items.Count==50,"Yük testi doğrulaması başarısız");
+   LoadCheck(Table().Items.Count==50,"Yük testi doğrulaması başarısız");
    var box=Descendants(main).OfType<TextBox>().Single(t=>t.Name=="ListSearch");
    var sw=Stopwatch.StartNew();
    box.Text="YUK-49999";
-   await bpt(()=>Table().IsEnabled&&Table().Items.Count==1);
+   await wait(()=>Table().IsEnabled&&Table().Items.Count==1);
    timings["ui_product_search_with_debounce_ms"]=sw.Elapsed.TotalMilliseconds;
-   bps(((Product)Table().Items[0]).Id=="prod-49999","Yük testi doğrulaması başarısız");
+   LoadCheck(((Product)Table().Items[0]).Id=="prod-49999","Yük testi doğrulaması başarısız");
    Capture(main,"urun-50000-arama");
   }
   internal async Task VerifyDocumentSearchUi(){
    await Navigate("Alış / satış");
-   bps(Table().Items.Count==50,"Yük testi doğrulaması başarısız");
+   LoadCheck(Table().Items.Count==50,"Yük testi doğrulaması başarısız");
    Descendants(main).OfType<TextBox>().Single(t=>t.Name=="ListSearch").Text="YUK-049999";
-   await bpt(()=>Table().IsEnabled&&Table().Items.Count==1);
-   bps(((Document)Table().Items[0]).Number=="YUK-049999","Yük testi doğrulaması başarısız");
+   await wait(()=>Table().IsEnabled&&Table().Items.Count==1);
+   LoadCheck(((Document)Table().Items[0]).Number=="YUK-049999","Yük testi doğrulaması başarısız");
    Capture(main,"satis-50000-arama");
   }
   internal async Task VerifyLargeDocumentUi(){
@@ -114,38 +114,38 @@ public static partial class Verification{
     window.Show();await Task.Delay(100);window.UpdateLayout();
     timings["ui_document_1000_open_ms"]=timer.Elapsed.TotalMilliseconds;
     var grid=Descendants(window).OfType<DataGrid>().Single();
-    bps(grid.Items.Count==1000&&Descendants(grid).OfType<DataGridRow>().Count()<100,"Görünmeyen tüm satırlar çiziliyor");
+    LoadCheck(grid.Items.Count==1000&&Descendants(grid).OfType<DataGridRow>().Count()<100,"Görünmeyen tüm satırlar çiziliyor");
     grid.ScrollIntoView(grid.Items[999]);window.UpdateLayout();
-    bps(grid.ItemContainerGenerator.ContainerFromItem(grid.Items[999])!=null,"Yük testi doğrulaması başarısız");
+    LoadCheck(grid.ItemContainerGenerator.ContainerFromItem(grid.Items[999])!=null,"Yük testi doğrulaması başarısız");
     Capture(window,"belge-1000-son-satir");
     ((TextBox)typeof(DocumentWindow).GetField("lineSearch",BindingFlags.Instance|BindingFlags.NonPublic)!.GetValue(window)!).Text="kalemi 0999";window.UpdateLayout();
-    bps(grid.Items.Count==1&&((Line)grid.Items[0]).ProductId=="prod-00999","Yük testi doğrulaması başarısız");
-    var read=(Document)typeof(DocumentWindow).GetMethod("Read",BindingFlags.Instance|BindingFlags.NonPublic)!.Invoke(window,null)!;bps(read.Lines.Count==1000&&read.Total==22500,"Yük testi doğrulaması başarısız");
+    LoadCheck(grid.Items.Count==1&&((Line)grid.Items[0]).ProductId=="prod-00999","Yük testi doğrulaması başarısız");
+    var read=(Document)typeof(DocumentWindow).GetMethod("Read",BindingFlags.Instance|BindingFlags.NonPublic)!.Invoke(window,null)!;LoadCheck(read.Lines.Count==1000&&read.Total==22500,"Yük testi doğrulaması başarısız");
     Capture(window,"belge-1000-arama");
     window.Width=660;window.Height=510;await Task.Delay(80);window.UpdateLayout();
     var save=Descendants(window).OfType<Button>().Single(b=>b.Content?.ToString()=="Kaydet");
     var bounds=save.TranslatePoint(new Point(),window);
-    bps(bounds.X>=0&&bounds.Y>=0&&bounds.X+save.ActualWidth<window.ActualWidth&&bounds.Y+save.ActualHeight<window.ActualHeight,"Yük testi doğrulaması başarısız");
+    LoadCheck(bounds.X>=0&&bounds.Y>=0&&bounds.X+save.ActualWidth<window.ActualWidth&&bounds.Y+save.ActualHeight<window.ActualHeight,"Yük testi doğrulaması başarısız");
     Capture(window,"belge-1000-kucuk-pencere");
    }finally{window.Close();}
   }
   internal async Task VerifyBulkPrices(){
    var timer=Stopwatch.StartNew();
    var preview=await Task.Run(()=>{var percent=10;return db.PreviewBulkPrices("Tüm ürünler","",[],null,percent);});
-   bps(preview.Rows.Count==50_000,"Yük testi doğrulaması başarısız");
+   LoadCheck(preview.Rows.Count==50_000,"Yük testi doğrulaması başarısız");
    timings["bulk_50000_preview_ms"]=timer.Elapsed.TotalMilliseconds;
    timer.Restart();
    var changed=await Task.Run(()=>db.ApplyBulkPrices(preview));
    timings["bulk_50000_apply_ms"]=timer.Elapsed.TotalMilliseconds;
-   bps(changed==50_000,"Yük testi doğrulaması başarısız");
+   LoadCheck(changed==50_000,"Yük testi doğrulaması başarısız");
    using var c=db.Open(false,null);
-   bps(Convert.ToInt64(Database.Scalar(c,"SELECT COUNT(*) FROM products WHERE archived=0 AND tax=100000",null))==50_000,"Yük testi doğrulaması başarısız");
+   LoadCheck(Convert.ToInt64(Database.Scalar(c,"SELECT COUNT(*) FROM products WHERE archived=0 AND tax=100000",null))==50_000,"Yük testi doğrulaması başarısız");
   }
   internal async Task VerifyResponsiveness(){
    await Navigate("Özet");
    await Task.Delay(80);
    timings["ui_largest_tick_gap_ms"]=largestGap;
-   bps(largestGap<1500,$"Arayüzde {largestGap:N0} ms duraklama");
+   LoadCheck(largestGap<1500,$"Arayüzde {largestGap:N0} ms duraklama");
   }
   internal bool IsNotMain(Window w)=>w!=main;
  }

@@ -231,6 +231,7 @@ public static partial class Verification
     }
 
     internal static void RowCheck(bool value){if(!value)throw new Exception("Satır ekleme / arama / düzenleme doğrulanamadı.");}
+    internal static IEnumerable<DependencyObject> Descendants(DependencyObject root)=>ExpandedUiAudit.Walk(root);
     internal static Button FindButton(Window w,string text)=>Descendants(w).OfType<Button>().Single(b=>b.Content?.ToString()==text);
     internal static async Task WaitFor(Func<bool> check)
     {

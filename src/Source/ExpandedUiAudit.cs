@@ -25,7 +25,7 @@ internal sealed class ExpandedUiAudit
 
     private Task Test(string name, Func<Task> action) => test("Expanded: " + name, action);
     private void Check(bool condition, string message) { if (!condition) throw new Exception(message); }
-    private static IEnumerable<DependencyObject> Walk(DependencyObject v)
+    internal static IEnumerable<DependencyObject> Walk(DependencyObject v)
     {
         yield return v;
         for (var i = 0; i < VisualTreeHelper.GetChildrenCount(v); i++)

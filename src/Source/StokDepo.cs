@@ -171,11 +171,11 @@ public static partial class Verification
             Database database = CreateStore("codes");
             Product coded = new() { Name = "Ürün", Code = "UR-000002" }; database.SaveProduct(coded, null, 0);
             Product generated = new() { Name = "Ürün" }; database.SaveProduct(generated, null, 0);
-            VerifyCore(coded.Code != generated.Code && !coded.Identity.Contains(coded.Code), "4.0 doğrulaması başarısız");
+            Check(coded.Code != generated.Code && !coded.Identity.Contains(coded.Code), "4.0 doğrulaması başarısız");
             Product duplicate = new() { Name = "Başka", Code = coded.Code.ToLowerInvariant() };
-            VerifyThrows(() => database.SaveProduct(duplicate, null, 0));
+            Fails(() => database.SaveProduct(duplicate, null, 0));
             coded.Code = "CVT-001"; database.SaveProduct(coded, null, 0);
-            VerifyCore(database.GetProduct(coded.Id).Code == "CVT-001" && database.Products("cvt-001", 0, 50, false).Count == 1, "4.0 doğrulaması başarısız");
+            Check(database.GetProduct(coded.Id).Code == "CVT-001" && database.Products("cvt-001", 0, 50, false).Count == 1, "4.0 doğrulaması başarısız");
         }
         internal void CheckViewPreferences()
         {
@@ -183,13 +183,13 @@ public static partial class Verification
             database.SaveViewSettings("products", preference => preference.Columns = [new ColumnPreference("Code", false, 1, 110)]);
             database.SaveUser("other", "diğer", "Test406406!", "İzleyici", false, null);
             database.Login("diğer", "Test406406!");
-            VerifyCore(database.ViewSettings("products").Columns.Count == 0, "4.0 doğrulaması başarısız");
+            Check(database.ViewSettings("products").Columns.Count == 0, "4.0 doğrulaması başarısız");
             database.SaveViewSettings("products", preference => preference.Columns = [new ColumnPreference("Code", true, 0, 150)]);
             database.Login("admin", "Test406406!");
-            VerifyCore(!database.ViewSettings("products").Columns.Single().Visible, "4.0 doğrulaması başarısız");
+            Check(!database.ViewSettings("products").Columns.Single().Visible, "4.0 doğrulaması başarısız");
             Database reopened = new(database.Root, true, null, null);
             reopened.Login("admin", "Test406406!");
-            VerifyCore(!reopened.ViewSettings("products").Columns.Single().Visible, "4.0 doğrulaması başarısız");
+            Check(!reopened.ViewSettings("products").Columns.Single().Visible, "4.0 doğrulaması başarısız");
         }
     }
 }

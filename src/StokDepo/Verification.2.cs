@@ -72,7 +72,7 @@ public static partial class Verification
         Assert(main.WindowState == WindowState.Maximized, "UI doğrulama başarısız");
         main.WindowState = WindowState.Normal; // pencere boyuna çevir, sonrası bunu bekler
         main.Width = 1240; main.Height = 790;
-        await PageAsync(main, "Özet");
+        await ShowPage(main, "Özet");
         Capture(main, "01-ozet");
         main.Width = 900; main.Height = 620; main.UpdateLayout();
         Assert(main.ActualWidth >= 820, "UI doğrulama başarısız");
@@ -173,7 +173,7 @@ public static partial class Verification
         using var imageStream = new MemoryStream(stored);
         var frame = BitmapDecoder.Create(imageStream, BitmapCreateOptions.None, BitmapCacheOption.OnLoad).Frames[0];
         Assert(frame.PixelWidth <= 1000 && frame.PixelHeight <= 1000, "UI doğrulama başarısız");
-        await PageAsync(main, "Ürünler");
+        await ShowPage(main, "Ürünler");
     }
 
     public static async Task UiWindowSizeChecksAsync(MainWindow main, Database db)
@@ -230,7 +230,7 @@ public static partial class Verification
     {
         var document = db.Documents("", 0, 50, "", false, null).Rows.First(d => d.TypeId == "sale");
         decimal oldTotal = document.Total;
-        await PageAsync(main, "İşletmem ve ayarlar");
+        await ShowPage(main, "İşletmem ve ayarlar");
         var settingsButton = Descendants(main).OfType<Button>().Single(b => b.Content?.ToString() ==
             "Firma bilgilerini ve tercihleri düzenle");
         await ShowDialogAsync(() => { settingsButton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent)); return true; },
@@ -265,7 +265,7 @@ public static partial class Verification
 
     public static async Task UiDocumentEditChecksAsync(MainWindow main, Database db)
     {
-        await PageAsync(main, "Alış / satış");
+        await ShowPage(main, "Alış / satış");
         var original = db.Documents("", 0, 50, "", false, null).Rows.First(d => d.TypeId == "sale");
         long initialCount = db.Documents("", 0, 50, "", false, null).Count;
         var filter = Descendants(main).OfType<RecordFilterBar>().Single();

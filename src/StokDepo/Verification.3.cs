@@ -28,13 +28,13 @@ public static partial class Verification
             TradeFile order = database.GetTrade(orderId);
             database.SetTradeStatus(order.Id, order.Revision, "Onaylandı");
             order = database.GetTrade(orderId);
-            brc(database.Products("", 0, 50, false).Count == 0, "4.0.1 kontrolü başarısız");
+            Ensure(database.Products("", 0, 50, false).Count == 0, "4.0.1 kontrolü başarısız");
             Product product = new() { Name = "Teslim ürünü", Unit = "Set", Buy = 10 };
             database.SaveProduct(product, null, 3);
             database.LinkTradeProduct(orderId, order.Revision, order.Lines[0].Id, product.Id);
             order = database.GetTrade(orderId);
             string documentId = database.ReceiveTrade(N.Id(), orderId, order.Revision, DateTime.Today, [new TradeReceipt(order.Lines[0].Id, order.Lines[0].Amount.Copy())], null);
-            brc(database.GetProduct(product.Id).Stock == 1.5m && database.GetParty(customer.Id).Balance == 180 && database.GetDocument(documentId).Total == 180, "4.0.1 kontrolü başarısız");
+            Ensure(database.GetProduct(product.Id).Stock == 1.5m && database.GetParty(customer.Id).Balance == 180 && database.GetDocument(documentId).Total == 180, "4.0.1 kontrolü başarısız");
         }
 
         internal void glm()
@@ -45,15 +45,15 @@ public static partial class Verification
             Document sale = new() { Payment = new() { Enabled = true, AccountId = "cash" } };
             QuickBasket.Add(sale, product, null);
             QuickBasket.ChangePrice(sale, sale.Lines[0], 90, true);
-            brc(sale.Total == 90 && sale.Lines[0].Net == 75 && sale.Lines[0].TaxAmount == 15, "4.0.1 kontrolü başarısız");
+            Ensure(sale.Total == 90 && sale.Lines[0].Net == 75 && sale.Lines[0].TaxAmount == 15, "4.0.1 kontrolü başarısız");
             QuickBasket.Add(sale, product, null);
-            brc(sale.Lines.Count == 2 && sale.Total == 210, "4.0.1 kontrolü başarısız");
+            Ensure(sale.Lines.Count == 2 && sale.Total == 210, "4.0.1 kontrolü başarısız");
             database.SaveDraft(sale);
             Database reopened = new(database.Root, true, null, null);
             reopened.Login("admin", "Test406406!");
-            brc(reopened.ReadDraft().Lines[0].Price == 90 && reopened.ReadDraft().Lines[0].TaxIncluded, "4.0.1 kontrolü başarısız");
+            Ensure(reopened.ReadDraft().Lines[0].Price == 90 && reopened.ReadDraft().Lines[0].TaxIncluded, "4.0.1 kontrolü başarısız");
             database.SaveDocument(sale);
-            brc(database.GetProduct(product.Id).Sell == 100 && database.GetProduct(product.Id).Stock == 3 && database.GetDocument(sale.Id).Total == 210 && database.Overview().Cash == 210, "4.0.1 kontrolü başarısız");
+            Ensure(database.GetProduct(product.Id).Sell == 100 && database.GetProduct(product.Id).Stock == 3 && database.GetDocument(sale.Id).Total == 210 && database.Overview().Cash == 210, "4.0.1 kontrolü başarısız");
         }
 
         internal void gln()
@@ -62,9 +62,9 @@ public static partial class Verification
             logoDb.SetCompanyLogo(logo, "");
             Settings settings = logoDb.ReadSettings();
             System.Windows.Media.Imaging.BitmapSource image = CompanyLogo.Decode(settings.LogoBytes)!;
-            brc(image.PixelWidth == 1024 && image.PixelHeight == 256, "4.0.1 kontrolü başarısız");
-            brd(() => logoDb.SetCompanyLogo([1, 2, 3], settings.LogoKey));
-            brc(logoDb.ReadSettings().LogoKey == settings.LogoKey, "4.0.1 kontrolü başarısız");
+            Ensure(image.PixelWidth == 1024 && image.PixelHeight == 256, "4.0.1 kontrolü başarısız");
+            Rejects(() => logoDb.SetCompanyLogo([1, 2, 3], settings.LogoKey));
+            Ensure(logoDb.ReadSettings().LogoKey == settings.LogoKey, "4.0.1 kontrolü başarısız");
         }
 
         internal void glo()
@@ -74,15 +74,15 @@ public static partial class Verification
             old.Phone = "555";
             logoDb.SaveSettings(old);
             Settings current = logoDb.ReadSettings();
-            brc(current.LogoKey != old.LogoKey && current.Phone == "555", "4.0.1 kontrolü başarısız");
-            brd(() => logoDb.SetCompanyLogo(null, old.LogoKey));
+            Ensure(current.LogoKey != old.LogoKey && current.Phone == "555", "4.0.1 kontrolü başarısız");
+            Rejects(() => logoDb.SetCompanyLogo(null, old.LogoKey));
             string backup = Path.Combine(root, "v401-logo.stokyedek");
             logoDb.Backup(backup, false);
             logoDb.SetCompanyLogo(null, current.LogoKey);
-            brc(logoDb.ReadSettings().LogoBytes == null, "4.0.1 kontrolü başarısız");
+            Ensure(logoDb.ReadSettings().LogoBytes == null, "4.0.1 kontrolü başarısız");
             logoDb.Restore(backup);
             logoDb.Login("admin", "Test406406!");
-            brc(logoDb.ReadSettings().LogoBytes!.SequenceEqual(current.LogoBytes!), "4.0.1 kontrolü başarısız");
+            Ensure(logoDb.ReadSettings().LogoBytes!.SequenceEqual(current.LogoBytes!), "4.0.1 kontrolü başarısız");
         }
 
         internal void glp()
@@ -90,7 +90,7 @@ public static partial class Verification
             TradeFile order = new() { Kind = "Alış siparişi", Status = "Onaylandı", Title = "Bakım", PartyName = vendor.Name, Number = "SP-TEST", Note = "GİZLİ İÇ NOT", Lines = [.. Enumerable.Range(0, 45).Select(i => new TradeLine { Amount = new() { Name = "Malzeme " + i + " " + new string('İ', 120), Quantity = 1.5m, Price = 123.45m, Tax = 20 }, Delivery = DateTime.Today.AddDays(7) })] };
             Report report = OrderConfirmation.Report(order, OrderConfirmation.DefaultMessage(order, logoDb.ReadSettings().Company));
             var pages = Outputs.Work(() => Outputs.Build(logoDb.ReadSettings(), report)).GetAwaiter().GetResult();
-            brc(pages.Count > 1 && pages.All(p => p.Images.Count == 1 && p.Cells.All(c => c.Y + c.Height <= 842 && c.X + c.Width <= 595)) && !string.Join(' ', pages.SelectMany(p => p.Cells).Select(c => c.Text)).Contains("GİZLİ"));
+            Ensure(pages.Count > 1 && pages.All(p => p.Images.Count == 1 && p.Cells.All(c => c.Y + c.Height <= 842 && c.X + c.Width <= 595)) && !string.Join(' ', pages.SelectMany(p => p.Cells).Select(c => c.Text)).Contains("GİZLİ"));
             File.WriteAllBytes(Path.Combine(root, "v401-logo-onay.pdf"), Outputs.Work(() => Outputs.Pdf(pages)).GetAwaiter().GetResult());
         }
 
@@ -99,9 +99,9 @@ public static partial class Verification
             TrialScope scope = new();
             db.SaveUser("viewer401", "izleyici401", "Test406406!", "İzleyici", false, null);
             db.Login("izleyici401", "Test406406!");
-            brd(gkt ??= new Action(SaveUnauthorizedTrade));
-            brd(gku ??= new Action(ChangeLogo));
-            brc(db.GetTrade(f.Id) != null, "4.0.1 kontrolü başarısız");
+            Rejects(gkt ??= new Action(SaveUnauthorizedTrade));
+            Rejects(gku ??= new Action(ChangeLogo));
+            Ensure(db.GetTrade(f.Id) != null, "4.0.1 kontrolü başarısız");
             db.Login("admin", "Test406406!");
 
             scope.now = DateTimeOffset.UtcNow;
@@ -111,10 +111,10 @@ public static partial class Verification
             scope.database.Setup("Deneme", "admin", "Test406406!", null);
             scope.trade = new() { Title = "Deneme talebi", Kind = "Satın alma talebi", Lines = [new() { Amount = new() { Name = "Özel", Quantity = 1 } }] };
             scope.database.SaveTrade(scope.trade);
-            brc(scope.database.Trial.Active, "4.0.1 kontrolü başarısız");
+            Ensure(scope.database.Trial.Active, "4.0.1 kontrolü başarısız");
             scope.now = scope.now.AddDays(11);
-            brd(new Action(scope.SaveTrade));
-            brc(scope.database.GetTrade(scope.trade.Id) != null && scope.database.Products("", 0, 50, false).Count == 0, "4.0.1 kontrolü başarısız");
+            Rejects(new Action(scope.SaveTrade));
+            Ensure(scope.database.GetTrade(scope.trade.Id) != null && scope.database.Products("", 0, 50, false).Count == 0, "4.0.1 kontrolü başarısız");
         }
 
         internal void SaveUnauthorizedTrade() { Database unauthorized = db; unauthorized.SaveTrade(new() { Title = "Yetkisiz", Lines = [new() { Amount = new() { Name = "A", Quantity = 1 } }] }); }
@@ -125,8 +125,8 @@ public static partial class Verification
             string path = Path.Combine(root, "v401-logo-onay.pdf");
             EmailDraft draft = new("supplier@example.com", "Sipariş onayı", "Sayın firma", path);
             EmailDraft captured = null!;
-            brc(EmailDraftService.OpenAsync(draft, candidate => { captured = candidate; return Task.FromResult(new DraftResult(true, false, "Taslak")); }).GetAwaiter().GetResult().Opened && captured == draft && draft.Mailto().Contains("supplier%40example.com"), "4.0.1 kontrolü başarısız");
-            brd(() => new EmailDraft("bad-address", "Konu", "Metin", path).Validate());
+            Ensure(EmailDraftService.OpenAsync(draft, candidate => { captured = candidate; return Task.FromResult(new DraftResult(true, false, "Taslak")); }).GetAwaiter().GetResult().Opened && captured == draft && draft.Mailto().Contains("supplier%40example.com"), "4.0.1 kontrolü başarısız");
+            Rejects(() => new EmailDraft("bad-address", "Konu", "Metin", path).Validate());
         }
 
         internal void glu()
@@ -134,10 +134,10 @@ public static partial class Verification
             EmailDraft draft = new("supplier@example.com", "Sipariş", "Onay", Path.Combine(root, "v401-logo-onay.pdf"));
             var ready = new TaskCompletionSource<DraftResult>(TaskCreationOptions.RunContinuationsAsynchronously);
             Task<DraftResult> first = EmailDraftService.OpenAsync(draft, _ => ready.Task);
-            brc(EmailDraftService.OpenAsync(draft, _ => throw new Exception("İkinci taşıma çalışmamalı")).GetAwaiter().GetResult().Pending, "4.0.1 kontrolü başarısız");
+            Ensure(EmailDraftService.OpenAsync(draft, _ => throw new Exception("İkinci taşıma çalışmamalı")).GetAwaiter().GetResult().Pending, "4.0.1 kontrolü başarısız");
             ready.SetResult(new(false, false, "Deneme hatası"));
-            brc(!first.GetAwaiter().GetResult().Opened, "4.0.1 kontrolü başarısız");
-            brc(!EmailDraftService.OpenAsync(draft, _ => Task.FromException<DraftResult>(new Exception())).GetAwaiter().GetResult().Opened, "4.0.1 kontrolü başarısız");
+            Ensure(!first.GetAwaiter().GetResult().Opened, "4.0.1 kontrolü başarısız");
+            Ensure(!EmailDraftService.OpenAsync(draft, _ => Task.FromException<DraftResult>(new Exception())).GetAwaiter().GetResult().Opened, "4.0.1 kontrolü başarısız");
         }
     }
 
@@ -171,20 +171,20 @@ public static partial class Verification
 
         internal async Task gni()
         {
-            await brh<TradeEditor>(gmz ??= () => { new TradeEditor(db, f) { Owner = owner }.ShowDialog(); }, gna ??= async editor =>
+            await captureWindow<TradeEditor>(gmz ??= () => { new TradeEditor(db, f) { Owner = owner }.ShowDialog(); }, gna ??= async editor =>
             {
-                await brh<FormWindow>(() => brg(editor, "󰏗  Serbest ürün aç").RaiseEvent(new RoutedEventArgs(Button.ClickEvent)), async form =>
+                await captureWindow<FormWindow>(() => b40174(editor, "󰏗  Serbest ürün aç").RaiseEvent(new RoutedEventArgs(Button.ClickEvent)), async form =>
                 {
-                    brf(form, "Ürün / teknik").Text = "Özel üretim malzeme";
-                    brf(form, "Miktar").Text = "1,5";
+                    f40174(form, "Ürün / teknik").Text = "Özel üretim malzeme";
+                    f40174(form, "Miktar").Text = "1,5";
                     await form.Save();
-                    bre(!form.IsVisible, form.Message.Text);
+                    c40174Ui(!form.IsVisible, form.Message.Text);
                 });
-                bre(editor.File.Lines.Count == 1 && db.Products("", 0, 50, false).Count == 0, "4.0.1 ekran kontrolü başarısız");
+                c40174Ui(editor.File.Lines.Count == 1 && db.Products("", 0, 50, false).Count == 0, "4.0.1 ekran kontrolü başarısız");
                 capture(editor, "v401-serbest-talep"); await editor.Save();
-                bre(!editor.IsVisible, editor.Message.Text);
+                c40174Ui(!editor.IsVisible, editor.Message.Text);
             });
-            bre(db.GetTrade(f.Id).Lines[0].Amount.Quantity == 1.5m, "4.0.1 ekran kontrolü başarısız");
+            c40174Ui(db.GetTrade(f.Id).Lines[0].Amount.Quantity == 1.5m, "4.0.1 ekran kontrolü başarısız");
         }
 
         internal async Task gnl()
@@ -197,22 +197,22 @@ public static partial class Verification
             try
             {
                 DataGrid grid = Descendants(w).OfType<DataGrid>().Single();
-                bre(grid.Items.Count == 1, "4.0.1 ekran kontrolü başarısız");
+                c40174Ui(grid.Items.Count == 1, "4.0.1 ekran kontrolü başarısız");
                 grid.SelectedIndex = 0;
-                await brh<TradeReviewWindow>(() => brg(w, " Ayrıntılar").RaiseEvent(new RoutedEventArgs(Button.ClickEvent)), gnb ??= async details =>
+                await captureWindow<TradeReviewWindow>(() => b40174(w, " Ayrıntılar").RaiseEvent(new RoutedEventArgs(Button.ClickEvent)), gnb ??= async details =>
                 {
-                    bre(Descendants(details).OfType<DataGrid>().Single().Items.Count == 1, "4.0.1 ekran kontrolü başarısız");
+                    c40174Ui(Descendants(details).OfType<DataGrid>().Single().Items.Count == 1, "4.0.1 ekran kontrolü başarısız");
                     capture(details, "v401-kayit-yeniden-acildi");
                     await Task.CompletedTask;
                 });
-                for (int attempt = 0; attempt < 200 && !brg(w, "Satır işlemleri").IsEnabled; attempt++)
+                for (int attempt = 0; attempt < 200 && !b40174(w, "Satır işlemleri").IsEnabled; attempt++)
                     await Task.Delay(15);
-                bre(brg(w, "Satır işlemleri").IsEnabled, "Ayrıntılar kapatıldıktan sonra liste işlemi tamamlanmadı.");
+                c40174Ui(b40174(w, "Satır işlemleri").IsEnabled, "Ayrıntılar kapatıldıktan sonra liste işlemi tamamlanmadı.");
                 grid.SelectedIndex = 0;
-                await brh<VendorComparisonWindow>(() => brg(w, "󰀩  Teklif karşılaştır").RaiseEvent(new RoutedEventArgs(Button.ClickEvent)), gnc ??= async comparison =>
+                await captureWindow<VendorComparisonWindow>(() => b40174(w, "󰀩  Teklif karşılaştır").RaiseEvent(new RoutedEventArgs(Button.ClickEvent)), gnc ??= async comparison =>
                 {
                     await Task.Delay(120);
-                    bre(Descendants(comparison).OfType<DataGrid>().Single().Items.Count == 1, "4.0.1 ekran kontrolü başarısız");
+                    c40174Ui(Descendants(comparison).OfType<DataGrid>().Single().Items.Count == 1, "4.0.1 ekran kontrolü başarısız");
                     capture(comparison, "v401-denemede-karsilastirma");
                 });
             }
@@ -224,17 +224,17 @@ public static partial class Verification
             IDataObject old = Clipboard.GetDataObject();
             try
             {
-                await brh<TradeImportWindow>(gnd ??= () => { new TradeImportWindow(db.ReadSettings(), true, 1000, DateTime.Today) { Owner = owner }.ShowDialog(); }, gne ??= async form =>
+                await captureWindow<TradeImportWindow>(gnd ??= () => { new TradeImportWindow(db.ReadSettings(), true, 1000, DateTime.Today) { Owner = owner }.ShowDialog(); }, gne ??= async form =>
                 {
                     Clipboard.SetText("Malzeme\tMiktar\tBirim\nCıvata\t-1\tAdet");
-                    brg(form, "").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+                    b40174(form, "").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
                     await form.Save();
-                    bre(form.IsVisible && form.Message.Text.Contains("pozitif"), "4.0.1 ekran kontrolü başarısız");
+                    c40174Ui(form.IsVisible && form.Message.Text.Contains("pozitif"), "4.0.1 ekran kontrolü başarısız");
                     Clipboard.SetText("Malzeme\tMiktar\tBirim\nCıvata\t1,5\tAdet\nÖzel set\t2.5\tSet");
-                    brg(form, "").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+                    b40174(form, "").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
                     capture(form, "v401-excel-onizleme");
                     await form.Save();
-                    bre(!form.IsVisible && form.Lines.Count == 2 && form.Lines[0].Amount.Quantity == 1.5m, "4.0.1 ekran kontrolü başarısız");
+                    c40174Ui(!form.IsVisible && form.Lines.Count == 2 && form.Lines[0].Amount.Quantity == 1.5m, "4.0.1 ekran kontrolü başarısız");
                 });
             }
             finally
@@ -248,24 +248,24 @@ public static partial class Verification
         {
             Product product = new() { Name = "Test ürünü", Sell = 100, Tax = 20 };
             db.SaveProduct(product, null, 5);
-            await brh<QuickSaleWindow>(gnf ??= () => { new QuickSaleWindow(db) { Owner = owner }.ShowDialog(); }, async quick =>
+            await captureWindow<QuickSaleWindow>(gnf ??= () => { new QuickSaleWindow(db) { Owner = owner }.ShowDialog(); }, async quick =>
             {
                 await (Task)typeof(QuickSaleWindow).GetMethod("Add", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!.Invoke(quick, [product])!;
                 DataGrid grid = Descendants(quick).OfType<DataGrid>().Single();
                 grid.SelectedIndex = 0;
-                await brh<FormWindow>(() => brg(quick, "Fiyat ve KDV").RaiseEvent(new RoutedEventArgs(Button.ClickEvent)), async price =>
+                await captureWindow<FormWindow>(() => b40174(quick, "Fiyat ve KDV").RaiseEvent(new RoutedEventArgs(Button.ClickEvent)), async price =>
                 {
-                    brf(price, "Birim fiyat").Text = "90"; price.Fields.Children.OfType<CheckBox>().Single().IsChecked = true;
+                    f40174(price, "Birim fiyat").Text = "90"; price.Fields.Children.OfType<CheckBox>().Single().IsChecked = true;
                     await price.Save();
                 });
                 await (Task)typeof(QuickSaleWindow).GetField("pending", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!.GetValue(quick)!;
                 Line line = (Line)grid.Items[0];
-                bre(line.Total == 90 && line.TaxIncluded, "4.0.1 ekran kontrolü başarısız");
+                c40174Ui(line.Total == 90 && line.TaxIncluded, "4.0.1 ekran kontrolü başarısız");
                 capture(quick, "v401-hizli-fiyat");
                 await quick.Save();
-                bre(!quick.IsVisible && quick.Saved.Total == 90, "4.0.1 ekran kontrolü başarısız");
+                c40174Ui(!quick.IsVisible && quick.Saved.Total == 90, "4.0.1 ekran kontrolü başarısız");
             });
-            bre(db.Products("", 0, 50, false).Rows.Single().Sell == 100, "4.0.1 ekran kontrolü başarısız");
+            c40174Ui(db.Products("", 0, 50, false).Rows.Single().Sell == 100, "4.0.1 ekran kontrolü başarısız");
         }
 
         internal async Task gnt()
@@ -275,33 +275,33 @@ public static partial class Verification
             string path = Path.Combine(root, "v401-ui-products.csv");
             Tabular.Csv(path, [["Ürün adı", "Barkod", "Başlangıç stoğu"], ["Birinci ürün", "DUP", "1,5"], ["İkinci ürün", "DUP", "2"], ["Üçüncü ürün", "", "3"]]);
             byte[] before = File.ReadAllBytes(path);
-            await brh<ImportWindow>(() => { new ImportWindow(imported) { Owner = owner }.ShowDialog(); }, async window =>
+            await captureWindow<ImportWindow>(() => { new ImportWindow(imported) { Owner = owner }.ShowDialog(); }, async window =>
             {
                 await window.LoadFile(path);
                 DataGrid grid = Descendants(window).OfType<DataGrid>().Single();
-                bre(grid.Items.Cast<ImportRow>().Count(r => r.Error.Length > 0) == 1, "4.0.1 ekran kontrolü başarısız");
+                c40174Ui(grid.Items.Cast<ImportRow>().Count(r => r.Error.Length > 0) == 1, "4.0.1 ekran kontrolü başarısız");
                 await window.Save();
-                bre(window.IsVisible && imported.Products("", 0, 50, false).Count == 0, "4.0.1 ekran kontrolü başarısız");
+                c40174Ui(window.IsVisible && imported.Products("", 0, 50, false).Count == 0, "4.0.1 ekran kontrolü başarısız");
                 grid.SelectedIndex = 1;
-                await brh<FormWindow>(() => brg(window, "Satır işlemleri").RaiseEvent(new RoutedEventArgs(Button.ClickEvent)), gng ??= async edit =>
+                await captureWindow<FormWindow>(() => b40174(window, "Satır işlemleri").RaiseEvent(new RoutedEventArgs(Button.ClickEvent)), gng ??= async edit =>
                 {
                     await edit.Save();
-                    bre(edit.IsVisible && edit.Message.Text.Contains("başka bir satır"), "4.0.1 ekran kontrolü başarısız");
-                    brf(edit, "Barkod").Text = "";
+                    c40174Ui(edit.IsVisible && edit.Message.Text.Contains("başka bir satır"), "4.0.1 ekran kontrolü başarısız");
+                    f40174(edit, "Barkod").Text = "";
                     capture(edit, "v401-aktarim-satiri-duzelt"); await edit.Save();
-                    bre(!edit.IsVisible, edit.Message.Text);
+                    c40174Ui(!edit.IsVisible, edit.Message.Text);
                 });
                 for (int attempt = 0; attempt < 200 && !window.SaveButton.IsEnabled; attempt++) await Task.Delay(15);
-                bre(grid.Items.Cast<ImportRow>().All(r => r.Error.Length == 0), "4.0.1 ekran kontrolü başarısız");
+                c40174Ui(grid.Items.Cast<ImportRow>().All(r => r.Error.Length == 0), "4.0.1 ekran kontrolü başarısız");
                 capture(window, "v401-urun-aktarim-duzeltildi");
                 Task[] submissions = [window.Save(), window.Save()];
                 await Task.WhenAll(submissions);
-                bre(!window.IsVisible, window.Message.Text);
+                c40174Ui(!window.IsVisible, window.Message.Text);
             });
             bool valid = imported.Products("", 0, 50, false).Count == 3
                          && imported.Products("", 0, 50, false).Rows.Count(p => p.Barcode == "") == 2
                          && imported.Products("", 0, 50, false).Rows.Sum(p => p.Stock) == 6.5m;
-            bre(valid && File.ReadAllBytes(path).SequenceEqual(before), "Ürün Excel aktarımı ekranı başarısız");
+            c40174Ui(valid && File.ReadAllBytes(path).SequenceEqual(before), "Ürün Excel aktarımı ekranı başarısız");
         }
     }
 }

@@ -21,7 +21,7 @@ public static partial class Verification
         {
             string obstacle = IO.Path.Combine(root, "reset-engel");
             FMS.WriteAllText(obstacle, "");
-            CheckRejected(() => db.ResetBusiness("Test406406!", "İŞLETMEMİ SIFIRLA", IO.Path.Combine(obstacle, "reset.stokyedek")));
+            Denied(() => db.ResetBusiness("Test406406!", "İŞLETMEMİ SIFIRLA", IO.Path.Combine(obstacle, "reset.stokyedek")));
         }
         if (main is null || capture is null) return;
         await RunSupportScreensAsync(main, capture, db, owner);
@@ -223,14 +223,14 @@ public static partial class Verification
             Document stale = current.Copy();
             current.Note = "güncel";
             db.SaveDocument(current);
-            CheckRejected(() => db.SaveDocument(stale));
+            Denied(() => db.SaveDocument(stale));
             sale = current;
         });
         Step("Yetersiz stok", () =>
         {
             long before = db.Documents("", 0, 50, "", false, null).Count;
             Document excess = new() { PartyId = party.Id, Lines = [new Line { ProductId = p.Id, Name = p.Name, Quantity = 999, Price = 50 }] };
-            CheckRejected(() => db.SaveDocument(excess));
+            Denied(() => db.SaveDocument(excess));
             Check(db.Documents("", 0, 50, "", false, null).Count == before && db.GetParty(party.Id).Balance == 339, "Doğrulama başarısız");
         });
         Step("Stok çıkışı", () =>
@@ -245,8 +245,8 @@ public static partial class Verification
         });
         Step("Fazla tahsilat", () =>
         {
-            CheckRejected(() => db.SaveCash(new CashEntry { PartyId = party.Id, DocumentId = sale.Id, Amount = 240 }, ""));
-            CheckRejected(() => db.SaveDocument(db.GetDocument(sale.Id)));
+            Denied(() => db.SaveCash(new CashEntry { PartyId = party.Id, DocumentId = sale.Id, Amount = 240 }, ""));
+            Denied(() => db.SaveDocument(db.GetDocument(sale.Id)));
         });
         Step("Tam tahsilat", () =>
         {
@@ -259,12 +259,12 @@ public static partial class Verification
             db.SaveCash(debt, "");
             db.SaveCash(new CashEntry { Kind = "Ödeme", Amount = 125, PartyId = party.Id }, debt.Id);
             Check(db.DebtRemaining(debt.Id) == 375 && db.GetParty(party.Id).Balance == -375, "Doğrulama başarısız");
-            CheckRejected(() => db.CancelCash(debt));
+            Denied(() => db.CancelCash(debt));
         });
         Step("Açılış belgesi", () =>
         {
             Document opening = db.Documents("", 0, 50, "", false, null).Rows.Single(d => d.TypeId == "stock-in");
-            CheckRejected(() => db.CancelDocument(opening));
+            Denied(() => db.CancelDocument(opening));
         });
         Step("Liste seçenekleri", () =>
         {
@@ -316,16 +316,16 @@ public static partial class Verification
         {
             db.SaveUser("staff", "personel", "Test406406!", "Personel", false, null);
             db.Login("personel", "Test406406!");
-            CheckRejected(() => db.SaveSettings(new Settings()));
-            CheckRejected(() => db.CancelDocument(db.Documents("", 0, 50, "", false, null).Rows[0]));
+            Denied(() => db.SaveSettings(new Settings()));
+            Denied(() => db.CancelDocument(db.Documents("", 0, 50, "", false, null).Rows[0]));
             db.Login("admin", "Test406406!");
         });
         Step("İzleyici yetkisi", () =>
         {
             db.SaveUser("viewer", "izleyici", "Test406406!", "İzleyici", false, null);
             db.Login("izleyici", "Test406406!");
-            CheckRejected(() => db.SaveProduct(new Product { Name = "Yasak" }, null, 0));
-            CheckRejected(() => db.SaveCash(new CashEntry { Kind = "Diğer gelir", Amount = 1 }, ""));
+            Denied(() => db.SaveProduct(new Product { Name = "Yasak" }, null, 0));
+            Denied(() => db.SaveCash(new CashEntry { Kind = "Diğer gelir", Amount = 1 }, ""));
             Check(db.Products("", 0, 50, false).Count > 0, "Doğrulama başarısız");
             db.Login("admin", "Test406406!");
         });
@@ -353,7 +353,7 @@ public static partial class Verification
         Step("Aktarım geri alma", () =>
         {
             long before = db.Products("", 0, 50, false).Count;
-            CheckRejected(() => db.ImportProducts([new Product { Name = "Geçici", Barcode = "ROLL-1" }, new Product { Name = "", Barcode = "ROLL-2" }], false));
+            Denied(() => db.ImportProducts([new Product { Name = "Geçici", Barcode = "ROLL-1" }, new Product { Name = "", Barcode = "ROLL-2" }], false));
             Check(db.Products("", 0, 50, false).Count == before && db.Products("ROLL-1", 0, 50, false).Count == 0, "Doğrulama başarısız");
         });
 
