@@ -12,7 +12,7 @@ namespace StokDepo;
 public sealed class LicenseService
 {
     const string Product = "stok-depo-1";
-    // The maker's public key is not part of this source; this placeholder verifies nothing. Set STOKDEPO_LICENSE_KEY (PEM text or file).
+    // The maker's public key is not part of this source; this placeholder verifies nothing, so no token is accepted.
     public const string PublicKey = "-----BEGIN PUBLIC KEY-----\n-----END PUBLIC KEY-----";
     static readonly byte[] Entropy = Encoding.UTF8.GetBytes("VelteRel.StokDepo.License.v1");
     readonly string file, device, key;
@@ -28,7 +28,7 @@ public sealed class LicenseService
         this.testing = testing; this.offline = offline;
         file = Path.Combine(root, "lisans.bin");
         this.device = device ?? DeviceId();
-        key = publicKey ?? (UpdateService.Setting("STOKDEPO_LICENSE_KEY") is { } k ? (File.Exists(k) ? File.ReadAllText(k) : k) : PublicKey);
+        key = publicKey ?? PublicKey;
         endpoint = UpdateService.Address(address ?? UpdateService.Setting("STOKDEPO_LICENSE_URL"), transport);
         http = new HttpClient(transport ?? new HttpClientHandler(), transport == null) { Timeout = TimeSpan.FromSeconds(20) };
         if (!testing && File.Exists(file))
