@@ -121,13 +121,14 @@ public static partial class Verification
         db=new Database(Path.Combine(root,"v401-ui"),true);db.Setup("Çığ Teknik Satın Alma A.Ş.","admin","Test406406!");
         var uiSettings=db.ReadSettings();uiSettings.Purchasing=true;uiSettings.SalesQuotes=true;uiSettings.QuickSale=true;db.SaveSettings(uiSettings);
         f=new TradeFile{Title="Serbest malzeme projesi",Kind="Satın alma talebi"};
-        await test("4.0.1 ürün olmadan serbest talep ekleme ve düzenleme ekranı kaydeder",FreeRequestScreen);
-        await test("4.0.1 kaydedilmiş talep gerçek listeden Aç düğmesiyle tekrar açılır",ReopenRequestScreen);
-        await test("4.0.1 Excel panosu önizleme hatalı satırda kaydetmez, doğru miktarı ekler",ClipboardPreviewScreen);
-        await test("4.0.1 hızlı satışta fiyat düğmesi, KDV dahil toplam ve tahsilat",QuickSalePriceScreen);
-        await test("4.0.1 Excel ürün aktarımında tekrarlı barkod ekranda düzeltilir; boş barkod kabul edilir",DuplicateBarcodeScreen);
-        await test("4.0.1 aktarımda 300 sonrasındaki hata seçilir; vazgeçme ve geçersiz düzeltme kaydetmez",ImportErrorScreen);
-        await test("4.0.1 logo ve sipariş onay metni küçük pencerede erişilebilir",LogoSmallWindowScreen);
+        var s=new zy{db=db,f=f,owner=owner,capture=capture,root=root};
+        await test("4.0.1 ürün olmadan serbest talep ekleme ve düzenleme ekranı kaydeder",s.gni);
+        await test("4.0.1 kaydedilmiş talep gerçek listeden Aç düğmesiyle tekrar açılır",s.gnl);
+        await test("4.0.1 Excel panosu önizleme hatalı satırda kaydetmez, doğru miktarı ekler",s.gno);
+        await test("4.0.1 hızlı satışta fiyat düğmesi, KDV dahil toplam ve tahsilat",s.gnr);
+        await test("4.0.1 Excel ürün aktarımında tekrarlı barkod ekranda düzeltilir; boş barkod kabul edilir",s.gnt);
+        await test("4.0.1 aktarımda 300 sonrasındaki hata seçilir; vazgeçme ve geçersiz düzeltme kaydetmez",s.ImportErrorScreen);
+        await test("4.0.1 logo ve sipariş onay metni küçük pencerede erişilebilir",s.LogoSmallWindowScreen);
     }
     private static void V403Checks(string root,Action<string,Action> test)
     {
@@ -166,11 +167,12 @@ public static partial class Verification
     {
         Database db=null!;
         db=new Database(Path.Combine(root,"v403-ui"),true);db.Setup("4.0.3 Ekran","admin","Demo406406!");
-        await test("4.0.3 ürün yardımında dahil fiyat net kaydedilir; oran ve özet anında değişir",PriceHelperScreen);
-        await test("4.0.3 toplu kapsam 50 satırdan fazlasını önizler; onay ve küçük pencere",BulkPreviewScreen);
-        await test("4.0.3 toplu kapsam değişince eski önizleme ve onay sıfırlanır",BulkResetScreen);
-        await test("4.0.3 ödeme kontrolü beklemeyi ve sonuçsuz ödemeyi açıkça gösterir",PaymentCheckScreen);
-        await test("4.0.3 ana ekranda geri sayım yok; süresi dolan arşiv korunur",NoCountdownScreen);
+        var s=new aaq{root=root,owner=owner,db=db,capture=capture};
+        await test("4.0.3 ürün yardımında dahil fiyat net kaydedilir; oran ve özet anında değişir",s.PriceHelperScreen);
+        await test("4.0.3 toplu kapsam 50 satırdan fazlasını önizler; onay ve küçük pencere",s.BulkPreviewScreen);
+        await test("4.0.3 toplu kapsam değişince eski önizleme ve onay sıfırlanır",s.BulkResetScreen);
+        await test("4.0.3 ödeme kontrolü beklemeyi ve sonuçsuz ödemeyi açıkça gösterir",s.CheckPaymentWindow);
+        await test("4.0.3 ana ekranda geri sayım yok; süresi dolan arşiv korunur",s.CheckMainWindow);
     }
     private static void V4Arithmetic(string root,Action<string,Action> test)
     {
@@ -215,12 +217,13 @@ public static partial class Verification
         order=request.Copy();order.Id=N.Id();order.Number="";order.Revision=0;order.Kind="Alış siparişi";order.PartyId=party.Id;
         order.Lines.ForEach(l=>l.Id=N.Id());
         db.SaveTrade(order);db.SetTradeStatus(order.Id,order.Revision,"Onaylandı");order=db.GetTrade(order.Id)!;
-        await test("4.0 sütunlar güncellemede açık; kullanıcı seçince gizlenir, yeniden açılır",ColumnScreen);
-        await test("4.0 yeni teklif ekranı kaydeder, ikinci Kaydet ikinci teklif oluşturmaz",NewQuoteScreen);
-        await test("4.0 tüm yeni pencereler küçük ekranda açılır; kaydetme erişilebilir",SmallWindowScreens);
-        await test("4.0 hızlı satış boş sepeti kaydetmez ve barkodları sırayla işler",QuickSaleScreen);
-        await test("4.0 eksik teslim satırı kayıt oluşturmaz",MissingDeliveryScreen);
-        await test("4.0 uzun teklif ve karşılaştırma PDF sayfaları oluşur",LongPdfScreen);
+        var s=new abf{db=db,owner=owner,capture=capture,request=request,order=order,p=p,root=root};
+        await test("4.0 sütunlar güncellemede açık; kullanıcı seçince gizlenir, yeniden açılır",s.ColumnScreen);
+        await test("4.0 yeni teklif ekranı kaydeder, ikinci Kaydet ikinci teklif oluşturmaz",s.NewQuoteScreen);
+        await test("4.0 tüm yeni pencereler küçük ekranda açılır; kaydetme erişilebilir",s.SmallWindowScreens);
+        await test("4.0 hızlı satış boş sepeti kaydetmez ve barkodları sırayla işler",s.QuickSaleScreen);
+        await test("4.0 eksik teslim satırı kayıt oluşturmaz",s.MissingDeliveryScreen);
+        await test("4.0 uzun teklif ve karşılaştırma PDF sayfaları oluşur",s.LongPdfScreen);
     }
     internal static void Require(bool b,string message="Doğrulama başarısız"){if(!b)throw new Exception(message);}
     internal static void ExpectRejected(Action action){

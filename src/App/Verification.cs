@@ -277,7 +277,7 @@ INSERT INTO Transactions VALUES(2,1,1,'Çıkış','Perakende Satış',1.5,20,'20
         }
         return failed;
     }
-    static async Task UiVerify(MainWindow main, string root) {
+    static async Task<int> UiVerify(MainWindow main, string root) {
         Database db = main.GetType().GetField("db", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(main) as Database
             ?? new Database(Path.Combine(root, "missing"), true);
         List<object> tests = [];
@@ -292,6 +292,7 @@ INSERT INTO Transactions VALUES(2,1,1,'Çıkış','Perakende Satış',1.5,20,'20
                 .Invoke(main, [title])!;
             main.UpdateLayout(); await Task.Delay(50);
         }
+        Task<string> Code() => UiRecoveryCodeAsync(main);
         void Shot(Window w, string name) {
             w.UpdateLayout();
             RenderTargetBitmap b = new((int)w.ActualWidth, (int)w.ActualHeight,
@@ -306,7 +307,7 @@ INSERT INTO Transactions VALUES(2,1,1,'Çıkış','Perakende Satış',1.5,20,'20
             var local = new Database(Path.Combine(root, "first-setup"), true);
             await Drive(() => new LoginWindow(local) { Owner = main }.ShowDialog() == true,
                 async form => {
-                    TextField(form, "t").Text = "Yeni işletmem";
+                    ((TextBox)TestSupport.F(form, "t")).Text = "Yeni işletmem";
                     foreach (var p in ((Panel)form.Fields).Children.OfType<PasswordBox>()) p.Password = "MyPassword406!";
                     Shot(form, "ilk-kurulum-uyarisi");
                     Task<string> code = Code();
@@ -317,7 +318,7 @@ INSERT INTO Transactions VALUES(2,1,1,'Çıkış','Perakende Satış',1.5,20,'20
             Assert(!local.NeedsSetup && local.Session.Admin, "UI doğrulama başarısız");
             await Drive(() => new LoginWindow(local) { Owner = main }.ShowDialog() == true,
                 async form => {
-                    TextField(form, "t").Text = "admin";
+                    ((TextBox)TestSupport.F(form, "t")).Text = "admin";
                     PasswordBox pass = ((Panel)form.Fields).Children.OfType<PasswordBox>().Single();
                     Shot(form, "giris-uyarisi");
                     pass.Password = "wrong";
@@ -359,5 +360,8 @@ INSERT INTO Transactions VALUES(2,1,1,'Çıkış','Perakende Satış',1.5,20,'20
         await Run("İlk kurulum", Setup);
         await Run("Kurtarma ekranı", Recovery);
         await Run("İlk kurulum kurtarma kodu", ExistingUserSetup);
+        await UiScreens(main, db, root, Run, Shot);
+        File.WriteAllText(Path.Combine(root, "ui-tests.json"), JsonSerializer.Serialize(new { Passed = failures == 0, Tests = tests }, new JsonSerializerOptions { WriteIndented = true }));
+        return failures == 0 ? 0 : 1;
     }
 }

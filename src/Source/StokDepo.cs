@@ -118,7 +118,7 @@ public static partial class Verification
         }
         internal async Task ExerciseBulkPriceScreenAsync()
         {
-            Func<bool> open = () => { V3Forms.BulkPrices(owner, db, [db.GetProduct(product.Id)]); return true; };
+            Func<bool> open = () => { new BulkPriceWindow(db, [db.GetProduct(product.Id)]) { Owner = owner }.ShowDialog(); return true; };
             Func<FormWindow, Task> initialize = async form => { SetField(form, "Increase").Text = "10"; SetField(form, "Decrease").Text = "0"; await form.Save(); VerifyScreen(form.IsVisible && form.Message.Text.Contains("Önizle"), "3.0 ekran doğrulaması başarısız"); form.Fields.Children.OfType<Button>().Single().RaiseEvent(new RoutedEventArgs(Button.ClickEvent)); capture(form, "v3-toplu-fiyat"); await form.Save(); VerifyScreen(!form.IsVisible, form.Message.Text); };
             await ConfirmVisibleDialog(open, initialize);
             VerifyScreen(db.GetProduct(product.Id).Sell == 110 && db.GetProduct(product.Id).Tax == 0, "3.0 ekran doğrulaması başarısız");

@@ -38,7 +38,7 @@ public partial class App : Application
         bool openingCanceled = false;
         opening.Closed += (_, _) => openingCanceled = true;
         Database db;
-        try { db = await Task.Run(() => new Database(DataRoot, fresh: false)); }
+        try { db = await Task.Run(() => new Database(DataRoot)); }
         catch (Exception ex) { opening.Close(); MessageBox.Show("Arşiv açılamadı. Verileriniz silinmedi.\n" + ex.Message, "Stok Depo"); Shutdown(1); return; }
         if (openingCanceled) { Shutdown(); return; }
         opening.Close();

@@ -236,15 +236,15 @@ public static partial class Verification
     private static async Task UiLineChecks(Database db, Window owner)
     {
         var item = db.Products().Rows.First(p => p.Stock > 10);
-        var editor = new DocumentWindow(db, null, "sale") { Owner = owner };
+        var editor = new DocumentWindow(db, new Document { Lines = [new Line { ProductId = item.Id, Name = item.Name, Unit = item.Unit, Quantity = item.Stock, Price = item.Sell, Tax = 20 }] }, "sale") { Owner = owner };
         var done = new TaskCompletionSource();
         editor.Loaded += (_, _) =>
         {
             try
             {
-                DataGrid grid = editor.FindName("lines") is DataGrid found ? found : null!;
-                grid.SelectedIndex = 0; grid.ScrollIntoView(grid.Items[0]); Require(editor.FindName("addProduct") is Button, "Tam genişlikte Ürün Ekle butonu adlandırılmamış");
-                Money(db, item.Stock * item.Sell * 1.2m);
+                DataGrid grid = Descendants(editor).OfType<DataGrid>().First();
+                grid.SelectedIndex = 0; grid.ScrollIntoView(grid.Items[0]); Require(Descendants(editor).OfType<Button>().Any(b => b.Content?.ToString() == "+ Ürün ekle"), "Tam genişlikte Ürün Ekle butonu adlandırılmamış");
+                Require(((Line)grid.Items[0]).Total == item.Stock * item.Sell * 1.2m, "Satır toplamı hatalı");
                 editor.Close();
                 done.TrySetResult();
             }
