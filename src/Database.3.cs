@@ -99,7 +99,7 @@ public sealed partial class Database
 
     public Dictionary<string, decimal> InventoryValues(string method)
     {
-        var states = AnalyzeCosts(method); InventoryCostWarning = states.Values.Any(s => s.IncompleteCost) ? "Eski kayıtlarda negatif stok geçmişi var. Stok değeri yalnızca maliyeti bilinen kalan girişlerden hesaplandı; eksik alışları ve tarihlerini düzeltmeden kesin maliyet olarak kullanmayın." : "";
+        var states = AnalyzeCosts(method, strict: false); InventoryCostWarning = states.Values.Any(s => s.IncompleteCost) ? "Eski kayıtlarda negatif stok geçmişi var. Stok değeri yalnızca maliyeti bilinen kalan girişlerden hesaplandı; eksik alışları ve tarihlerini düzeltmeden kesin maliyet olarak kullanmayın." : "";
         return states.ToDictionary(x => x.Key, x => decimal.Round(x.Value.Lots.Sum(l => l.Item1 * l.Item2), 2, MidpointRounding.AwayFromZero));
     }
 

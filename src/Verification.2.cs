@@ -262,8 +262,8 @@ public static partial class Verification
 
     internal static void Check(bool v, string message = "4.0 doğrulaması başarısız") { if (!v) throw new Exception(message); }
     internal static void Fails(Action a) { try { a(); } catch (InvalidOperationException) { return; } catch (UnauthorizedAccessException) { return; } throw new Exception("İşlem reddedilmeliydi."); }
-    internal static Product p40(Database d, decimal stock = 10) { var p = new Product { Name = "Çelik civata", Buy = 10, Sell = 20, Tax = 20 }; d.SaveProduct(p, null, stock); return p; }
-    internal static TradeFile t40(Product p) => new() { Kind = "Satın alma talebi", Title = "Bakım projesi", Project = "Proje A", Lines = [new TradeLine { Amount = new Line { ProductId = p.Id, Name = p.Name, Unit = p.Unit, Quantity = 6, Tax = 20 } }] };
+    internal static Product BaseProduct(Database d, decimal stock = 10) { var p = new Product { Name = "Çelik civata", Buy = 10, Sell = 20, Tax = 20 }; d.SaveProduct(p, null, stock); return p; }
+    internal static TradeFile BaseFile(Product p) => new() { Kind = "Satın alma talebi", Title = "Bakım projesi", Project = "Proje A", Lines = [new TradeLine { Amount = new Line { ProductId = p.Id, Name = p.Name, Unit = p.Unit, Quantity = 6, Tax = 20 } }] };
 
     internal static void Ensure(bool value, string message = "4.0.1 kontrolü başarısız") { if (!value) throw new Exception(message); }
     internal static void Rejects(Action action) { try { action(); } catch (InvalidOperationException) { return; } catch (UnauthorizedAccessException) { return; } throw new Exception("İşlem reddedilmeliydi."); }
@@ -271,13 +271,13 @@ public static partial class Verification
     internal static TextBox f40174(FormWindow f, string start) { var label = f.Fields.Children.OfType<TextBlock>().Single(t => t.Text.StartsWith(start)); return (TextBox)f.Fields.Children[f.Fields.Children.IndexOf(label) + 1]; }
     internal static Button b40174(DependencyObject w, string text) => Descendants(w).OfType<Button>().Single(b => b.Content?.ToString() == text);
 
-    internal static async Task captureWindow<T>(Action launch, Func<T, Task> run) where T : Window
+    internal static async Task captureWindow<T>(Action launch, Func<T, Task> run)
     {
         var before = Application.Current.Windows.Cast<Window>().ToHashSet();
         var done = new TaskCompletionSource();
         Application.Current.Dispatcher.BeginInvoke(async () =>
         {
-            try { var window = Application.Current.Windows.Cast<Window>().Where(w => w is T && !before.Contains(w)).DefaultIfEmpty<Window>().Last(); await run((T)window!); done.TrySetResult(); }
+            try { var window = Application.Current.Windows.Cast<Window>().Where(w => w is T && !before.Contains(w)).DefaultIfEmpty<Window>().Last(); await run((T)(object)window!); done.TrySetResult(); }
             catch (Exception error) { done.TrySetException(error); }
             finally { if (Application.Current.Windows.Cast<Window>().LastOrDefault(w => w is T && !before.Contains(w)) is { IsVisible: true } last) last.Close(); }
         }, System.Windows.Threading.DispatcherPriority.Background);

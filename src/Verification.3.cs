@@ -81,7 +81,7 @@ public static partial class Verification
 
         internal Database Open(string n)
         {
-            var db = new Database(Path.Combine(root, "v4edge-" + n));
+            var db = new Database(Path.Combine(root, "v4edge-" + n), true);
             db.Setup("Test", "admin", "Test406406!");
             return db;
         }
@@ -157,7 +157,7 @@ public static partial class Verification
         {
             var db = Open("legacy-negative");
             var product = new Product { Name = "Eski ürün", Buy = 10 };
-            db.SaveProduct(product, null, stock: 5);
+            db.SaveProduct(product, null, opening: 5);
             var sale = new Document
             {
                 Date = DateTime.Today,
@@ -202,7 +202,7 @@ public static partial class Verification
 
         internal Database Open(string name)
         {
-            var db = new Database(Path.Combine(root, "v4ops-" + name));
+            var db = new Database(Path.Combine(root, "v4ops-" + name), true);
             db.Setup("4.0 İşlem Testi", "admin", "Test406406!");
             return db;
         }
@@ -275,7 +275,7 @@ public static partial class Verification
         {
             var db = Open("basket");
             var product = new Product { Name = "Barkodlu", Barcode = "869000123", Sell = 100, Tax = 20 };
-            db.SaveProduct(product, null, stock: 10);
+            db.SaveProduct(product, null, opening: 10);
             var sale = new Document();
             QuickBasket.Add(sale, db.ProductByBarcode("869000123")!);
             QuickBasket.Add(sale, product);
@@ -312,7 +312,7 @@ public static partial class Verification
             var returned = db.CreateReturn(sale.Id);
             returned.Lines[0].Quantity = 1;
             db.SaveDocument(returned);
-            c400b(db.InventoryValues()[product.Id] == 77, "4.0 işlem doğrulaması başarısız");
+            c400b(db.InventoryValues(db.ReadSettings().CostMethod)[product.Id] == 77, "4.0 işlem doğrulaması başarısız");
             var profit = db.ProfitReport(DateTime.Today, DateTime.Today).Rows.Single();
             c400b(profit[2] == N.Money(60) && profit[3] == N.Money(33) && profit[4] == N.Money(27), "4.0 işlem doğrulaması başarısız");
             product = db.GetProduct(product.Id);

@@ -24,8 +24,9 @@ public static partial class Verification
 {
     private static void V4Checks(string root,Action<string,Action> test)
     {
-        test("4.0 özel ürün kodu tekildir, boş kod otomatik ve isim sütunu sadedir",SpecialCodeUnique);
-        test("4.0 sütun tercihleri kullanıcıya özeldir ve yeniden açılışta korunur",ColumnPreferences);
+        var s=new Checks40{root=root};
+        test("4.0 özel ürün kodu tekildir, boş kod otomatik ve isim sütunu sadedir",s.CheckProductCodes);
+        test("4.0 sütun tercihleri kullanıcıya özeldir ve yeniden açılışta korunur",s.CheckViewPreferences);
         test("4.0 ek gider KDV dahil/hariç doğru, iskontodan bağımsızdır",()=>
         {
             var l=new Line{Quantity=2,Price=100,Discount=10,Tax=20,Extra=30};
@@ -33,17 +34,17 @@ public static partial class Verification
             l.TaxIncluded=true;Assert(l.Total==210&&l.Net==175&&l.TaxAmount==35,"4.0 doğrulaması başarısız");
             l.Discount=100;Assert(l.Total==30&&l.Net==25&&l.TaxAmount==5,"4.0 doğrulaması başarısız");
         });
-        test("4.0 talep-fiyat-seçim-sipariş-kısmi teslimat tek işlem ve tekrar güvenliği",RequestToPartialDelivery);
-        test("4.0 firma fiyat revizyonu eski fiyatı saklar ve seçimi geçersiz kılar",VendorPriceRevision);
-        test("4.0 satış teklifi kabulü stok değiştirmez, ayırma ve sevk ayrı çalışır",SalesQuoteAcceptance);
-        test("4.0 FIFO / FEFO bölerek önerir, geçmiş/future/expired kuralları korunur",FifoFefoPicking);
+        test("4.0 talep-fiyat-seçim-sipariş-kısmi teslimat tek işlem ve tekrar güvenliği",s.Purchase);
+        test("4.0 firma fiyat revizyonu eski fiyatı saklar ve seçimi geçersiz kılar",s.Revisions);
+        test("4.0 satış teklifi kabulü stok değiştirmez, ayırma ve sevk ayrı çalışır",s.Reserve);
+        test("4.0 FIFO / FEFO bölerek önerir, geçmiş/future/expired kuralları korunur",s.Picking);
         test("4.0 dış PDF iç not, seçim nedeni ve başka firma fiyatı içermez",()=>
         {
             var f=new TradeFile{Kind="Satın alma talebi",Title="Talep",Note="GİZLİ İÇ NOT",Lines=new(){new TradeLine{Amount=new Line{Name="Ürün",Quantity=3,Price=98541},Reason="GİZLİ SEÇİM"}}};
             var r=TradeOutputs.External(f,"");var text=string.Join(' ',r.Rows.SelectMany(x=>x).Concat(r.Notes));
             Assert(!text.Contains("GİZLİ")&&!text.Contains("98541"),"4.0 doğrulaması başarısız");
         });
-        test("4.0 yetki ve dönem kilidi yeni teklif işlemlerinde de uygulanır",QuotePermissionsAndPeriodLock);
+        test("4.0 yetki ve dönem kilidi yeni teklif işlemlerinde de uygulanır",s.Access);
     }
     private static byte[] LogoFixture(int width=180,int height=70)
     {
@@ -55,21 +56,21 @@ public static partial class Verification
     private static void V401Checks(string root,Action<string,Action> test)
     {
         // 4.0.1 serbest malzeme talebi
-        Database db=null!;Party vendor=null!;TradeFile f=null!;VendorOffer offer=null!;TradeFile order=null!;Product product=null!;
-        db=FreshDatabase("materials"); vendor=new Party{Name="Örnek Tedarik A.Ş.",Email="supplier@example.com"};db.SaveParty(vendor);
-        f=new TradeFile{Title="Teknik malzeme araştırması",Kind="Satın alma talebi",Lines=new(){new TradeLine{Amount=new Line{Name="Özel ölçü civata",Unit="Set",Quantity=1.5M,Tax=20}}}};
-        test("4.0.1 hiç ürün yokken serbest malzeme kaydolur; stok ve borç oluşmaz",FreeMaterialSaved);
-        test("4.0.1 serbest kalem kapanıp açılınca ve tam yedekten dönünce korunur",FreeLineSurvivesRestart);
-        test("4.0.1 serbest malzeme düzenlenir; eski revizyon ve silinmiş kayıt korunur",FreeMaterialEdited);
-        offer=new VendorOffer{FileId=f.Id,LineId=f.Lines[0].Id,PartyId=vendor.Id,Amount=f.Lines[0].Amount.Copy(),Delivery=DateTime.Today.AddDays(5)};offer.Amount.Price=100.50M;
-        test("4.0.1 serbest malzeme firma fiyatı toplar; fiyat ilerlemesi güncellenir",FreeMaterialOffers);
-        order=null!; test("4.0.1 serbest talep siparişe dönüşür; ürün kartı kendiliğinden açılmaz",FreeRequestToOrder);
-        test("4.0.1 serbest sipariş ürüne bağlanmadan teslim edilemez; yarım kayıt yok",FreeOrderNeedsProduct);
-        product=new Product{Name="Stokta izlenecek civata",Unit="Set"};
-        test("4.0.1 ürün eşleştirme birim ve revizyonu doğrular; seçili fiyat korunur",ProductMatching);
-        test("4.0.1 eşleştirilmiş malzeme teslimatında stok ve borç tek kez işler",MatchedDelivery);
-        test("4.0.1 onay yazısı firma numara tarih içerir; kayıt ve kopyalama tutarlıdır",ConfirmationLetter);
-        test("4.0.1 iptal edilen miktara eski onay yazısı üretilemez",CancelledConfirmation);
+        var s=new Checks401{root=root};
+        s.db=s.Create("materials"); s.vendor=new Party{Name="Örnek Tedarik A.Ş.",Email="supplier@example.com"};s.db.SaveParty(s.vendor);
+        s.f=new TradeFile{Title="Teknik malzeme araştırması",Kind="Satın alma talebi",Lines=new(){new TradeLine{Amount=new Line{Name="Özel ölçü civata",Unit="Set",Quantity=1.5M,Tax=20}}}};
+        test("4.0.1 hiç ürün yokken serbest malzeme kaydolur; stok ve borç oluşmaz",s.SaveFreeRequest);
+        test("4.0.1 serbest kalem kapanıp açılınca ve tam yedekten dönünce korunur",s.BackupMaterials);
+        test("4.0.1 serbest malzeme düzenlenir; eski revizyon ve silinmiş kayıt korunur",s.RejectStaleAndInvalid);
+        s.offer=new VendorOffer{FileId=s.f.Id,LineId=s.f.Lines[0].Id,PartyId=s.vendor.Id,Amount=s.f.Lines[0].Amount.Copy(),Delivery=DateTime.Today.AddDays(5)};s.offer.Amount.Price=100.50M;
+        test("4.0.1 serbest malzeme firma fiyatı toplar; fiyat ilerlemesi güncellenir",s.SaveVendorOffer);
+        s.order=null!; test("4.0.1 serbest talep siparişe dönüşür; ürün kartı kendiliğinden açılmaz",s.ConvertToOrder);
+        test("4.0.1 serbest sipariş ürüne bağlanmadan teslim edilemez; yarım kayıt yok",s.RejectUnlinkedReceipt);
+        s.product=new Product{Name="Stokta izlenecek civata",Unit="Set"};
+        test("4.0.1 ürün eşleştirme birim ve revizyonu doğrular; seçili fiyat korunur",s.LinkProduct);
+        test("4.0.1 eşleştirilmiş malzeme teslimatında stok ve borç tek kez işler",s.ReceiveLinked);
+        test("4.0.1 onay yazısı firma numara tarih içerir; kayıt ve kopyalama tutarlıdır",s.Confirmation);
+        test("4.0.1 iptal edilen miktara eski onay yazısı üretilemez",s.CancelRemainder);
         test("4.0.1 Excel panosunda ondalık miktar, Türkçe, tırnak ve çok satır korunur",()=>
         {
             var rows=TradeImport.Preview(TradeImport.ClipboardRows("Malzeme\tMiktar\tBirim\n\"Çelik\nözel set\"\t1,5\tSet\nCıvata\t2.5\tAdet\n"),new[]{0,1,2,-1,-1,-1,-1},true,new Settings(),true,DateTime.Today,1000);
@@ -87,12 +88,12 @@ public static partial class Verification
             var parsed=TradeImport.Preview(rows,new[]{0,1,-1,-1,-1,-1,-1},false,new Settings(),true,DateTime.Today,1000);Ensure(parsed.Count==3&&parsed.Count(x=>x.Error.Length>0)==2,"4.0.1 kontrolü başarısız");
             Rejects(()=>TradeImport.Preview(rows,new[]{0,0,-1,-1,-1,-1,-1},false,new Settings(),true,DateTime.Today,1000));Rejects(()=>TradeImport.ClipboardRows("\"a\tb"));
         });
-        test("4.0.1 Excel 1000 satır sınırı ve 0 varsayılan KDV korunur",ImportRowLimit);
-        test("4.0.1 CSV dosyasından serbest malzeme okuma",CsvImport);
-        test("4.0.1 gerçek XLSX sayfasında serbest malzeme, sayısal miktar ve Excel tarihi",XlsxImport);
-        test("4.0.1 barkodsuz ürün aktarımı çoklu boşları kabul eder, tekrarlı dolu barkod atomik reddedilir",BarcodeImport);
-        test("4.0.1 serbest satış teklifi siparişe ve ürün bağlantısı sonrası sevkiyata dönüşür",FreeSalesQuote);
-        test("4.0.1 hızlı satış fiyatı yalnızca satışı değiştirir; KDV dahil doğru",QuickSalePrice);
+        test("4.0.1 Excel 1000 satır sınırı ve 0 varsayılan KDV korunur",s.TemplateImportLimit);
+        test("4.0.1 CSV dosyasından serbest malzeme okuma",s.CsvImport);
+        test("4.0.1 gerçek XLSX sayfasında serbest malzeme, sayısal miktar ve Excel tarihi",s.DeliveryDateImport);
+        test("4.0.1 barkodsuz ürün aktarımı çoklu boşları kabul eder, tekrarlı dolu barkod atomik reddedilir",s.BarcodeImportIdentity);
+        test("4.0.1 serbest satış teklifi siparişe ve ürün bağlantısı sonrası sevkiyata dönüşür",s.gll);
+        test("4.0.1 hızlı satış fiyatı yalnızca satışı değiştirir; KDV dahil doğru",s.glm);
         test("4.0.1 hızlı satış geçersiz fiyat satırı değiştirmez",()=>
         {
             var basket=new Document();QuickBasket.Add(basket,new Product{Name="A",Sell=100},null);var line=basket.Lines[0];
@@ -100,15 +101,14 @@ public static partial class Verification
             Ensure(line.Price==100M,"4.0.1 kontrolü başarısız");QuickBasket.ChangePrice(basket,line,0,false);Ensure(line.Total==0M,"4.0.1 kontrolü başarısız");
         });
         // 4.0.1 firma logosu
-        Database logoDb=null!;
-        logoDb=FreshDatabase("logo");
-        test("4.0.1 logo oranı korunur küçültülür; bozuk dosya mevcut logoyu bozmaz",LogoScaling);
-        test("4.0.1 logo değişimi normal ayar kaydından bağımsız ve tam yedekte",LogoBackup);
-        test("4.0.1 logolu uzun onay PDF'sinde sınırlar ve iç bilgi ayrımı",LogoPdf);
-        test("4.0.1 rol ve süresi bitmiş denemede serbest kayıt da sınırlıdır",FreeRecordRoles);
+        s.logoDb=s.Create("logo");
+        test("4.0.1 logo oranı korunur küçültülür; bozuk dosya mevcut logoyu bozmaz",s.gln);
+        test("4.0.1 logo değişimi normal ayar kaydından bağımsız ve tam yedekte",s.glo);
+        test("4.0.1 logolu uzun onay PDF'sinde sınırlar ve iç bilgi ayrımı",s.glp);
+        test("4.0.1 rol ve süresi bitmiş denemede serbest kayıt da sınırlıdır",s.glq);
         // 4.0.1 Outlook taslağı ve güncelleme sürümü
-        test("4.0.1 Outlook taslağı alıcı konu metin ve PDF ile hazırlanır; gönderme yok",OutlookDraft);
-        test("4.0.1 Outlook beklerken ikinci taslak başlatılmaz; başarısızlık ödeme veya kayıt değiştirmez",OutlookBusy);
+        test("4.0.1 Outlook taslağı alıcı konu metin ve PDF ile hazırlanır; gönderme yok",s.glt);
+        test("4.0.1 Outlook beklerken ikinci taslak başlatılmaz; başarısızlık ödeme veya kayıt değiştirmez",s.glu);
         test("4.0.1 güncelleme sürümü assembly ile aynıdır ve aynı sürüm yeniden önerilmez",()=>
         {
             Ensure(UpdateService.Current.ToString(3)==typeof(Verification).Assembly.GetName().Version!.ToString(3),"4.0.1 kontrolü başarısız");
@@ -131,11 +131,12 @@ public static partial class Verification
     }
     private static void V403Checks(string root,Action<string,Action> test)
     {
+        var s=new Checks403{root=root};
         // 4.0.3 toplu ürün fiyat güncellemesi
-        test("4.0.3 tüm ürünler kapsamı ikinci sayfayı kapsar, arşiv ve belgeler korunur",BulkAllProducts);
-        test("4.0.3 kategori ve seçim yalnız doğru ürünleri değiştirir",BulkCategorySelection);
-        test("4.0.3 önizleme sonrası yeni ürün/düzeltme kapsamı değiştirirse tamamı reddedilir",BulkScopeChanged);
-        test("4.0.3 geçersiz oran, boş seçim ve personel toplu değişikliği reddedilir",BulkRejected);
+        test("4.0.3 tüm ürünler kapsamı ikinci sayfayı kapsar, arşiv ve belgeler korunur",s.BulkAllProducts);
+        test("4.0.3 kategori ve seçim yalnız doğru ürünleri değiştirir",s.BulkCategorySelection);
+        test("4.0.3 önizleme sonrası yeni ürün/düzeltme kapsamı değiştirirse tamamı reddedilir",s.BulkScopeChanged);
+        test("4.0.3 geçersiz oran, boş seçim ve personel toplu değişikliği reddedilir",s.BulkRejected);
         // 4.0.3 dahil/hariç fiyat yardımcısı
         test("4.0.3 ürün fiyat yardımında dahil/hariç dönüşüm ve sıfır KDV",()=>
         {
@@ -148,7 +149,7 @@ public static partial class Verification
             }
             Fail(()=>ProductPriceEntry.NetPrice(-1,20));Fail(()=>ProductPriceEntry.NetPrice(1,101));
         });
-        test("4.0.3 KDV yardımcı ayarı kapanıp açılınca ve tam yedekte korunur",TaxHelperSetting);
+        test("4.0.3 KDV yardımcı ayarı kapanıp açılınca ve tam yedekte korunur",s.TaxHelperSetting);
         test("4.0.3 süresiz imza sahibi, cihazı, sürümü ve çevrimdışı sınırını doğrular",()=>
         {
             using var rsa=RSA.Create(2048);var key=rsa.ExportSubjectPublicKeyInfoPem();
@@ -189,19 +190,21 @@ public static partial class Verification
     }
     private static void V4EdgeChecks(string root,Action<string,Action> test)
     {
-        test("4.0 eski tarihli siparişin yeni dönemde teslimatı ve iptali",OldOrderNewPeriod);
-        test("4.0 ürünün ana birimi geçmiş ve dönüşüm varken değişmez",BaseUnitLocked);
-        test("4.0 Türkçe ürün kodları büyük/küçük harfte çoğalmaz",TurkishCodeCase);
-        test("4.0 eski negatif stok özeti kilitlemez, kesin kâr uydurmaz",NegativeStockProfit);
-        test("4.0 teklif süresi ve fiyat bekleyen talep uyarıları kapanan kayıtta kalkar",WarningsCleared);
+        var s=new EdgeChecks{root=root};
+        test("4.0 eski tarihli siparişin yeni dönemde teslimatı ve iptali",s.PeriodDelivery);
+        test("4.0 ürünün ana birimi geçmiş ve dönüşüm varken değişmez",s.UnitHistory);
+        test("4.0 Türkçe ürün kodları büyük/küçük harfte çoğalmaz",s.TurkishCode);
+        test("4.0 eski negatif stok özeti kilitlemez, kesin kâr uydurmaz",s.LegacyNegative);
+        test("4.0 teklif süresi ve fiyat bekleyen talep uyarıları kapanan kayıtta kalkar",s.Reminders);
     }
     private static void V4OperationChecks(string root,Action<string,Action> test)
     {
-        test("4.0 koli dönüşümü hassas fiyatı, stok miktarını, iade ve yedeği korur",CaseConversion);
-        test("4.0 hesaplar arası aktarım atomik, tekrara dayanıklı ve tahsilattan ayrıdır",AccountTransfer);
-        test("4.0 barkod sepeti aynı ürünü artırır, ikinci kayıt stok çoğaltmaz",BarcodeBasket);
-        test("4.0 bağlı iade kârlılıkta asıl satış maliyetini kullanır",LinkedReturnProfit);
-        test("4.0 teklif eki ve kullanıcı sütunları tam yedeğe dahil",BackupAttachments);
+        var s=new OperationChecks{root=root};
+        test("4.0 koli dönüşümü hassas fiyatı, stok miktarını, iade ve yedeği korur",s.Units);
+        test("4.0 hesaplar arası aktarım atomik, tekrara dayanıklı ve tahsilattan ayrıdır",s.Money);
+        test("4.0 barkod sepeti aynı ürünü artırır, ikinci kayıt stok çoğaltmaz",s.Basket);
+        test("4.0 bağlı iade kârlılıkta asıl satış maliyetini kullanır",s.Profit);
+        test("4.0 teklif eki ve kullanıcı sütunları tam yedeğe dahil",s.Attachments);
     }
     private static async Task V4UiChecks(Window owner,string root,Func<string,Func<Task>,Task> test,Action<Window,string> capture)
     {

@@ -157,10 +157,10 @@ public static partial class Verification
             finally { main.Close(); }
         }
     }
-    private sealed partial class Phase4Scope
+    private sealed partial class Checks40
     {
         public string root = "";
-        internal Database CreateStore(string name)
+        internal Database Create(string name)
         {
             Database database = new(Path.Combine(root, "v4-" + name), true, null, null);
             database.Setup("4.0 Test", "admin", "Test406406!", null);
@@ -168,7 +168,7 @@ public static partial class Verification
         }
         internal void CheckProductCodes()
         {
-            Database database = CreateStore("codes");
+            Database database = Create("codes");
             Product coded = new() { Name = "Ürün", Code = "UR-000002" }; database.SaveProduct(coded, null, 0);
             Product generated = new() { Name = "Ürün" }; database.SaveProduct(generated, null, 0);
             Check(coded.Code != generated.Code && !coded.Identity.Contains(coded.Code), "4.0 doğrulaması başarısız");
@@ -179,7 +179,7 @@ public static partial class Verification
         }
         internal void CheckViewPreferences()
         {
-            Database database = CreateStore("preferences");
+            Database database = Create("preferences");
             database.SaveViewSettings("products", preference => preference.Columns = [new ColumnPreference("Code", false, 1, 110)]);
             database.SaveUser("other", "diğer", "Test406406!", "İzleyici", false, null);
             database.Login("diğer", "Test406406!");

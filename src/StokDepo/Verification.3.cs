@@ -11,11 +11,11 @@ namespace StokDepo;
 
 public static partial class Verification
 {
-    private sealed partial class zi
+    private sealed partial class Checks401
     {
         internal void gll()
         {
-            Database database = gkv("free-sale");
+            Database database = Create("free-sale");
             Party customer = new() { Name = "Müşteri" };
             database.SaveParty(customer);
             TradeFile quote = new() { Title = "Serbest satış", Kind = "Satış teklifi", PartyId = customer.Id, Lines = [new() { Amount = new() { Name = "Özel ürün", Unit = "Set", Quantity = 1.5m, Price = 100, Tax = 20 } }] };
@@ -39,7 +39,7 @@ public static partial class Verification
 
         internal void glm()
         {
-            Database database = gkv("quick-price");
+            Database database = Create("quick-price");
             Product product = new() { Name = "Fiyat ürünü", Sell = 100, Tax = 20 };
             database.SaveProduct(product, null, 5);
             Document sale = new() { Payment = new() { Enabled = true, AccountId = "cash" } };
@@ -99,8 +99,8 @@ public static partial class Verification
             TrialScope scope = new();
             db.SaveUser("viewer401", "izleyici401", "Test406406!", "İzleyici", false, null);
             db.Login("izleyici401", "Test406406!");
-            Rejects(gkt ??= new Action(SaveUnauthorizedTrade));
-            Rejects(gku ??= new Action(ChangeLogo));
+            Rejects(SaveUnauthorizedTrade);
+            Rejects(ChangeLogo);
             Ensure(db.GetTrade(f.Id) != null, "4.0.1 kontrolü başarısız");
             db.Login("admin", "Test406406!");
 
