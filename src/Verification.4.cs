@@ -13,6 +13,9 @@ using System.Windows.Media.Imaging;
 namespace StokDepo;
 public static partial class Verification{
  private sealed partial class LoadScope{
+  internal Database db=null!;internal string root="";internal MainWindow main=null!;internal Dictionary<string,double> timings=new();internal Stopwatch clock=null!;internal double largestGap,lastTick;
+  // runs work on the thread pool and records its duration in ms
+  internal async Task<T> gtg<T>(string key,Func<T> work){var sw=Stopwatch.StartNew();var result=await Task.Run(work);timings[key]=sw.Elapsed.TotalMilliseconds;return result;}
   internal async Task VerifySearches(){
    var barcode=await gtg("barcode_search_ms",()=>db.Products("YUK-49999",0,50,false));
    LoadCheck(barcode.Rows.Single().Stock==8m,"Yük testi doğrulaması başarısız");

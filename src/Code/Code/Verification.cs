@@ -269,124 +269,40 @@ public static partial class Verification
 
         void Stage(string name) => Debug.WriteLine(name);
         async Task LoadCheck(string name, Func<Task> action) { try { await action(); tests.Add(new { Name = name, Passed = true }); } catch (Exception e) { failures++; tests.Add(new { Name = name, Passed = false, Error = e.ToString() }); } }
-        double Timed(string name, Action action) { var watch = Stopwatch.StartNew(); try { action(); watch.Stop(); timings[name] = watch.Elapsed.TotalSeconds; return watch.Elapsed.TotalMilliseconds; } catch (Exception e) { timings[name] = watch.Elapsed.TotalSeconds; throw new InvalidOperationException(name, e); } }
 
-        var db = new Database(Path.Combine(root, "isolated-archive"));
+        var db = new Database(Path.Combine(root, "isolated-archive"), true);
         db.Setup("BÜYÜK ARŞİV DENEMESİ", "admin", "Load406406!");
+        var scope = new LoadScope { db = db, root = root, timings = timings };
         Stage("50.000 ürün hazırlanıyor");
-        await LoadCheck("50.000 ürün ve açılış stoğu toplu aktarımı", () => { SeedLargeArchive(db); return Task.CompletedTask; });
+        await LoadCheck("50.000 ürün ve açılış stoğu toplu aktarımı", async () => {
+            await scope.gtg("import_50000_products_ms", () => { db.ImportProducts(Enumerable.Range(0, 50_000).Select(i => new Product { Id = $"prod-{i:00000}", Name = $"Çığ ürün {i:00000}", Barcode = $"YUK-{i:00000}", Buy = 10m, Sell = 12.5m, Tax = 20m, Stock = 10m }).ToList(), false); return true; });
+            Require(db.Products("", 0, 50, false).Count == 50_000 && db.GetProduct("prod-49999")!.Stock == 10m, "Toplu ürün aktarımı eksik kaldı");
+        });
         await LoadCheck("50.000 satış, 100.000 satış kalemi, 5.000 hesap hazırlanır", () => { SeedLargeArchive(db); return Task.CompletedTask; });
-        await LoadCheck("Büyük arşivde ürün, barkod, belge ve müşteri araması", () => {
-            Timed("Türkçe ürün adı araması", () => Require(db.Products("Çığ ürün 49999", 0, 50).Rows.Count == 1, "Türkçe ürün araması bulunamadı"));
-            Timed("Belge numarasına göre arama", () => Require(db.Documents("SATIŞ-049999", 0, 50).Rows.Count == 1, "Belge araması bulunamadı"));
-            Timed("Cari müşteri adına göre arama", () => Require(db.Documents("Çığ müşteri 04999", 0, 50).Rows.Count >= 10, "Cariye göre belge araması başarısız"));
-            return Task.CompletedTask;
-        });
-        await LoadCheck("150.000 stok kaleminde FIFO, LIFO, ortalama ve özet", () => { Timed("Büyük stok sonuçları", () => {
-            foreach (string sort in new[] { "agKodu", "agAdi", "enKritik", "enDusuk" })
-            {
-                int page = 1;
-                while (true)
-                {
-                    Stopwatch watch = Stopwatch.StartNew(); var result = db.Stock("", page, 50, Enum.Parse<StockSort>(sort, true)); watch.Stop();
-                    Require(watch.ElapsedMilliseconds <= 1_500 && result.HasNext == (page < 600) && result.Rows.Count <= 50, sort + " 150.000 satır sıralaması yavaş veya sayfa sınırı bozuk");
-                    if (!result.HasNext) break; page++;
-                }
-            }
-            using (SqliteConnection connection = db.Open(false))
-                Require(db.Sql.Contains("CREATE INDEX IF NOT EXISTS idx_documents_type_date") && Query(connection, "SELECT name FROM pragma_index_list('products') WHERE name LIKE '%code%' OR name LIKE '%name%'").Contains("idx_products_code") && Query(connection, "SELECT name FROM pragma_index_list('documents') WHERE name='idx_documents_search'").Count == 1, "Büyük arşiv sıralama/arama indeksleri eksik");
-        }); return Task.CompletedTask; });
-        await LoadCheck("50.000 belgede tarihle süzme, eksiksiz CSV listesi ve hesap/ürün dökümü", () => {
-            Timed("Tarih aralığı", () => Require(db.Documents(ranges: new[] { new DateRange(DateTime.Today.AddDays(-5), DateTime.Today.AddDays(5)) }).Rows.Count == 50_000, "Tarih süzmesi eksik liste verdi"));
-            var export = new CsvDataset();
-            Timed("50.000 belgeden kalem dahil CSV dosyası oluşturma", () => { export.Add("Belgeler", db.Export()); Require(export["Belgeler"].Records.Count == 50_050 && export["Belgeler"].Records[1][1] == "SATIŞ-000001" && export["Belgeler"].Records[20][1] == "SATIŞ-000001" && export["Belgeler"].Records[21][1] == "SATIŞ-000002", "Büyük arşiv CSV dışarı aktarma eksik kaldı"); });
-            Timed("Büyük arşiv CSV kütüğü diske yazılır", () => File.WriteAllText(Path.Combine(root, "buyuk-arsiv.csv"), export.Text()));
-            Timed("Tüm hesap dökümü", () => Require(StatementColumns(db, null).Body.Count == 5000, "Hesap dökümü müşteri sayısı yanlış"));
-            Timed("Bir hesap ve ürün dökümü", () => Require(StatementColumns(db, db.Show("Çığ müşteri 00010", 1)[0].Id).Body.Count == 10 && ProductColumns(db, "Çığ 🏷️ ürün 49,999 (KDV 20 %) Çığ barkod 000,049999 Çığ kod 000,049999").Body.Count == 2, "Döküm aramasında virgül/emoji filtreye dahil edilmedi"));
-            return Task.CompletedTask;
-        });
-        await LoadCheck("Binlerce eski partiye sahip üründe FIFO hesaplaması", () => { Timed("Çok partili FIFO çıkışı", () => {
-            string legacyProduct = "prod-00002";
-            db.FuturePricing = true;
-            using (SqliteConnection setup = db.Open(false))
-            {
-                void Run(string sql, params (string Name, object? Value)[] values) { using SqliteCommand command = Database.Command(setup, sql, null, values); command.ExecuteNonQuery(); }
-                Run("UPDATE products SET method='Fifo',sell=calc_sell_price(product_cost(products.id,''),tax,currency,rate),revision=revision+1,updated='2026-01-01' WHERE id=$p", ("$p", legacyProduct));
-                Run(@"INSERT INTO stock_moves(id,product,type,quantity,unit_cost,unit,source,note,date,created)
-SELECT lower(hex(randomblob(16))),$p,CASE WHEN n%4=1 THEN 'Düzeltme' ELSE 'Devir' END,1,(n%1000+1)/100.0,
-CASE printf('%08x',abs(random()%2147483647)) WHEN '' THEN '' ELSE currency END,'',printf('Maliyet %06d',n),printf('2025-%02d-01T00:00:00Z',n%12+1),printf('2025-%02d-01T00:00:00Z',n%12+1)
-FROM (WITH RECURSIVE s(n) AS(SELECT 1 UNION ALL SELECT n+1 FROM s WHERE n<7000) SELECT n FROM s);", ("$p", legacyProduct));
-            }
-            Timed("FIFO listesi", () => db.Stock("", 1)); Timed("FIFO özeti", () => db.StockSummary("", 1, false));
-        }); return Task.CompletedTask; });
-        await LoadCheck("Büyük arşivin tüm tabloları, fotoğrafları ve ayarları yedekten aynı döner", () => { Timed("Tam geri yedekleme ve geri yüklemesi", () => {
-                string image = Path.Combine(root, "buyuk-kapak.png");
-                File.WriteAllBytes(image, new byte[] { 137, 80, 78, 71, 13, 10, 26, 10, 0, 0, 0, 13, (byte)'I', (byte)'H', (byte)'D', (byte)'R' });
-                using (SqliteConnection images = db.Open(false))
-                using (SqliteTransaction tx = images.BeginTransaction())
-                using (SqliteCommand command = Database.Command(images, "UPDATE products SET image=pack(?,$source) WHERE code='YUK-000000'", tx, ("$source", image)))
-                { command.ExecuteNonQuery(); tx.Commit(); }
-                string before = ArchiveFingerprint(db);
-                string backup = Path.Combine(root, "buyuk-yedek-kaynak.zip");
-                db.Backup(backup);
-                Database restored = new(Path.Combine(root, "buyuk-geri-yüklenen"));
-                restored.Restore(backup);
-                Require(before == ArchiveFingerprint(restored) && restored.Json<byte[]>("SELECT image FROM products WHERE code='YUK-000000'")?.Length > 20 && restored.Json<string>("SELECT download FROM settings WHERE id=1") == db.Json<string>("SELECT download FROM settings WHERE id=1"), "Büyük arşiv yedekten aynı dönmedi");
-            }); return Task.CompletedTask; });
+        await LoadCheck("Büyük arşivde ürün, barkod, belge ve müşteri araması", scope.VerifySearches);
+        await LoadCheck("150.000 stok kaleminde FIFO, LIFO, ortalama ve özet", scope.VerifyInventory);
+        await LoadCheck("50.000 belgede tarihle süzme, eksiksiz CSV listesi ve hesap/ürün dökümü", scope.VerifyReports);
+        await LoadCheck("Binlerce eski partiye sahip üründe FIFO hesaplaması", scope.VerifyManyLots);
+        await LoadCheck("Büyük arşivin tüm tabloları, fotoğrafları ve ayarları yedekten aynı döner", scope.VerifyFullBackup);
         var window = new MainWindow(db);
+        scope.main = window;
         window.Show();
         await Task.Delay(100);
-        double largestGap = 0, lastTick = 0; Stopwatch clock = null!;
         var heartbeat = new DispatcherTimer(DispatcherPriority.Normal) { Interval = TimeSpan.FromMilliseconds(25) };
-        heartbeat.Tick += (_, _) => { double now = clock.Elapsed.TotalMilliseconds; largestGap = Math.Max(largestGap, now - lastTick); lastTick = now; };
-        clock = Stopwatch.StartNew(); lastTick = clock.Elapsed.TotalMilliseconds; heartbeat.Start();
+        heartbeat.Tick += scope.Tick;
+        scope.clock = Stopwatch.StartNew(); scope.lastTick = scope.clock.Elapsed.TotalMilliseconds; heartbeat.Start();
         try
         {
-            await LoadCheck("50.000 ürün arşivinde arayüz araması ve 50 satırlı sayfalama", async () => {
-                await window.Capture(100, h => h.SearchProducts(Next: true), new() { Then = w => w.Assert(() => Require(w.list.ItemsSource is IReadOnlyList<Row> rows && rows.Count == 50 && ((IReadOnlyList<Row>)w.list.ItemsSource).Count == 50 && w.countText.Text == "50.000 kayıt", "Gerçek arama ekranı 50 satırda tutulmadı")) });
-                await window.Capture(100, h => h.SearchProducts("Çığ ürün 31999"), new() { Then = w => w.Assert(() => Require(w.list.ItemsSource is IReadOnlyList<Row> rows && rows.Count == 1 && ((Row)rows[0]).Name == "Çığ ürün 31999", "Ürün araması gerçek liste kaydına uygulanmadı"))});
-                await window.Capture(200, h => h.SearchProducts("PRD-031999"), new() { Then = w => w.Assert(() => Product(w, "prod-031999")) });
-                await window.Capture(100, h => h.DeleteProductSearch(), new() { Then = w => w.Assert(() => Require(w.list.ItemsSource is IReadOnlyList<Row> rows && rows.Count == 50, "Gerçek arama temizleme ilk sayfayı geri getirmedi")) });
-            });
-            await LoadCheck("50.000 satış belgesinde arayüz araması", async () => {
-                await window.Capture(300, h => h.SearchDocuments("Çığ müşteri 04999"), new() { Then = w => w.Assert(() => Require(w.list.ItemsSource is IReadOnlyList<Row> rows && rows.Count >= 10 && ((IReadOnlyList<Row>)w.list.ItemsSource).Count >= 10, "Cariye göre belge araması gerçek arayüzde uygulanmadı"))});
-                await window.Capture(300, h => h.SearchDocuments("SATIŞ-010000"), new() { Then = w => w.Assert(() => Document(w, "load-009999")) });
-            });
-            await LoadCheck("1.000 kalemli belgede kaydırma, arama, son kalem ve sabit Kaydet", async () => {
-                DocumentWindow? editorRef = null;
-                await window.Capture(300, h => h.OpenItem(), new() {
-                    Open = _ => {
-                        editorRef = new DocumentWindow(db, db.GetDocument("load-000499")!, null) { Owner = window };
-                        editorRef.Loaded += (_, _) => { try { ((ExpandedUiAudit.Scenario<DocumentWindow>)editorRef).Capture(200, h => h.Scroll(byte.MaxValue), new() { Then = w => w.Assert(() => Require(w.lines.SelectedIndex == 999 && w.lines.SelectedItem is Line line && line.Name.Contains("000499 kalem 999"), "Büyük belge son kalemine gerçek ekranda gitmedi")).Done() }); } catch (Exception) { editorRef.DialogResult = false; } };
-                        return editorRef;
-                    }
-                });
-                await ((ExpandedUiAudit.Scenario<DocumentWindow>)editorRef!).Capture(100, h => h.SetValue("editLineSearch", "Çığ kalem 000499 kalem 999 x5 x6 x7"), new() { Then = w => w.Assert(() => Require(w.editLineSearch.Text.Length == 37 && w.lines.SelectedItem is Line line && line.ProductId == "prod-000499", "Büyük belge kalem araması gerçek giriş denetimine uygulanmadı")) });
-                await ((ExpandedUiAudit.Scenario<DocumentWindow>)editorRef).Capture(100, h => h.SetValue("editLineSearch", ""), new() { Then = w => w.Assert(() => Require(w.lines.SelectedItem is Line line && line.ProductId == "prod-000499", "Büyük belgede kalem araması temizlenmedi")) });
-                await ((ExpandedUiAudit.Scenario<DocumentWindow>)editorRef).Capture(600, h => h.Save(), new() {
-                    Then = w => w.Assert(() => {
-                        Require(db.GetDocument("load-000499") is { } saved && saved.Revision == 2 && saved.Lines.Count == 1000 && saved.Lines[999].Name.Contains("kalem 999") && saved.Total == 137_500m && Math.Abs((decimal)db.Balance("party-00000") - 30_500m) <= 0.0001m, "Gerçek Kaydet düğmesi büyük belgeyi bozdu");
-                    })
-                });
-            });
-            await LoadCheck("4.0.3 50.000 ürünün KDV güncellemesi arka planda atomik tamamlanır", async () => {
-                const string product = "prod-020000";
-                await window.Capture(200, h => h.SelectProduct(product), new() { Then = w => w.Assert(() => Require(w.id == product, "Ürün satırı seçilemedi")) });
-                await window.Capture(100, h => h.TaxPrompt(product), new() { Then = w => w.Assert(() => Require(!w.busy, "Toplu KDV işlemi tamamlanmadı")) });
-                Require(db.GetProduct(product)!.Tax == 1m, "Toplu KDV atomikliğini bozan sonuç elde edildi");
-            });
-            await LoadCheck("Arka plan aramaları sırasında arayüz mesaj döngüsü çalışır", async () => {
-                Stopwatch watch = Stopwatch.StartNew();
-                var searches = Enumerable.Range(0, 250).Select(_ => Task.Run(() => Require(db.Products("tirnakli", 0, 25).Rows.Count == 1, "Arama sonucu bozuldu"))).ToArray();
-                await Task.WhenAll(searches); watch.Stop();
-                Timed("250 arama", () => { });
-                if (watch.Elapsed.TotalSeconds > 30) throw new LoadTestComplete(false);
-            });
+            await LoadCheck("50.000 ürün arşivinde arayüz araması ve 50 satırlı sayfalama", scope.VerifyProductSearchUi);
+            await LoadCheck("50.000 satış belgesinde arayüz araması", scope.VerifyDocumentSearchUi);
+            await LoadCheck("1.000 kalemli belgede kaydırma, arama, son kalem ve sabit Kaydet", scope.VerifyLargeDocumentUi);
+            await LoadCheck("4.0.3 50.000 ürünün KDV güncellemesi arka planda atomik tamamlanır", scope.VerifyBulkPrices);
+            await LoadCheck("Arka plan aramaları sırasında arayüz mesaj döngüsü çalışır", scope.VerifyResponsiveness);
         }
         finally
         {
             heartbeat.Stop();
-            foreach (Window candidate in Application.Current.Windows.Cast<Window>().Where(IsTestDialog).ToArray()) candidate.Close();
+            foreach (Window candidate in Application.Current.Windows.Cast<Window>().Where(scope.IsNotMain).ToArray()) candidate.Close();
             window.Close();
         }
         File.WriteAllText(Path.Combine(root, "load-tests.json"), JsonSerializer.Serialize(new { Passed = failures == 0, Products = 50_000, Documents = 50_050, Lines = 150_000, Parties = 5_000, Money = 5_000, Timings = timings, Tests = tests }, new JsonSerializerOptions { WriteIndented = true }));
