@@ -32,10 +32,10 @@ public sealed partial class Database
     }
     private void ConfirmAdministrator(string password)
     {
-        using (var check = Open()) Require(check, true);
+        using (var check = Open()) Require(check, true, false);
         Login(Session.Name, password);
         using var verified = Open();
-        Require(verified, true);
+        Require(verified, true, false);
     }
     public string ResetBusiness(string password, string confirmation, string backupFile)
     {

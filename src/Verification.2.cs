@@ -271,13 +271,13 @@ public static partial class Verification
     internal static TextBox f40174(FormWindow f, string start) { var label = f.Fields.Children.OfType<TextBlock>().Single(t => t.Text.StartsWith(start)); return (TextBox)f.Fields.Children[f.Fields.Children.IndexOf(label) + 1]; }
     internal static Button b40174(DependencyObject w, string text) => Descendants(w).OfType<Button>().Single(b => b.Content?.ToString() == text);
 
-    internal static async Task captureWindow<T>(Action launch, Func<T, Task> run) where T : Window
+    internal static async Task captureWindow<T>(Action launch, Func<T, Task> run)
     {
         var before = Application.Current.Windows.Cast<Window>().ToHashSet();
         var done = new TaskCompletionSource();
         Application.Current.Dispatcher.BeginInvoke(async () =>
         {
-            try { var window = Application.Current.Windows.Cast<Window>().Where(w => w is T && !before.Contains(w)).DefaultIfEmpty<Window>().Last(); await run((T)window!); done.TrySetResult(); }
+            try { var window = Application.Current.Windows.Cast<Window>().Where(w => w is T && !before.Contains(w)).DefaultIfEmpty<Window>().Last(); await run((T)(object)window!); done.TrySetResult(); }
             catch (Exception error) { done.TrySetException(error); }
             finally { if (Application.Current.Windows.Cast<Window>().LastOrDefault(w => w is T && !before.Contains(w)) is { IsVisible: true } last) last.Close(); }
         }, System.Windows.Threading.DispatcherPriority.Background);

@@ -8,8 +8,14 @@ namespace StokDepo;
 
 public static partial class Verification
 {
-	static void Recovery(string root)
+	static void RecoveryChecks(string root, Action<string, Action> test)
 	{
+		Database Create(string name, string code)
+		{
+			var db = new Database(Path.Combine(root, "recovery-" + name), true);
+			db.Setup("Korunan işletme", "owner", "OldPass406!", code);
+			return db;
+		}
 		void Owner()
 		{
 			var code = Database.NewRecoveryCode();
@@ -71,7 +77,7 @@ public static partial class Verification
 			Throws(() => reopened.CheckRecoveryCode("owner", code));
 			True(reopened.Login("owner", "OldPass406!").Admin);
 			using (var release = db.Open())
-				Database.Execute(release, "UPDATE recovery_limit SET locked_until=$t", null, ("$t", DateTimeOffset.UtcNow.AddSeconds(-1).ToUnixTimeSeconds()));
+				Database.Execute(release, "UPDATE recovery_limit SET locked_until=$t", null, ("$t", (object)DateTimeOffset.UtcNow.AddSeconds(-1).ToUnixTimeSeconds()));
 			True(reopened.CheckRecoveryCode("owner", code).Admin);
 			using var counter = db.Open();
 			True(Convert.ToInt32(Database.Scalar(counter, "SELECT failures FROM recovery_limit")) == 0);
@@ -164,15 +170,15 @@ public static partial class Verification
 			True(db.Login("owner", "OldPass406!").Admin && db.CheckRecoveryCode("owner", code).Admin);
 			Throws(() => db.CheckRecoveryCode("owner", next));
 		}
-		Owner();
-		Roles();
-		Renew();
-		Lock();
-		LoginLock();
-		LockedTrialRecovery();
-		Rollback();
-		Concurrent();
-		MissingSchema();
-		Portable();
+		test("Kurtarma kodu yönetici şifresini yeniler, veri ve deneme süresi korunur", Owner);
+		test("Kullanıcı kurtarma kodu yetki yükseltmez, silinen kullanıcının kodu kalkar", Roles);
+		test("Kurtarma kodu yalnız şifreyle yenilenir, şifre değişince eski kod geçersizdir", Renew);
+		test("Hatalı kurtarma kodu denemeleri kilitlenir, süre dolunca açılır", Lock);
+		test("Kilitlenen giriş kurtarma koduyla açılır", LoginLock);
+		test("Deneme süresi bitmişken şifre kurtarılır, yazma kapalı kalır", LockedTrialRecovery);
+		test("Kurtarma yarıda kalırsa eski şifre ve kod geçerli kalır", Rollback);
+		test("Aynı kurtarma kodu eşzamanlı iki kez kullanılamaz", Concurrent);
+		test("Kurtarma tablosu olmayan eski arşiv ve yedeği güncellenir", MissingSchema);
+		test("Tam yedek şifreleri ve kurtarma kodunu geri getirir", Portable);
 	}
 }

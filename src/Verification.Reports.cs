@@ -6,7 +6,7 @@ namespace StokDepo;
 
 public static partial class Verification
 {
-	static void Reports(string root)
+	static void ReportingChecks(string root, Action<string, Action> test)
 	{
 		Product p = null!;
 		Database db = null!;
@@ -23,6 +23,22 @@ public static partial class Verification
 			db.SaveDocument(document);
 			return db.GetDocument(document.Id);
 		}
+		db = new Database(Path.Combine(root, "reports-21"), true);
+		db.Setup("Rapor", "admin", "Test406406!");
+		p = new Product { Name = "Çelik boru", Buy = 10, Sell = 100 };
+		db.SaveProduct(p);
+		party = new Party { Name = "Rapor müşterisi" };
+		other = new Party { Name = "Döviz müşterisi" };
+		db.SaveParty(party);
+		db.SaveParty(other);
+		D("stock-in", 1, 100, 10);
+		sale = D("sale", 3, 2, 100, 20, party.Id);
+		canceled = D("sale", 12, 1, 50, 0, party.Id);
+		db.CancelDocument(canceled);
+		D("sale", 15, 1, 100, 0, party.Id);
+		second = D("sale", 20, 1, 11, 0, other.Id, "EUR", 30);
+		db.SaveCash(new CashEntry { PartyId = party.Id, Date = Day(10), Amount = 60 });
+		range = new(Day(10), Day(20));
 		void Snapshot()
 		{
 			var all = db.Documents("", 0, 50, "", false, range);
@@ -39,12 +55,12 @@ public static partial class Verification
 		}
 		void Match()
 		{
-			True(db.Documents("", 0, 50, "", false, new(type: "stock-in")).Count == 1, "Rapor kontrolü başarısız");
-			True(db.Documents("", 0, 50, "", false, new(state: "canceled")).Rows.Single().Id == canceled.Id, "Rapor kontrolü başarısız");
-			True(db.Documents("", 0, 50, "", false, new(state: "active")).Count == 4, "Rapor kontrolü başarısız");
-			True(db.Documents("", 0, 50, "", false, new(state: "open")).Count == 3, "Rapor kontrolü başarısız");
-			True(db.Documents("", 0, 50, "", false, new(state: "closed")).Count == 1, "Rapor kontrolü başarısız");
-			True(db.Cash("", 0, 50, "", new(type: "Ödeme")).Count == 0, "Rapor kontrolü başarısız");
+			True(db.Documents("", 0, 50, "", false, new(Kind: "stock-in")).Count == 1, "Rapor kontrolü başarısız");
+			True(db.Documents("", 0, 50, "", false, new(State: "canceled")).Rows.Single().Id == canceled.Id, "Rapor kontrolü başarısız");
+			True(db.Documents("", 0, 50, "", false, new(State: "active")).Count == 4, "Rapor kontrolü başarısız");
+			True(db.Documents("", 0, 50, "", false, new(State: "open")).Count == 3, "Rapor kontrolü başarısız");
+			True(db.Documents("", 0, 50, "", false, new(State: "closed")).Count == 1, "Rapor kontrolü başarısız");
+			True(db.Cash("", 0, 50, "", new(Kind: "Ödeme")).Count == 0, "Rapor kontrolü başarısız");
 		}
 		void Reports()
 		{
@@ -137,13 +153,15 @@ public static partial class Verification
 				if (index == 0) True(pages.Count > 2, "Rapor kontrolü başarısız");
 			}
 		}
-		Snapshot();
-		Match();
-		Reports();
-		Ledger();
-		Stock();
-		KdvValues();
-		KdvRejections();
-		EveryOutput();
+		test("Tarih aralığı, arama ve sayfa sınırı belge ve kasa listelerini süzer", Snapshot);
+		test("İşlem türü ve durum süzgeçleri doğru kayıtları bulur", Match);
+		test("Süzülmüş liste raporu, para birimi toplamları ve CSV dökümü", Reports);
+		test("Hesap dökümü dönem açılışı, hareketleri ve kapanışı tutar", Ledger);
+		test("Ürün stok dökümü dönem açılışı ve kapanışı tutar", Stock);
+		test("Varsayılan KDV boş hücreye uygulanır, sıfır KDV korunur", KdvValues);
+		test("Geçersiz KDV oranı ayarda ve aktarımda reddedilir", KdvRejections);
+		test("Tüm rapor çıktıları A4 sayfa sınırında PDF olur", EveryOutput);
+		test("İzleyici süzülmüş raporu görür, süresi biten deneme boş rapor verir", () => FilteredReport(db, party, range, root));
+		test("İşlem geçmişi tarih, Türkçe arama ve sayfa sınırıyla süzülür", () => History(root));
 	}
 }

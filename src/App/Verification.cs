@@ -12,19 +12,18 @@ using Microsoft.Data.Sqlite;
 namespace StokDepo;
 
 public static partial class Verification {
-    public static int Run(string root) {
-        int failed = 0;
+    public static void Run(string root, Action<string, Action> test) {
         Database db = new(Path.Combine(root, "domain"), true);
         db.Setup("Test", "admin", "Test406406!");
         db.Login("admin", "Test406406!");
         db.SaveList("category", "Temel");
         db.SaveList("category", "önemlisi");
-        Verify(db.Categories.Contains("Temel") && db.Categories.Contains("önemlisi"), "Doğrulama başarısız");
+        Verify(db.List("category").Contains("Temel") && db.List("category").Contains("önemlisi"), "Doğrulama başarısız");
         db.SaveList("unit", "Kutu");
         db.SaveList("unit", "açıklık");
-        Verify(db.Units.Contains("Kutu") && db.Units.Contains("açıklık"), "Doğrulama başarısız");
-        Product p = new() { Name = "Güncel ürün", Buy = 10, Sell = 25, Vat = 10 };
-        db.SaveProduct(p, "", 0);
+        Verify(db.List("unit").Contains("Kutu") && db.List("unit").Contains("açıklık"), "Doğrulama başarısız");
+        Product p = new() { Name = "Güncel ürün", Buy = 10, Sell = 25, Tax = 10 };
+        db.SaveProduct(p, [1, 2, 3, 4], 5);
         Party party = new() { Name = "Müşteri" };
         db.SaveParty(party);
         void Currency() {
@@ -263,19 +262,31 @@ INSERT INTO Transactions VALUES(2,1,1,'Çıkış','Perakende Satış',1.5,20,'20
             Throws(() => partyLifecycle.SaveParty(partyLifecycle.GetParty(account.Id)));
             Verify(partyLifecycle.Parties("", 0, 50).Count == 0, "Doğrulama başarısız");
         }
-        void Fail() => failed++;
         List<PrintPage> Pages() => Outputs.Build(db.ReadSettings(), Outputs.Sale(new Document { Number = "TEST-001",
             TypeName = "Satış", PartyName = "Uzun belgeler",
             Lines = [.. Enumerable.Range(0, 130).Select(i => new Line {
                 Name = "Türkçe ürün açıklaması İĞÜŞÖÇ " + i + " " + new string('W', i % 3 == 0 ? 350 : 20),
                 Quantity = 1.5m, Price = 10m, Tax = 20 })] }));
-        foreach (Action test in new Action[] { Currency, CustomerReturn, ChangeProduct, Cost, ReturnCost,
-            PreviousSchema, Overdue, Concurrent, Legacy, Large, Draft, DebtRemaining, TrialPeriod,
-            CatalogLifecycle, PartyLifecycle }) {
-            try { test(); }
-            catch (Exception ex) { Console.Error.WriteLine(ex.Message); Fail(); }
-        }
-        return failed;
+        test("Döviz kuru ve özel işlem tipi eski belgelere karışmaz", Currency);
+        test("Müşteri iadesi stok ve borcu ters yönde işler", CustomerReturn);
+        test("Eski ürünün stok etkisini bozan ürün değişikliği reddedilir", ChangeProduct);
+        test("FIFO, LIFO ve ağırlıklı ortalama bağımsız sonuçları", Cost);
+        test("İade bedeli stok maliyetini şişirmez, maliyet sonradan değişmez", ReturnCost);
+        test("Önceki şema ve yedeği kayıpsız güncellenir", PreviousSchema);
+        test("Borç vadesi tam ödeme ile kapanır, ödeme iptalinde geri açılır", Overdue);
+        test("Eşzamanlı kayıt son stoğu iki kez satamaz", Concurrent);
+        test("Eski program aktarımı kaynağı korur ve tekrar çoğaltmaz", Legacy);
+        test("Büyük arşivde sayfalama ve arama", Large);
+        test("Taslak, stok, hesap ve fotoğraf yeniden açılınca korunur", Draft);
+        test("İptal edilen tahsilattan sonra borç düzeltilebilir", DebtRemaining);
+        test("10 gün deneme bittiğinde yazma durur, okuma ve yedek açık kalır", TrialPeriod);
+        test("Ürün barkodu tekildir; arşivleme, çift iptal ve eski düzenleme güvenlidir", CatalogLifecycle);
+        test("Hesap düzenlemede borç korunur, bakiye bitmeden arşivlenemez", PartyLifecycle);
+        test("Uzun satırlı çok sayfalı PDF sınırları", () => {
+            List<PrintPage> pages = Outputs.Work(Pages).GetAwaiter().GetResult();
+            File.WriteAllBytes(Path.Combine(root, "cok-sayfa.pdf"), Outputs.Work(() => Outputs.Pdf(pages)).GetAwaiter().GetResult());
+            Verify(pages.Count > 2 && pages.All(page => page.Cells.All(c => c.Y + c.Height <= 842 && c.X + c.Width <= 595)), "Doğrulama başarısız");
+        });
     }
     static async Task UiVerify(MainWindow main, string root) {
         Database db = main.GetType().GetField("db", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(main) as Database

@@ -55,6 +55,7 @@ public sealed class LicenseService
             if (fresh != null)
             {
                 var temp = file + ".tmp";
+                Directory.CreateDirectory(Path.GetDirectoryName(file)!);
                 File.WriteAllBytes(temp, Protect(Encoding.UTF8.GetBytes(reply.payload + "." + reply.signature)));
                 File.Move(temp, file, true);
                 token = fresh;

@@ -174,41 +174,38 @@ public static partial class Verification
         }
     }
 
-    public static async Task RunAsync()
+    public static async Task RunAsync(string root, Action<string, Action> test)
     {
-        List<object> tests = [];
-        int failed = 0;
-        string root = @"C:\StokDepoVerification\data";
         if (IO.Directory.Exists(root)) IO.Directory.Delete(root, true);
         IO.Directory.CreateDirectory(root);
         Database db = new(root, true, null, null);
-        db.Setup("Deneme İşletmesi", "admin", "Test406406!", new Settings { Company = "Deneme İşletmesi", Tax = "1234567890" });
+        db.Setup("Deneme İşletmesi", "admin", "Test406406!", null);
         db.SaveList("category", "Genel", null, false);
         db.SaveList("unit", "Adet", null, false);
-        Party party = new() { Name = "Test Cari '\"<>", Kind = "Müşteri", Phone = "5551112233" };
-        db.CreateParty(party, "Test406406!");
-        Product p = new() { Code = "API-1", Barcode = "8690000000001", Name = "API Çelik Profil", Category = "Genel", Unit = "Adet", Buy = 100, Sell = 150, Critical = 3 };
-        db.SaveProduct(p, null, 18);
+        Party party = new() { Name = "Çığ Test Cari '\"<>", Kind = "Müşteri", Phone = "5551112233" };
+        db.SaveParty(party);
+        Product p = new() { Code = "API-1", Barcode = "8690000000001", Name = "API Çelik Profil", Category = "Genel", Unit = "Adet", Buy = 100, Sell = 150, Critical = 3, Stock = 18 }, freight = new() { Name = "Nakliye", Category = "Genel", Stock = 10 };
+        db.ImportProducts([p, freight], false);
 
-        Document sale = new() { TypeId = "sale", PartyId = party.Id, Payment = "Açık", Lines = [
-            new Line { ProductId = p.Id, Name = p.Name, Quantity = 1.5m, Price = 100 },
-            new Line { Name = "Nakliye", Quantity = 1, Price = 82.5m } ] };
+        Document sale = new() { TypeId = "sale", PartyId = party.Id, Lines = [
+            new Line { ProductId = p.Id, Name = p.Name, Quantity = 1.5m, Price = 100, Tax = 20 },
+            new Line { ProductId = freight.Id, Name = "Nakliye", Quantity = 1, Price = 82.5m, Tax = 20 } ] };
 
-        Step("Satış kaydı", () =>
+        test("Çok ürünlü satış stok ve borcu birlikte kaydeder", () =>
         {
             db.SaveDocument(sale);
             Check(db.GetProduct(p.Id).Stock == 16.5m, "Doğrulama başarısız");
             Check(db.GetParty(party.Id).Balance == 279, "Doğrulama başarısız");
             Check(db.GetDocument(sale.Id).Lines.Count == 2, "Doğrulama başarısız");
         });
-        Step("Eski sürümlü belge", () =>
+        test("Yeni belge aynı kimlikle tekrar gönderilince çoğalmaz", () =>
         {
             Document copy = sale.Copy();
             copy.Revision = 0;
             db.SaveDocument(copy);
             Check(db.Documents("", 0, 50, "", false, null).Count == 2 && db.GetProduct(p.Id).Stock == 16.5m, "Doğrulama başarısız");
         });
-        Step("Satır değişikliği", () =>
+        test("Düzenleme eski stok etkisini geri alır, fiyatı korur", () =>
         {
             Document changed = db.GetDocument(sale.Id);
             Check(changed.Lines[0].Price == 100, "Doğrulama başarısız");
@@ -217,7 +214,7 @@ public static partial class Verification
             Check(db.GetProduct(p.Id).Stock == 16 && db.GetParty(party.Id).Balance == 339, "Doğrulama başarısız");
             sale = changed;
         });
-        Step("Eşzamanlı düzenleme", () =>
+        test("Eski revizyonla kayıt reddedilir", () =>
         {
             Document current = db.GetDocument(sale.Id);
             Document stale = current.Copy();
@@ -226,34 +223,34 @@ public static partial class Verification
             Denied(() => db.SaveDocument(stale));
             sale = current;
         });
-        Step("Yetersiz stok", () =>
+        test("Yetersiz stokta tüm işlem geri alınır", () =>
         {
             long before = db.Documents("", 0, 50, "", false, null).Count;
             Document excess = new() { PartyId = party.Id, Lines = [new Line { ProductId = p.Id, Name = p.Name, Quantity = 999, Price = 50 }] };
             Denied(() => db.SaveDocument(excess));
             Check(db.Documents("", 0, 50, "", false, null).Count == before && db.GetParty(party.Id).Balance == 339, "Doğrulama başarısız");
         });
-        Step("Stok çıkışı", () =>
+        test("Fiyatsız stok çıkışı borç oluşturmaz", () =>
         {
             db.SaveDocument(new Document { TypeId = "stock-out", PartyId = party.Id, Lines = [new Line { ProductId = p.Id, Name = p.Name, Quantity = 1, Price = 0 }] });
             Check(db.GetParty(party.Id).Balance == 339 && db.GetProduct(p.Id).Stock == 15, "Doğrulama başarısız");
         });
-        Step("Tahsilat", () =>
+        test("Tahsilat ve kısmi ödeme belge kalanını azaltır", () =>
         {
             db.SaveCash(new CashEntry { PartyId = party.Id, DocumentId = sale.Id, Amount = 100 }, "");
             Check(db.GetDocument(sale.Id).Remaining == 239 && db.GetParty(party.Id).Balance == 239, "Doğrulama başarısız");
         });
-        Step("Fazla tahsilat", () =>
+        test("Fazla ödeme ve bağlı belgenin değişmesi reddedilir", () =>
         {
             Denied(() => db.SaveCash(new CashEntry { PartyId = party.Id, DocumentId = sale.Id, Amount = 240 }, ""));
             Denied(() => db.SaveDocument(db.GetDocument(sale.Id)));
         });
-        Step("Tam tahsilat", () =>
+        test("Tam tahsilat vade ve bakiyeyi kapatır", () =>
         {
             db.SaveCash(new CashEntry { PartyId = party.Id, DocumentId = sale.Id, Amount = 239 }, "");
             Check(db.GetDocument(sale.Id).Remaining == 0 && db.GetParty(party.Id).Balance == 0, "Doğrulama başarısız");
         });
-        Step("Vadeli borç", () =>
+        test("Bağımsız borç kaydı ve kısmi ödeme", () =>
         {
             CashEntry debt = new() { Kind = "Borç kaydı", Amount = 500, PartyId = party.Id, Due = DateTime.Today };
             db.SaveCash(debt, "");
@@ -261,12 +258,12 @@ public static partial class Verification
             Check(db.DebtRemaining(debt.Id) == 375 && db.GetParty(party.Id).Balance == -375, "Doğrulama başarısız");
             Denied(() => db.CancelCash(debt));
         });
-        Step("Açılış belgesi", () =>
+        test("Geçmiş stok girişini iptal edip negatif stok oluşturulamaz", () =>
         {
             Document opening = db.Documents("", 0, 50, "", false, null).Rows.Single(d => d.TypeId == "stock-in");
             Denied(() => db.CancelDocument(opening));
         });
-        Step("Liste seçenekleri", () =>
+        test("Kategori adı ve arama güncellenir, silinen tanım açılışta geri gelmez", () =>
         {
             db.SaveList("category", "Yeni kategori", "Genel", false);
             Check(db.GetProduct(p.Id).Category == "Yeni kategori" && db.Products("yeni kategori", 0, 50, false).Rows.Any(x => x.Id == p.Id), "Doğrulama başarısız");
@@ -274,7 +271,7 @@ public static partial class Verification
             Database reopened = new(db.Root, true, null, null);
             Check(!reopened.List("unit").Contains("Rulo") && !reopened.List("category").Contains("Genel"), "Doğrulama başarısız");
         });
-        Step("Yedekleme", () =>
+        test("Fotoğraf ve ayarlar tam yedeğe dahildir", () =>
         {
             Product current = db.GetProduct(p.Id);
             db.SaveProduct(current, new byte[] { 1, 2, 3, 4 }, 0);
@@ -288,7 +285,7 @@ public static partial class Verification
             Check(restored.Image(current.ImageId).SequenceEqual(new byte[] { 1, 2, 3, 4 }), "Doğrulama başarısız");
             Check(restored.ReadSettings().Company == "Deneme İşletmesi", "Doğrulama başarısız");
         });
-        Step("Bozuk yedek", () =>
+        test("Geçersiz yedek canlı arşivi değiştirmez", () =>
         {
             string invalid = IO.Path.Combine(root, "invalid.stokyedek");
             IO.File.WriteAllText(invalid, "invalid");
@@ -301,7 +298,7 @@ public static partial class Verification
             catch (SqliteException) { }
             Check(db.Products("", 0, 50, false).Count == before, "Doğrulama başarısız");
         });
-        Step("Excel ve CSV", () =>
+        test("Excel şablonu ve CSV tırnak / satır sonu okunur", () =>
         {
             string template = IO.Path.Combine(root, "template.xlsx");
             Tabular.Template(template, 20m);
@@ -312,7 +309,7 @@ public static partial class Verification
             Check(rows.Count == 2 && rows[1][0] == "A;B\nC", "Doğrulama başarısız");
             Check(Tabular.Preview(rows, [.. Enumerable.Range(0, 10)], 20m).Single().Error == "", "Doğrulama başarısız");
         });
-        Step("Personel yetkisi", () =>
+        test("Personel iptal ve yönetim işlemleri yapamaz", () =>
         {
             db.SaveUser("staff", "personel", "Test406406!", "Personel", false, null);
             db.Login("personel", "Test406406!");
@@ -320,7 +317,7 @@ public static partial class Verification
             Denied(() => db.CancelDocument(db.Documents("", 0, 50, "", false, null).Rows[0]));
             db.Login("admin", "Test406406!");
         });
-        Step("İzleyici yetkisi", () =>
+        test("İzleyici veri değiştiremez", () =>
         {
             db.SaveUser("viewer", "izleyici", "Test406406!", "İzleyici", false, null);
             db.Login("izleyici", "Test406406!");
@@ -329,19 +326,19 @@ public static partial class Verification
             Check(db.Products("", 0, 50, false).Count > 0, "Doğrulama başarısız");
             db.Login("admin", "Test406406!");
         });
-        Step("Şifre saklama", () =>
+        test("Şifreler açık metin olarak saklanmaz", () =>
         {
             using SqliteConnection con = db.Open(false, null);
             Check(!QueryPasswords(con).Contains("Test406406!"), "Doğrulama başarısız");
         });
-        Step("Arama", () =>
+        test("Türkçe arama ve sabit sayfalama", () =>
         {
             Check(db.Products("celik", 0, 50, false).Rows.Any(x => x.Id == p.Id), "Doğrulama başarısız");
             Check(db.Parties("cig", 0, 50).Rows.Count == 1, "Doğrulama başarısız");
             Check(db.Documents("", 0, 50, "", false, null).Rows.Select(x => $"{x.Date:yyyyMMdd}-{x.TypeId}-{x.Number}")
                 .SequenceEqual(db.Documents("", 0, 50, "", false, null).Rows.Select(x => $"{x.Date:yyyyMMdd}-{x.TypeId}-{x.Number}")), "Doğrulama başarısız");
         });
-        Step("Ürün aktarımı", () =>
+        test("Toplu aktarım stok oluşturur, tekrar güncelleme stok çoğaltmaz", () =>
         {
             db.ImportProducts([new Product { Name = "Aktarılan ürün", Barcode = "IMP-1", Buy = 10, Sell = 20, Stock = 3.5m }], false);
             Product imported = db.Products("IMP-1", 0, 50, false).Rows.Single();
@@ -350,26 +347,12 @@ public static partial class Verification
             imported = db.Products("IMP-1", 0, 50, false).Rows.Single();
             Check(imported.Stock == 3.5m && imported.Sell == 25, "Doğrulama başarısız");
         });
-        Step("Aktarım geri alma", () =>
+        test("Toplu aktarım ortasında hata tüm yeni ürünleri geri alır", () =>
         {
             long before = db.Products("", 0, 50, false).Count;
             Denied(() => db.ImportProducts([new Product { Name = "Geçici", Barcode = "ROLL-1" }, new Product { Name = "", Barcode = "ROLL-2" }], false));
             Check(db.Products("", 0, 50, false).Count == before && db.Products("ROLL-1", 0, 50, false).Count == 0, "Doğrulama başarısız");
         });
-
-        void Step(string name, Action run)
-        {
-            try
-            {
-                run();
-                tests.Add(new { Name = name, Passed = true });
-            }
-            catch (Exception ex)
-            {
-                failed++;
-                tests.Add(new { Name = name, Passed = false, Error = ex.ToString() });
-            }
-        }
     }
 }
 #pragma warning restore CA2007, CA1806
