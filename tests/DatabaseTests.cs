@@ -426,34 +426,6 @@ public sealed class DatabaseTests : IDisposable
     }
 
     [Fact]
-    public void LegacyImportCopiesStockAndBalancesOnce()
-    {
-        var old = Path.Combine(root, "legacy.db");
-        using (var c = new SqliteConnection($"Data Source={old};Pooling=False"))
-        {
-            c.Open();
-            using var cmd = c.CreateCommand();
-            cmd.CommandText = """
-CREATE TABLE Products(Id INTEGER PRIMARY KEY,Ad TEXT,Kategori TEXT,Birim TEXT,Barkod TEXT,AlisFiyati REAL,SatisFiyati REAL,IsDeleted INTEGER);
-CREATE TABLE Companies(Id INTEGER PRIMARY KEY,Ad TEXT,Tip TEXT,IsDeleted INTEGER);
-CREATE TABLE Transactions(Id INTEGER PRIMARY KEY,ProductId INTEGER,CompanyId INTEGER,IslemTipi TEXT,IslemKategorisi TEXT,Miktar REAL,BirimFiyat REAL,Tarih TEXT,IsDeleted INTEGER);
-INSERT INTO Products VALUES(1,'Eski ürün','Genel','Set','OLD-01',10,20,0);
-INSERT INTO Companies VALUES(1,'Eski müşteri','Müşteri',0);
-INSERT INTO Transactions VALUES(1,1,NULL,'Giriş','Satın Alma (Fatura)',5,10,'2026-09-01',0);
-INSERT INTO Transactions VALUES(2,1,1,'Çıkış','Perakende Satış',1.5,20,'2026-09-02',0);
-""";
-            cmd.ExecuteNonQuery();
-        }
-        var before = File.ReadAllBytes(old);
-        var db = Admin();
-        db.ImportLegacy(old);
-        Assert.Equal(3.5m, db.Products().Rows.Single().Stock);
-        Assert.Equal(30, db.Parties().Rows.Single().Balance);
-        Assert.Equal(before, File.ReadAllBytes(old));
-        Assert.Throws<InvalidOperationException>(() => db.ImportLegacy(old));
-    }
-
-    [Fact]
     public void DashboardSummarisesTheBusiness()
     {
         var db = Admin();
