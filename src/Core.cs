@@ -30,7 +30,7 @@ public sealed partial class Database
         if(products.Where(p=>!string.IsNullOrWhiteSpace(p.Barcode)).GroupBy(p=>p.Barcode.Trim(),StringComparer.Ordinal).Any(g=>g.Count()>1))throw new InvalidOperationException("Aktarımda tekrarlanan barkod var. Her ürüne farklı barkod girin veya barkodu boş bırakın.");
         Write((db,tx)=>{var doc=new Document{TypeId="stock-in",Note="Toplu aktarım başlangıç stoğu"};
             foreach(var item in products){var p=item.Copy();var old=p.Barcode.Length==0?null:Query(db,"SELECT p.id,p.name,p.barcode,p.category,p.unit,p.buy,p.sell,p.critical,p.tax,p.lead,p.supplier,p.note,p.image,p.revision,p.archived,p.code,p.brand,p.model,p.tracking,p.expiry_tracking,p.shelf FROM products p WHERE barcode=$b AND archived=0",ProductMap,tx,("$b",p.Barcode)).FirstOrDefault();
-                if(old!=null){if(!update)continue;p.Id=old.Id;p.Revision=old.Revision;p.ImageId=old.ImageId;p.Brand=old.Brand;p.Model=old.Model;p.Tracking=old.Tracking;p.TrackExpiry=old.TrackExpiry;p.Shelf=old.Shelf;}
+                if(old!=null){if(!update)continue;p.Id=old.Id;p.Revision=old.Revision;p.ImageId=old.ImageId;p.Brand=old.Brand;p.Model=old.Model;p.Tracking=old.Tracking;p.TrackExpiry=old.TrackExpiry;p.Shelf=old.Shelf;p.SupplierId=old.SupplierId;p.LeadDays=old.LeadDays;}
                 SaveProductCore(db,tx,p,null);
                 if(old==null&&p.Stock>0){doc.Lines.Add(new Line{ProductId=p.Id,Name=p.Name,Unit=p.Unit,Quantity=p.Stock,Price=p.Buy,Shelf=p.Shelf});if(doc.Lines.Count==1000){SaveDocumentCore(db,tx,doc,false);doc=new Document{TypeId="stock-in",Note="Toplu aktarım başlangıç stoğu"};}}}
             if(doc.Lines.Count>0)SaveDocumentCore(db,tx,doc,false);

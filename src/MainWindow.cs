@@ -78,7 +78,7 @@ public partial class MainWindow : Window
         body.Children.Add(Ui.Button("Tarihli alış / satış raporu",async(_,_)=>await Navigate("Alış / satış"),false));
         body.Children.Add(Ui.Button("Tarihli kasa / borç raporu",async(_,_)=>await Navigate("Kasa ve borçlar"),false));
         body.Children.Add(Ui.Note("Bu listelerde tarih ve işlem filtrelerini seçin, ardından Listeyi yazdır veya Dışa aktar düğmesini kullanın. Ürün hareket dökümü Ürünler’de; hesap dökümü Müşteriler ve tedarikçiler’dedir."));
-        foreach(var item in new[]{"Stok listesi","Kritik stoklar","Borç / alacak listesi","Vadesi geçen borçlar"})body.Children.Add(Ui.Button(item+" · PDF / yazdır",(_,_)=>ListReport(item,false),false));
+        foreach(var item in new[]{"Stok listesi","Kritik stoklar","Borç / alacak listesi","Vadesi geçen borçlar"})body.Children.Add(Ui.Button(item+" · PDF / yazdır",async(_,_)=>await Run(()=>ListReport(item,false),""),false));
         body.Children.Add(Ui.Note("Liste ekranındaki arama sonuçlarını Dışa aktar ile CSV olarak kaydedebilirsiniz. CSV dosyası Excel’de açılır. İşlem geçmişi İşletmem ve ayarlar bölümündedir."));
     }
     private void AddV3Tools(Panel tools,bool write)

@@ -73,9 +73,10 @@ FROM documents d JOIN types t ON t.id=d.type WHERE {document.Where} ORDER BY d.d
             var count = ReadLedger(db, tx, id, product, options, 0, 1);
             CheckReportCount(count.Page.Count, pdf);
             var result = ReadLedger(db, tx, id, product, options, 0, (int)Math.Max(1, count.Page.Count));
+            var format = new LedgerFormatScope { product = product };
             return new Report(product ? "Ürün hareket dökümü" : "Hesap dökümü", $"{name} · {options.DateLabel}", ["Tarih / belge", "İşlem", "Açıklama", product ? "Giriş" : "Artış TL", product ? "Çıkış" : "Azalış TL", product ? "Kalan" : "Bakiye TL", "Durum"],
-                [100, 80, 120, 65, 65, 75, 56], result.Page.Rows.Select(r => new[] { r.DateText + "\n" + r.Number, r.Kind, r.Name, N.Qty(r.Increase), N.Qty(r.Decrease), N.Qty(r.Balance), r.State }).ToList(),
-                [$"Dönem başı devir: {N.Qty(result.Opening)}", $"Dönem içi artış: {N.Qty(result.Increase)} · Azalış: {N.Qty(result.Decrease)}", $"Dönem sonu bakiye: {N.Qty(result.Closing)}",
+                [100, 80, 120, 65, 65, 75, 56], result.Page.Rows.Select(format.Cells).ToList(),
+                [$"Dönem başı devir: {format.Format(result.Opening)}", $"Dönem içi artış: {format.Format(result.Increase)} · Azalış: {format.Format(result.Decrease)}", $"Dönem sonu bakiye: {format.Format(result.Closing)}",
                  product ? "Miktarlar ürünün birimindedir. İptal edilen belgeler stok hareketine katılmaz." : "Pozitif bakiye alacağımız, negatif bakiye borcumuzdur. Bakiye işlemde kaydedilen kurla TL üzerinden hesaplanır; iptaller bakiyeyi etkilemez."]) {
                 CsvHeaders = ["Tarih", "Belge no", "İşlem", "Açıklama", product ? "Giriş miktarı" : "Artış TL", product ? "Çıkış miktarı" : "Azalış TL", product ? "Kalan miktar" : "Bakiye TL", "İşlem tutarı", "Durum"],
                 CsvRows = result.Page.Rows.Select(r => new[] { r.DateText, r.Number, r.Kind, r.Name, N.Qty(r.Increase), N.Qty(r.Decrease), N.Qty(r.Balance), r.Original, r.State }).ToList()

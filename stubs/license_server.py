@@ -2,7 +2,7 @@
 """Stand-in for the Stok Depo licence server (the maker's server, not reachable here).
 
 It always refuses: it checks the request (product, 64-hex device id), lists the plans with
-their prices and a checkout address on the payment page stand-in, and never returns a token.
+their prices and a checkout address (device only) on the payment page stand-in, and never returns a token.
 Usage: python3 stubs/license_server.py PORT [CHECKOUT_URL]
 Program: STOKDEPO_LICENSE_URL=http://127.0.0.1:PORT/lisans
 """
@@ -24,7 +24,7 @@ class License(Handler):
         if request.get("product") != "stok-depo-1":
             return self.send(200, {"ok": False, "error": "Bu ürün için lisans verilmez."})
         plans = [{"id": i, "name": n, "months": m, "lifetime": l, "price": p, "terms": TERMS if l else ""} for i, n, m, l, p in PLANS]
-        query = urllib.parse.urlencode({"device": request["device"], "plan": "monthly"})
+        query = urllib.parse.urlencode({"device": request["device"]})
         self.send(200, {"ok": True, "active": False, "price": PLANS[0][4], "plans": plans, "checkout_url": f"{self.checkout}?{query}",
                         "message": "Yerel deneme sunucusu: bu bilgisayar için aktif ödeme bulunamadı."})
 

@@ -350,6 +350,7 @@ public sealed class DatabaseTests : IDisposable
         var ledger = db.Ledger(party.Id, false, new RecordFilter(null, null, "", "all"));
         Assert.Equal(60, ledger.Closing);
         Assert.Equal(db.GetParty(party.Id).Balance, ledger.Closing);
+        Assert.Equal(N.Money(60), db.LedgerReport(party.Id, party.Name, false, new RecordFilter(null, null, "", "all")).Rows[^1][5]);
         var stock = db.Ledger(p.Id, true, new RecordFilter(DateTime.Today, DateTime.Today, "", "all"));
         Assert.Equal((0m, 10m, 2m, 8m), (stock.Opening, stock.Increase, stock.Decrease, stock.Closing));
         Assert.Equal(2, db.LedgerReport(p.Id, p.Name, true, new RecordFilter(null, null, "", "all")).Rows.Count);

@@ -108,5 +108,14 @@ public sealed class TabularTests : IDisposable
         Assert.Equal(["Çay; siyah", "Şeker"], products.Select(p => p.Name));
         Assert.Equal(("869001", 1.5m, 18m), (products[0].Barcode, products[0].Stock, products[0].Tax));
         Assert.Equal(("Genel", "Adet", 0m, 1m), (products[1].Category, products[1].Unit, products[1].Stock, products[1].Tax));
+        var vendor = new Party { Name = "Tedarikçi", Kind = "Tedarikçi" };
+        db.SaveParty(vendor);
+        products[0].SupplierId = vendor.Id; products[0].LeadDays = 7;
+        db.SaveProduct(products[0]);
+        // Turkish Excel's "CSV (virgülle ayrılmış)" writes Windows-1254
+        File.WriteAllBytes(path, System.Text.CodePagesEncodingProvider.Instance.GetEncoding(1254)!.GetBytes("Ürün adı;Barkod;Satış fiyatı\r\nÇay ığdır;869001;9,5\r\n"));
+        db.ImportProducts(Tabular.Preview(Tabular.Read(path), [0, 1, -1, -1, -1, 2, -1, -1, -1, -1], 18m).Select(r => r.Product!).ToList(), true);
+        var updated = db.Products("869001", 0, 50, false).Rows.Single();
+        Assert.Equal(("Çay ığdır", 9.5m, vendor.Id, 7), (updated.Name, updated.Sell, updated.SupplierId, updated.LeadDays));
     }
 }

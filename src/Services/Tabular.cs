@@ -22,7 +22,12 @@ public static class Tabular
     {
         using var file = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
         if (Path.GetExtension(path).Equals(".xlsx", StringComparison.OrdinalIgnoreCase)) return Sheet(file);
-        string text = new StreamReader(file, Encoding.UTF8).ReadToEnd();
+        using var memory = new MemoryStream();
+        file.CopyTo(memory);
+        string text;
+        // UTF-8 (Excel'in "CSV UTF-8" biçimi); geçersiz baytlarda Türkçe Windows'un ANSI kod sayfası 1254.
+        try { text = new StreamReader(new MemoryStream(memory.ToArray()), new UTF8Encoding(false, true)).ReadToEnd(); }
+        catch (DecoderFallbackException) { text = CodePagesEncodingProvider.Instance.GetEncoding(1254)!.GetString(memory.ToArray()); }
         var rows = new List<string[]>();
         var row = new List<string>();
         var cell = new StringBuilder();

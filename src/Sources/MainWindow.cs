@@ -41,7 +41,8 @@ public partial class MainWindow : Window
             "Borç / alacak listesi" => new Report(kind, DateTime.Today.ToString("dd.MM.yyyy"), ["Hesap", "Tür", "Telefon", "Bakiye"], [190, 100, 100, 121],
                 AllParties().Where(x => x.Balance != 0).Select(x => new[] { x.Name, x.Kind, x.Phone, x.BalanceText }).ToList(), ["Pozitif bakiye alacağımız, negatif bakiye borcumuzdur."]),
             _ => new Report(kind, DateTime.Today.ToString("dd.MM.yyyy"), ["Hesap", "İşlem", "Vade", "Kalan"], [190, 100, 100, 121],
-                db.OverdueDebts().Select(x => new[] { x.PartyName, x.Kind, x.Due?.ToString("dd.MM.yyyy") ?? "", x.RemainingText }).ToList(), ["Vadesi bugünden önce olan açık borç ve alacak kayıtları."])
+                Database.ReadAll(page => db.Documents("", page, 500, "", true)).Select(x => new[] { x.PartyName, x.TypeName, x.Due?.ToString("dd.MM.yyyy") ?? "", N.Money(x.Remaining) })
+                    .Concat(db.OverdueDebts().Select(x => new[] { x.PartyName, x.Kind, x.Due?.ToString("dd.MM.yyyy") ?? "", x.RemainingText })).ToList(), ["Vadesi bugünden önce olan açık belge, borç ve alacak kayıtları."])
         });
         if (report.Rows.Count == 0) { Notify("Listelenecek kayıt yok."); return; }
         new OutputWindow(db.ReadSettings(), report, "Stok-Depo-Rapor") { Owner = this }.ShowDialog();

@@ -32,7 +32,7 @@ public partial class MainWindow
         if (table.SelectedItem is not Party p || !Ui.Confirm(this, $"{p.Name} arşivlensin mi?"))
             return;
 
-        await Run(() => Task.Run(() => db.ArchiveParty(p)), "İşlem tamamlandı.");
+        await Run(() => Archive(p), "İşlem tamamlandı.");
     }
 
     private async void AddSaleDocument(object sender, RoutedEventArgs e)
@@ -56,7 +56,7 @@ public partial class MainWindow
             || !Ui.Confirm(this, $"{d.Number} iptal edilsin mi? Stok ve borç/alacak etkisi, belgeyle birlikte girilen ödemesiyle geri alınacak."))
             return;
 
-        await Run(() => Task.Run(() => db.CancelDocumentWithPayment(d)), "İşlem tamamlandı.");
+        await Run(() => Cancel(d), "İşlem tamamlandı.");
     }
 
     private async void AddCash(object sender, RoutedEventArgs e)
@@ -73,7 +73,7 @@ public partial class MainWindow
         if (table.SelectedItem is not CashEntry c || !Ui.Confirm(this, "Bu kayıt iptal edilsin mi?"))
             return;
 
-        await Run(() => Task.Run(() => db.CancelCash(c)), "İşlem tamamlandı.");
+        await Run(() => EndCash(c), "İşlem tamamlandı.");
     }
 
     private async void Print(object sender, RoutedEventArgs e)

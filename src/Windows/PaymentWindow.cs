@@ -53,6 +53,7 @@ public sealed class PaymentWindow : Window
     {
         var url = db.License.Reply?.checkout_url ?? "";
         if (url.Length == 0) { state.Text = "Ödeme sayfası şu anda kullanılamıyor. Bağlantınızı kontrol edip Ödeme yaptım, kontrol et düğmesine basın."; return; }
+        if (plans.SelectedItem is LicensePlan plan) url += (url.Contains('?') ? "&" : "?") + "plan=" + Uri.EscapeDataString(plan.id);
         try { Process.Start(new ProcessStartInfo(url) { UseShellExecute = true }); }
         catch (Exception ex) { Ui.Error(this, ex); }
     }

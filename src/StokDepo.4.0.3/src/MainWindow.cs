@@ -103,7 +103,11 @@ public partial class MainWindow : Window
     {
         var open=new Microsoft.Win32.OpenFileDialog{Title="Geri yüklenecek yedeği seçin",Filter="Stok Depo yedekleri (*.stokyedek)|*.stokyedek",InitialDirectory=db.BackupDirectory()};
         if(open.ShowDialog(this)!=true||MessageBox.Show(this,"Seçtiğiniz yedek geri yüklenecek, şu anki hesap otomatik olarak yedeklenecektir. Devam edilsin mi?","Yedek geri yükle",MessageBoxButton.YesNo,MessageBoxImage.Warning)!=MessageBoxResult.Yes) return;
-        await Run(()=>Task.Run(()=>db.Restore(open.FileName)),"Yedek geri yüklendi.");
+        bool restored=false;
+        await Run(async()=>{await Task.Run(()=>db.Restore(open.FileName));restored=true;},"");
+        if(!restored) return;
+        MessageBox.Show(this,"Yedek geri yüklendi. Program kapanacak; yeniden açıldığında yedekteki kullanıcı adı ve şifreyle giriş yapın.","Geri yükleme tamamlandı");
+        Close();
     }
     private void PeriodButton_Click(object a, RoutedEventArgs b) => PeriodSettings();
     private async void UpdateButton_Click(object a, RoutedEventArgs b) => await CheckUpdates(true);
