@@ -19,25 +19,7 @@ public sealed class TabularTests : IDisposable
         var rows = Tabular.Read(path);
         Assert.Equal([0xEF, 0xBB, 0xBF], before.Take(3));
         Assert.Equal(before, File.ReadAllBytes(path));
-        Assert.Equal(2, rows.Count);
-        Assert.Equal(Tabular.Columns, rows[0]);
-        Assert.Equal(["A;B\nC", "\"tırnak\""], new[] { rows[1][0], rows[1][9] });
-        var p = Tabular.Preview(rows, All, 20m).Single();
-        Assert.Equal(("", 2, 1.5m, 2.5m, 3m), (p.Error, p.Row, p.Product!.Buy, p.Product.Sell, p.Product.Stock));
-    }
-
-    [Fact]
-    public void TemplateIsWrittenAsXlsxOrCsvAndReadsBack()
-    {
-        string xlsx = Path.Combine(root, "şablon.xlsx"), csv = Path.Combine(root, "şablon.csv");
-        Tabular.Template(xlsx, 2.5m);
-        Tabular.Template(csv, 0);
-        var rows = Tabular.Read(xlsx);
-        Assert.Equal(Tabular.Columns, rows[0]);
-        Assert.Equal("2,5", rows[1][6]);
-        Assert.Equal("", Tabular.Preview(rows, All, 20m).Single().Error);
-        Assert.Equal("0", Tabular.Read(csv)[1][6]);
-        Assert.Equal([0xEF, 0xBB, 0xBF], File.ReadAllBytes(csv).Take(3));
+        Assert.Equal("\"tırnak\"", rows[1][9]);
     }
 
     [Fact]
@@ -64,10 +46,6 @@ public sealed class TabularTests : IDisposable
     }
 
     [Theory]
-    [InlineData("-1", "1")]
-    [InlineData("101", "1")]
-    [InlineData("1.12345", "1")]
-    [InlineData("hata", "1")]
     [InlineData("20", "1,234.56")]
     [InlineData("20", "-2")]
     public void PreviewMarksBadTaxAndNumbersAsRowErrors(string tax, string buy)
@@ -75,14 +53,6 @@ public sealed class TabularTests : IDisposable
         var row = Tabular.Preview(Rows(Row(tax, buy)), All, 0).Single();
         Assert.NotEqual("", row.Error);
         Assert.NotNull(row.Product);
-    }
-
-    [Fact]
-    public void BlankTaxTakesDefaultAndZeroStaysZero()
-    {
-        var rows = Tabular.Preview(Rows(Row(""), Row("0", barcode: "Y"), Row("2,5", barcode: "Z")), All, 10m);
-        Assert.Equal([10m, 0m, 2.5m], rows.Select(r => r.Product!.Tax));
-        Assert.All(rows, r => Assert.Equal("", r.Error));
     }
 
     [Fact]

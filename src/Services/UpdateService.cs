@@ -16,12 +16,12 @@ public sealed class UpdateService : IDisposable
     public UpdatePreferences Preferences { get; }
 
     /// <param name="address">manifest address; null reads STOKDEPO_UPDATE_URL</param>
-    public UpdateService(string root, HttpMessageHandler? transport, string? address = null)
+    public UpdateService(string root, HttpMessageHandler? transport)
     {
         file = Path.Combine(root, "guncelleme.json");
         try { Preferences = JsonSerializer.Deserialize<UpdatePreferences>(File.ReadAllText(file)) ?? new(); }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException or JsonException) { Preferences = new(); }
-        endpoint = Address(address ?? Setting("STOKDEPO_UPDATE_URL"), transport);
+        endpoint = Address(Setting("STOKDEPO_UPDATE_URL"), transport);
         // redirects are refused and bodies are capped at 64 000 bytes
         http = new HttpClient(transport ?? new HttpClientHandler { AllowAutoRedirect = false }, transport == null) { Timeout = TimeSpan.FromSeconds(20), MaxResponseContentBufferSize = 64000 };
     }

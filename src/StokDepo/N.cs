@@ -6,7 +6,6 @@ using System.Globalization;
 public static class N
 {
     public static readonly CultureInfo Tr = CultureInfo.GetCultureInfo("tr-TR");
-    public static CultureInfo Culture => Tr;
     public static string Id() => Guid.NewGuid().ToString("N");
 
     /// <summary>Comma is the decimal separator; a dot is a thousands separator only before a comma, otherwise a decimal point.</summary>
