@@ -24,10 +24,11 @@ public static class Tabular
         if (Path.GetExtension(path).Equals(".xlsx", StringComparison.OrdinalIgnoreCase)) return Sheet(file);
         using var memory = new MemoryStream();
         file.CopyTo(memory);
+        byte[] bytes = memory.ToArray();
         string text;
         // UTF-8 (Excel'in "CSV UTF-8" biçimi); geçersiz baytlarda Türkçe Windows'un ANSI kod sayfası 1254.
-        try { text = new StreamReader(new MemoryStream(memory.ToArray()), new UTF8Encoding(false, true)).ReadToEnd(); }
-        catch (DecoderFallbackException) { text = CodePagesEncodingProvider.Instance.GetEncoding(1254)!.GetString(memory.ToArray()); }
+        try { text = new StreamReader(new MemoryStream(bytes), new UTF8Encoding(false, true)).ReadToEnd(); }
+        catch (DecoderFallbackException) { text = CodePagesEncodingProvider.Instance.GetEncoding(1254)!.GetString(bytes); }
         var rows = new List<string[]>();
         var row = new List<string>();
         var cell = new StringBuilder();

@@ -15,7 +15,6 @@ public sealed class UpdateService : IDisposable
     readonly HttpClient http;
     public UpdatePreferences Preferences { get; }
 
-    /// <param name="address">manifest address; null reads STOKDEPO_UPDATE_URL</param>
     public UpdateService(string root, HttpMessageHandler? transport)
     {
         file = Path.Combine(root, "guncelleme.json");
