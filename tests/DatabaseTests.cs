@@ -132,6 +132,25 @@ public sealed class DatabaseTests : IDisposable
     }
 
     [Fact]
+    public void FurtherPartialReturnSharesOnlyItsOwnLineRemainder()
+    {
+        var db = Admin();
+        var a = Item(db, 10, "A");
+        var b = Item(db, 10, "B");
+        var party = Customer(db);
+        var sale = new Document { PartyId = party.Id, Lines = [new Line { ProductId = a.Id, Name = "A", Quantity = 3, Price = 20 }, new Line { ProductId = b.Id, Name = "B", Quantity = 1, Price = 100 }] };
+        db.SaveDocument(sale);
+        var first = db.CreateReturn(sale.Id);
+        first.Lines.Single(l => l.ProductId == a.Id).Quantity = 1;
+        db.SaveDocument(first);
+        Assert.Equal(40, db.GetParty(party.Id).Balance);
+        var second = db.CreateReturn(sale.Id);
+        second.Lines.Single().Quantity = 1;
+        db.SaveDocument(second);
+        Assert.Equal(20, db.GetParty(party.Id).Balance);
+    }
+
+    [Fact]
     public void InsufficientStockRollsBackTheWholeDocument()
     {
         var db = Admin();

@@ -105,16 +105,23 @@ public static partial class Verification
         {
             Picker<Product> picker = new(owner, "Ürün seç", (query, page) => Task.FromResult(db.Products(query, page, 50, false)), new (string, string, double)[] { ("Kod", "Code", 120), ("Ürün", "Identity", -2) }, window => CatalogForms.Product(window, db, null, null), true);
             picker.Show();
-            await Task.Delay(80); capture(picker, "v3-urun-secici");
-            VerifyScreen(Descendants(picker).OfType<Button>().Any(button => button.Content?.ToString() == "+ Yeni ürün") && Descendants(picker).OfType<DataGrid>().Single().Items.Count == 2, "3.0 ekran doğrulaması başarısız");
-            picker.Close();
+            try
+            {
+                await Task.Delay(80); capture(picker, "v3-urun-secici");
+                VerifyScreen(Descendants(picker).OfType<Button>().Any(button => button.Content?.ToString() == "+ Yeni ürün") && Descendants(picker).OfType<DataGrid>().Single().Items.Count == 2, "3.0 ekran doğrulaması başarısız");
+            }
+            finally { picker.Close(); }
         }
         internal async Task ExerciseArchiveScreenAsync()
         {
             Product archived = new() { Name = "Arşivden alınacak" }; db.SaveProduct(archived, null, 0); db.ArchiveProduct(archived);
-            ArchiveWindow archive = new(db, true) { Owner = owner }; archive.Show(); await Task.Delay(150); capture(archive, "v3-arsiv");
-            VerifyScreen(Descendants(archive).OfType<DataGrid>().Single().Items.Count == 1 && Descendants(archive).OfType<Button>().Single(b => b.Content?.ToString() == "Yeniden etkinleştir").IsEnabled, "3.0 ekran doğrulaması başarısız");
-            archive.Close();
+            ArchiveWindow archive = new(db, true) { Owner = owner }; archive.Show();
+            try
+            {
+                await Task.Delay(150); capture(archive, "v3-arsiv");
+                VerifyScreen(Descendants(archive).OfType<DataGrid>().Single().Items.Count == 1 && Descendants(archive).OfType<Button>().Single(b => b.Content?.ToString() == "Yeniden etkinleştir").IsEnabled, "3.0 ekran doğrulaması başarısız");
+            }
+            finally { archive.Close(); }
         }
         internal async Task ExerciseBulkPriceScreenAsync()
         {

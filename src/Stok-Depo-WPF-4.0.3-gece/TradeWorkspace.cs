@@ -31,7 +31,7 @@ public sealed class TradeWorkspace:UserControl
         add("Aç / ayrıntılar",()=>OpenReview(),true);
         async Task OpenSelected(){if(busy||grid.SelectedItem==null)return;busy=true;tools.IsEnabled=false;try{await OpenReview();}catch(Exception ex){status.Text=ex.Message;Ui.Error(owner,ex);}finally{busy=false;tools.IsEnabled=true;}}
         grid.MouseDoubleClick+=async(_,e)=>{if(grid.ContainerFromElement(e.OriginalSource as DependencyObject) is DataGridRow)await OpenSelected();};
-        grid.KeyDown+=async(_,e)=>{if(e.Key==Key.Enter&&grid.SelectedItem!=null){e.Handled=true;await OpenSelected();}};
+        grid.PreviewKeyDown+=async(_,e)=>{if(e.Key==Key.Enter&&grid.SelectedItem!=null){e.Handled=true;await OpenSelected();}};
         add("Firma fiyatları / karşılaştır",async()=>{var f=Selected();if(f.Kind!="Satın alma talebi")throw new InvalidOperationException("Firma karşılaştırması için Satın alma talebi türündeki kaydı seçin. Satış teklifinde müşteri fiyatları doğrudan satırlara girilir.");new VendorComparisonWindow(db,f.Id){Owner=owner}.ShowDialog();await Load();},true);
         add("Kopyala / şablondan oluştur",Copy,writable);
         add("PDF / yazdır",()=>{new OutputWindow(db.ReadSettings(),TradeOutputs.External(Selected()),"Stok-Depo-Rapor"){Owner=owner}.ShowDialog();return Task.CompletedTask;},true);
@@ -54,10 +54,10 @@ public sealed class TradeWorkspace:UserControl
             dates.From.SelectedDate=null;dates.To.SelectedDate=null;
             page=0;SaveFilter();await Load();}
     }
-    void SaveFilter(){try{db.SaveViewSettings("trade-list",p=>{p.Search=search.Text;p.Filter=new(from,to,kind.Text,"all");});}catch(Exception ex){status.Text=ex.Message;}}
+    void SaveFilter(){try{db.SaveViewSettings("trade-list",p=>{p.Search=search.Text;p.Filter=new(from,to,kind.SelectedItem as string??"","all");});}catch(Exception ex){status.Text=ex.Message;}}
     async Task Load(){
         long version=++generation;
-        string k=kind.Text=="Tüm kayıtlar"?"":kind.Text,q=search.Text;DateTime? start=from,end=to;int current=page;
+        string k=kind.SelectedItem is string v&&v!="Tüm kayıtlar"?v:"",q=search.Text;DateTime? start=from,end=to;int current=page;
         try{
             if(start>end)throw new InvalidOperationException("Başlangıç tarihi bitişten sonra olamaz.");
             var b=await Task.Run(()=>db.TradeFiles(k,q,current,start,end));

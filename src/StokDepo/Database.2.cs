@@ -39,7 +39,7 @@ public sealed partial class Database
             var done=N.D(Convert.ToInt64(Scalar(db,"SELECT COALESCE(SUM(l.quantity),0) FROM lines l JOIN documents d ON d.id=l.document WHERE l.source_line=$s AND d.canceled=0 AND d.id<>$i",tx,("$s",o.Id),("$i",d.Id))));
             if(group.Sum(l=>l.Quantity)>o.Quantity-done) throw new InvalidOperationException(o.Name+": iade miktarı kalan miktarı aşıyor.");
             if(group.Any(l=>l.ProductId!=o.ProductId||Math.Abs(l.Price-o.Price)>.0000001m||Math.Abs(l.Discount-o.Discount)>.0000001m||l.Tax!=o.Tax||l.TaxIncluded!=o.TaxIncluded||l.Unit!=o.Unit||l.Shelf!=o.Shelf||l.Lot!=o.Lot||l.Serial!=o.Serial||l.Expiry!=o.Expiry)) throw new InvalidOperationException("İadenin ürün, fiyat, vergi ve takip bilgisi asıl satırla aynı olmalı.");
-            var previous=Query(db,"SELECT DISTINCT d.id FROM documents d JOIN lines l ON l.document=d.id WHERE l.source_line=$s AND d.canceled=0 AND d.id<>$i",r=>r.GetString(0),tx,("$s",o.Id),("$i",d.Id)).SelectMany(id=>Lines(db,id,tx)).Where(l=>l.ReturnGross is not null).ToList();
+            var previous=Query(db,"SELECT DISTINCT d.id FROM documents d JOIN lines l ON l.document=d.id WHERE l.source_line=$s AND d.canceled=0 AND d.id<>$i",r=>r.GetString(0),tx,("$s",o.Id),("$i",d.Id)).SelectMany(id=>Lines(db,id,tx)).Where(l=>l.SourceLineId==o.Id&&l.ReturnGross is not null).ToList();
             decimal leftQty=o.Quantity-done,left=o.Gross-previous.Sum(l=>l.Gross),net=o.Net-previous.Sum(l=>l.Net),tax=o.TaxAmount-previous.Sum(l=>l.TaxAmount);
             foreach(var l in group){
                 if(l.Quantity<=0||leftQty<=0) throw new InvalidOperationException("İade miktarı pozitif olmalı ve kalan miktarı aşmamalı.");

@@ -63,7 +63,7 @@ public static class Outputs {
                 if (maxRows < 1) throw new InvalidOperationException("Belge başlığı çok uzun; firma ve başlık bilgilerini kısaltın.");
                 int count = Math.Min(maxRows, maxLines-emitted); double h = count*13+10; double x=42;
                 for (int col=0; col<wrapped.Length; col++) {
-                    cells.Add(new PrintCell(x,y,widths[col],h,"",9,false,"#243C48",pages.Count%2==0?"#FBFCFD":"#FFFFFF"));
+                    cells.Add(new PrintCell(x,y,widths[col],h,"",9,false,"#243C48",r%2==0?"#FBFCFD":"#FFFFFF"));
                     for (int line=0; line<count && emitted+line<wrapped[col].Count; line++) cells.Add(new PrintCell(x+5,y+5+line*13,widths[col]-10,13,wrapped[col][emitted+line],9));
                     x += widths[col];
                 }

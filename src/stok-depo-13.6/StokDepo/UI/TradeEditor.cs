@@ -75,6 +75,7 @@ public sealed class TradeEditor : FormWindow
                 var line = add ? null : (grid.SelectedItem as TradeLine)?.Copy();
                 if (add)
                 {
+                    if (File.Lines.Count >= 1000) throw new InvalidOperationException("Bir belge en fazla 1000 kalem içerebilir.");
                     var product = CatalogForms.PickProduct(this, db);
                     if (product == null)
                         return;
