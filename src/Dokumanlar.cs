@@ -104,7 +104,7 @@ public sealed class DocumentWindow:Window
         }
         var l=current.Copy();var p=db.GetProduct(l.ProductId);
         if(p==null){message.Text="Bu satırın ürünü artık kayıtlı değil. Satırı kaldırıp ürünü yeniden ekleyin.";return;}
-        if(EditLine(l,p?.Stock??0,out var split))
+        if(EditLine(l,p.Stock,out var split))
         {
             var index=doc.Lines.IndexOf(current);doc.Lines.RemoveAt(index);doc.Lines.InsertRange(index,split??new List<Line>{l});Refresh();Changed();
         }
