@@ -31,14 +31,14 @@ public sealed partial class Database
         string fingerprint=Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(File.ReadAllBytes(snapshot)));
         using var old=Open(true,snapshot);
         Backup(System.IO.Path.Combine(Root,"Yedekler","Eski-aktarim-oncesi-"+N.Id()+".stokyedek"),true);
-        Dictionary<long,string> pmap=new(),cmap=new();
+        Dictionary<long,string> productIds=new(),partyIds=new();
         int products=0,companies=0,documents=0,cash=0;
-        Write((db,tx)=>ImportLegacyRows(db,tx,old,fingerprint,pmap,cmap,ref products,ref companies,ref documents,ref cash),true);
+        Write((db,tx)=>ImportLegacyRows(db,tx,old,fingerprint,productIds,partyIds,ref products,ref companies,ref documents,ref cash),true);
         return $"{products} ürün, {companies} hesap, {documents} stok belgesi ve {cash} para kaydı aktarıldı.\nEski kaynak değiştirilmedi; anlık kopyası: {snapshot}\nEski şifreler taşınmadı. Vade/ödeme eşleştirmelerini ve eski negatif stokları kontrol edin.";
     }
-    int ImportLegacyRows(SqliteConnection db,SqliteTransaction tx,SqliteConnection old,string fingerprint,Dictionary<long,string> pmap,Dictionary<long,string> cmap,ref int products,ref int companies,ref int documents,ref int cash)
+    int ImportLegacyRows(SqliteConnection db,SqliteTransaction tx,SqliteConnection old,string fingerprint,Dictionary<long,string> productIds,Dictionary<long,string> partyIds,ref int products,ref int companies,ref int documents,ref int cash)
     {
-        var import=new LegacyImport{cnd=this,old=old,fingerprint=fingerprint,pmap=pmap,cmap=cmap};
+        var import=new LegacyImport{database=this,old=old,fingerprint=fingerprint,productIds=productIds,partyIds=partyIds};
         var result=import.Run(db,tx);
         products=import.products;companies=import.companies;documents=import.documents;cash=import.cash;
         return result;
@@ -47,10 +47,10 @@ public sealed partial class Database
     private sealed record LegacyTransaction(long Id,string Type,long Party,string Due,string Category,long Product,DateTime Date,decimal Quantity,decimal Price,string Note,string Currency,decimal Rate);
     private sealed partial class LegacyImport
     {
-        internal Database cnd=null!;
+        internal Database database=null!;
         internal SqliteConnection old=null!;
         internal string fingerprint="";
-        internal Dictionary<long,string> pmap=new(),cmap=new();
+        internal Dictionary<long,string> productIds=new(),partyIds=new();
         internal int products,companies,documents,cash;
         Func<SqliteDataReader,LegacyProduct>? cne;
         static LegacyCompany ReadLegacyCompany(SqliteDataReader r)

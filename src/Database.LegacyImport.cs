@@ -23,7 +23,7 @@ public sealed partial class Database
             foreach (var row in companyRows)
             {
                 var party = row.P;
-                cmap[row.Old] = party.Id;
+                partyIds[row.Old] = party.Id;
                 Execute(db, "INSERT INTO parties(id,name,kind,contact,phone,email,address,note,revision,archived,search)VALUES($i,$n,$k,$c,$p,$e,$a,$note,1,$deleted,$s)", tx,
                     ("$i", party.Id), ("$n", party.Name), ("$k", party.Kind), ("$c", party.Contact), ("$p", party.Phone), ("$e", party.Email),
                     ("$a", party.Address), ("$note", party.Note), ("$deleted", 0), ("$s", N.Fold(party.Name + " " + party.Phone)));
@@ -37,8 +37,8 @@ public sealed partial class Database
             {
                 if (!item.Financial)
                 {
-                    pmap[item.Old] = item.P.Id;
-                    cnd.SaveProductCore(db, tx, item.P, null);
+                    productIds[item.Old] = item.P.Id;
+                    database.SaveProductCore(db, tx, item.P, null);
                     products++;
                 }
             }
@@ -46,7 +46,7 @@ public sealed partial class Database
             foreach (var move in Query(old, "SELECT * FROM Transactions WHERE IsDeleted=0 ORDER BY Tarih,Id", ReadLegacyTransaction, null))
             {
                 bool incoming = N.Fold(move.Type).Contains("giris");
-                string partyId = cmap.GetValueOrDefault(move.Party, "");
+                string partyId = partyIds.GetValueOrDefault(move.Party, "");
                 DateTime? due = DateTime.TryParse(move.Due, out var parsed) ? parsed.Date : null;
                 if (move.Category.Contains("Nakit") || productRows.Any(p => p.Old == move.Product && p.Financial))
                 {
@@ -66,7 +66,7 @@ public sealed partial class Database
                 }
                 else
                 {
-                    if (!pmap.TryGetValue(move.Product, out var productId))
+                    if (!productIds.TryGetValue(move.Product, out var productId))
                         throw new InvalidDataException("Eski hareketin ürünü bulunamadı: " + move.Id);
                     var product = productRows.First(p => p.Old == move.Product).P;
                     string typeId = "legacy-" + Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(move.Category + "|" + incoming + "|" + (partyId.Length > 0)))).Substring(0, 14);
@@ -103,7 +103,7 @@ public sealed partial class Database
                             }
                         ]
                     };
-                    cnd.SaveDocumentCore(db, tx, document, true);
+                    database.SaveDocumentCore(db, tx, document, true);
                     documents++;
                 }
             }
@@ -113,7 +113,7 @@ public sealed partial class Database
             foreach (var row in companyRows.Where(RetiredLegacyCompany))
                 Execute(db, "UPDATE parties SET archived=1 WHERE id=$i", tx, ("$i", row.P.Id));
             Execute(db, "INSERT INTO migrations VALUES($s,$t)", tx, ("$s", fingerprint), ("$t", DateTime.UtcNow.ToString("O")));
-            cnd.Audit(db, tx, "Eski arşiv aktarımı", fingerprint, null, new { products, companies, documents, cash });
+            database.Audit(db, tx, "Eski arşiv aktarımı", fingerprint, null, new { products, companies, documents, cash });
             return 0;
         }
 
@@ -132,7 +132,7 @@ public sealed partial class Database
                 Critical = Number(r, "KritikSeviye", 0m),
                 LeadDays = (int)Long(r, "TedarikSuresi"),
                 Note = Text(r, "Aciklama", ""),
-                SupplierId = cmap.GetValueOrDefault(Long(r, "CompanyId"), "")
+                SupplierId = partyIds.GetValueOrDefault(Long(r, "CompanyId"), "")
             });
     }
 
