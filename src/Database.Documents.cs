@@ -12,7 +12,7 @@ public sealed partial class Database
     {
         CheckTradeLinkedDocument(db, tx, d);
         if (d.Lines.Count is < 1 or > 1000) throw new InvalidOperationException("Belgede 1–1000 ürün satırı olmalı.");
-        if (d.Date.Year is < 1900 or > 2100 || (d.Due is { } vd0 && vd0 < d.Date)) throw new InvalidOperationException("İşlem tarihi veya vade geçersiz.");
+        if (d.Date.Year is < 1900 or > 2100 || (d.Due is { } due && due < d.Date)) throw new InvalidOperationException("İşlem tarihi veya vade geçersiz.");
         if (d.Note.Length > 4000) throw new InvalidOperationException("Açıklama 4000 karakteri aşamaz.");
         if (d.Rate <= 0 || d.Rate > 1_000_000 || (d.Currency == "TRY" && d.Rate != 1m)) throw new InvalidOperationException("Döviz kurunu kontrol edin; TL kuru 1 olmalı.");
         if (Scalar(db, "SELECT name FROM lists WHERE kind='currency' AND name=$n", tx, ("$n", d.Currency)) is null) throw new InvalidOperationException("Para birimini ayarlardan ekleyin.");

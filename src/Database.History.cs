@@ -18,8 +18,8 @@ public sealed partial class Database
         foreach (var f in docs.Where(f => IsOrder(f.Kind))) foreach (var l in f.Lines)
         {
             var receipts = Query(db, "SELECT d.number,d.date,d.currency,d.canceled,l.total,d.rate\nFROM trade_receipts r JOIN documents d ON d.id=r.document LEFT JOIN lines l ON l.id=r.document_line\nWHERE r.line=$i ORDER BY d.date,d.number", r => new { Number = r.GetString(0), Date = N.Date(r.GetString(1)), Currency = r.GetString(2), Canceled = r.GetBoolean(3), Total = r.IsDBNull(4) ? (decimal?)null : N.M(r.GetInt64(4)), Rate = N.D(r.GetInt64(5)) }, tx, ("$i", l.Id));
-            decimal teslim = receipts.Where(x => !x.Canceled && x.Total.HasValue).Sum(x => x.Total!.Value * x.Rate);
-            rows.Add([$"{f.Number} · {f.PartyName}", l.Name, l.QuantityText, $"{N.Qty(l.Received)} / {N.Qty(l.Canceled)} / {N.Qty(l.Remaining)}", N.Money(teslim, "TRY"), l.DeliveryText]);
+            decimal delivered = receipts.Where(x => !x.Canceled && x.Total.HasValue).Sum(x => x.Total!.Value * x.Rate);
+            rows.Add([$"{f.Number} · {f.PartyName}", l.Name, l.QuantityText, $"{N.Qty(l.Received)} / {N.Qty(l.Canceled)} / {N.Qty(l.Remaining)}", N.Money(delivered, "TRY"), l.DeliveryText]);
             foreach (var rx in receipts) rows.Add(["Teslimat: " + rx.Number, rx.Date.ToString("dd.MM.yyyy"), rx.Canceled ? "İptal" : "Geçerli", "", rx.Total is null ? "Eski teslim kaydı" : N.Money(rx.Total.Value, rx.Currency), ""]);
         }
         if (rows.Count == 0) rows.Add(["Henüz sipariş oluşturulmadı.", "", "", "", "", ""]);

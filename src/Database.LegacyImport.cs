@@ -136,7 +136,7 @@ public sealed partial class Database
             });
     }
 
-    private sealed class LineCorrectionScope
+    private sealed class ReturnLineScope
     {
         public Line old = null!;
         public decimal leftQty;

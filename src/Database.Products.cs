@@ -111,6 +111,6 @@ public sealed partial class Database
         },false);
         p.Revision=revision+1;
     }
-    public void ArchiveProduct(Product p)=>Write((db,tx)=>{var oldValue=ReadProductRemoval(db,tx,p.Id);if(oldValue.BlockReason.Length>0)throw new InvalidOperationException(oldValue.BlockReason);
-        if(Execute(db,"UPDATE products SET archived=1,revision=revision+1 WHERE id=$i AND revision=$r AND archived=0",tx,("$i",p.Id),("$r",p.Revision))!=1)throw new InvalidOperationException("Kayıt değişti. Listeyi yenileyin.");Audit(db,tx,"Ürün arşivleme",p.Id,oldValue.Product,null);return 0;},true);
+    public void ArchiveProduct(Product p)=>Write((db,tx)=>{var state=ReadProductRemoval(db,tx,p.Id);if(state.BlockReason.Length>0)throw new InvalidOperationException(state.BlockReason);
+        if(Execute(db,"UPDATE products SET archived=1,revision=revision+1 WHERE id=$i AND revision=$r AND archived=0",tx,("$i",p.Id),("$r",p.Revision))!=1)throw new InvalidOperationException("Kayıt değişti. Listeyi yenileyin.");Audit(db,tx,"Ürün arşivleme",p.Id,state.Product,null);return 0;},true);
 }
