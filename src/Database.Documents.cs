@@ -130,8 +130,6 @@ WHERE d.canceled=0 AND l.product=$i GROUP BY d.date ORDER BY d.date
         return 0;
     }, true);
 
-    public void SaveDraft(Document d) => SaveDraftV3(d);
-
     public Document? ReadDraft() => Drafts().FirstOrDefault()?.Document;
 
     public void ClearDraft() => ClearDraftV3();

@@ -33,10 +33,9 @@ public sealed partial class Database
             }finally{if(File.Exists(staged))File.Delete(staged);}
         }
     }
-    public void DailyBackup()=>DailyBackupV3();
     public string BackupDirectory(){var s=ReadSettings();return !string.IsNullOrWhiteSpace(s.BackupFolder)?System.IO.Path.GetFullPath(s.BackupFolder):System.IO.Path.Combine(Root,"Yedekler");}
     public BackupStatus LastBackup(){using var db=Open();return JsonSerializer.Deserialize<BackupStatus>(Scalar(db,"SELECT value FROM settings WHERE key='last_backup'")as string??"null")??new BackupStatus("",null,"Henüz otomatik yedek yok.");}
-    void DailyBackupV3()
+    public void DailyBackup()
     {
         if(NeedsSetup)return;var settings=ReadSettings();if(!settings.AutoBackup)return;
         lock(gate){
