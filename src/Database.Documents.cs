@@ -132,8 +132,6 @@ WHERE d.canceled=0 AND l.product=$i GROUP BY d.date ORDER BY d.date
 
     public Document? ReadDraft() => Drafts().FirstOrDefault()?.Document;
 
-    public void ClearDraft() => ClearDraftV3();
-
     private static void AddPeriod(RecordFilter f, string column, List<string> clauses,
         List<(string, object)> parameters)
     {

@@ -32,7 +32,7 @@ public sealed partial class Database
 
     public void SaveDraft(Document d) { if (Session is not { CanWrite: true } || !Trial.Active) return; lock (gate) { using var db = Open(); Require(db, false); int f = Convert.ToInt32(Scalar(db, "SELECT finance FROM types WHERE id=$i", null, ("$i", d.TypeId))); RequireFeature(db, null, f == 0 ? "stock" : "documents"); Execute(db, "INSERT INTO drafts_v3 VALUES($i,$u,$b,$t) ON CONFLICT(user,id) DO UPDATE SET body=excluded.body,updated=excluded.updated", null, ("$i", d.Id), ("$u", Session.Id), ("$b", JsonSerializer.Serialize(d, Json)), ("$t", DateTime.UtcNow.ToString("O"))); } }
 
-    public void ClearDraftV3(string? id = null) { if (Session is null) return; lock (gate) { using var db = Open(); Execute(db, "DELETE FROM drafts_v3 WHERE user=$u" + (id is null ? "" : " AND id=$i"), null, ("$u", Session.Id), ("$i", id)); } }
+    public void ClearDraft(string? id = null) { if (Session is null) return; lock (gate) { using var db = Open(); Execute(db, "DELETE FROM drafts_v3 WHERE user=$u" + (id is null ? "" : " AND id=$i"), null, ("$u", Session.Id), ("$i", id)); } }
 
     internal bool IsTesting { get; }
 

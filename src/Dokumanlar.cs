@@ -159,7 +159,7 @@ public sealed class DocumentWindow:Window
         {
             var copy=Read();
             try{await pendingDraft;}catch{}
-            await Task.Run(()=>{db.SaveDocument(copy);db.ClearDraftV3(copy.Id);});
+            await Task.Run(()=>{db.SaveDocument(copy);db.ClearDraft(copy.Id);});
             doc=copy;saved=true;busy=false;DialogResult=true;
         }
         catch(Exception ex)
@@ -319,7 +319,7 @@ public sealed class DocumentWindow:Window
         try
         {
             try{await pendingDraft;}catch{}
-            await Task.Run(()=>db.ClearDraftV3(doc.Id));
+            await Task.Run(()=>db.ClearDraft(doc.Id));
             dirty=false;allowClose=true;busy=false;Close();
         }
         catch(Exception ex)

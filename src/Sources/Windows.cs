@@ -130,7 +130,7 @@ public sealed class DraftsWindow : Window
         {
             if (grid.SelectedItem is StoredDraft draft && Ui.Confirm(this, "Yalnızca seçili taslak silinsin mi?"))
             {
-                db.ClearDraftV3(draft.Id);
+                db.ClearDraft(draft.Id);
                 Refresh();
             }
         }));
