@@ -52,7 +52,6 @@ public sealed partial class Database
         internal string fingerprint="";
         internal Dictionary<long,string> productIds=new(),partyIds=new();
         internal int products,companies,documents,cash;
-        Func<SqliteDataReader,LegacyProduct>? cne;
         static LegacyCompany ReadLegacyCompany(SqliteDataReader r)
         {
             var kind=Text(r,"Tip","Müşteri");

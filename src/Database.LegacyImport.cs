@@ -32,7 +32,7 @@ public sealed partial class Database
                 companies++;
             }
 
-            var productRows = Query(old, "SELECT * FROM Products", cne ??= ReadProduct, null);
+            var productRows = Query(old, "SELECT * FROM Products", ReadProduct, null);
             foreach (var item in productRows)
             {
                 if (!item.Financial)
@@ -175,13 +175,12 @@ public sealed partial class Database
     private sealed class ProductUsageScope
     {
         public string id = "";
-        public Func<Line, bool>? matches;
 
         internal bool UsesProduct(string body)
         {
             var document = JsonSerializer.Deserialize<Document>(body);
             if (document == null) return false;
-            return document.Lines.Any(matches ??= IsProduct);
+            return document.Lines.Any(IsProduct);
         }
 
         internal bool IsProduct(Line l) => l.ProductId == id;
