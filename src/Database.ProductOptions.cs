@@ -207,6 +207,6 @@ public sealed partial class Database
     }
     // PDF must not create multi-megabyte documents; operators can always export every row as CSV.
     static void CheckReportCount(long count, bool pdf){
-        if (pdf && count > 5000) throw new InvalidOperationException($"Bu seçim {count:N0} kayıt içeriyor. PDF için tarih aralığını {PdfRowLimit:N0} kayda kadar daraltın. Tüm kayıtları CSV olarak dışa aktarabilirsiniz.");
+        if (pdf && count > PdfRowLimit) throw new InvalidOperationException($"Bu seçim {count:N0} kayıt içeriyor. PDF için tarih aralığını {PdfRowLimit:N0} kayda kadar daraltın. Tüm kayıtları CSV olarak dışa aktarabilirsiniz.");
     }
 }

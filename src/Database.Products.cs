@@ -9,7 +9,7 @@ public sealed partial class Database
 {
     internal static void ValidateBackup(Microsoft.Data.Sqlite.SqliteConnection db)
     {
-        if(Convert.ToInt32(Scalar(db,"PRAGMA application_id"))!=AppId||Convert.ToInt32(Scalar(db,"PRAGMA user_version"))is<1 or>7)throw new InvalidDataException("Bu dosya desteklenen bir Stok Depo yedeği değil veya daha yeni bir sürüme ait.");
+        if(Convert.ToInt32(Scalar(db,"PRAGMA application_id"))!=AppId||Convert.ToInt32(Scalar(db,"PRAGMA user_version"))is<1 or>SchemaVersion)throw new InvalidDataException("Bu dosya desteklenen bir Stok Depo yedeği değil veya daha yeni bir sürüme ait.");
         if((string)Scalar(db,"PRAGMA integrity_check")!="ok")throw new InvalidDataException("Yedek dosyasının bütünlüğü bozulmuş.");
         if(Query<object>(db,"PRAGMA foreign_key_check",r=>r.GetValue(0)).Count>0)throw new InvalidDataException("Yedekte eksik bağlantılı kayıtlar var.");
         if(Convert.ToInt64(Scalar(db,"SELECT COUNT(*) FROM users WHERE archived=0 AND role='Yönetici'"))<1)throw new InvalidDataException("Yedekte etkin yönetici bulunamadı.");

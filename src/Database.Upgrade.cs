@@ -141,7 +141,7 @@ FROM documents d JOIN types t ON t.id=d.type WHERE d.party IS NULL AND d.cancele
     }
     void BackupBeforeUpgrade(SqliteConnection db, int version)
     {
-        if (version <= 0 || version >= 7) return;
+        if (version <= 0 || version >= SchemaVersion) return;
         var folder = System.IO.Path.Combine(Root, "Yedekler");
         Directory.CreateDirectory(folder);
         var destination = System.IO.Path.Combine(folder, "4.0.1-oncesi-" + DateTime.Now.ToString("yyyyMMdd-HHmmss") + "-" + N.Id()[..6] + ".stokyedek");

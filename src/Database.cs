@@ -56,7 +56,7 @@ public sealed partial class Database
 
                 throw new InvalidDataException("Bu dosya Stok Depo arşivi değil. Veri dosyası korundu.");
 
-            if (v > 7) throw new InvalidDataException("Bu arşiv daha yeni bir Stok Depo sürümüne ait.");
+            if (v > SchemaVersion) throw new InvalidDataException("Bu arşiv daha yeni bir Stok Depo sürümüne ait.");
 
             BackupBeforeUpgrade(check, v);
 
@@ -156,7 +156,7 @@ PRAGMA application_id=1396985906;
 
         int version = Convert.ToInt32(Scalar(db, "PRAGMA user_version", tx));
 
-        if (version > 7) throw new InvalidDataException("Arşiv daha yeni bir sürüme ait.");
+        if (version > SchemaVersion) throw new InvalidDataException("Arşiv daha yeni bir sürüme ait.");
 
         if (!Query(db, "PRAGMA table_info(lines)", r => r.GetString(1), tx).Contains("return_cost")) Execute(db, "ALTER TABLE lines ADD COLUMN return_cost INTEGER", tx);
 
