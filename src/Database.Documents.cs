@@ -95,7 +95,7 @@ ON CONFLICT(id)DO UPDATE SET type=excluded.type,party=excluded.party,party_name=
     {
         ids = [.. ids.Distinct()];
         ValidateReservations(db, tx, ids);
-        foreach (var id in ids.Distinct())
+        foreach (var id in ids)
         {
             ValidateLocationStock(db, tx, id);
             var days = Query(db, """

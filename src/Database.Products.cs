@@ -54,7 +54,7 @@ public sealed partial class Database
         if(scope is not("Seçili ürünler" or "Kategori" or "Tüm ürünler"))throw new InvalidOperationException("Güncelleme kapsamını seçin.");
         var rows=Query(db,"SELECT "+ProductColumns+" FROM products p WHERE archived=0"+(scope=="Kategori"?" AND category=$category":"")+" ORDER BY id",ProductMap,tx,("$category",category));
         if(scope=="Seçili ürünler"){var ids=selected.ToHashSet(StringComparer.Ordinal);rows=rows.Where(p=>ids.Contains(p.Id)).ToList();if(ids.Count!=rows.Count)throw new InvalidOperationException("Seçili ürün değişti veya arşivlendi. Listeyi yenileyin.");}
-        var count=rows.Count;if(count is<1 or>50_000)throw new InvalidOperationException("En az bir, en fazla 50.000 aktif ürün seçin.");
+        if(rows.Count is<1 or>50_000)throw new InvalidOperationException("En az bir, en fazla 50.000 aktif ürün seçin.");
         return rows;
     }
     static string BulkFingerprint(IEnumerable<Product> rows)=>Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(string.Join("\n",rows.Select(p=>p.Id+":"+p.Revision)))));

@@ -195,7 +195,6 @@ public sealed partial class Database
         {
             document.Lines = Lines(db, id);
             ReadDocumentPayment(db, document);
-            var type = Convert.ToInt32(Scalar(db, "SELECT finance FROM types WHERE id=$i", null, ("$i", document.TypeId)));
             document.Remaining = N.M(Convert.ToInt64(Scalar(db, $"SELECT {DocRemaining} FROM documents d JOIN types t ON t.id=d.type WHERE d.id=$i", null, ("$i", id))));
         }
         return document;

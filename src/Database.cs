@@ -258,7 +258,7 @@ PRAGMA user_version=4;
 
             try { var result = action(db, tx); tx.Commit(); return result; }
 
-            catch (SqliteException ex) when (ex.SqliteErrorCode == 19) { throw (new InvalidOperationException(ex.SqliteExtendedErrorCode == 1811 && ex.Message.Contains(PeriodError) ? PeriodError : "Aynı barkod, ad veya numara zaten kayıtlı. Bilgileri kontrol edin.", ex)); }
+            catch (SqliteException ex) when (ex.SqliteErrorCode == 19) { throw new InvalidOperationException(ex.SqliteExtendedErrorCode == 1811 && ex.Message.Contains(PeriodError) ? PeriodError : "Aynı barkod, ad veya numara zaten kayıtlı. Bilgileri kontrol edin.", ex); }
 
         }
 
