@@ -2,11 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json;
+using Microsoft.Data.Sqlite;
 namespace StokDepo;
 
 public sealed partial class Database
 {
-    static Party PartyMap(Microsoft.Data.Sqlite.SqliteDataReader r)=>new Party{Id=r.GetString(0),Name=r.GetString(1),Kind=r.GetString(2),Contact=r.GetString(3),Phone=r.GetString(4),Email=r.GetString(5),Address=r.GetString(6),Note=r.GetString(7),Revision=r.GetInt64(8)};
+    static Party PartyMap(SqliteDataReader r)=>new Party{Id=r.GetString(0),Name=r.GetString(1),Kind=r.GetString(2),Contact=r.GetString(3),Phone=r.GetString(4),Email=r.GetString(5),Address=r.GetString(6),Note=r.GetString(7),Revision=r.GetInt64(8)};
     public Page<Party> Parties(string search="",int page=0,int size=50)
     {using var db=Open();long c=Convert.ToInt64(Scalar(db,"SELECT COUNT(*) FROM parties p WHERE archived=0 AND search LIKE $q ESCAPE '\\'",null,("$q",Search(search))));page=Math.Clamp(page,0,(int)Math.Max(0,(c-1)/size));
  return new Page<Party>(Query(db,"SELECT p.id,p.name,p.kind,p.contact,p.phone,p.email,p.address,p.note,p.revision,COALESCE((SELECT SUM(d.base_total*t.finance) FROM documents d JOIN types t ON t.id=d.type WHERE d.party=p.id AND d.canceled=0),0)+COALESCE((SELECT SUM(CASE WHEN c.kind IN ('Ödeme','Alacak kaydı') THEN c.amount ELSE -c.amount END) FROM cash c WHERE c.party=p.id AND c.canceled=0),0) FROM parties p WHERE archived=0 AND search LIKE $q ESCAPE '\\' ORDER BY name,id LIMIT $l OFFSET $o",r=>{var p=PartyMap(r);p.Balance=N.M(r.GetInt64(9));return p;},null,("$q",Search(search)),("$l",size),("$o",page*size)),c,page,size);}
@@ -38,7 +39,7 @@ public sealed partial class Database
     }
     public static string NameKey(string text)=>string.Join(' ',N.Fold(text).Split((char[])null,StringSplitOptions.RemoveEmptyEntries));
     public static string PhoneKey(string text){var d=new string(text.Where(char.IsDigit).ToArray());return d.Length<=10?d:d[^10..];}
-    static void SaveProductV3(Microsoft.Data.Sqlite.SqliteConnection db,Microsoft.Data.Sqlite.SqliteTransaction tx,Product p,Product old)
+    static void SaveProductV3(SqliteConnection db,SqliteTransaction tx,Product p,Product old)
     {if(p.Tracking is not("Yok"or"Lot"or"Seri"))throw new InvalidOperationException("Ürün takip türü geçersiz.");if(p.Brand.Length>100||p.Model.Length>100||p.Shelf.Length>80)throw new InvalidOperationException("Marka, model veya raf bilgisi çok uzun.");
         if(old!=null&&Stock(db,p.Id,tx)!=0&&(p.Unit!=old.Unit||p.Tracking!=old.Tracking||p.TrackExpiry!=old.TrackExpiry))throw new InvalidOperationException("Stok varken birim veya takip türü değiştirilemez. Önce stok ve geçmiş işlemleri kontrol edin.");
         if(old!=null&&p.Unit!=old.Unit)

@@ -1,5 +1,6 @@
 using System.Globalization; using System.IO;
 using Microsoft.Data.Sqlite;
+using System.Security.Cryptography;
 namespace StokDepo;
 public sealed partial class Database {
  private const string ProductColumns="p.id,p.name,p.barcode,p.category,p.unit,p.buy,p.sell,p.critical,p.tax,p.lead,p.supplier,p.note,p.image,p.revision,p.archived,p.code,p.brand,p.model,p.tracking,p.expiry_tracking,p.shelf";
@@ -10,7 +11,7 @@ public sealed partial class Database {
   Write((db,tx)=>{
    string old=Scalar(db,"SELECT value FROM settings WHERE key='company_logo'",tx)as string??"";
    if(old!=expectedKey)throw new InvalidOperationException("Logo başka bir ekranda değişmiş. Pencereyi yeniden açın.");
-   string key=bytes==null?"":"logo-"+Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(bytes));
+   string key=bytes==null?"":"logo-"+Convert.ToHexString(SHA256.HashData(bytes));
    if(bytes==null)Execute(db,"DELETE FROM settings WHERE key='company_logo'",tx);
    else{Execute(db,"INSERT OR IGNORE INTO images VALUES($i,$b)",tx,("$i",key),("$b",bytes));Execute(db,"INSERT OR REPLACE INTO settings VALUES('company_logo',$i)",tx,("$i",key));}
    if(old.Length>0&&old!=key)Execute(db,"DELETE FROM images WHERE id=$i AND NOT EXISTS(SELECT 1 FROM products WHERE image=$i)",tx,("$i",old));

@@ -1,5 +1,6 @@
 using Microsoft.Data.Sqlite;
 using System.Text.Json;
+using System.Globalization;
 namespace StokDepo;
 public sealed partial class Database
 {
@@ -35,7 +36,7 @@ public sealed partial class Database
         if (options.To is DateTime end) { w.Add("time<$until"); p.Add(("$until", DateTime.SpecifyKind(end.Date.AddDays(1), DateTimeKind.Local).ToUniversalTime().ToString("O"))); }
         string where = string.Join(" AND ", w); long total = Convert.ToInt64(Scalar(db, "SELECT COUNT(*) FROM audit WHERE " + where, tx, [.. p]));
         page = Math.Clamp(page, 0, (int)Math.Max(0, (total - 1) / size));
-        var rows = Query(db, $"SELECT id,time,actor,action,entity FROM audit WHERE {where} ORDER BY time DESC,id DESC LIMIT $limit OFFSET $offset", r => new HistoryRow(r.GetInt64(0), DateTime.Parse(r.GetString(1), null, System.Globalization.DateTimeStyles.RoundtripKind).ToLocalTime(), r.GetString(2), r.GetString(3), r.GetString(4)), tx, [.. p, ("$limit", size), ("$offset", (long)page * size)]);
+        var rows = Query(db, $"SELECT id,time,actor,action,entity FROM audit WHERE {where} ORDER BY time DESC,id DESC LIMIT $limit OFFSET $offset", r => new HistoryRow(r.GetInt64(0), DateTime.Parse(r.GetString(1), null, DateTimeStyles.RoundtripKind).ToLocalTime(), r.GetString(2), r.GetString(3), r.GetString(4)), tx, [.. p, ("$limit", size), ("$offset", (long)page * size)]);
         return new(rows, total, page, size);
     }
     public void SaveOrderMessage(string id, long revision, string message) => Write((db, tx) => { RequireTrade(db, tx); var file = ReadTrade(db, tx, id) ?? throw new InvalidOperationException("Sipariş bulunamadı."); OrderConfirmation.Validate(file); if (file.Revision != revision) throw new InvalidOperationException("Sipariş değişti; yeniden açın."); N.Text(message, "Sipariş onay yazısı", 4000); file.ConfirmationMessage = message.Trim(); SaveTradeCore(db, tx, file, true, false); return 0; }, false);

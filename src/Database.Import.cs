@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Security.Cryptography;
 using System.Text.Json;
 using Microsoft.Data.Sqlite;
 
@@ -28,7 +29,7 @@ public sealed partial class Database
             if((string)Scalar(s,"PRAGMA integrity_check",null)!="ok") throw new InvalidDataException("Eski veritabanında bütünlük hatası var.");
             foreach(var table in new[]{"Products","Companies","Transactions"}) Scalar(s,"SELECT COUNT(*) FROM "+table,null);
         }
-        string fingerprint=Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(File.ReadAllBytes(snapshot)));
+        string fingerprint=Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(snapshot)));
         using var old=Open(true,snapshot);
         Backup(System.IO.Path.Combine(Root,"Yedekler","Eski-aktarim-oncesi-"+N.Id()+".stokyedek"),true);
         Dictionary<long,string> productIds=new(),partyIds=new();

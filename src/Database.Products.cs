@@ -3,11 +3,12 @@ using System.IO;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 using Microsoft.Data.Sqlite;
 namespace StokDepo;
 public sealed partial class Database
 {
-    internal static void ValidateBackup(Microsoft.Data.Sqlite.SqliteConnection db)
+    internal static void ValidateBackup(SqliteConnection db)
     {
         if(Convert.ToInt32(Scalar(db,"PRAGMA application_id"))!=AppId||Convert.ToInt32(Scalar(db,"PRAGMA user_version"))is<1 or>SchemaVersion)throw new InvalidDataException("Bu dosya desteklenen bir Stok Depo yedeği değil veya daha yeni bir sürüme ait.");
         if((string)Scalar(db,"PRAGMA integrity_check")!="ok")throw new InvalidDataException("Yedek dosyasının bütünlüğü bozulmuş.");
@@ -42,7 +43,7 @@ public sealed partial class Database
         var directory=BackupDirectory();Directory.CreateDirectory(directory);var path=System.IO.Path.Combine(directory,"Otomatik-"+DateTime.Today.ToString("yyyyMMdd")+".stokyedek");
         var last=LastBackup();if(last.Date?.Date==DateTime.Today&&last.Path==path&&File.Exists(path))return;
         Backup(path,true);using var status=Open();Execute(status,"INSERT INTO settings VALUES('last_backup',$j) ON CONFLICT(key) DO UPDATE SET value=excluded.value",null,("$j",JsonSerializer.Serialize(new BackupStatus(path,DateTime.Now,"Tam yedek doğrulandı."))));
-        foreach(var old in new DirectoryInfo(directory).GetFiles("Otomatik-????????.stokyedek").Where(f=>System.Text.RegularExpressions.Regex.IsMatch(f.Name,@"^Otomatik-\d{8}\.stokyedek$")).OrderByDescending(f=>f.Name).Skip(settings.BackupKeep))old.Delete();
+        foreach(var old in new DirectoryInfo(directory).GetFiles("Otomatik-????????.stokyedek").Where(f=>Regex.IsMatch(f.Name,@"^Otomatik-\d{8}\.stokyedek$")).OrderByDescending(f=>f.Name).Skip(settings.BackupKeep))old.Delete();
         }
     }
     static void ValidateSettingsV3(Settings s){
@@ -50,7 +51,7 @@ public sealed partial class Database
         if(s.OutputNote.Length>2000)throw new InvalidOperationException("Belge dipnotu en fazla 2000 karakter olmalı.");
         if(s.BackupFolder.Length>0){if(!System.IO.Path.IsPathFullyQualified(s.BackupFolder))throw new InvalidOperationException("Yedek için tam klasör yolu seçin.");_ = System.IO.Path.GetFullPath(s.BackupFolder);}
     }
-    List<Product> BulkScope(Microsoft.Data.Sqlite.SqliteConnection db,Microsoft.Data.Sqlite.SqliteTransaction tx,string scope,string category,IReadOnlyList<string> selected){
+    List<Product> BulkScope(SqliteConnection db,SqliteTransaction tx,string scope,string category,IReadOnlyList<string> selected){
         if(scope is not("Seçili ürünler" or "Kategori" or "Tüm ürünler"))throw new InvalidOperationException("Güncelleme kapsamını seçin.");
         var rows=Query(db,"SELECT "+ProductColumns+" FROM products p WHERE archived=0"+(scope=="Kategori"?" AND category=$category":"")+" ORDER BY id",ProductMap,tx,("$category",category));
         if(scope=="Seçili ürünler"){var ids=selected.ToHashSet(StringComparer.Ordinal);rows=rows.Where(p=>ids.Contains(p.Id)).ToList();if(ids.Count!=rows.Count)throw new InvalidOperationException("Seçili ürün değişti veya arşivlendi. Listeyi yenileyin.");}
@@ -79,7 +80,7 @@ public sealed partial class Database
             if(preview.Tax!=null)p.Tax=preview.Tax.Value;N.Q(p.Sell);SaveProductCore(db,tx,p);changes.Add(new{id=p.Id,oldSell=old,oldTax,newSell=p.Sell,newTax=p.Tax});}
         Audit(db,tx,"Toplu fiyat / KDV",N.Id(),new{preview.Scope,preview.Category,preview.Increase,preview.Tax},changes);return rows.Count;
     },true);
-    static Product ProductMap(Microsoft.Data.Sqlite.SqliteDataReader r)=>new(){Id=r.GetString(0),Name=r.GetString(1),Barcode=r.GetString(2),Category=r.GetString(3),Unit=r.GetString(4),Buy=N.D(r.GetInt64(5)),Sell=N.D(r.GetInt64(6)),Critical=N.D(r.GetInt64(7)),Tax=N.D(r.GetInt64(8)),LeadDays=r.GetInt32(9),SupplierId=r.GetString(10),Note=r.GetString(11),ImageId=r.IsDBNull(12)?null:r.GetString(12),Revision=r.GetInt64(13),Archived=r.GetBoolean(14),Code=r.GetString(15),Brand=r.GetString(16),Model=r.GetString(17),Tracking=r.GetString(18),TrackExpiry=r.GetBoolean(19),Shelf=r.GetString(20)};
+    static Product ProductMap(SqliteDataReader r)=>new(){Id=r.GetString(0),Name=r.GetString(1),Barcode=r.GetString(2),Category=r.GetString(3),Unit=r.GetString(4),Buy=N.D(r.GetInt64(5)),Sell=N.D(r.GetInt64(6)),Critical=N.D(r.GetInt64(7)),Tax=N.D(r.GetInt64(8)),LeadDays=r.GetInt32(9),SupplierId=r.GetString(10),Note=r.GetString(11),ImageId=r.IsDBNull(12)?null:r.GetString(12),Revision=r.GetInt64(13),Archived=r.GetBoolean(14),Code=r.GetString(15),Brand=r.GetString(16),Model=r.GetString(17),Tracking=r.GetString(18),TrackExpiry=r.GetBoolean(19),Shelf=r.GetString(20)};
     public Product? GetProduct(string id){using var db=Open();var p=Query(db,"SELECT "+ProductColumns+" FROM products p WHERE p.id=$i",ProductMap,null,("$i",id)).FirstOrDefault();if(p is not null)p.Stock=N.D(Stock(db,id));return p;}
     public Page<Product> Products(string search="",int page=0,int size=50,bool critical=false){using var db=Open();var where="p.archived=0 AND p.search LIKE $q ESCAPE '\\'";var stockExpr="COALESCE((SELECT SUM(l.quantity*(CASE WHEN d.type='transfer' THEN l.stock_direction ELSE t.stock END)) FROM lines l JOIN documents d ON d.id=l.document JOIN types t ON t.id=d.type WHERE d.canceled=0 AND l.product=p.id),0)";
         var usageExpr="COALESCE((SELECT SUM(l.quantity) FROM lines l JOIN documents d ON d.id=l.document JOIN types t ON t.id=d.type WHERE d.canceled=0 AND l.product=p.id AND t.stock=-1 AND d.type<>'supplier-return' AND d.date>=$since AND d.date<=$today),0)";
@@ -87,7 +88,7 @@ public sealed partial class Database
         var total=Convert.ToInt64(Scalar(db,"SELECT COUNT(*) FROM products p WHERE "+where,null,("$q",Search(search)),("$since",N.Date(DateTime.Today.AddDays(-29))),("$today",N.Date(DateTime.Today))));
         page=Math.Clamp(page,0,(int)Math.Max(0,(total-1)/size));
         var items=Query(db,"SELECT "+ProductColumns+$",{stockExpr},{usageExpr} FROM products p WHERE {where} ORDER BY p.name,p.id LIMIT $l OFFSET $o",r=>{var p=ProductMap(r);p.Stock=N.D(r.GetInt64(21));p.Forecast=N.D(r.GetInt64(22))/30m*p.LeadDays;return p;},null,("$q",Search(search)),("$l",size),("$o",page*size),("$since",N.Date(DateTime.Today.AddDays(-29))),("$today",N.Date(DateTime.Today)));return new(items,total,page,size);}
-    void SaveProductCore(Microsoft.Data.Sqlite.SqliteConnection db,Microsoft.Data.Sqlite.SqliteTransaction tx,Product p,byte[]? image=null){
+    void SaveProductCore(SqliteConnection db,SqliteTransaction tx,Product p,byte[]? image=null){
         RequireFeature(db,tx,"catalog");
         N.Text(p.Name,"Ürün adı",200);N.Text(p.Unit,"Birim",60);N.Text(p.Category,"Kategori",60);if(p.Barcode.Length>120||p.Note.Length>4000)throw new InvalidOperationException("Barkod veya açıklama çok uzun.");
         if(p.Buy<0||p.Sell<0||p.Critical<0||p.Tax<0||p.Tax>100||p.LeadDays<0||p.LeadDays>3650)throw new InvalidOperationException("Fiyat, stok sınırı ve oranları kontrol edin.");

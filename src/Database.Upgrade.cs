@@ -62,7 +62,7 @@ public sealed partial class Database
             finally
             {
                 foreach (var name in new[] { "stokdepo.sqlite", "stokdepo.sqlite-wal", "stokdepo.sqlite-shm" })
-                    try { System.IO.File.Delete(System.IO.Path.Combine(stage, name)); } catch { }
+                    try { File.Delete(System.IO.Path.Combine(stage, name)); } catch { }
                 try { Directory.Delete(stage); } catch { }
             }
         }

@@ -6,6 +6,8 @@ using System.IO;
 
 using System.Linq;
 
+using System.Security.Cryptography;
+
 using System.Text.Json;
 
 using Microsoft.Data.Sqlite;
@@ -266,11 +268,11 @@ PRAGMA user_version=4;
 
     public bool NeedsSetup { get { using var db = Open(); return Convert.ToInt64(Scalar(db, "SELECT COUNT(*) FROM users")) == 0; } }
 
-    static string Password(string password) { ValidatePassword(password); byte[] salt = System.Security.Cryptography.RandomNumberGenerator.GetBytes(16); return Convert.ToBase64String(salt) + ":" + Convert.ToBase64String(System.Security.Cryptography.Rfc2898DeriveBytes.Pbkdf2(password, salt, 210_000, System.Security.Cryptography.HashAlgorithmName.SHA256, 32)); }
+    static string Password(string password) { ValidatePassword(password); byte[] salt = RandomNumberGenerator.GetBytes(16); return Convert.ToBase64String(salt) + ":" + Convert.ToBase64String(Rfc2898DeriveBytes.Pbkdf2(password, salt, 210_000, HashAlgorithmName.SHA256, 32)); }
 
     public static void ValidatePassword(string password) { if (password.Length < 8 || password.Length > 200) throw new InvalidOperationException("Şifre 8–200 karakter olmalı."); }
 
-    static bool Match(string password, string stored) { try { var parts = stored.Split(':'); return System.Security.Cryptography.CryptographicOperations.FixedTimeEquals(Convert.FromBase64String(parts[1]), System.Security.Cryptography.Rfc2898DeriveBytes.Pbkdf2(password, Convert.FromBase64String(parts[0]), 210_000, System.Security.Cryptography.HashAlgorithmName.SHA256, 32)); } catch { return false; } }
+    static bool Match(string password, string stored) { try { var parts = stored.Split(':'); return CryptographicOperations.FixedTimeEquals(Convert.FromBase64String(parts[1]), Rfc2898DeriveBytes.Pbkdf2(password, Convert.FromBase64String(parts[0]), 210_000, HashAlgorithmName.SHA256, 32)); } catch { return false; } }
 
     public void Setup(string company, string name, string password, string? recoveryCode = null)
 

@@ -1,6 +1,7 @@
 namespace StokDepo;
 
 using System.Text.Json;
+using System.Text.Json.Serialization;
 using WpfInput = System.Windows.Input;
 
 /// <summary>General record list preferences. Persisted inside local settings.</summary>
@@ -37,8 +38,8 @@ public sealed class TradeFile
     public long Revision { get; set; }
     public List<TradeLine> Lines { get; set; } = [];
     public decimal Total => Lines.Sum(x => x.Amount.Total);
-    [System.Text.Json.Serialization.JsonIgnore] public int PricedLines { get; set; }
-    [System.Text.Json.Serialization.JsonIgnore] public string PriceProgress => PricedLines==0?"Fiyat bekleniyor":$"{PricedLines}/{Lines.Count} kalemde fiyat var";
+    [JsonIgnore] public int PricedLines { get; set; }
+    [JsonIgnore] public string PriceProgress => PricedLines==0?"Fiyat bekleniyor":$"{PricedLines}/{Lines.Count} kalemde fiyat var";
     public string TotalText => Kind=="Satın alma talebi" ? PriceProgress : N.Money(Total,Currency);
     public string DateText => Date.ToString("dd.MM.yyyy");
     public string StateText => Status=="Onaylandı" && Kind.Contains("siparişi") && Lines.All(l=>l.Remaining==0) ?
