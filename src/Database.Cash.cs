@@ -106,7 +106,7 @@ public sealed partial class Database
     public Dashboard Overview()
     {
         using var db = Open();
-        var balances = Query(db, "SELECT COALESCE((SELECT SUM(d.base_total*t.finance) FROM documents d JOIN types t ON t.id=d.type WHERE d.party=p.id AND d.canceled=0),0)+COALESCE((SELECT SUM(CASE WHEN c.kind IN ('Ödeme','Alacak kaydı') THEN c.amount ELSE -c.amount END) FROM cash c WHERE c.party=p.id AND c.canceled=0),0) FROM parties p WHERE archived=0", r => N.M(r.GetInt64(0)), null);
+        var balances = Query(db, "SELECT " + BalanceSql + " FROM parties p WHERE archived=0", r => N.M(r.GetInt64(0)), null);
         var cash = Convert.ToInt64(Scalar(db, "SELECT COALESCE(SUM(CASE WHEN kind IN ('Tahsilat','Diğer gelir') THEN amount WHEN kind IN ('Ödeme','Diğer gider') THEN -amount ELSE 0 END),0) FROM cash WHERE canceled=0"));
         return new(Convert.ToInt64(Scalar(db, "SELECT COUNT(*) FROM products WHERE archived=0")), InventoryValues(ReadSettings().CostMethod).Values.Sum(),
             balances.Where(v => v > 0).Sum(), -balances.Where(v => v < 0).Sum(), N.M(cash), Products("", 0, 50, true).Count, Documents("", 0, 50, "", true).Count + OverdueDebts().Count, Documents("", 0, 8).Rows);

@@ -19,7 +19,7 @@ public sealed partial class Database
         var type = Query(db, "SELECT id,name,stock,finance FROM types WHERE id=$i", r => new MovementType(r.GetString(0), r.GetString(1), r.GetInt32(2), r.GetInt32(3), false), tx, ("$i", d.TypeId)).SingleOrDefault() ?? throw new InvalidOperationException("İşlem türü bulunamadı.");
         d.TypeName = type.Name;
         RequireFeature(db, tx, type.Finance == 0 ? "stock" : "documents");
-        var old = Query(db, "SELECT d.id,d.number,d.type,d.party,d.party_name,d.date,d.due,d.currency,d.rate,d.note,d.revision,d.canceled,t.name,d.base_total,t.finance,d.return_of FROM documents d JOIN types t ON t.id=d.type WHERE d.id=$i", DocMap, tx, ("$i", d.Id)).FirstOrDefault();
+        var old = Query(db, "SELECT " + DocCols + " FROM documents d JOIN types t ON t.id=d.type WHERE d.id=$i", DocMap, tx, ("$i", d.Id)).FirstOrDefault();
         if (old is not null)
         {
             if (d.Revision == 0)

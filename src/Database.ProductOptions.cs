@@ -62,7 +62,7 @@ public sealed partial class Database
                 throw new InvalidOperationException("Eklenecek / azaltılacak miktar sıfırdan büyük olmalı. Gerçek stok miktarı sıfır olabilir.");
             if (request.UnitCost < 0) throw new InvalidOperationException("Stok birim maliyeti negatif olamaz.");
             // Re-read the exact revision's stock inside the critical section and stop on any concurrent change.
-            var product = Query(db, "SELECT p.id,p.name,p.barcode,p.category,p.unit,p.buy,p.sell,p.critical,p.tax,p.lead,p.supplier,p.note,p.image,p.revision,p.archived,p.code,p.brand,p.model,p.tracking,p.expiry_tracking,p.shelf FROM products p WHERE id=$i AND archived=0", ProductMap, tx, ("$i", request.ProductId)).SingleOrDefault()
+            var product = Query(db, "SELECT " + ProductColumns + " FROM products p WHERE id=$i AND archived=0", ProductMap, tx, ("$i", request.ProductId)).SingleOrDefault()
                 ?? throw new InvalidOperationException("Ürün bulunamadı veya arşivlendi. Ürün listesini yenileyin.");
             product.Stock = N.D(Stock(db, product.Id, tx));
             if (product.Revision != request.Revision || product.Stock != request.ExpectedStock)
@@ -91,7 +91,7 @@ public sealed partial class Database
     }
     private static ProductRemovalState ReadProductRemoval(SqliteConnection db, SqliteTransaction tx, string id)
     {
-        var product = Query(db, "SELECT p.id,p.name,p.barcode,p.category,p.unit,p.buy,p.sell,p.critical,p.tax,p.lead,p.supplier,p.note,p.image,p.revision,p.archived,p.code,p.brand,p.model,p.tracking,p.expiry_tracking,p.shelf FROM products p WHERE id=$i AND archived=0", ProductMap, tx, ("$i", id)).SingleOrDefault()
+        var product = Query(db, "SELECT " + ProductColumns + " FROM products p WHERE id=$i AND archived=0", ProductMap, tx, ("$i", id)).SingleOrDefault()
             ?? throw new InvalidOperationException("Ürün silinmiş veya arşivlenmiş. Listeyi yenileyin.");
         product.Stock = N.D(Stock(db, id, tx));
         var lines = Scalar(db, "SELECT 1 FROM lines WHERE product=$i LIMIT 1", tx, ("$i", id)) is not null;

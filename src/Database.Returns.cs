@@ -30,7 +30,7 @@ public sealed partial class Database
             if(d.Lines.Any(l=>l.SourceLineId.Length>0)) throw new InvalidOperationException("İade için asıl belge seçin.");
             return;
         }
-        var org=Query(db,"SELECT d.id,d.number,d.type,d.party,d.party_name,d.date,d.due,d.currency,d.rate,d.note,d.revision,d.canceled,t.name,d.base_total,t.finance,d.return_of FROM documents d JOIN types t ON t.id=d.type WHERE d.id=$i AND d.canceled=0",DocMap,tx,("$i",d.ReturnOf)).SingleOrDefault()??throw new InvalidOperationException("İadenin asıl belgesi bulunamadı veya iptal edilmiş.");
+        var org=Query(db,"SELECT "+DocCols+" FROM documents d JOIN types t ON t.id=d.type WHERE d.id=$i AND d.canceled=0",DocMap,tx,("$i",d.ReturnOf)).SingleOrDefault()??throw new InvalidOperationException("İadenin asıl belgesi bulunamadı veya iptal edilmiş.");
         if(!(org.TypeId=="sale"&&d.TypeId=="customer-return")&&!(org.TypeId=="purchase"&&d.TypeId=="supplier-return")) throw new InvalidOperationException("İade yönü asıl belgeyle eşleşmiyor.");
         if(org.PartyId!=d.PartyId||org.Currency!=d.Currency||org.Rate!=d.Rate||d.Date<org.Date) throw new InvalidOperationException("İade hesabı, dövizi ve kuru asıl belgeyle aynı; tarihi asıl belgeden sonra olmalı.");
         var old=Lines(db,org.Id,tx);
@@ -83,7 +83,7 @@ public sealed partial class Database
     {
         using var db=Open();
         using var tx=db.BeginTransaction(true);
-        var org=Query(db,"SELECT d.id,d.number,d.type,d.party,d.party_name,d.date,d.due,d.currency,d.rate,d.note,d.revision,d.canceled,t.name,d.base_total,t.finance,d.return_of FROM documents d JOIN types t ON t.id=d.type WHERE d.id=$i AND d.canceled=0 AND d.type IN ('sale','purchase')",DocMap,tx,("$i",id)).SingleOrDefault()??throw new InvalidOperationException("Geçerli alış veya satış belgesi seçin.");
+        var org=Query(db,"SELECT "+DocCols+" FROM documents d JOIN types t ON t.id=d.type WHERE d.id=$i AND d.canceled=0 AND d.type IN ('sale','purchase')",DocMap,tx,("$i",id)).SingleOrDefault()??throw new InvalidOperationException("Geçerli alış veya satış belgesi seçin.");
         var d=new Document{ReturnOf=id,TypeId=org.TypeId=="sale"?"customer-return":"supplier-return",PartyId=org.PartyId,PartyName=org.PartyName,Currency=org.Currency,Rate=org.Rate,Date=DateTime.Today<org.Date?org.Date:DateTime.Today,Note=org.Number+" iadesi"};
         foreach(var l in Lines(db,id,tx)){decimal r=N.D(Convert.ToInt64(Scalar(db,"SELECT COALESCE(SUM(l.quantity),0) FROM lines l JOIN documents d ON d.id=l.document WHERE l.source_line=$i AND d.canceled=0",tx,("$i",l.Id))));if(l.Quantity<=r)continue;l.Quantity-=r;l.ClearConversion();l.SourceLineId=l.Id;l.Id=N.Id();d.Lines.Add(l);}
         if(d.Lines.Count==0) throw new InvalidOperationException("Bu belgenin tüm miktarı iade edilmiş.");tx.Commit();return d;

@@ -128,7 +128,7 @@ public sealed partial class Database
     static void CheckArchivedParty(SqliteConnection db, SqliteTransaction? tx, string id)
     {
         if (id.Length == 0) return;
-        bool open = Scalar(db, "SELECT id FROM parties p WHERE id=$i AND archived=1 AND (COALESCE((SELECT SUM(d.base_total*t.finance) FROM documents d JOIN types t ON t.id=d.type WHERE d.party=p.id AND d.canceled=0),0)+COALESCE((SELECT SUM(CASE WHEN c.kind IN ('Ödeme','Alacak kaydı') THEN c.amount ELSE -c.amount END) FROM cash c WHERE c.party=p.id AND c.canceled=0),0))<>0", tx, ("$i", id)) != null;
+        bool open = Scalar(db, "SELECT id FROM parties p WHERE id=$i AND archived=1 AND (" + BalanceSql + ")<>0", tx, ("$i", id)) != null;
         if (open) throw new InvalidOperationException("Bu değişiklik arşivlenmiş hesapta borç / alacak oluşturur. Önce hesabı arşivden etkinleştirin.");
     }
     public List<Line> SuggestStock(Line template, DateTime date, string method,
