@@ -3,7 +3,7 @@ using Microsoft.Data.Sqlite;
 namespace StokDepo.Tests;
 
 /// <summary>--upgrade-test through the program's own Verification.UpgradeRun (its DPAPI check runs only on Windows).</summary>
-public sealed class LoadRunTests : IDisposable
+public sealed class UpgradeRunTests : IDisposable
 {
     readonly string root = Directory.CreateTempSubdirectory("stokdepo-upgrade-").FullName;
     public void Dispose() { SqliteConnection.ClearAllPools(); Directory.Delete(root, true); }
