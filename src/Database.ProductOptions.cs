@@ -153,7 +153,7 @@ public sealed partial class Database
             if (Login(sessionUser.Name, currentPassword).Id != sessionUser.Id) { Session = null; throw new UnauthorizedAccessException("Hesap değişti. Yeniden giriş yapın."); }
             using var db = Open(); using var tx=db.BeginTransaction();
             var stored = Scalar(db,"SELECT password FROM users WHERE id=$u AND archived=0",tx,("$u",sessionUser.Id)) as string ?? throw new UnauthorizedAccessException("Hesap veya şifre değişti. Yeniden giriş yapın.");
-            if(!Match(currentPassword,stored)) throw new UnauthorizedAccessException("Hesap veya şifre değişti. Yeniden giriş yapın.");
+            if(!PasswordMatches(currentPassword,stored)) throw new UnauthorizedAccessException("Hesap veya şifre değişti. Yeniden giriş yapın.");
             StoreRecovery(db,tx,sessionUser.Id,code);
             Audit(db,tx,"Kurtarma kodu yenilendi",sessionUser.Id,null,new{sessionUser.Name});
             tx.Commit();
@@ -183,7 +183,7 @@ public sealed partial class Database
     }
     public User RecoverPassword(string name, string code, string newPassword, string replacementCode)
     {
-        string hash=Password(newPassword); if((RecoveryHash(replacementCode) ?? throw new InvalidOperationException("Yeni kurtarma kodu geçersiz.")) == RecoveryHash(code)) throw new InvalidOperationException("Yeni kurtarma kodu eskisinden farklı olmalı.");
+        string hash=HashPassword(newPassword); if((RecoveryHash(replacementCode) ?? throw new InvalidOperationException("Yeni kurtarma kodu geçersiz.")) == RecoveryHash(code)) throw new InvalidOperationException("Yeni kurtarma kodu eskisinden farklı olmalı.");
         lock(gate) using(var db=Open()) using(var tx=db.BeginTransaction()){
             var u=RecoveryIdentity(db,tx,name,code);
             Execute(db,"UPDATE users SET password=$p,failed=0,locked=0 WHERE id=$u AND archived=0",tx,("$p",hash),("$u",u.Id));
