@@ -105,7 +105,7 @@ ORDER BY l.delivery,f.number,l.id LIMIT 1000", r => { var d = N.Date(r.GetString
             Execute(db, "INSERT INTO vendor_offers VALUES($i,$f,$l,$p,$r,$b,$u) ON CONFLICT(id) DO UPDATE SET revision=excluded.revision,body=excluded.body,updated=excluded.updated", tx, ("$i", offer.Id), ("$f", f.Id), ("$l", offer.LineId), ("$p", offer.PartyId), ("$r", offer.Revision), ("$b", JsonSerializer.Serialize(offer, Json)), ("$u", DateTime.UtcNow.ToString("O")));
             if (l.SelectedOffer == offer.Id) { l.SelectedOffer = ""; l.Reason = "Firma fiyatı yenilendi; yeniden seçim gerekiyor."; }
             SaveTradeCore(db, tx, f, true);
-            HistoryTrade(db, tx, offer.Id, offer.Revision, "Firma fiyatı", offer);
+            RecordTradeHistory(db, tx, offer.Id, offer.Revision, "Firma fiyatı", offer);
             return 0;
         });
         input.Revision = offer.Revision;

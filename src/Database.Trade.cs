@@ -18,7 +18,7 @@ public sealed partial class Database
         if (currency.Length != 3 || rate <= 0 || rate > 1000000 || (currency == "TRY" && rate != 1)) throw new InvalidOperationException("Döviz kurunu kontrol edin; TL kuru 1 olmalı.");
         N.C(l.Total * rate);
     }
-    void HistoryTrade(SqliteConnection db, SqliteTransaction tx, string id, long revision, string action, object body) => Execute(db, "INSERT INTO trade_history VALUES($i,$r,$t,$u,$a,$b)", tx, ("$i", id), ("$r", revision), ("$t", DateTime.UtcNow.ToString("O")), ("$u", Session.Name), ("$a", action), ("$b", JsonSerializer.Serialize(body, Json)));
+    void RecordTradeHistory(SqliteConnection db, SqliteTransaction tx, string id, long revision, string action, object body) => Execute(db, "INSERT INTO trade_history VALUES($i,$r,$t,$u,$a,$b)", tx, ("$i", id), ("$r", revision), ("$t", DateTime.UtcNow.ToString("O")), ("$u", Session.Name), ("$a", action), ("$b", JsonSerializer.Serialize(body, Json)));
     static string TradeRequest(TradeFile input)
     {
         var f = input.Copy(); f.Number = ""; f.Revision = 0; f.PartyName = ""; foreach (var l in f.Lines) { l.Received = 0; l.Canceled = 0; }
@@ -90,7 +90,7 @@ public sealed partial class Database
             Execute(db, "INSERT INTO trade_lines VALUES($i,$f,$p,$w,$q,$c,$r,$d,$b)\nON CONFLICT(id) DO UPDATE SET product=excluded.product,warehouse=excluded.warehouse,quantity=excluded.quantity,canceled=excluded.canceled,reserve=excluded.reserve,delivery=excluded.delivery,body=excluded.body", tx, ("$i", l.Id), ("$f", f.Id), ("$p", l.Amount.ProductId.Length == 0 ? null : l.Amount.ProductId), ("$w", l.Amount.WarehouseId), ("$q", N.Q(l.Amount.Quantity)), ("$c", N.Q(l.Canceled)), ("$r", l.Amount.ProductId.Length > 0 && f.Kind == "Satış siparişi" && f.Status == "Onaylandı" && f.ReserveStock ? 1 : 0), ("$d", l.Delivery is null ? null : N.Date(l.Delivery.Value)), ("$b", JsonSerializer.Serialize(l, Json)));
         }
         ValidateReservations(db, tx, f.Lines.Where(l => l.Amount.ProductId.Length > 0).Select(x => x.Amount.ProductId));
-        HistoryTrade(db, tx!, f.Id, f.Revision, cur is null ? "Oluşturuldu" : "Güncellendi", f);
+        RecordTradeHistory(db, tx!, f.Id, f.Revision, cur is null ? "Oluşturuldu" : "Güncellendi", f);
         Audit(db, tx!, "Teklif / sipariş", f.Id, new { cur?.Revision }, new { f.Number, f.Kind, f.Status, f.Revision });
     }
     public void SetTradeStatus(string id, long revision, string status) => Write((db, tx) =>
