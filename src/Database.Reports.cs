@@ -100,18 +100,18 @@ FROM documents d JOIN types t ON t.id=d.type WHERE {document.Where} ORDER BY d.d
             return (long)decimal.Round((decimal)checked(origin.Item2 - prior.Item2) * N.C(d.Total) / oldTotal, 0, MidpointRounding.AwayFromZero);
         }
 
-            static void UpgradeSafety(SqliteConnection db, SqliteTransaction tx) {
-                foreach (string table in new[] { "documents", "cash" })
-                    foreach (string action in new[] { "INSERT", "UPDATE", "DELETE" }) {
-                        string[] dates = action == "INSERT" ? ["NEW.date"] : action == "DELETE" ? ["OLD.date"] : ["OLD.date", "NEW.date"];
-                        string when = string.Join(" OR ", dates.Select(d => $"{d}<=(SELECT value FROM settings WHERE key='period_lock_date')"));
-                        Execute(db, $"CREATE TRIGGER IF NOT EXISTS lock_{table}_{action.ToLowerInvariant()} BEFORE {action} ON {table} WHEN {when} BEGIN SELECT RAISE(ABORT,'{PeriodError}'); END;", tx);
-                    }
+        static void UpgradeSafety(SqliteConnection db, SqliteTransaction tx) {
+            foreach (string table in new[] { "documents", "cash" })
                 foreach (string action in new[] { "INSERT", "UPDATE", "DELETE" }) {
-                    string[] ids = action == "INSERT" ? ["NEW.document"] : action == "DELETE" ? ["OLD.document"] : ["OLD.document", "NEW.document"];
-                    string when = string.Join(" OR ", ids.Select(d => $"EXISTS(SELECT 1 FROM documents WHERE id={d} AND date<=(SELECT value FROM settings WHERE key='period_lock_date'))"));
-                    Execute(db, $"CREATE TRIGGER IF NOT EXISTS lock_lines_{action.ToLowerInvariant()} BEFORE {action} ON lines WHEN {when} BEGIN SELECT RAISE(ABORT,'{PeriodError}'); END;", tx);
+                    string[] dates = action == "INSERT" ? ["NEW.date"] : action == "DELETE" ? ["OLD.date"] : ["OLD.date", "NEW.date"];
+                    string when = string.Join(" OR ", dates.Select(d => $"{d}<=(SELECT value FROM settings WHERE key='period_lock_date')"));
+                    Execute(db, $"CREATE TRIGGER IF NOT EXISTS lock_{table}_{action.ToLowerInvariant()} BEFORE {action} ON {table} WHEN {when} BEGIN SELECT RAISE(ABORT,'{PeriodError}'); END;", tx);
                 }
-                Execute(db, "PRAGMA user_version=5;", tx);
+            foreach (string action in new[] { "INSERT", "UPDATE", "DELETE" }) {
+                string[] ids = action == "INSERT" ? ["NEW.document"] : action == "DELETE" ? ["OLD.document"] : ["OLD.document", "NEW.document"];
+                string when = string.Join(" OR ", ids.Select(d => $"EXISTS(SELECT 1 FROM documents WHERE id={d} AND date<=(SELECT value FROM settings WHERE key='period_lock_date'))"));
+                Execute(db, $"CREATE TRIGGER IF NOT EXISTS lock_lines_{action.ToLowerInvariant()} BEFORE {action} ON lines WHEN {when} BEGIN SELECT RAISE(ABORT,'{PeriodError}'); END;", tx);
             }
+            Execute(db, "PRAGMA user_version=5;", tx);
+        }
 }
