@@ -1,8 +1,5 @@
 namespace StokDepo;
 
-using System.Text;
-using System.Text.Json;
-using System.Windows;
 using Microsoft.Data.Sqlite;
 
 public sealed partial class Database

@@ -2,7 +2,6 @@ using Microsoft.Data.Sqlite;
 using System.Text.Json;
 using System.Text;
 using System.Security.Cryptography;
-using System.Text.RegularExpressions;
 
 namespace StokDepo;
 

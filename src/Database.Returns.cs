@@ -1,7 +1,4 @@
 using Microsoft.Data.Sqlite;
-using System.Text;
-using System.Text.Json;
-using System.Text.Json.Serialization;
 
 namespace StokDepo;
 

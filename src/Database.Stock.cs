@@ -1,21 +1,5 @@
 using Microsoft.Data.Sqlite;
-using System.Data;
-using System.IO.Pipes;
-using System.IO.Compression;
-using System.Net.Http;
-using System.Net.Mail;
-using System.Text;
-using System.Text.Encodings.Web;
 using System.Text.Json;
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Documents;
-using System.Windows.Shapes;
-using System.Windows.Threading;
-using PdfSharp.Drawing;
-using PdfSharp.Fonts;
-using PdfSharp.Pdf;
-#pragma warning disable CA1416
 namespace StokDepo;
 public sealed partial class Database
 {

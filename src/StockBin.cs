@@ -1,7 +1,5 @@
 namespace StokDepo;
 
-using System.IO;
-using System.Text.Json;
 
 /// <summary>Physical stock line. Quantities are decimal primary units.</summary>
 public sealed record StockBin(

@@ -2,7 +2,6 @@ namespace StokDepo;
 
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using WpfInput = System.Windows.Input;
 
 /// <summary>General record list preferences. Persisted inside local settings.</summary>
 public sealed class ViewPreference

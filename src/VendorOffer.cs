@@ -1,6 +1,3 @@
-using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
-
 namespace StokDepo
 {
     public sealed class VendorOffer
