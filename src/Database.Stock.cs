@@ -12,7 +12,7 @@ public sealed partial class Database
         Lot = bin.Lot, Serial = bin.Serial, Expiry = bin.Expiry
     };
     public List<string> SaveStockCount(string requestId, IReadOnlyList<StockCountRow> rows,
-        DateTime date, string reason) => Write(delegate(SqliteConnection db, SqliteTransaction tx)
+        DateTime date, string reason) => Write((db, tx) =>
         {
             var payload = JsonSerializer.Serialize(new { rows, date, reason }, Json);
             var existing = OperationResult(db, tx, requestId, "stock", payload);
@@ -44,7 +44,7 @@ public sealed partial class Database
             return adjustments;
         });
     public string SaveTransfer(string requestId, IReadOnlyList<TransferRow> rows, DateTime date,
-        string reason) => Write(delegate(SqliteConnection db, SqliteTransaction tx)
+        string reason) => Write((db, tx) =>
         {
             var payload = JsonSerializer.Serialize(new { rows, date, reason }, Json);
             var existing = OperationResult(db, tx, requestId, "transfer", payload);
@@ -90,7 +90,7 @@ public sealed partial class Database
             : JsonSerializer.Deserialize<HashSet<string>>(raw) ?? [];
     }
     public void SaveUserPermissions(string user, IEnumerable<string> keys)
-        => Write(delegate(SqliteConnection db, SqliteTransaction tx)
+        => Write((db, tx) =>
         {
             var list = keys.Distinct().ToList();
             if (list.Any(k => !PermissionKeys.Contains(k))) throw new InvalidOperationException("Geçersiz yetki.");
