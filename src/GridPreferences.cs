@@ -46,10 +46,10 @@ public static class GridPreferences
         }
         var timer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromMilliseconds(300) };
         timer.Tick += (_, _) => { timer.Stop(); Save(); };
-        void SchedSave() { if (applying) return; timer.Stop(); timer.Start(); }
-        grid.ColumnReordered += (_, _) => SchedSave();
-        grid.ColumnDisplayIndexChanged += (_, _) => SchedSave();
-        grid.PreviewMouseLeftButtonUp += (_, _) => SchedSave();
+        void ScheduleSave() { if (applying) return; timer.Stop(); timer.Start(); }
+        grid.ColumnReordered += (_, _) => ScheduleSave();
+        grid.ColumnDisplayIndexChanged += (_, _) => ScheduleSave();
+        grid.PreviewMouseLeftButtonUp += (_, _) => ScheduleSave();
         grid.Unloaded += (_, _) => { timer.Stop(); Save(); };
         grid.CanUserReorderColumns = true;
         var button = Ui.Button("Sütunlar", (_, _) =>

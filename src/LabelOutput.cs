@@ -34,15 +34,15 @@ public static List<PrintPage> Build(Settings settings, IReadOnlyList<Product> pr
             var y = 30 + index % perPage / settings.LabelColumns * boxHeight;
             // Keep both edges of the actual ZXing matrix. Never drop the final vertical
             // black module: some scanners require the full CODE-128 stop/right-quiet edge.
-            var model = (boxWidth - 16) / matrix.Width;
-            if (model < 0.6) throw new InvalidOperationException("Bu uzunluktaki barkod seçili etikete sığmıyor. Etiket sütun sayısını azaltın veya daha kısa barkod kullanın.");
+            var module = (boxWidth - 16) / matrix.Width;
+            if (module < 0.6) throw new InvalidOperationException("Bu uzunluktaki barkod seçili etikete sığmıyor. Etiket sütun sayısını azaltın veya daha kısa barkod kullanın.");
             var name = product.Name.Replace('\r', ' ').Replace('\n', ' ');
             while (name.Length > 1 && measureGraphics.MeasureString(name, nameFont).Width > boxWidth - 16) name = name[..^2] + "…";
             result[^1].Cells.Add(new PrintCell(x + 8, y + 4, boxWidth - 16, 12, name, 8, true, "#243C48"));
             var barTop = y + 19;
             var barHeight = Math.Max(8, boxHeight - 53);
             for (var i = 0; i < matrix.Width; i++)
-                if (matrix[i, 0]) result[^1].Cells.Add(new PrintCell(x + 8 + i * model, barTop, model, barHeight, "", 9, false, "#243C48", "#000000"));
+                if (matrix[i, 0]) result[^1].Cells.Add(new PrintCell(x + 8 + i * module, barTop, module, barHeight, "", 9, false, "#243C48", "#000000"));
             result[^1].Cells.Add(new PrintCell(x + 8, y + boxHeight - 31, boxWidth - 16, 12, value, 7, false, "#243C48"));
             if (price) result[^1].Cells.Add(new PrintCell(x + 8, y + boxHeight - 18, boxWidth - 16, 12,
                 N.Money(decimal.Round(product.Sell * (1 + product.Tax / 100), 2, MidpointRounding.AwayFromZero)) + " · KDV dahil",

@@ -72,18 +72,18 @@ public static class Tabular
         {
             if (reader.NodeType != XmlNodeType.Element || reader.LocalName != "row") { reader.Read(); continue; }
             var row = (XElement)XNode.ReadFrom(reader);
-            var m = row.Name.Namespace;
+            var ns = row.Name.Namespace;
             var cells = new List<string>();
-            foreach (var c in row.Elements(m + "c"))
+            foreach (var c in row.Elements(ns + "c"))
             {
-                var at = (string?)c.Attribute("r");
-                int column = at == null ? cells.Count : at.TakeWhile(char.IsLetter).Aggregate(0, (a, ch) => a * 26 + char.ToUpperInvariant(ch) - 'A' + 1) - 1;
+                var reference = (string?)c.Attribute("r");
+                int column = reference == null ? cells.Count : reference.TakeWhile(char.IsLetter).Aggregate(0, (a, ch) => a * 26 + char.ToUpperInvariant(ch) - 'A' + 1) - 1;
                 while (cells.Count < column) cells.Add("");
-                var v = (string?)c.Element(m + "v") ?? "";
+                var v = (string?)c.Element(ns + "v") ?? "";
                 cells.Add((string?)c.Attribute("t") switch
                 {
                     "s" => shared[int.Parse(v, CultureInfo.InvariantCulture)],
-                    "inlineStr" => string.Concat(c.Descendants(m + "t").Select(t => t.Value)),
+                    "inlineStr" => string.Concat(c.Descendants(ns + "t").Select(t => t.Value)),
                     // numbers as Excel shows them (15 digits), so binary noise like 0.30000000000000004 is not read
                     null or "n" when v.Length > 0 => double.Parse(v, CultureInfo.InvariantCulture).ToString("G15", CultureInfo.InvariantCulture),
                     _ => v
