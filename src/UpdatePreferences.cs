@@ -1,3 +1,2 @@
-using System.Diagnostics;using System.IO;using System.IO.Compression;
 namespace StokDepo;
 public sealed class UpdatePreferences{public bool Automatic{get;set;}=true;public DateTime? LastCheckUtc{get;set;}}
