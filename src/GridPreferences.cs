@@ -1,7 +1,8 @@
 using System.IO;
 using System.Windows;
 using System.Windows.Controls;
-using StokDepo;
+using System.Windows.Data;
+using System.Windows.Threading;
 
 namespace StokDepo;
 
@@ -10,7 +11,7 @@ public static class GridPreferences
     public static Button Attach(Database db, string screen, DataGrid grid, Window owner)
     {
         var columns = grid.Columns.ToArray();
-        string Key(DataGridColumn c) => c is DataGridBoundColumn { Binding: System.Windows.Data.Binding b } ? b.Path.Path : "visual-" + Array.IndexOf(columns, c);
+        string Key(DataGridColumn c) => c is DataGridBoundColumn { Binding: Binding b } ? b.Path.Path : "visual-" + Array.IndexOf(columns, c);
         var initialWidths = columns.ToDictionary(c => c, c => c.Width);
         var defaults = columns.Select((c, i) => new ColumnPreference(Key(c), c.Visibility == Visibility.Visible, i, c.Width.IsStar ? -c.Width.Value : c.Width.IsAbsolute ? c.Width.Value : 0)).ToList();
         bool applying = false;
@@ -44,7 +45,7 @@ public static class GridPreferences
             try { db.SaveViewSettings(screen, p => p.Columns = columns.Select((c, i) => new ColumnPreference(Key(c), c.Visibility == Visibility.Visible, c.DisplayIndex < 0 ? i : c.DisplayIndex, c.Width.IsStar ? -c.Width.Value : c.Width.IsAbsolute ? c.Width.Value : 0)).ToList()); }
             catch (Exception ex) { SupportReport.Record(ex); }
         }
-        var timer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromMilliseconds(300) };
+        var timer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(300) };
         timer.Tick += (_, _) => { timer.Stop(); Save(); };
         void ScheduleSave() { if (applying) return; timer.Stop(); timer.Start(); }
         grid.ColumnReordered += (_, _) => ScheduleSave();

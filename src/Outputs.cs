@@ -1,6 +1,7 @@
 using System.Collections.Concurrent;
 using System.IO;
 using System.Windows;
+using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
@@ -110,8 +111,8 @@ public static class Outputs {
     public static DocumentPaginator Wpf(List<PrintPage> pages)=>new PreviewPaginator(pages);
     sealed class PreviewPaginator : DocumentPaginator { List<PrintPage> pages; public PreviewPaginator(List<PrintPage> pages){ this.pages=pages; PageSize=new Size(595*96.0/72,842*96.0/72); } public override bool IsPageCountValid=>true; public override int PageCount=>pages.Count; public override IDocumentPaginatorSource? Source=>null; public override Size PageSize{get;set;}
         public override DocumentPage GetPage(int pageNumber){ if(pageNumber<0||pageNumber>=pages.Count)return DocumentPage.Missing; var host=new FixedPage{Width=595*96.0/72,Height=842*96.0/72,Background=Brushes.White};
-            foreach(var image in pages[pageNumber].Images){ var visual=new System.Windows.Controls.Image{Source=CompanyLogo.Decode(image.Bytes),Width=image.Width*96/72,Height=image.Height*96/72,Stretch=Stretch.Uniform}; FixedPage.SetLeft(visual,image.X*96/72); FixedPage.SetTop(visual,image.Y*96/72); host.Children.Add(visual); }
-            foreach(var c in pages[pageNumber].Cells){ var box=new System.Windows.Controls.Border{Width=c.Width*96/72,Height=c.Height*96/72,Background=c.Fill==null?null:Ui.Brush(c.Fill)}; if(c.Text.Length>0)box.Child=new System.Windows.Controls.TextBlock{Text=c.Text,FontFamily=new FontFamily("Segoe UI"),FontSize=c.Size*96/72,FontWeight=c.Bold?FontWeights.Bold:FontWeights.Normal,Foreground=Ui.Brush(c.Color),TextWrapping=TextWrapping.NoWrap,Margin=c.Fill!=null?new Thickness(5*96.0/72,7*96.0/72,0,0):new Thickness(0)}; FixedPage.SetLeft(box,c.X*96/72); FixedPage.SetTop(box,c.Y*96/72); host.Children.Add(box); }
+            foreach(var image in pages[pageNumber].Images){ var visual=new Image{Source=CompanyLogo.Decode(image.Bytes),Width=image.Width*96/72,Height=image.Height*96/72,Stretch=Stretch.Uniform}; FixedPage.SetLeft(visual,image.X*96/72); FixedPage.SetTop(visual,image.Y*96/72); host.Children.Add(visual); }
+            foreach(var c in pages[pageNumber].Cells){ var box=new Border{Width=c.Width*96/72,Height=c.Height*96/72,Background=c.Fill==null?null:Ui.Brush(c.Fill)}; if(c.Text.Length>0)box.Child=new TextBlock{Text=c.Text,FontFamily=new FontFamily("Segoe UI"),FontSize=c.Size*96/72,FontWeight=c.Bold?FontWeights.Bold:FontWeights.Normal,Foreground=Ui.Brush(c.Color),TextWrapping=TextWrapping.NoWrap,Margin=c.Fill!=null?new Thickness(5*96.0/72,7*96.0/72,0,0):new Thickness(0)}; FixedPage.SetLeft(box,c.X*96/72); FixedPage.SetTop(box,c.Y*96/72); host.Children.Add(box); }
             host.Measure(PageSize); host.Arrange(new Rect(PageSize)); host.UpdateLayout(); return new DocumentPage(host,PageSize,new Rect(PageSize),new Rect(PageSize)); }
     }
 }

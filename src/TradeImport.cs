@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text;
 
 namespace StokDepo;
@@ -74,8 +75,8 @@ public static class TradeImport
                 if (Value(6).Length > 0)
                 {
                     var raw = Value(6);
-                    if (DateTime.TryParseExact(raw, new[] { "dd.MM.yyyy", "d.M.yyyy", "yyyy-MM-dd", "dd/MM/yyyy", "d/M/yyyy" }, N.Tr, System.Globalization.DateTimeStyles.None, out var parsed)) item.Delivery = parsed.Date;
-                    else if (double.TryParse(raw, System.Globalization.NumberStyles.AllowDecimalPoint, System.Globalization.CultureInfo.InvariantCulture, out var oa) && oa is >= 2 and <= 73415) item.Delivery = DateTime.FromOADate(oa).Date;
+                    if (DateTime.TryParseExact(raw, new[] { "dd.MM.yyyy", "d.M.yyyy", "yyyy-MM-dd", "dd/MM/yyyy", "d/M/yyyy" }, N.Tr, DateTimeStyles.None, out var parsed)) item.Delivery = parsed.Date;
+                    else if (double.TryParse(raw, NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out var oa) && oa is >= 2 and <= 73415) item.Delivery = DateTime.FromOADate(oa).Date;
                     else throw new InvalidOperationException("Termin tarihini gün.ay.yıl biçiminde yazın.");
                     if (item.Delivery < date || item.Delivery?.Year > 2100) throw new InvalidOperationException("Termin belge tarihinden önce veya 2100 sonrasında olamaz.");
                 }
