@@ -20,12 +20,12 @@ public sealed class CompanyLogoWindow : FormWindow
         settings=db.ReadSettings();chosen=settings.LogoBytes;
         Message.Text="Logo teklif, sipariş ve diğer PDF / yazdırma çıktılarında görünür. İsteğe bağlıdır; tam yedeğe dahildir.";
         preview=new(){Height=150,Stretch=Stretch.Uniform,Margin=new(16)};Fields.Children.Add(new Border{Background=Brushes.White,BorderBrush=Ui.Brush("#D4E3E4"),BorderThickness=new(1),Child=preview});
-        Show();
-        var box=new WrapPanel();Fields.Children.Add(box);box.Children.Add(Ui.Button("PNG / JPEG seç",(_,_)=>Choose()));box.Children.Add(Ui.Button("Logoyu kaldır",(_,_)=>{chosen=null;Show();Message.Text="Kaldırmayı uygulamak için Kaydet düğmesine basın.";}));box.Children.Add(Ui.Button("Belgede önizle",(_,_)=>Preview()));
+        ShowLogo();
+        var box=new WrapPanel();Fields.Children.Add(box);box.Children.Add(Ui.Button("PNG / JPEG seç",(_,_)=>Choose()));box.Children.Add(Ui.Button("Logoyu kaldır",(_,_)=>{chosen=null;ShowLogo();Message.Text="Kaldırmayı uygulamak için Kaydet düğmesine basın.";}));box.Children.Add(Ui.Button("Belgede önizle",(_,_)=>Preview()));
         Fields.Children.Add(Ui.Note("Görsel oranı korunur ve büyük resimler küçültülür. Logo değiştirmek daha önce dışarı kaydedilmiş PDF dosyalarını değiştirmez."));
         OnSave=async()=>{var bytes=chosen;await Task.Run(()=>db.SetCompanyLogo(bytes,settings.LogoKey));};
     }
-    void Show()=>preview.Source=chosen==null?null:CompanyLogo.Decode(chosen);
+    void ShowLogo()=>preview.Source=chosen==null?null:CompanyLogo.Decode(chosen);
     void Choose()
     {
         try
@@ -33,7 +33,7 @@ public sealed class CompanyLogoWindow : FormWindow
             var dialog=new OpenFileDialog{Filter="Firma logosu|*.png;*.jpg;*.jpeg"};
             if(dialog.ShowDialog(this)!=true)return;
             if(new FileInfo(dialog.FileName).Length>10*1024*1024)throw new InvalidOperationException("En fazla 10 MB logo seçin.");
-            chosen=CompanyLogo.Normalize(File.ReadAllBytes(dialog.FileName));Show();
+            chosen=CompanyLogo.Normalize(File.ReadAllBytes(dialog.FileName));ShowLogo();
             Message.Text="Önizleme hazır. Logoyu saklamak için Kaydet düğmesine basın.";
         }
         catch(Exception e){Message.Text=e.Message;}

@@ -25,7 +25,7 @@ public partial class MainWindow
         if(e.Key==Key.Enter)
         {
             e.Handled=true;
-            find.SelectAll();
+            listSearch.SelectAll();
             searchDelay.Stop();
             await LoadRows();
         }

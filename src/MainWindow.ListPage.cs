@@ -9,7 +9,7 @@ public partial class MainWindow : Window
 {
     void ListPage()
     {
-        string order = section switch
+        string subtitle = section switch
         {
             "Ürünler" => "Ürünlerinizi bulun, stok seviyelerini izleyin ve fiyatlarını yönetin.",
             "Alış / satış" => "Bir belgeye birden fazla ürün ekleyin. Stok ve hesaplar birlikte güncellensin.",
@@ -19,7 +19,7 @@ public partial class MainWindow : Window
         var preference = db.ViewSettings("main-" + section);
         search = preference.Search;
         listFilter = preference.Filter;
-        DockPanel shell = Page(section, order);
+        DockPanel shell = Page(section, subtitle);
         var controlsBody = new StackPanel();
         var controlsView = new ScrollViewer
         {

@@ -132,7 +132,7 @@ public partial class MainWindow {
     }
   }
 
-  async Task SupportSettings() {
+  async Task ShowSupportReport() {
     await Run(async () => {
       var report=await Task.Run(()=>SupportReport.Preview(db));
       new SupportReportWindow(report){Owner=this}.ShowDialog();
@@ -187,7 +187,7 @@ public partial class MainWindow {
     Section("Geçmiş işlemleri koruma",lockDate.HasValue ? $"{lockDate:dd.MM.yyyy} ve öncesi kilitli. Yeni tarihli işlemler kullanılabilir." : "Dönem kilidi kapalı. Kontrolü tamamlanan geçmiş işlemleri isteğe bağlı kilitleyin.",period);
     Section("Güncellemeler","Kurulu sürüm: "+UpdateService.Current.ToString(3)+". Yeni sürüm bildirimi ve uygun 32/64 bit indirme bağlantısı.",
       Ui.Button("Güncellemeleri kontrol et",async (_,_)=>await CheckUpdates(true),false),Ui.Button("Güncelleme tercihleri",(_,_)=>UpdateSettings(),false));
-    Section("Teknik destek raporu","Sürüm ve teknik hata bilgilerini önizleyip ZIP olarak kaydedin. İşletme kayıtları ve şifreler gönderilmez.",Ui.Button("Destek raporu oluştur",async (_,_)=>await SupportSettings(),false));
+    Section("Teknik destek raporu","Sürüm ve teknik hata bilgilerini önizleyip ZIP olarak kaydedin. İşletme kayıtları ve şifreler gönderilmez.",Ui.Button("Destek raporu oluştur",async (_,_)=>await ShowSupportReport(),false));
     var reset=Ui.Button("İşletmeyi güvenli sıfırla",(_,_)=>ResetSettings(),false);
     reset.IsEnabled=db.Session.Admin;
     Section("Baştan başlamak","Yönetici şifresi, yazılı onay ve doğrulanmış tam yedek gerekir. Lisans ve deneme süresi korunur.",reset);

@@ -18,10 +18,10 @@ public partial class MainWindow : Window
 
     private List<Document> AllDocuments() => Database.ReadAll<Document>(page=>db.Documents("",page,500));
 
-    private async void SearchDelay_Tick(object? a,EventArgs b)
+    private async void SearchDelay_Tick(object? sender, EventArgs e)
     { searchDelay.Stop(); await LoadRows(); }
 
-    private async void Window_Loaded(object a,RoutedEventArgs b)
+    private async void Window_Loaded(object sender, RoutedEventArgs e)
     {
         await Navigate("Özet");
         CheckLicense();
@@ -29,10 +29,10 @@ public partial class MainWindow : Window
         if(!db.IsTesting) CheckUpdates(false);
     }
 
-    private async void LicenseTimer_Tick(object? a,EventArgs b)
+    private async void LicenseTimer_Tick(object? sender, EventArgs e)
     { await CheckLicense(); }
 
-    private void Window_Closing(object? a,System.ComponentModel.CancelEventArgs e)
+    private void Window_Closing(object? sender, System.ComponentModel.CancelEventArgs e)
     {
         if(busy)
         {
@@ -41,7 +41,7 @@ public partial class MainWindow : Window
         }
     }
 
-    private void Window_Closed(object? a,EventArgs b)
+    private void Window_Closed(object? sender, EventArgs e)
     {
         generation++;
         searchDelay.Stop();
@@ -61,7 +61,7 @@ public partial class MainWindow : Window
         body.Children.Add(card);
     }
 
-    private async void CompanyButton_Click(object a, RoutedEventArgs b)
+    private async void CompanyButton_Click(object sender, RoutedEventArgs e)
     {
         var s = db.ReadSettings();
         var f = new FormWindow("İşletmem", 720, 740) { Owner = this };
@@ -75,26 +75,26 @@ public partial class MainWindow : Window
         var currency = f.Check("Döviz seçeneklerini göster", s.Currency);
         f.OnSave=async()=>{
             s.Company=name.Text.Trim(); s.Phone=phone.Text.Trim(); s.Address=address.Text.Trim(); s.TaxInfo=tax.Text.Trim();
-            s.DefaultTax=Ui.DecimalValue(rate,"KDV"); s.CostMethod=cost.Text; s.Cari=cari.IsChecked==true; s.Currency=currency.IsChecked==true;
+            s.DefaultTax=Ui.PercentValue(rate,"KDV"); s.CostMethod=cost.Text; s.Cari=cari.IsChecked==true; s.Currency=currency.IsChecked==true;
             await Task.Run(()=>db.SaveSettings(s));
         };
         if(f.ShowDialog()==true){ CompanyLabel.Text=s.Company; await Refresh(); }
     }
 
-    private void LogoButton_Click(object a, RoutedEventArgs b) => new CompanyLogoWindow(db){Owner=this}.ShowDialog();
-    private void WorkOptionsButton_Click(object a, RoutedEventArgs b) => WorkOptions();
-    private void WarehousesButton_Click(object a, RoutedEventArgs b) => StorageDefinitions(false);
-    private void SecondWarehouseButton_Click(object a, RoutedEventArgs b) => StorageDefinitions(true);
-    private void DefinitionsButton_Click(object a, RoutedEventArgs b) => Definitions();
-    private void UsersButton_Click(object a, RoutedEventArgs b) => UsersWindow();
-    private void RecoveryButton_Click(object a, RoutedEventArgs b) => RecoverySettings();
+    private void LogoButton_Click(object sender, RoutedEventArgs e) => new CompanyLogoWindow(db){Owner=this}.ShowDialog();
+    private void WorkOptionsButton_Click(object sender, RoutedEventArgs e) => WorkOptions();
+    private void WarehousesButton_Click(object sender, RoutedEventArgs e) => StorageDefinitions(false);
+    private void MoneyAccountsButton_Click(object sender, RoutedEventArgs e) => StorageDefinitions(true);
+    private void DefinitionsButton_Click(object sender, RoutedEventArgs e) => Definitions();
+    private void UsersButton_Click(object sender, RoutedEventArgs e) => UsersWindow();
+    private void RecoveryButton_Click(object sender, RoutedEventArgs e) => RecoverySettings();
 
-    private async void BackupButton_Click(object a, RoutedEventArgs b) => await Run(()=>Task.Run(()=>db.Backup(Path.Combine(db.BackupDirectory(),"stok_"+DateTime.Now.ToString("yyyyMMdd_HHmmss")+".stokyedek"))),"Yedek alındı.");
+    private async void BackupButton_Click(object sender, RoutedEventArgs e) => await Run(()=>Task.Run(()=>db.Backup(Path.Combine(db.BackupDirectory(),"stok_"+DateTime.Now.ToString("yyyyMMdd_HHmmss")+".stokyedek"))),"Yedek alındı.");
 
-    private void OpenBackupFolderButton_Click(object a, RoutedEventArgs b)
+    private void OpenBackupFolderButton_Click(object sender, RoutedEventArgs e)
     {
         try{ OpenBackupFolder(); }
-        catch(Exception e){ Ui.Error(this,e); }
+        catch(Exception ex){ Ui.Error(this,ex); }
     }
 
     private async void CheckBackup()
@@ -109,11 +109,11 @@ public partial class MainWindow : Window
         MessageBox.Show(this,"Yedek geri yüklendi. Program kapanacak; yeniden açıldığında yedekteki kullanıcı adı ve şifreyle giriş yapın.","Geri yükleme tamamlandı");
         Close();
     }
-    private void PeriodButton_Click(object a, RoutedEventArgs b) => PeriodSettings();
-    private async void UpdateButton_Click(object a, RoutedEventArgs b) => await CheckUpdates(true);
-    private void UpdateSettingsButton_Click(object a, RoutedEventArgs b) => UpdateSettings();
-    private async void PlanButton_Click(object a, RoutedEventArgs b) => await SupportSettings();
-    private void ResetButton_Click(object a, RoutedEventArgs b) => ResetSettings();
-    private void HistoryButton_Click(object a, RoutedEventArgs b) => new HistoryWindow(db){Owner=this}.ShowDialog();
-    private async void PaymentButton_Click(object a,RoutedEventArgs b)=> await OpenPayment();
+    private void PeriodButton_Click(object sender, RoutedEventArgs e) => PeriodSettings();
+    private async void UpdateButton_Click(object sender, RoutedEventArgs e) => await CheckUpdates(true);
+    private void UpdateSettingsButton_Click(object sender, RoutedEventArgs e) => UpdateSettings();
+    private async void SupportButton_Click(object sender, RoutedEventArgs e) => await ShowSupportReport();
+    private void ResetButton_Click(object sender, RoutedEventArgs e) => ResetSettings();
+    private void HistoryButton_Click(object sender, RoutedEventArgs e) => new HistoryWindow(db){Owner=this}.ShowDialog();
+    private async void PaymentButton_Click(object sender, RoutedEventArgs e)=> await OpenPayment();
 }

@@ -9,19 +9,19 @@ using System.Diagnostics; using System.Text; using System.Text.RegularExpression
 using ZXing; using ZXing.Common; using Microsoft.Win32;
 namespace StokDepo;
 public partial class MainWindow : Window {
-    ScrollViewer controlsView; TextBox find; WrapPanel tools;
-    void ControlsSizeChanged(object a, SizeChangedEventArgs b) { controlsView.MaxHeight = Math.Clamp(ActualHeight - 440 - (UpdateBanner.IsVisible ? 44 : 0), 80, 340); }
-    void Search(object a, TextChangedEventArgs b) { search = find.Text; page = 0; searchDelay.Stop(); searchDelay.Start(); }
-    void Ledger(object? a = null, RoutedEventArgs? b = null) { if ((table.SelectedItem as Product) is Product p) new LedgerWindow(db, p.Id, p.Name, true) { Owner = this }.ShowDialog(); }
-    void Photo(object a, RoutedEventArgs b) { if (table.SelectedItem is Product p) CatalogForms.ShowImage(this, db.Image(p.ImageId)); }
+    ScrollViewer listControlsScroll; TextBox listSearch; WrapPanel listActions;
+    void ControlsSizeChanged(object sender, SizeChangedEventArgs e) { listControlsScroll.MaxHeight = Math.Clamp(ActualHeight - 440 - (UpdateBanner.IsVisible ? 44 : 0), 80, 340); }
+    void Search(object sender, TextChangedEventArgs e) { search = listSearch.Text; page = 0; searchDelay.Stop(); searchDelay.Start(); }
+    void Ledger(object? sender = null, RoutedEventArgs? e = null) { if ((table.SelectedItem as Product) is Product p) new LedgerWindow(db, p.Id, p.Name, true) { Owner = this }.ShowDialog(); }
+    void Photo(object sender, RoutedEventArgs e) { if (table.SelectedItem is Product p) CatalogForms.ShowImage(this, db.Image(p.ImageId)); }
     async Task OpenStockWorkspace() { new StockWorkspaceWindow(db) { Owner = this }.ShowDialog(); await Refresh(); }
-    async Task OpenArchiveWindow(bool flag) { new ArchiveWindow(db, flag) { Owner = this }.ShowDialog(); await Refresh(); }
+    async Task OpenArchiveWindow(bool products) { new ArchiveWindow(db, products) { Owner = this }.ShowDialog(); await Refresh(); }
     async Task OpenBulkPrice() { var list = table.SelectedItems.Cast<Product>().ToList(); new BulkPriceWindow(db, list) { Owner = this }.ShowDialog(); await Refresh(); }
     async Task OpenProductOptions() { if (table.SelectedItem is not Product p) { ShowSelectionHint(); return; } new ProductOptionsWindow(db, p) { Owner = this }.ShowDialog(); await Refresh(); }
     async Task OpenMoneyTransfers() { new MoneyTransfersWindow(db) { Owner = this }.ShowDialog(); await Refresh(); }
     async Task ReturnSelectedDocument() { if (table.SelectedItem is not Document d) { ShowSelectionHint(); return; } var doc = await Task.Run(() => db.CreateReturn(d.Id)); await EditDocument(doc, "sale"); }
-    RoutedEventHandler ActionHandler(Func<Task> action) => async (a, b) => await Run(action, "");
-    RoutedEventHandler NavigationHandler(string name) => async (a, b) => { if (name == "Paketler ve ödeme") await OpenPayment(); else await Navigate(name); };
+    RoutedEventHandler ActionHandler(Func<Task> action) => async (_, _) => await Run(action, "");
+    RoutedEventHandler NavigationHandler(string name) => async (_, _) => { if (name == "Paketler ve ödeme") await OpenPayment(); else await Navigate(name); };
     sealed class DefinitionEditor {
         readonly MainWindow owner; readonly Window w; readonly DataGrid grid; readonly bool money; bool editing;
         public DefinitionEditor(MainWindow owner, Window w, DataGrid grid, bool money) { this.owner = owner; this.w = w; this.grid = grid; this.money = money; }
@@ -46,8 +46,8 @@ public partial class MainWindow : Window {
                 if (form.ShowDialog() == true) Load();
             } finally { editing = false; }
         }
-        public void New(object a, RoutedEventArgs b) => Edit(true);
-        public void Change(object a, RoutedEventArgs b) => Edit(false);
-        public void Close(object a, RoutedEventArgs b) => w.Close();
+        public void New(object sender, RoutedEventArgs e) => Edit(true);
+        public void Change(object sender, RoutedEventArgs e) => Edit(false);
+        public void Close(object sender, RoutedEventArgs e) => w.Close();
     }
 }

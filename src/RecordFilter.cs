@@ -57,10 +57,10 @@ public sealed class RecordFilterBar : WrapPanel
             State.SelectedIndex = 0;
             Field("Durum", State);
         }
-        var buttonWrap = Ui.Button("Filtrele", async (_, _) => await Apply(), true); buttonWrap.VerticalAlignment = VerticalAlignment.Bottom;
-        Children.Add(buttonWrap);
-        var buttonClear = Ui.Button("Sıfırla", async (_, _) => { setting = true; Period.SelectedIndex = 0; From.SelectedDate = null; From.Text = ""; To.SelectedDate = null; To.Text = ""; Kind.SelectedIndex = 0; State.SelectedIndex = 0; setting = false; await Apply(); }, false); buttonClear.VerticalAlignment = VerticalAlignment.Bottom;
-        Children.Add(buttonClear);
+        var filterButton = Ui.Button("Filtrele", async (_, _) => await Apply(), true); filterButton.VerticalAlignment = VerticalAlignment.Bottom;
+        Children.Add(filterButton);
+        var clearButton = Ui.Button("Sıfırla", async (_, _) => { setting = true; Period.SelectedIndex = 0; From.SelectedDate = null; From.Text = ""; To.SelectedDate = null; To.Text = ""; Kind.SelectedIndex = 0; State.SelectedIndex = 0; setting = false; await Apply(); }, false); clearButton.VerticalAlignment = VerticalAlignment.Bottom;
+        Children.Add(clearButton);
         From.SelectedDateChanged += (_, _) => { if (!setting) { Period.SelectedIndex = 5; } };
         To.SelectedDateChanged += (_, _) => { if (!setting) { Period.SelectedIndex = 5; } };
         Period.SelectionChanged += async (_, _) =>

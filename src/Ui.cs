@@ -22,7 +22,7 @@ grid.ColumnHeaderStyle.Setters.Add(new Setter(DataGridColumnHeader.ContentTempla
 return grid;}
 public static string? Ask(Window owner,string title,string label,string value=""){var dialog=new FormWindow(title,520,300){Owner=owner};var input=dialog.Input(label,value);dialog.OnSave=()=>Task.CompletedTask;return dialog.ShowDialog()==true?input.Text.Trim():null;}
 public static Rect Screen=>SystemParameters.WorkArea;
-public static decimal DecimalValue(TextBox input,string label)=>N.Percent(input.Text,label);
+public static decimal PercentValue(TextBox input,string label)=>N.Percent(input.Text,label);
 public static ComboBox Combo(IEnumerable<string> values,string value,bool editable=false)=>new(){ItemsSource=values,Text=value,IsEditable=editable,SelectedItem=value};}
 /// <summary>Keyboard shortcut command that runs the given action.</summary>
 public sealed class ActionCommand(Action execute):System.Windows.Input.ICommand{public event EventHandler? CanExecuteChanged{add{}remove{}}public bool CanExecute(object? parameter)=>true;public void Execute(object? parameter)=>execute();}
