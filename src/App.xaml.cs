@@ -25,7 +25,7 @@ public partial class App : Application
         string mutexName = @"Local\VelteRel.StokDepo." + Environment.UserName;
         mutex = new Mutex(true, mutexName, out bool firstInstance);
         if (!firstInstance) { if (!await PaymentActivation.Forward(paymentRequested)) MessageBox.Show("Stok Depo zaten açık. Görev çubuğundan pencereye dönebilirsiniz.", "Stok Depo"); Shutdown(); return; }
-        activation = new PaymentActivation(returned => _ = Dispatcher.BeginInvoke(async () => { paymentRequested |= returned; if (MainWindow is MainWindow current) { PaymentActivation.BringForward(current); if (returned) await current.HandlePaymentReturn(); } else foreach (var window in Windows.Cast<Window>().LastOrDefault(w => w.IsVisible) is { } visible ? new[] { visible } : System.Array.Empty<Window>()) PaymentActivation.BringForward(window); }));
+        activation = new PaymentActivation(returned => _ = Dispatcher.BeginInvoke(async () => { paymentRequested |= returned; if (MainWindow is MainWindow current) { PaymentActivation.BringForward(current); if (returned) await current.HandlePaymentReturn(); } else foreach (var window in Windows.Cast<Window>().LastOrDefault(w => w.IsVisible) is { } visible ? new[] { visible } : Array.Empty<Window>()) PaymentActivation.BringForward(window); }));
         DispatcherUnhandledException += (_, a) =>
         {
             SupportReport.Record(a.Exception);

@@ -2,18 +2,17 @@ using System;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 
 namespace StokDepo;
 public partial class MainWindow
 {
     async void NewButton(object s,RoutedEventArgs e){await EditProduct(null);}
-    async void EditButton(object s,RoutedEventArgs e){if(((Selector)table).SelectedItem is Product p)await EditProduct(p);}
-    async void StockButton(object s,RoutedEventArgs e){if(((Selector)table).SelectedItem is Product p)await EditStock(p);}
+    async void EditButton(object s,RoutedEventArgs e){if(table.SelectedItem is Product p)await EditProduct(p);}
+    async void StockButton(object s,RoutedEventArgs e){if(table.SelectedItem is Product p)await EditStock(p);}
     async void OpenSelected(object s,RoutedEventArgs e)
     {
-        var selected=((Selector)table).SelectedItem;
+        var selected=table.SelectedItem;
         if(selected is Product p&&db.Session!.CanWrite&&db.Trial.Active)await EditProduct(p);
         else if(selected is Party party)await Statement(party);
         else if(selected is Document d)await OpenDocument(d);
@@ -50,7 +49,7 @@ public partial class MainWindow
     }
     RoutedEventHandler WithSelection(bool selection,RoutedEventHandler action)=>(sender,e)=>
     {
-        if(selection&&((Selector)table)?.SelectedItem==null)
+        if(selection&&table?.SelectedItem==null)
         {
             ShowSelectionHint();
             return;

@@ -5,7 +5,7 @@ namespace StokDepo;
 
 public partial class MainWindow : Window
 {
-    private async System.Threading.Tasks.Task ShowDocumentOutput(Document d)
+    private async Task ShowDocumentOutput(Document d)
     {
         var document = await Task.Run(() => db.GetDocument(d.Id)) ?? throw new InvalidOperationException("Belge bulunamadı.");
         new OutputWindow(db.ReadSettings(), document) { Owner = this }.ShowDialog();

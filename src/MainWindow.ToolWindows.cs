@@ -1,4 +1,3 @@
-// stok_depo/src/MainWindow.xaml.cs
 using PdfSharp.Drawing; using PdfSharp.Drawing.Layout; using PdfSharp.Fonts; using PdfSharp.Pdf;
 using System; using System.Collections; using System.Collections.ObjectModel; using System.IO; using System.Linq; using System.Threading.Tasks;
 using System.Net; using System.Net.Http; using System.Net.Http.Json; using System.Net.Mail;
@@ -9,10 +8,10 @@ using System.Diagnostics; using System.Text; using System.Text.RegularExpression
 using ZXing; using ZXing.Common; using Microsoft.Win32;
 namespace StokDepo;
 public partial class MainWindow : Window {
-    ScrollViewer listControlsScroll; TextBox listSearch; WrapPanel listActions;
+    ScrollViewer listControlsScroll; TextBox listSearch;
     void ControlsSizeChanged(object sender, SizeChangedEventArgs e) { listControlsScroll.MaxHeight = Math.Clamp(ActualHeight - 440 - (UpdateBanner.IsVisible ? 44 : 0), 80, 340); }
     void Search(object sender, TextChangedEventArgs e) { search = listSearch.Text; page = 0; searchDelay.Stop(); searchDelay.Start(); }
-    void Ledger(object? sender = null, RoutedEventArgs? e = null) { if ((table.SelectedItem as Product) is Product p) new LedgerWindow(db, p.Id, p.Name, true) { Owner = this }.ShowDialog(); }
+    void Ledger(object? sender = null, RoutedEventArgs? e = null) { if (table.SelectedItem is Product p) new LedgerWindow(db, p.Id, p.Name, true) { Owner = this }.ShowDialog(); }
     void Photo(object sender, RoutedEventArgs e) { if (table.SelectedItem is Product p) CatalogForms.ShowImage(this, db.Image(p.ImageId)); }
     async Task OpenStockWorkspace() { new StockWorkspaceWindow(db) { Owner = this }.ShowDialog(); await Refresh(); }
     async Task OpenArchiveWindow(bool products) { new ArchiveWindow(db, products) { Owner = this }.ShowDialog(); await Refresh(); }

@@ -206,7 +206,7 @@ public sealed class ArchiveWindow : Window
                 }
                 else
                 {
-                    var result = await Task.Run<Page<Party>>(() => db.ArchivedParties(query, page));
+                    var result = await Task.Run(() => db.ArchivedParties(query, page));
                     if (version != generation) return;
                     grid.ItemsSource = result.Rows; page = result.Number; info.Text = result.Count + " kayıt";
                 }
