@@ -1,7 +1,7 @@
 using System.IO;
 using System.Windows;
-using System.Threading;
 using System.Globalization;
+using System.Windows.Markup;
 namespace StokDepo;
 
 public partial class App : Application
@@ -15,7 +15,7 @@ public partial class App : Application
         base.OnStartup(e);
         CultureInfo.DefaultThreadCurrentCulture = N.Tr;
         CultureInfo.DefaultThreadCurrentUICulture = N.Tr;
-        FrameworkElement.LanguageProperty.OverrideMetadata(typeof(FrameworkElement), new FrameworkPropertyMetadata(System.Windows.Markup.XmlLanguage.GetLanguage("tr-TR")));
+        FrameworkElement.LanguageProperty.OverrideMetadata(typeof(FrameworkElement), new FrameworkPropertyMetadata(XmlLanguage.GetLanguage("tr-TR")));
         ShutdownMode = ShutdownMode.OnExplicitShutdown;
         if (e.Args.Contains("--self-test")) { Shutdown(await Verification.Run(e.Args)); return; }
         if (e.Args.Contains("--ui-test")) { Shutdown(await Verification.UiRun(e.Args)); return; }

@@ -1,7 +1,6 @@
 using StokDepo.Theme;
 using Microsoft.Win32;
 using System.IO;
-using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 

@@ -1,7 +1,9 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using System.Windows.Media;
+using System.Windows.Data;
+using System.Windows.Navigation;
+using System.Diagnostics;
 
 namespace StokDepo;
 
@@ -98,7 +100,7 @@ public partial class MainWindow : Window
             Button("Belgeyi yazdır", async (_, _) => { if (table?.SelectedItem is Document d) await Preview(d); else ShowSelectionHint(); }, true);
             Button("İptal et", CancelSelectedDocument, db.Session.Admin && edit);
             table = Ui.Grid(("Belge no", nameof(Document.Number), 155), ("İşlem", nameof(Document.TypeName), 140), ("Hesap", nameof(Document.PartyName), -1), ("Tarih", nameof(Document.Date), 120), ("Toplam", nameof(Document.TotalText), 140), ("Durum", nameof(Document.Status), 135));
-            ((DataGridTextColumn)table.Columns[3]).Binding = new System.Windows.Data.Binding(nameof(Document.Date)) { StringFormat = "dd.MM.yyyy" };
+            ((DataGridTextColumn)table.Columns[3]).Binding = new Binding(nameof(Document.Date)) { StringFormat = "dd.MM.yyyy" };
         }
         else
         {
@@ -106,12 +108,12 @@ public partial class MainWindow : Window
             Button("Düzenle", async (_, _) => { if (table?.SelectedItem is CashEntry c && db.Session.CanWrite) await EditCash(c); else ShowSelectionHint(); }, edit);
             Button("İptal et", CancelSelectedCash, db.Session.Admin && edit);
             table = Ui.Grid(("Hesap", nameof(CashEntry.PartyName), -1), ("İşlem", nameof(CashEntry.Kind), 150), ("Tarih", nameof(CashEntry.Date), 130), ("Tutar", nameof(CashEntry.AmountText), 140), ("Kalan borç", nameof(CashEntry.RemainingText), 135), ("Açıklama", nameof(CashEntry.Note), -1), ("Durum", nameof(CashEntry.Status), 100));
-            ((DataGridTextColumn)table.Columns[2]).Binding = new System.Windows.Data.Binding(nameof(CashEntry.Date)) { StringFormat = "dd.MM.yyyy" };
+            ((DataGridTextColumn)table.Columns[2]).Binding = new Binding(nameof(CashEntry.Date)) { StringFormat = "dd.MM.yyyy" };
         }
         if (section == "Ürünler")
         {
-            var image = new FrameworkElementFactory(typeof(System.Windows.Controls.Image));
-            image.SetBinding(System.Windows.Controls.Image.SourceProperty, new System.Windows.Data.Binding(nameof(Product.Thumbnail)));
+            var image = new FrameworkElementFactory(typeof(Image));
+            image.SetBinding(Image.SourceProperty, new Binding(nameof(Product.Thumbnail)));
             image.SetValue(FrameworkElement.WidthProperty, 36d); image.SetValue(FrameworkElement.HeightProperty, 36d);
             table.Columns.Insert(0, new DataGridTemplateColumn { Header = "", Width = 58, CellTemplate = new() { VisualTree = image } });
         }
@@ -313,9 +315,9 @@ public partial class MainWindow : Window
         await Run(async () => { await ShowReportOutput(s, q, f); });
     }
     void Help_Click(object sender, RoutedEventArgs e) => new HelpWindow { Owner = this }.ShowDialog();
-    void ContactLink_Click(object sender, System.Windows.Navigation.RequestNavigateEventArgs e)
+    void ContactLink_Click(object sender, RequestNavigateEventArgs e)
     {
-        try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(e.Uri.AbsoluteUri) { UseShellExecute = true }); }
+        try { Process.Start(new ProcessStartInfo(e.Uri.AbsoluteUri) { UseShellExecute = true }); }
         catch (Exception ex) { Ui.Error(this, ex); }
         e.Handled = true;
     }

@@ -1,10 +1,9 @@
-using System;
 using System.Diagnostics;
 using System.IO;
-using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
+using Microsoft.Win32;
 
 namespace StokDepo;
 
@@ -43,7 +42,7 @@ public partial class MainWindow {
     var auto=f.Check("Günlük otomatik tam yedek al",s.AutoBackup);
     var path=f.Input("Otomatik yedek klasörü · boşsa mevcut veri klasöründeki Yedekler",s.BackupFolder,false);
     f.Fields.Children.Add(Ui.Button("Yedek klasörü seç",(_,_)=>{
-      var o=new Microsoft.Win32.OpenFolderDialog{Title="Otomatik yedek klasörünü seçin",Multiselect=false};
+      var o=new OpenFolderDialog{Title="Otomatik yedek klasörünü seçin",Multiselect=false};
       if(o.ShowDialog()==true)path.Text=o.FolderName;
     },false));
     var keep=f.Input("Saklanacak günlük otomatik yedek sayısı · 2–365",s.BackupKeep.ToString(),false);
@@ -301,7 +300,7 @@ public partial class MainWindow {
   }
 
   async void ImportLegacy() {
-    var open=new Microsoft.Win32.OpenFileDialog{Title="Eski Doğu Stok veritabanını seçin",Filter="Doğu Stok veritabanı (*.db;*.sqlite)|*.db;*.sqlite|Tüm dosyalar|*.*"};
+    var open=new OpenFileDialog{Title="Eski Doğu Stok veritabanını seçin",Filter="Doğu Stok veritabanı (*.db;*.sqlite)|*.db;*.sqlite|Tüm dosyalar|*.*"};
     if(open.ShowDialog(this)!=true)return;
     await Run(async()=>{
       var file=open.FileName;var preview=await Task.Run(()=>db.PreviewLegacy(file));

@@ -1,7 +1,9 @@
 using System.Collections.ObjectModel;
+using System.ComponentModel;
 using System.IO;
 using System.Windows;
 using System.Windows.Controls;
+using Microsoft.Win32;
 
 namespace StokDepo;
 
@@ -32,7 +34,7 @@ public partial class MainWindow : Window
     private async void LicenseTimer_Tick(object? sender, EventArgs e)
     { await CheckLicense(); }
 
-    private void Window_Closing(object? sender, System.ComponentModel.CancelEventArgs e)
+    private void Window_Closing(object? sender, CancelEventArgs e)
     {
         if(busy)
         {
@@ -101,7 +103,7 @@ public partial class MainWindow : Window
     { await Run(()=>Task.Run(db.DailyBackup),"Yedek kontrolü tamamlandı."); }
     private async void RestoreButton_Click(object sender, RoutedEventArgs e)
     {
-        var open=new Microsoft.Win32.OpenFileDialog{Title="Geri yüklenecek yedeği seçin",Filter="Stok Depo yedekleri (*.stokyedek)|*.stokyedek",InitialDirectory=db.BackupDirectory()};
+        var open=new OpenFileDialog{Title="Geri yüklenecek yedeği seçin",Filter="Stok Depo yedekleri (*.stokyedek)|*.stokyedek",InitialDirectory=db.BackupDirectory()};
         if(open.ShowDialog(this)!=true||MessageBox.Show(this,"Seçtiğiniz yedek geri yüklenecek, şu anki hesap otomatik olarak yedeklenecektir. Devam edilsin mi?","Yedek geri yükle",MessageBoxButton.YesNo,MessageBoxImage.Warning)!=MessageBoxResult.Yes) return;
         bool restored=false;
         await Run(async()=>{await Task.Run(()=>db.Restore(open.FileName));restored=true;},"");

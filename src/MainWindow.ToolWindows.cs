@@ -1,11 +1,4 @@
-using PdfSharp.Drawing; using PdfSharp.Drawing.Layout; using PdfSharp.Fonts; using PdfSharp.Pdf;
-using System; using System.Collections; using System.Collections.ObjectModel; using System.IO; using System.Linq; using System.Threading.Tasks;
-using System.Net; using System.Net.Http; using System.Net.Http.Json; using System.Net.Mail;
-using System.Printing; using System.Text.Json; using System.Text.Json.Serialization; using System.Windows;
-using System.Windows.Controls; using System.Windows.Controls.Primitives; using System.Windows.Data; using System.Windows.Documents;
-using System.Windows.Media; using System.Windows.Media.Animation; using System.Windows.Input; using System.Windows.Threading;
-using System.Diagnostics; using System.Text; using System.Text.RegularExpressions;
-using ZXing; using ZXing.Common; using Microsoft.Win32;
+using System.Collections; using System.Windows; using System.Windows.Controls;
 namespace StokDepo;
 public partial class MainWindow : Window {
     ScrollViewer listControlsScroll; TextBox listSearch;

@@ -1,8 +1,7 @@
-using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
 using System.Windows.Media;
-using System.Windows.Threading;
 
 namespace StokDepo;
 
@@ -58,7 +57,7 @@ public partial class MainWindow : Window
     {
         var version=generation;var page=Page("İşletmenize genel bakış","Stok, satış ve hesaplarınız bir arada.");var body=new StackPanel();page.Children.Add(new ScrollViewer{Content=body,VerticalScrollBarVisibility=ScrollBarVisibility.Auto});body.Children.Add(Ui.Note("Özet hazırlanıyor…"));
         var data=await Task.Run(db.Overview);if(version!=generation)return;body.Children.Clear();
-        var cards=new System.Windows.Controls.Primitives.UniformGrid{Columns=4};cards.SizeChanged+=(_,_)=>cards.Columns=cards.ActualWidth<840?2:4;
+        var cards=new UniformGrid{Columns=4};cards.SizeChanged+=(_,_)=>cards.Columns=cards.ActualWidth<840?2:4;
         body.Children.Add(cards);
         foreach(var item in new[]{("STOK DEĞERİ",N.Money(data.Inventory),db.ReadSettings().CostMethod+" maliyet"),("ÜRÜNLER",data.Products.ToString(),data.Critical+" ürün kritik seviyede"),("ALACAĞIMIZ",N.Money(data.Receivable),data.Overdue+" kaydın vadesi geçti"),("BORCUMUZ",N.Money(data.Payable),"Müşteri / tedarikçi bakiyeleri")})if(db.ReadSettings().Cari||(item.Item1!="ALACAĞIMIZ"&&item.Item1!="BORCUMUZ")){var card=Ui.Card(new StackPanel{Children={new TextBlock{Text=item.Item1,Foreground=Ui.Brush("#69818B"),FontSize=11,FontWeight=FontWeights.Bold},new TextBlock{Text=item.Item2,FontSize=25,FontWeight=FontWeights.SemiBold,Margin=new(0,12,0,8)},Ui.Text(item.Item3)}});card.Margin=new(0,0,14,14);cards.Children.Add(card);}
         var actions=new WrapPanel{Margin=new(0,12,0,20)};body.Children.Add(actions);actions.Children.Add(Ui.Button("+ Yeni satış",async(_,_)=>await EditDocument(null,"sale"),true));actions.Children.Add(Ui.Button("+ Stok girişi",async(_,_)=>await EditDocument(null,"stock-in")));actions.Children.Add(Ui.Button("+ Ürün ekle",async(_,_)=>await EditProduct(null)));actions.IsEnabled=db.Session.CanWrite&&db.Trial.Active;

@@ -1,5 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
+using System.Globalization;
 
 namespace StokDepo;
 
@@ -78,7 +79,7 @@ public sealed class RecordFilterBar : WrapPanel
         static DateTime? Parse(DatePicker picker)
         {
             if (string.IsNullOrWhiteSpace(picker.Text)) { return null; }
-            if (!DateTime.TryParse(picker.Text, N.Tr, System.Globalization.DateTimeStyles.None, out var value)) { throw new InvalidOperationException("Tarihi gün.ay.yıl olarak girin."); }
+            if (!DateTime.TryParse(picker.Text, N.Tr, DateTimeStyles.None, out var value)) { throw new InvalidOperationException("Tarihi gün.ay.yıl olarak girin."); }
             return value.Date;
         }
         var value = new RecordFilter(Parse(From), Parse(To), Kind.SelectedValue as string ?? "", State.SelectedValue as string ?? "all");

@@ -1,5 +1,8 @@
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Threading;
+using System.Diagnostics;
+using System.IO;
 using Microsoft.Win32;
 
 namespace StokDepo;
@@ -104,8 +107,8 @@ public sealed class UpdateWindow : Window
     {
         try
         {
-            if (!UpdateService.SafeDownload(release.Url)) throw new System.IO.InvalidDataException("İndirme adresi doğrulanamadı.");
-            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(release.Url) { UseShellExecute = true });
+            if (!UpdateService.SafeDownload(release.Url)) throw new InvalidDataException("İndirme adresi doğrulanamadı.");
+            Process.Start(new ProcessStartInfo(release.Url) { UseShellExecute = true });
         }
         catch (Exception ex) { Ui.Error(this, ex); }
     }
@@ -187,7 +190,7 @@ public sealed class ArchiveWindow : Window
         tools.Children.Add(Ui.Button("‹", async (_, _) => { page = Math.Max(0, page - 1); await Load(); }));
         tools.Children.Add(Ui.Button("›", async (_, _) => { page++; await Load(); }));
         tools.Children.Add(info);
-        var timer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromMilliseconds(250) };
+        var timer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(250) };
         timer.Tick += async (_, _) => { timer.Stop(); await Load(); };
         find.TextChanged += (_, _) => { page = 0; timer.Stop(); timer.Start(); };
         Loaded += async (_, _) => await Load();
