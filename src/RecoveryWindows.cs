@@ -72,8 +72,8 @@ public sealed class RecoveryWindow : FormWindow
             var name = user.Text.Trim(); var old = code.Text; var pass = password.Password;
             N.Text(name, "Kullanıcı adı", 60); Database.ValidatePassword(pass);
             if (pass != repeat.Password) { throw new InvalidOperationException("Şifreler aynı değil."); }
-            var typedUser = (await Task.Run(() => db.CheckRecoveryCode(name, old))).Name;
-            var confirmation = new RecoveryCodeWindow(typedUser, next) { Owner = this };
+            var recoveryUser = (await Task.Run(() => db.CheckRecoveryCode(name, old))).Name;
+            var confirmation = new RecoveryCodeWindow(recoveryUser, next) { Owner = this };
             if (confirmation.ShowDialog() != true) { throw new InvalidOperationException("İşlem tamamlanmadı; mevcut şifreniz ve kodunuz değişmedi."); }
             var recovered = await Task.Run(() => db.RecoverPassword(name, old, pass, next));
             RecoveredUser = recovered.Name;
