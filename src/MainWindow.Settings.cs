@@ -18,8 +18,8 @@ public partial class MainWindow {
   long generation;
   bool busy;
   bool loadFailed;
-  readonly DispatcherTimer searchDelay = new() { Interval = TimeSpan.FromMilliseconds(280) };
-  readonly DispatcherTimer licenseTimer = new() { Interval = TimeSpan.FromHours(1) };
+  readonly DispatcherTimer searchDelay;
+  readonly DispatcherTimer licenseTimer;
   Task? licenseCheck;
   bool expiryPromptShown;
   DataGrid table = null!;
