@@ -1,10 +1,9 @@
-using System;
 using System.Diagnostics;
 using System.IO;
-using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
+using Microsoft.Win32;
 
 namespace StokDepo;
 
@@ -19,8 +18,8 @@ public partial class MainWindow {
   long generation;
   bool busy;
   bool loadFailed;
-  readonly DispatcherTimer searchDelay = new() { Interval = TimeSpan.FromMilliseconds(280) };
-  readonly DispatcherTimer licenseTimer = new() { Interval = TimeSpan.FromHours(1) };
+  readonly DispatcherTimer searchDelay;
+  readonly DispatcherTimer licenseTimer;
   Task? licenseCheck;
   bool expiryPromptShown;
   DataGrid table = null!;
@@ -43,7 +42,7 @@ public partial class MainWindow {
     var auto=f.Check("Günlük otomatik tam yedek al",s.AutoBackup);
     var path=f.Input("Otomatik yedek klasörü · boşsa mevcut veri klasöründeki Yedekler",s.BackupFolder,false);
     f.Fields.Children.Add(Ui.Button("Yedek klasörü seç",(_,_)=>{
-      var o=new Microsoft.Win32.OpenFolderDialog{Title="Otomatik yedek klasörünü seçin",Multiselect=false};
+      var o=new OpenFolderDialog{Title="Otomatik yedek klasörünü seçin",Multiselect=false};
       if(o.ShowDialog()==true)path.Text=o.FolderName;
     },false));
     var keep=f.Input("Saklanacak günlük otomatik yedek sayısı · 2–365",s.BackupKeep.ToString(),false);
@@ -132,7 +131,7 @@ public partial class MainWindow {
     }
   }
 
-  async Task SupportSettings() {
+  async Task ShowSupportReport() {
     await Run(async () => {
       var report=await Task.Run(()=>SupportReport.Preview(db));
       new SupportReportWindow(report){Owner=this}.ShowDialog();
@@ -187,7 +186,7 @@ public partial class MainWindow {
     Section("Geçmiş işlemleri koruma",lockDate.HasValue ? $"{lockDate:dd.MM.yyyy} ve öncesi kilitli. Yeni tarihli işlemler kullanılabilir." : "Dönem kilidi kapalı. Kontrolü tamamlanan geçmiş işlemleri isteğe bağlı kilitleyin.",period);
     Section("Güncellemeler","Kurulu sürüm: "+UpdateService.Current.ToString(3)+". Yeni sürüm bildirimi ve uygun 32/64 bit indirme bağlantısı.",
       Ui.Button("Güncellemeleri kontrol et",async (_,_)=>await CheckUpdates(true),false),Ui.Button("Güncelleme tercihleri",(_,_)=>UpdateSettings(),false));
-    Section("Teknik destek raporu","Sürüm ve teknik hata bilgilerini önizleyip ZIP olarak kaydedin. İşletme kayıtları ve şifreler gönderilmez.",Ui.Button("Destek raporu oluştur",async (_,_)=>await SupportSettings(),false));
+    Section("Teknik destek raporu","Sürüm ve teknik hata bilgilerini önizleyip ZIP olarak kaydedin. İşletme kayıtları ve şifreler gönderilmez.",Ui.Button("Destek raporu oluştur",async (_,_)=>await ShowSupportReport(),false));
     var reset=Ui.Button("İşletmeyi güvenli sıfırla",(_,_)=>ResetSettings(),false);
     reset.IsEnabled=db.Session.Admin;
     Section("Baştan başlamak","Yönetici şifresi, yazılı onay ve doğrulanmış tam yedek gerekir. Lisans ve deneme süresi korunur.",reset);
@@ -301,7 +300,7 @@ public partial class MainWindow {
   }
 
   async void ImportLegacy() {
-    var open=new Microsoft.Win32.OpenFileDialog{Title="Eski Doğu Stok veritabanını seçin",Filter="Doğu Stok veritabanı (*.db;*.sqlite)|*.db;*.sqlite|Tüm dosyalar|*.*"};
+    var open=new OpenFileDialog{Title="Eski Doğu Stok veritabanını seçin",Filter="Doğu Stok veritabanı (*.db;*.sqlite)|*.db;*.sqlite|Tüm dosyalar|*.*"};
     if(open.ShowDialog(this)!=true)return;
     await Run(async()=>{
       var file=open.FileName;var preview=await Task.Run(()=>db.PreviewLegacy(file));

@@ -1,7 +1,7 @@
 using System.IO;
 using System.Windows;
-using System.Threading;
 using System.Globalization;
+using System.Windows.Markup;
 namespace StokDepo;
 
 public partial class App : Application
@@ -15,7 +15,7 @@ public partial class App : Application
         base.OnStartup(e);
         CultureInfo.DefaultThreadCurrentCulture = N.Tr;
         CultureInfo.DefaultThreadCurrentUICulture = N.Tr;
-        FrameworkElement.LanguageProperty.OverrideMetadata(typeof(FrameworkElement), new FrameworkPropertyMetadata(System.Windows.Markup.XmlLanguage.GetLanguage("tr-TR")));
+        FrameworkElement.LanguageProperty.OverrideMetadata(typeof(FrameworkElement), new FrameworkPropertyMetadata(XmlLanguage.GetLanguage("tr-TR")));
         ShutdownMode = ShutdownMode.OnExplicitShutdown;
         if (e.Args.Contains("--self-test")) { Shutdown(await Verification.Run(e.Args)); return; }
         if (e.Args.Contains("--ui-test")) { Shutdown(await Verification.UiRun(e.Args)); return; }
@@ -25,7 +25,7 @@ public partial class App : Application
         string mutexName = @"Local\VelteRel.StokDepo." + Environment.UserName;
         mutex = new Mutex(true, mutexName, out bool firstInstance);
         if (!firstInstance) { if (!await PaymentActivation.Forward(paymentRequested)) MessageBox.Show("Stok Depo zaten açık. Görev çubuğundan pencereye dönebilirsiniz.", "Stok Depo"); Shutdown(); return; }
-        activation = new PaymentActivation(returned => _ = Dispatcher.BeginInvoke(async () => { paymentRequested |= returned; if (MainWindow is MainWindow current) { PaymentActivation.BringForward(current); if (returned) await current.HandlePaymentReturn(); } else foreach (var window in Windows.Cast<Window>().LastOrDefault(w => w.IsVisible) is { } visible ? new[] { visible } : System.Array.Empty<Window>()) PaymentActivation.BringForward(window); }));
+        activation = new PaymentActivation(returned => _ = Dispatcher.BeginInvoke(async () => { paymentRequested |= returned; if (MainWindow is MainWindow current) { PaymentActivation.BringForward(current); if (returned) await current.HandlePaymentReturn(); } else foreach (var window in Windows.Cast<Window>().LastOrDefault(w => w.IsVisible) is { } visible ? new[] { visible } : Array.Empty<Window>()) PaymentActivation.BringForward(window); }));
         DispatcherUnhandledException += (_, a) =>
         {
             SupportReport.Record(a.Exception);

@@ -1,5 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
+using System.Globalization;
 
 namespace StokDepo;
 
@@ -57,10 +58,10 @@ public sealed class RecordFilterBar : WrapPanel
             State.SelectedIndex = 0;
             Field("Durum", State);
         }
-        var buttonWrap = Ui.Button("Filtrele", async (_, _) => await Apply(), true); buttonWrap.VerticalAlignment = VerticalAlignment.Bottom;
-        Children.Add(buttonWrap);
-        var buttonClear = Ui.Button("Sıfırla", async (_, _) => { setting = true; Period.SelectedIndex = 0; From.SelectedDate = null; From.Text = ""; To.SelectedDate = null; To.Text = ""; Kind.SelectedIndex = 0; State.SelectedIndex = 0; setting = false; await Apply(); }, false); buttonClear.VerticalAlignment = VerticalAlignment.Bottom;
-        Children.Add(buttonClear);
+        var filterButton = Ui.Button("Filtrele", async (_, _) => await Apply(), true); filterButton.VerticalAlignment = VerticalAlignment.Bottom;
+        Children.Add(filterButton);
+        var clearButton = Ui.Button("Sıfırla", async (_, _) => { setting = true; Period.SelectedIndex = 0; From.SelectedDate = null; From.Text = ""; To.SelectedDate = null; To.Text = ""; Kind.SelectedIndex = 0; State.SelectedIndex = 0; setting = false; await Apply(); }, false); clearButton.VerticalAlignment = VerticalAlignment.Bottom;
+        Children.Add(clearButton);
         From.SelectedDateChanged += (_, _) => { if (!setting) { Period.SelectedIndex = 5; } };
         To.SelectedDateChanged += (_, _) => { if (!setting) { Period.SelectedIndex = 5; } };
         Period.SelectionChanged += async (_, _) =>
@@ -78,7 +79,7 @@ public sealed class RecordFilterBar : WrapPanel
         static DateTime? Parse(DatePicker picker)
         {
             if (string.IsNullOrWhiteSpace(picker.Text)) { return null; }
-            if (!DateTime.TryParse(picker.Text, N.Tr, System.Globalization.DateTimeStyles.None, out var value)) { throw new InvalidOperationException("Tarihi gün.ay.yıl olarak girin."); }
+            if (!DateTime.TryParse(picker.Text, N.Tr, DateTimeStyles.None, out var value)) { throw new InvalidOperationException("Tarihi gün.ay.yıl olarak girin."); }
             return value.Date;
         }
         var value = new RecordFilter(Parse(From), Parse(To), Kind.SelectedValue as string ?? "", State.SelectedValue as string ?? "all");
