@@ -66,8 +66,8 @@ public sealed class TradeDeliveryWindow : FormWindow
                 {
                     throw new InvalidOperationException("Bu kalemin kalan miktarı listeye eklendi.");
                 }
-                entry.f = new FormWindow("Teslim miktarı ve konumu", 600, 740) { Owner = window };
-                entry.qty = entry.f.Input("Miktar · " + entry.source.Amount.Unit, N.Qty(entry.product.Tracking == "Seri" ? Math.Min(1m, entry.left) : entry.left), false);
+                entry.dialog = new FormWindow("Teslim miktarı ve konumu", 600, 740) { Owner = window };
+                entry.quantity = entry.dialog.Input("Miktar · " + entry.source.Amount.Unit, N.Qty(entry.product.Tracking == "Seri" ? Math.Min(1m, entry.left) : entry.left), false);
                 entry.warehouse = new ComboBox
                 {
                     ItemsSource = db.Warehouses(false),
@@ -75,18 +75,18 @@ public sealed class TradeDeliveryWindow : FormWindow
                     SelectedValuePath = "Id",
                     SelectedValue = entry.source.Amount.WarehouseId
                 };
-                entry.f.Field("Depo", entry.warehouse);
-                entry.shelf = entry.f.Input("Raf", entry.source.Amount.Shelf, false);
-                entry.lot = entry.f.Input("Lot · lot takipli üründe zorunlu", "", false);
-                entry.serial = entry.f.Input("Seri · seri takipli üründe miktar 1", "", false);
-                entry.expiry = entry.f.Date("Son kullanma tarihi", default);
-                entry.pick = order.Kind == "Satış siparişi" ? entry.f.Select("Stok seçimi", ["Elle", "FIFO", "FEFO"], db.ReadSettings().PickingMethod, false) : null;
+                entry.dialog.Field("Depo", entry.warehouse);
+                entry.shelf = entry.dialog.Input("Raf", entry.source.Amount.Shelf, false);
+                entry.lot = entry.dialog.Input("Lot · lot takipli üründe zorunlu", "", false);
+                entry.serial = entry.dialog.Input("Seri · seri takipli üründe miktar 1", "", false);
+                entry.expiry = entry.dialog.Date("Son kullanma tarihi", default);
+                entry.picking = order.Kind == "Satış siparişi" ? entry.dialog.Select("Stok seçimi", ["Elle", "FIFO", "FEFO"], db.ReadSettings().PickingMethod, false) : null;
                 if (order.Kind == "Satış siparişi")
                 {
-                    entry.f.Fields.Children.Add(Ui.Button("Mevcut konumu seç", entry.PickBin, false));
+                    entry.dialog.Fields.Children.Add(Ui.Button("Mevcut konumu seç", entry.PickBin, false));
                 }
-                entry.f.OnSave = entry.AddToList;
-                entry.f.ShowDialog();
+                entry.dialog.OnSave = entry.AddToList;
+                entry.dialog.ShowDialog();
             }
             catch (Exception ex)
             {
@@ -127,57 +127,57 @@ public sealed class TradeDeliveryWindow : FormWindow
     private sealed class LineEntry
     {
         public TradeLine source;
-        public FormWindow f;
+        public FormWindow dialog;
         public Product product;
         public ComboBox warehouse;
         public TextBox shelf;
         public TextBox lot;
         public TextBox serial;
         public DatePicker expiry;
-        public TextBox qty;
+        public TextBox quantity;
         public decimal left;
-        public ComboBox pick;
+        public ComboBox picking;
         public DeliveryForm form;
 
         internal bool IsSameLine(TradeReceipt r) => r.OrderLineId == source.Id;
 
         internal void PickBin(object sender, RoutedEventArgs e)
         {
-            StockBin item = new Picker<StockBin>(f, "Konum seç", FindBins, [("Konum", nameof(StockBin.Label), -1), ("SKT", nameof(StockBin.ExpiryText), 120)], null, true).Pick();
-            if (item != null)
+            StockBin bin = new Picker<StockBin>(dialog, "Konum seç", FindBins, [("Konum", nameof(StockBin.Label), -1), ("SKT", nameof(StockBin.ExpiryText), 120)], null, true).Pick();
+            if (bin != null)
             {
-                warehouse.SelectedValue = item.WarehouseId;
-                shelf.Text = item.Shelf;
-                lot.Text = item.Lot;
-                serial.Text = item.Serial;
-                expiry.SelectedDate = item.Expiry;
+                warehouse.SelectedValue = bin.WarehouseId;
+                shelf.Text = bin.Shelf;
+                lot.Text = bin.Lot;
+                serial.Text = bin.Serial;
+                expiry.SelectedDate = bin.Expiry;
             }
         }
 
-        internal Task<Page<StockBin>> FindBins(string q, int p)
+        internal Task<Page<StockBin>> FindBins(string q, int page)
         {
             List<StockBin> all = form.db.StockBins(product.Id, "", q, 5000);
-            return Task.FromResult(new Page<StockBin>([.. all.Skip(p * 50).Take(50)], all.Count, p, 50));
+            return Task.FromResult(new Page<StockBin>([.. all.Skip(page * 50).Take(50)], all.Count, page, 50));
         }
 
         internal Task AddToList()
         {
-            decimal amount = N.Parse(qty.Text);
+            decimal amount = N.Parse(quantity.Text);
             if (amount <= 0 || amount > left)
             {
                 throw new InvalidOperationException("Miktar pozitif ve kalan miktardan küçük / eşit olmalı.");
             }
             N.Q(amount);
-            Line req = source.Amount.Copy();
-            req.Quantity = amount;
-            req.WarehouseId = warehouse.SelectedValue?.ToString() ?? "main";
-            req.Shelf = shelf.Text.Trim();
-            req.Lot = lot.Text.Trim();
-            req.Serial = serial.Text.Trim();
-            req.Expiry = expiry.SelectedDate;
-            List<Line> suggestions = pick?.Text is "FIFO" or "FEFO"
-                ? form.db.SuggestStock(req, form.date.SelectedDate ?? DateTime.Today, pick.Text, "", [.. form.rows.Select(static r => r.Line)])
-                : [req];
+            Line line = source.Amount.Copy();
+            line.Quantity = amount;
+            line.WarehouseId = warehouse.SelectedValue?.ToString() ?? "main";
+            line.Shelf = shelf.Text.Trim();
+            line.Lot = lot.Text.Trim();
+            line.Serial = serial.Text.Trim();
+            line.Expiry = expiry.SelectedDate;
+            List<Line> suggestions = picking?.Text is "FIFO" or "FEFO"
+                ? form.db.SuggestStock(line, form.date.SelectedDate ?? DateTime.Today, picking.Text, "", [.. form.rows.Select(static r => r.Line)])
+                : [line];
             foreach (Line suggestion in suggestions)
             {
                 form.rows.Add(new TradeReceipt(source.Id, suggestion));

@@ -22,16 +22,16 @@ public sealed class TradeImportWindow : FormWindow
         var count = Ui.Note("");
         header = Check("İlk satır sütun başlığıdır", true);
         mapping = TradeImport.Columns.Select(_ => new ComboBox { MinWidth = 180 }).ToArray();
-        var mapGrid = new System.Windows.Controls.WrapPanel();
-        Fields.Children.Add(mapGrid);
+        var mapPanel = new System.Windows.Controls.WrapPanel();
+        Fields.Children.Add(mapPanel);
         for (int i = 0; i < mapping.Length; i++)
         {
-            bool busy = request && i is 3 or 4 or 5; // fiyat/KDV/iskonto talepte yok
-            if (busy) continue;
+            bool skip = request && i is 3 or 4 or 5; // fiyat/KDV/iskonto talepte yok
+            if (skip) continue;
             var box = new System.Windows.Controls.StackPanel { Width = 215, Margin = new System.Windows.Thickness(0, 0, 10, 6) };
             box.Children.Add(Ui.Text(TradeImport.Columns[i], 13, true));
             box.Children.Add(mapping[i]);
-            mapGrid.Children.Add(box);
+            mapPanel.Children.Add(box);
             mapping[i].SelectionChanged += (_, _) => UpdatePreview();
         }
         Fields.Children.Add(Ui.Note(request

@@ -8,13 +8,13 @@ using System.Windows.Threading;
 public sealed class TradeWorkspace:UserControl
 {
     readonly Database db;readonly Window owner;readonly DataGrid grid;readonly ComboBox kind;readonly TextBlock status=Ui.Note("");readonly TextBox search=new(){Width=235,ToolTip="Numara, proje, firma veya malzeme ara"};readonly DispatcherTimer timer=new(){Interval=TimeSpan.FromMilliseconds(250)};DateTime? from,to;int page;long generation;bool busy;
-    public TradeWorkspace(Database database,Window parent){db=database;owner=parent;var s=db.ReadSettings();
-        var p=new DockPanel();Content=p;
+    public TradeWorkspace(Database database,Window parent){db=database;owner=parent;var settings=db.ReadSettings();
+        var root=new DockPanel();Content=root;
         var top=new StackPanel();var topScroll=new ScrollViewer{Content=top,MaxHeight=270,VerticalScrollBarVisibility=ScrollBarVisibility.Auto};
-        DockPanel.SetDock(topScroll,Dock.Top);p.Children.Add(topScroll);
+        DockPanel.SetDock(topScroll,Dock.Top);root.Children.Add(topScroll);
         top.Children.Add(Ui.Text("Teklifler ve siparişler",26,true));
         top.Children.Add(Ui.Note("Kaydı seçip Aç / ayrıntılar'a basın veya satıra çift tıklayın. Gelen fiyatlar için satın alma talebini seçip Firma fiyatları / karşılaştır'ı kullanın. Deneme süresi devam ederken bu özellikler kullanılabilir."));
-        var kinds=new List<string>{"Tüm kayıtlar"};if(s.SalesQuotes)kinds.AddRange(["Satış teklifi","Satış siparişi"]);if(s.Purchasing)kinds.AddRange(["Satın alma talebi","Alış siparişi"]);
+        var kinds=new List<string>{"Tüm kayıtlar"};if(settings.SalesQuotes)kinds.AddRange(["Satış teklifi","Satış siparişi"]);if(settings.Purchasing)kinds.AddRange(["Satın alma talebi","Alış siparişi"]);
         kinds.Add("Malzeme şablonu");
         kinds.AddRange(new[]{"Satış teklifi","Satış siparişi","Satın alma talebi","Alış siparişi"}.Where(k=>!kinds.Contains(k)&&db.TradeFiles(k,"",0,null,null).Count>0));
         kind=Ui.Combo(kinds,"Tüm kayıtlar",false);kind.Width=200;
@@ -26,8 +26,8 @@ public sealed class TradeWorkspace:UserControl
         grid=Ui.Grid(("Numara","Number",140),("Tür","Kind",150),("Başlık","Title",-2),("Firma","PartyName",-1),("Proje","Project",130),("Tarih","DateText",100),("Tutar","TotalText",130),("Durum","StateText",130));
         var tools=new WrapPanel();top.Children.Add(tools);
         bool writable=db.Session.CanWrite&&db.Trial.Active;
-        Action<string,Func<Task>,bool>add=(t,a0,allowed)=>{var b=Ui.Button(t,async (_,_)=>{if(busy)return;busy=true;tools.IsEnabled=false;try{await a0();}catch(Exception ex){status.Text=ex.Message;Ui.Error(owner,ex);}finally{busy=false;tools.IsEnabled=true;}},false);b.IsEnabled=allowed;tools.Children.Add(b);};
-        add("+ Yeni teklif / talep",Plus,writable);
+        Action<string,Func<Task>,bool>add=(t,action,allowed)=>{var b=Ui.Button(t,async (_,_)=>{if(busy)return;busy=true;tools.IsEnabled=false;try{await action();}catch(Exception ex){status.Text=ex.Message;Ui.Error(owner,ex);}finally{busy=false;tools.IsEnabled=true;}},false);b.IsEnabled=allowed;tools.Children.Add(b);};
+        add("+ Yeni teklif / talep",AddNew,writable);
         add("Aç / ayrıntılar",()=>OpenReview(),true);
         async Task OpenSelected(){if(busy||grid.SelectedItem==null)return;busy=true;tools.IsEnabled=false;try{await OpenReview();}catch(Exception ex){status.Text=ex.Message;Ui.Error(owner,ex);}finally{busy=false;tools.IsEnabled=true;}}
         grid.MouseDoubleClick+=async(_,e)=>{if(grid.ContainerFromElement(e.OriginalSource as DependencyObject) is DataGridRow)await OpenSelected();};
@@ -41,8 +41,8 @@ public sealed class TradeWorkspace:UserControl
         var pager=new WrapPanel();
         pager.Children.Add(Ui.Button("‹ Önceki",async(_,_)=>{page=Math.Max(0,page-1);await Load();},false));
         pager.Children.Add(Ui.Button("Sonraki ›",async(_,_)=>{page++;await Load();},false));
-        pager.Children.Add(status);DockPanel.SetDock(pager,Dock.Bottom);p.Children.Add(pager);
-        p.Children.Add(grid);
+        pager.Children.Add(status);DockPanel.SetDock(pager,Dock.Bottom);root.Children.Add(pager);
+        root.Children.Add(grid);
         var pref=db.ViewSettings("trade-list");search.Text=pref.Search;from=pref.Filter.From;to=pref.Filter.To;
         dates.From.SelectedDate=from;dates.To.SelectedDate=to;
         if(kinds.Contains(pref.Filter.Kind))kind.SelectedItem=pref.Filter.Kind;
@@ -60,15 +60,15 @@ public sealed class TradeWorkspace:UserControl
         string k=kind.SelectedItem is string v&&v!="Tüm kayıtlar"?v:"",q=search.Text;DateTime? start=from,end=to;int current=page;
         try{
             if(start>end)throw new InvalidOperationException("Başlangıç tarihi bitişten sonra olamaz.");
-            var b=await Task.Run(()=>db.TradeFiles(k,q,current,start,end));
+            var result=await Task.Run(()=>db.TradeFiles(k,q,current,start,end));
             if(version!=generation)return;
-            grid.ItemsSource=b.Rows;page=b.Number;
-            status.Text=$"{b.Count} kayıt · Sayfa {page+1}"+((q.Length>0||start!=null||end!=null||k.Length>0)?" · Filtre etkin":"")+(b.Count==0?" · Yeni teklif / talep ile başlayın.":"");
+            grid.ItemsSource=result.Rows;page=result.Number;
+            status.Text=$"{result.Count} kayıt · Sayfa {page+1}"+((q.Length>0||start!=null||end!=null||k.Length>0)?" · Filtre etkin":"")+(result.Count==0?" · Yeni teklif / talep ile başlayın.":"");
         }catch(Exception ex){if(version==generation)status.Text=ex.Message;}
     }
     TradeFile Selected()=>grid.SelectedItem as TradeFile??throw new InvalidOperationException("Önce listeden bir kayıt seçin. Liste boşsa Yeni teklif / talep ile başlayın.");
-    async Task Plus(){var rows=new List<string>();if(db.ReadSettings().SalesQuotes)rows.Add("Satış teklifi");if(db.ReadSettings().Purchasing)rows.Add("Satın alma talebi");rows.Add("Malzeme şablonu");var f=new FormWindow("Yeni kayıt",480,310){Owner=owner};var k=f.Select("Ne hazırlayacaksınız?",rows,rows[0],false);f.OnSave=()=>Task.CompletedTask;if(f.ShowDialog()==true&&new TradeEditor(db,new TradeFile{Kind=k.Text}){Owner=owner}.ShowDialog()==true)await Load();}
-    async Task Copy(){var s=Selected();string? type=s.Kind=="Malzeme şablonu"?(db.ReadSettings().Purchasing?"Satın alma talebi":"Satış teklifi"):null;var f=await Task.Run(()=>db.CopyTrade(s.Id,type));if(new TradeEditor(db,f){Owner=owner}.ShowDialog()==true)await Load();}
+    async Task AddNew(){var kinds=new List<string>();if(db.ReadSettings().SalesQuotes)kinds.Add("Satış teklifi");if(db.ReadSettings().Purchasing)kinds.Add("Satın alma talebi");kinds.Add("Malzeme şablonu");var f=new FormWindow("Yeni kayıt",480,310){Owner=owner};var choice=f.Select("Ne hazırlayacaksınız?",kinds,kinds[0],false);f.OnSave=()=>Task.CompletedTask;if(f.ShowDialog()==true&&new TradeEditor(db,new TradeFile{Kind=choice.Text}){Owner=owner}.ShowDialog()==true)await Load();}
+    async Task Copy(){var selected=Selected();string? type=selected.Kind=="Malzeme şablonu"?(db.ReadSettings().Purchasing?"Satın alma talebi":"Satış teklifi"):null;var f=await Task.Run(()=>db.CopyTrade(selected.Id,type));if(new TradeEditor(db,f){Owner=owner}.ShowDialog()==true)await Load();}
     async Task OpenReview(){
         string id=Selected().Id;
         var f=await Task.Run(()=>db.GetTrade(id))??throw new InvalidOperationException("Kayıt bulunamadı.");
