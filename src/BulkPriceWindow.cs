@@ -51,10 +51,10 @@ public sealed class BulkPriceWindow : FormWindow
             {
                 var key = scope.Text + "|" + category.Text + "|" + price.Text + "|" + tax.Text;
                 var kind = scope.Text;
-                var kategori = category.Text;
+                var categoryName = category.Text;
                 var increase = string.IsNullOrWhiteSpace(price.Text) ? (decimal?)null : N.Parse(price.Text);
                 var rate = string.IsNullOrWhiteSpace(tax.Text) ? (decimal?)null : N.Percent(tax.Text, "KDV");
-                var value = await Task.Run(() => db.PreviewBulkPrices(kind, kategori, selected.Select(p => p.Id).ToArray(), increase, rate));
+                var value = await Task.Run(() => db.PreviewBulkPrices(kind, categoryName, selected.Select(p => p.Id).ToArray(), increase, rate));
                 preview = value;
                 inputs = key;
                 page = 0;

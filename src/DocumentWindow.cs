@@ -32,17 +32,17 @@ public sealed class DocumentWindow:Window
         top.Children.Add(Ui.Text(original==null? "Yeni işlem" : doc.Number.Length>0? doc.Number : doc.ReturnOf.Length>0? "İade oluştur" : "Taslak işlem",26,true));
         top.Children.Add(Ui.Note("Ürünleri aynı belgeye ekleyin. Tek kayıtta stok ve hesaplar birlikte güncellenir."));
         var fields=new WrapPanel();top.Children.Add(fields);
-        void F(string label,FrameworkElement c,double width){var p=new StackPanel{Width=width,Margin=new(0,0,14,12)};p.Children.Add(Ui.Text(label,12,true));c.Margin=new(0,6,0,0);p.Children.Add(c);fields.Children.Add(p);}
-        type=new ComboBox{ItemsSource=types,DisplayMemberPath="Name",SelectedValuePath="Id",SelectedValue=doc.TypeId};F("İşlem türü",type,220);if(doc.ReturnOf.Length>0)type.IsEnabled=false;
+        void Field(string label,FrameworkElement c,double width){var p=new StackPanel{Width=width,Margin=new(0,0,14,12)};p.Children.Add(Ui.Text(label,12,true));c.Margin=new(0,6,0,0);p.Children.Add(c);fields.Children.Add(p);}
+        type=new ComboBox{ItemsSource=types,DisplayMemberPath="Name",SelectedValuePath="Id",SelectedValue=doc.TypeId};Field("İşlem türü",type,220);if(doc.ReturnOf.Length>0)type.IsEnabled=false;
         party=Ui.Button(doc.PartyName.Length>0? doc.PartyName : "Peşin / hesap seçilmedi",(_,_)=>{if(CatalogForms.PickParty(this,db)is{} x){doc.PartyId=x.Id;doc.PartyName=x.Name;party.Content=x.Name;Changed();}},false);
-        F("Müşteri / tedarikçi",party,250);var clear=Ui.Button("Hesabı kaldır",(_,_)=>{doc.PartyId="";doc.PartyName="";party.Content="Peşin / hesap seçilmedi";Changed();},false);clear.Margin=new(0,20,14,0);fields.Children.Add(clear);
+        Field("Müşteri / tedarikçi",party,250);var clear=Ui.Button("Hesabı kaldır",(_,_)=>{doc.PartyId="";doc.PartyName="";party.Content="Peşin / hesap seçilmedi";Changed();},false);clear.Margin=new(0,20,14,0);fields.Children.Add(clear);
         if(doc.ReturnOf.Length>0)
         {
             party.IsEnabled=false;
             clear.IsEnabled=false;
         }
-        date=new DatePicker{SelectedDate=doc.Date};F("İşlem tarihi",date,155);
-        due=new DatePicker{SelectedDate=doc.Due};F("Vade · isteğe bağlı",due,155);
+        date=new DatePicker{SelectedDate=doc.Date};Field("İşlem tarihi",date,155);
+        due=new DatePicker{SelectedDate=doc.Due};Field("Vade · isteğe bağlı",due,155);
         var money=new WrapPanel{Visibility= db.ReadSettings().Currency||doc.Currency!="TRY"? Visibility.Visible:Visibility.Collapsed};top.Children.Add(money);
         currency=Ui.Combo(db.List("currency"),doc.Currency,false)!;currency.Width=100;money.Children.Add(currency);
         rate=new TextBox{Text=N.Qty(doc.Rate),Width=120,Margin=new(12,0,12,8)};money.Children.Add(Ui.Text("  Kur: ",13));money.Children.Add(rate);money.Children.Add(Ui.Note("TL kuru 1 · Fiyatın KDV dahil / hariç seçimi ürün satırındadır. Stok işlemi borç oluşturmaz."));

@@ -27,9 +27,9 @@ public class LedgerWindow : Window
         heading.Children.Add(new RecordFilterBar(this, async value => { filter = value; page = 0; await Reload(); }));
         heading.Children.Add(summary);
         DockPanel.SetDock(heading, Dock.Top); panel.Children.Add(heading);
-        WrapPanel arrows = new(); DockPanel.SetDock(arrows, Dock.Bottom); panel.Children.Add(arrows);
-        arrows.Children.Add(Ui.Button(product ? "PDF hareket dökümü" : "PDF hesap dökümü", async (_, _) => await Output(false)));
-        arrows.Children.Add(Ui.Button("CSV dışa aktar", async (_, _) => await Output(true), false));
+        WrapPanel tools = new(); DockPanel.SetDock(tools, Dock.Bottom); panel.Children.Add(tools);
+        tools.Children.Add(Ui.Button(product ? "PDF hareket dökümü" : "PDF hesap dökümü", async (_, _) => await Output(false)));
+        tools.Children.Add(Ui.Button("CSV dışa aktar", async (_, _) => await Output(true), false));
         if (!product)
         {
             Button collection = Ui.Button("Tahsilat / ödeme ekle", async (_, _) =>
@@ -37,12 +37,12 @@ public class LedgerWindow : Window
                 var window = new CashWindow(db, new CashEntry { PartyId = id, PartyName = label }) { Owner = this };
                 if (window.ShowDialog() == true) await Reload();
             }, false);
-            collection.IsEnabled = db.Session.CanWrite && db.Trial.Active; arrows.Children.Add(collection);
+            collection.IsEnabled = db.Session.CanWrite && db.Trial.Active; tools.Children.Add(collection);
         }
-        arrows.Children.Add(Ui.Button("‹ Önceki", async (_, _) => { page = Math.Max(0, page - 1); await Reload(); }, false));
-        arrows.Children.Add(Ui.Button("Sonraki ›", async (_, _) => { page++; await Reload(); }, false));
-        arrows.Children.Add(Ui.Button("Kapat", (_, _) => Close(), false));
-        arrows.Children.Add(count);
+        tools.Children.Add(Ui.Button("‹ Önceki", async (_, _) => { page = Math.Max(0, page - 1); await Reload(); }, false));
+        tools.Children.Add(Ui.Button("Sonraki ›", async (_, _) => { page++; await Reload(); }, false));
+        tools.Children.Add(Ui.Button("Kapat", (_, _) => Close(), false));
+        tools.Children.Add(count);
         grid = Ui.Grid(("Tarih", nameof(LedgerRow.DateText), 95), ("Belge", nameof(LedgerRow.Number), 150),
             ("İşlem", nameof(LedgerRow.Kind), 140), (product ? "Hesap" : "Açıklama", nameof(LedgerRow.Name), -1),
             (product ? "Giriş" : "Artış TL", nameof(LedgerRow.IncreaseText), 100),
