@@ -1,7 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using System.Collections.Concurrent;
-using System.Security.Principal;
 
 namespace StokDepo;
 

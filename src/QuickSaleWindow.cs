@@ -4,7 +4,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using Microsoft.Win32;
 namespace StokDepo; public sealed class QuickSaleWindow:FormWindow { private readonly Database db; private Document sale=new(){Note="Hızlı satış"}; private readonly DataGrid grid; private readonly TextBlock total=Ui.Text("",27,true); private readonly TextBox scan=new(){FontSize=20,MinHeight=45}; private readonly TextBox tender;private readonly ComboBox account;private readonly Button party; private Task pending=Task.CompletedTask; private bool sold; private bool allowClose; private bool closing; public Document? Saved {get;private set;} public QuickSaleWindow(Database database):base("Hızlı satış",1030,800){db=database;Message.Text="Barkodu okutun veya ürün seçin. Aynı ürün tekrar okutulunca miktarı artar. Stok ve tahsilat Satışı tamamla düğmesinde birlikte kaydedilir.";Field("Barkod okut · Enter ile ekle",scan);WrapPanel tools=new();Fields.Children.Add(tools);tools.Children.Add(Ui.Button("Ürün seç",(_,_)=>Queue(async()=>{Product? p=CatalogForms.PickProduct(this,db);if(p!=null)await Add(p);})));party=Ui.Button("Peşin · müşteri seçilmedi",(_,_)=>Queue(async()=>{Party? p=CatalogForms.PickParty(this,db);if(p!=null){sale.PartyId=p.Id;sale.PartyName=p.Name;party.Content=p.Name;await Changed();}}));tools.Children.Add(party); grid=Ui.Grid(("Ürün","Name",-2),("Miktar","Quantity",95),("Birim","Unit",80),("Birim fiyat","Price",120),("Fiyat KDV","TaxMode",105),("KDV %","Tax",80),("Tutar","TotalText",130));grid.Height=280;Fields.Children.Add(grid);tools.Children.Add(Ui.Button("Miktar değiştir",(_,_)=>Queue(async()=>{Line item=grid.SelectedItem as Line??throw new InvalidOperationException("Önce sepetteki ürünü seçin.");string? answer=Ui.Ask(this,"Satış miktarı","Miktar · "+item.Unit,N.Qty(item.Quantity));if(answer!=null){decimal quantity=N.Parse(answer);N.Q(quantity);if(quantity<=0||(item.Serial.Length>0&&quantity!=1))throw new InvalidOperationException("Pozitif miktar girin. Seri takipli üründe miktar 1 olmalı.");item.Quantity=quantity;await Changed();}})));
 tools.Children.Add(Ui.Button("Fiyat değiştir",(_,_)=>Queue(EditPrice)));
 grid.MouseDoubleClick+=(_,_)=>{if(grid.SelectedItem is Line)Queue(EditPrice);};
@@ -17,7 +16,7 @@ finally{closing=false;Fields.IsEnabled=true;Actions.IsEnabled=true;}
 },false));
 OnSave=async()=>{await pending;if(sale.Lines.Count==0)throw new InvalidOperationException("Önce barkod okutun veya ürün ekleyin.");
 MoneyAccount account=this.account.SelectedItem as MoneyAccount??throw new InvalidOperationException("Tahsilat hesabı seçin.");
-if(account.Kind=="Nakit"&&!string.IsNullOrWhiteSpace(this.tender.Text)&&N.Parse(this.tender.Text)<sale.Total)throw new InvalidOperationException("Alınan nakit toplamdan az. Kısmi tahsilat için Alış / satış ekranını kullanın.");
+if(account.Kind=="Nakit"&&!string.IsNullOrWhiteSpace(tender.Text)&&N.Parse(tender.Text)<sale.Total)throw new InvalidOperationException("Alınan nakit toplamdan az. Kısmi tahsilat için Alış / satış ekranını kullanın.");
 sale.Payment=new Settlement{Enabled=true,AccountId=account.Id};sale.Date=DateTime.Today;
 Document copy=sale.Copy();await Task.Run(()=>db.SaveDocument(copy));sale=copy;Saved=copy;sold=true;
 };

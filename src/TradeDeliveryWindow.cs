@@ -36,7 +36,7 @@ public sealed class TradeDeliveryWindow : FormWindow
         public TradeDeliveryWindow window;
         public TradeFile order;
         public DataGrid grid;
-        public System.Collections.Generic.List<TradeReceipt> rows;
+        public List<TradeReceipt> rows;
         public DataGrid remaining;
         public DatePicker date;
         public CheckBox paid;

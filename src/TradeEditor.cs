@@ -30,7 +30,7 @@ public sealed class TradeEditor : FormWindow
         var rightDate = request ? (file.Kind == "Malzeme şablonu" ? "İşlem tarihi" : "Gereken tarih") : "Geçerlilik tarihi";
         var title = Input("Belge başlığı", file.Title, false);
         TextBox? project = request ? Input("Proje kodu", file.Project, false) : null;
-        System.Windows.Controls.Button? party = null;
+        Button? party = null;
         if (!request)
         {
             party = new Button { Content = "Cari seç" };

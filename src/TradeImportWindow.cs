@@ -7,7 +7,7 @@ public sealed class TradeImportWindow : FormWindow
 {
     private readonly ComboBox[] mapping;
     private readonly CheckBox header;
-    private readonly System.Windows.Controls.DataGrid preview;
+    private readonly DataGrid preview;
     private bool reading;
     private bool configuring;
     private List<string[]> rows = [];
@@ -17,18 +17,18 @@ public sealed class TradeImportWindow : FormWindow
     {
         Message.Text = "Excel'deki hücreleri kopyalayıp Panodan al'a basın veya XLSX / CSV açın. Önizlemeyi kontrol edin. " +
                        "Ürün kartı açılmaz; malzemeler bu belgeye eklenir.";
-        var actions = new System.Windows.Controls.WrapPanel();
+        var actions = new WrapPanel();
         Fields.Children.Add(actions);
         var count = Ui.Note("");
         header = Check("İlk satır sütun başlığıdır", true);
         mapping = TradeImport.Columns.Select(_ => new ComboBox { MinWidth = 180 }).ToArray();
-        var mapPanel = new System.Windows.Controls.WrapPanel();
+        var mapPanel = new WrapPanel();
         Fields.Children.Add(mapPanel);
         for (int i = 0; i < mapping.Length; i++)
         {
             bool skip = request && i is 3 or 4 or 5; // fiyat/KDV/iskonto talepte yok
             if (skip) continue;
-            var box = new System.Windows.Controls.StackPanel { Width = 215, Margin = new System.Windows.Thickness(0, 0, 10, 6) };
+            var box = new StackPanel { Width = 215, Margin = new System.Windows.Thickness(0, 0, 10, 6) };
             box.Children.Add(Ui.Text(TradeImport.Columns[i], 13, true));
             box.Children.Add(mapping[i]);
             mapPanel.Children.Add(box);

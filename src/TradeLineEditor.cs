@@ -13,8 +13,8 @@ public static class TradeLineEditor
         var name = d.Input("Ürün / teknik açıklama", values.Name, false);
         var unit = values.ProductId.Length == 0 ? d.Select("Birim · serbest malzeme", db.List("unit"), values.Unit, true) : null;
         var quantity = d.Input("Miktar · " + values.Unit, N.Qty(values.Quantity), false);
-        System.Windows.Controls.TextBox? price = null, discount = null, tax = null, extra = null;
-        System.Windows.Controls.CheckBox? included = null;
+        TextBox? price = null, discount = null, tax = null, extra = null;
+        CheckBox? included = null;
         if (!request)
         {
             price = d.Input("Birim fiyat · " + currency, N.Qty(values.Price), false);
