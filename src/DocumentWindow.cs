@@ -292,8 +292,7 @@ public sealed class DocumentWindow:Window
             {
                 var when=date.SelectedDate??throw new InvalidOperationException("İşlem tarihi seçin.");
                 var existing=doc.Lines.Where(x=>x.Id!=l.Id).Select(x=>x.Copy()).ToList();
-                var stockSettings=settings;
-                var result=await Task.Run(()=>db.SuggestStock(l,when,stockSettings.PickingMethod,doc.Id,existing));
+                var result=await Task.Run(()=>db.SuggestStock(l,when,settings.PickingMethod,doc.Id,existing));
                 if(existing.Count+result.Count>1000)throw new InvalidOperationException("Belge 1000 kalemi aşar. Miktarı azaltın.");
                 string list=string.Join("\n",result.Take(15).Select(x=>$"{x.Lot} {x.Serial} · {x.Shelf} · {N.Qty(x.Quantity)} {x.Unit} · {x.Expiry:dd.MM.yyyy}"));
                 if(!Ui.Confirm(f,settings.PickingMethod+" önerisi:\n"+list+(result.Count>15?"\n…":"")+"\nBu konumlar belgeye eklensin mi?"))

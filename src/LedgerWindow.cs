@@ -12,7 +12,7 @@ public class LedgerWindow : Window
     private readonly TextBlock summary = Ui.Note("Hazırlanıyor…"), count = Ui.Text("", 14);
     private int page;
     private RecordFilter filter = new(null, null, "", "all");
-    // Avoid two simultaneous BD tasks per ledger window: an older query can otherwise
+    // Avoid two simultaneous database tasks per ledger window: an older query can otherwise
     // resolve late and erase a newer result/error.
     private long generation;
     private bool outputBusy;
@@ -65,7 +65,7 @@ public class LedgerWindow : Window
             grid.ItemsSource = loaded.Page.Rows;
             page = loaded.Page.Number;
             summary.Text = $"{currentFilter.DateLabel} · Devir: {Money(loaded.Opening)} · Artış: {Money(loaded.Increase)} · Azalış: {Money(loaded.Decrease)} · Dönem sonu: {Money(loaded.Closing)}" +
-                (product ? $"\nMiktarlar ürünün birimindedir; iptal edilen belgeler dahil edilmez." : "\nPozitif bakiye alacağımız, negatif bakiye borcumuzdur. İptaller bakiyeyi etkilemez.");
+                (product ? "\nMiktarlar ürünün birimindedir; iptal edilen belgeler dahil edilmez." : "\nPozitif bakiye alacağımız, negatif bakiye borcumuzdur. İptaller bakiyeyi etkilemez.");
             count.Text = $"{loaded.Page.Count:N0} kayıt · Sayfa {page + 1}";
         }
         catch (Exception exception)
