@@ -69,14 +69,14 @@ public sealed class BarcodeCountWindow : FormWindow
             return Task.CompletedTask;
         })));
         actions.Children.Add(Ui.Button("Listeden çıkar", (_, _) => Queue(() => { if (grid.SelectedItem is StockCountRow selected) { rows.Remove(selected); Refresh(); } return Task.CompletedTask; })));
-        var request = N.Id();
+        var requestId = N.Id();
         OnSave = async () =>
         {
             await pending;
             var copy = rows.ToList();
             DateTime when = date.SelectedDate ?? throw new InvalidOperationException("Tarih seçin.");
             string reasonText = reason.Text;
-            await Task.Run(() => db.SaveStockCount(request, copy, when, reasonText));
+            await Task.Run(() => db.SaveStockCount(requestId, copy, when, reasonText));
             saved = true;
         };
         Closing += (_, e) =>

@@ -8,7 +8,7 @@ public sealed class TradeDeliveryWindow : FormWindow
     public TradeDeliveryWindow(Database db, TradeFile order) : base(order.Kind == "Alış siparişi" ? "Teslim al" : "Sevk et", 940, 860)
     {
         bool purchase = order.Kind == "Alış siparişi";
-        DeliveryForm form = new() { db = db, window = this, order = order, rows = [], request = N.Id() };
+        DeliveryForm form = new() { db = db, window = this, order = order, rows = [], requestId = N.Id() };
         Message.Text = order.Number + " · " + order.PartyName + ". Yalnızca gerçekleşen miktarı girin; eksik teslimat açık kalır. Stok ve borç / " + (purchase ? "ödeme" : "tahsilat") + " bu adımda birlikte oluşur.";
         form.remaining = Ui.Grid(("Malzeme", "Name", -2), ("Sipariş", "QuantityText", 120), ("Kalan", "RemainingText", 120), ("Ürün", "ProductLinkText", 130));
         form.remaining.IsReadOnly = true; form.remaining.Height = 200; form.remaining.ItemsSource = order.Lines.Where(static l => l.Remaining > 0).ToList();
@@ -42,7 +42,7 @@ public sealed class TradeDeliveryWindow : FormWindow
         public CheckBox paid;
         public ComboBox account;
         public TextBox payment;
-        public string request;
+        public string requestId;
 
         internal void RefreshGrid()
         {
@@ -120,7 +120,7 @@ public sealed class TradeDeliveryWindow : FormWindow
                 Amount = string.IsNullOrWhiteSpace(payment.Text) ? null : N.Parse(payment.Text)
             };
             List<TradeReceipt> selected = rows.ToList();
-            await Task.Run(() => db.ReceiveTrade(request, order.Id, order.Revision, when, selected, settlement));
+            await Task.Run(() => db.ReceiveTrade(requestId, order.Id, order.Revision, when, selected, settlement));
         }
     }
 

@@ -26,8 +26,8 @@ public sealed class TradeEditor : FormWindow
         Message.Text = request
                        ? "Malzeme adı, ihtiyaç miktarı ve teslim tarihini kalem olarak girin."
                        : "Önce başlık ve cariyi yazın, sonra Kalem ekle düğmesine basın.";
-        var leftDate = request ? "İhtiyaç tarihi" : "Belge tarihi";
-        var rightDate = request ? (file.Kind == "Malzeme şablonu" ? "İşlem tarihi" : "Gereken tarih") : "Geçerlilik tarihi";
+        var dateLabel = request ? "İhtiyaç tarihi" : "Belge tarihi";
+        var validLabel = request ? (file.Kind == "Malzeme şablonu" ? "İşlem tarihi" : "Gereken tarih") : "Geçerlilik tarihi";
         var title = Input("Belge başlığı", file.Title, false);
         TextBox? project = request ? Input("Proje kodu", file.Project, false) : null;
         Button? party = null;
@@ -45,8 +45,8 @@ public sealed class TradeEditor : FormWindow
             };
             Field("Cari", party);
         }
-        var date = Date(leftDate, file.Date);
-        var valid = Date(rightDate, file.ValidUntil);
+        var date = Date(dateLabel, file.Date);
+        var valid = Date(validLabel, file.ValidUntil);
         var currency = Select("Para birimi", db.List("currency"), file.Currency, false);
         var rate = Input("Döviz kuru", N.Qty(file.Rate), false);
         currency.SelectionChanged += delegate { if (currency.SelectedItem?.ToString() == "TRY") rate.Text = "1"; };
