@@ -8,7 +8,7 @@ public sealed class TradeDeliveryWindow : FormWindow
     public TradeDeliveryWindow(Database db, TradeFile order) : base(order.Kind == "Alış siparişi" ? "Teslim al" : "Sevk et", 940, 860)
     {
         bool purchase = order.Kind == "Alış siparişi";
-        DeliveryForm form = new() { db = db, window = this, order = order, rows = [], request = N.Id() };
+        DeliveryForm form = new() { db = db, window = this, order = order, rows = [], requestId = N.Id() };
         Message.Text = order.Number + " · " + order.PartyName + ". Yalnızca gerçekleşen miktarı girin; eksik teslimat açık kalır. Stok ve borç / " + (purchase ? "ödeme" : "tahsilat") + " bu adımda birlikte oluşur.";
         form.remaining = Ui.Grid(("Malzeme", "Name", -2), ("Sipariş", "QuantityText", 120), ("Kalan", "RemainingText", 120), ("Ürün", "ProductLinkText", 130));
         form.remaining.IsReadOnly = true; form.remaining.Height = 200; form.remaining.ItemsSource = order.Lines.Where(static l => l.Remaining > 0).ToList();
@@ -36,13 +36,13 @@ public sealed class TradeDeliveryWindow : FormWindow
         public TradeDeliveryWindow window;
         public TradeFile order;
         public DataGrid grid;
-        public System.Collections.Generic.List<TradeReceipt> rows;
+        public List<TradeReceipt> rows;
         public DataGrid remaining;
         public DatePicker date;
         public CheckBox paid;
         public ComboBox account;
         public TextBox payment;
-        public string request;
+        public string requestId;
 
         internal void RefreshGrid()
         {
@@ -66,8 +66,8 @@ public sealed class TradeDeliveryWindow : FormWindow
                 {
                     throw new InvalidOperationException("Bu kalemin kalan miktarı listeye eklendi.");
                 }
-                entry.f = new FormWindow("Teslim miktarı ve konumu", 600, 740) { Owner = window };
-                entry.qty = entry.f.Input("Miktar · " + entry.source.Amount.Unit, N.Qty(entry.product.Tracking == "Seri" ? Math.Min(1m, entry.left) : entry.left), false);
+                entry.dialog = new FormWindow("Teslim miktarı ve konumu", 600, 740) { Owner = window };
+                entry.quantity = entry.dialog.Input("Miktar · " + entry.source.Amount.Unit, N.Qty(entry.product.Tracking == "Seri" ? Math.Min(1m, entry.left) : entry.left), false);
                 entry.warehouse = new ComboBox
                 {
                     ItemsSource = db.Warehouses(false),
@@ -75,18 +75,18 @@ public sealed class TradeDeliveryWindow : FormWindow
                     SelectedValuePath = "Id",
                     SelectedValue = entry.source.Amount.WarehouseId
                 };
-                entry.f.Field("Depo", entry.warehouse);
-                entry.shelf = entry.f.Input("Raf", entry.source.Amount.Shelf, false);
-                entry.lot = entry.f.Input("Lot · lot takipli üründe zorunlu", "", false);
-                entry.serial = entry.f.Input("Seri · seri takipli üründe miktar 1", "", false);
-                entry.expiry = entry.f.Date("Son kullanma tarihi", default);
-                entry.pick = order.Kind == "Satış siparişi" ? entry.f.Select("Stok seçimi", ["Elle", "FIFO", "FEFO"], db.ReadSettings().PickingMethod, false) : null;
+                entry.dialog.Field("Depo", entry.warehouse);
+                entry.shelf = entry.dialog.Input("Raf", entry.source.Amount.Shelf, false);
+                entry.lot = entry.dialog.Input("Lot · lot takipli üründe zorunlu", "", false);
+                entry.serial = entry.dialog.Input("Seri · seri takipli üründe miktar 1", "", false);
+                entry.expiry = entry.dialog.Date("Son kullanma tarihi", default);
+                entry.picking = order.Kind == "Satış siparişi" ? entry.dialog.Select("Stok seçimi", ["Elle", "FIFO", "FEFO"], db.ReadSettings().PickingMethod, false) : null;
                 if (order.Kind == "Satış siparişi")
                 {
-                    entry.f.Fields.Children.Add(Ui.Button("Mevcut konumu seç", entry.PickBin, false));
+                    entry.dialog.Fields.Children.Add(Ui.Button("Mevcut konumu seç", entry.PickBin, false));
                 }
-                entry.f.OnSave = entry.AddToList;
-                entry.f.ShowDialog();
+                entry.dialog.OnSave = entry.AddToList;
+                entry.dialog.ShowDialog();
             }
             catch (Exception ex)
             {
@@ -120,64 +120,64 @@ public sealed class TradeDeliveryWindow : FormWindow
                 Amount = string.IsNullOrWhiteSpace(payment.Text) ? null : N.Parse(payment.Text)
             };
             List<TradeReceipt> selected = rows.ToList();
-            await Task.Run(() => db.ReceiveTrade(request, order.Id, order.Revision, when, selected, settlement));
+            await Task.Run(() => db.ReceiveTrade(requestId, order.Id, order.Revision, when, selected, settlement));
         }
     }
 
     private sealed class LineEntry
     {
         public TradeLine source;
-        public FormWindow f;
+        public FormWindow dialog;
         public Product product;
         public ComboBox warehouse;
         public TextBox shelf;
         public TextBox lot;
         public TextBox serial;
         public DatePicker expiry;
-        public TextBox qty;
+        public TextBox quantity;
         public decimal left;
-        public ComboBox pick;
+        public ComboBox picking;
         public DeliveryForm form;
 
         internal bool IsSameLine(TradeReceipt r) => r.OrderLineId == source.Id;
 
         internal void PickBin(object sender, RoutedEventArgs e)
         {
-            StockBin item = new Picker<StockBin>(f, "Konum seç", FindBins, [("Konum", nameof(StockBin.Label), -1), ("SKT", nameof(StockBin.ExpiryText), 120)], null, true).Pick();
-            if (item != null)
+            StockBin bin = new Picker<StockBin>(dialog, "Konum seç", FindBins, [("Konum", nameof(StockBin.Label), -1), ("SKT", nameof(StockBin.ExpiryText), 120)], null, true).Pick();
+            if (bin != null)
             {
-                warehouse.SelectedValue = item.WarehouseId;
-                shelf.Text = item.Shelf;
-                lot.Text = item.Lot;
-                serial.Text = item.Serial;
-                expiry.SelectedDate = item.Expiry;
+                warehouse.SelectedValue = bin.WarehouseId;
+                shelf.Text = bin.Shelf;
+                lot.Text = bin.Lot;
+                serial.Text = bin.Serial;
+                expiry.SelectedDate = bin.Expiry;
             }
         }
 
-        internal Task<Page<StockBin>> FindBins(string q, int p)
+        internal Task<Page<StockBin>> FindBins(string q, int page)
         {
             List<StockBin> all = form.db.StockBins(product.Id, "", q, 5000);
-            return Task.FromResult(new Page<StockBin>([.. all.Skip(p * 50).Take(50)], all.Count, p, 50));
+            return Task.FromResult(new Page<StockBin>([.. all.Skip(page * 50).Take(50)], all.Count, page, 50));
         }
 
         internal Task AddToList()
         {
-            decimal amount = N.Parse(qty.Text);
+            decimal amount = N.Parse(quantity.Text);
             if (amount <= 0 || amount > left)
             {
                 throw new InvalidOperationException("Miktar pozitif ve kalan miktardan küçük / eşit olmalı.");
             }
             N.Q(amount);
-            Line req = source.Amount.Copy();
-            req.Quantity = amount;
-            req.WarehouseId = warehouse.SelectedValue?.ToString() ?? "main";
-            req.Shelf = shelf.Text.Trim();
-            req.Lot = lot.Text.Trim();
-            req.Serial = serial.Text.Trim();
-            req.Expiry = expiry.SelectedDate;
-            List<Line> suggestions = pick?.Text is "FIFO" or "FEFO"
-                ? form.db.SuggestStock(req, form.date.SelectedDate ?? DateTime.Today, pick.Text, "", [.. form.rows.Select(static r => r.Line)])
-                : [req];
+            Line line = source.Amount.Copy();
+            line.Quantity = amount;
+            line.WarehouseId = warehouse.SelectedValue?.ToString() ?? "main";
+            line.Shelf = shelf.Text.Trim();
+            line.Lot = lot.Text.Trim();
+            line.Serial = serial.Text.Trim();
+            line.Expiry = expiry.SelectedDate;
+            List<Line> suggestions = picking?.Text is "FIFO" or "FEFO"
+                ? form.db.SuggestStock(line, form.date.SelectedDate ?? DateTime.Today, picking.Text, "", [.. form.rows.Select(static r => r.Line)])
+                : [line];
             foreach (Line suggestion in suggestions)
             {
                 form.rows.Add(new TradeReceipt(source.Id, suggestion));

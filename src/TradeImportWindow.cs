@@ -7,7 +7,7 @@ public sealed class TradeImportWindow : FormWindow
 {
     private readonly ComboBox[] mapping;
     private readonly CheckBox header;
-    private readonly System.Windows.Controls.DataGrid preview;
+    private readonly DataGrid preview;
     private bool reading;
     private bool configuring;
     private List<string[]> rows = [];
@@ -17,21 +17,21 @@ public sealed class TradeImportWindow : FormWindow
     {
         Message.Text = "Excel'deki hücreleri kopyalayıp Panodan al'a basın veya XLSX / CSV açın. Önizlemeyi kontrol edin. " +
                        "Ürün kartı açılmaz; malzemeler bu belgeye eklenir.";
-        var actions = new System.Windows.Controls.WrapPanel();
+        var actions = new WrapPanel();
         Fields.Children.Add(actions);
         var count = Ui.Note("");
         header = Check("İlk satır sütun başlığıdır", true);
         mapping = TradeImport.Columns.Select(_ => new ComboBox { MinWidth = 180 }).ToArray();
-        var mapGrid = new System.Windows.Controls.WrapPanel();
-        Fields.Children.Add(mapGrid);
+        var mapPanel = new WrapPanel();
+        Fields.Children.Add(mapPanel);
         for (int i = 0; i < mapping.Length; i++)
         {
-            bool busy = request && i is 3 or 4 or 5; // fiyat/KDV/iskonto talepte yok
-            if (busy) continue;
-            var box = new System.Windows.Controls.StackPanel { Width = 215, Margin = new System.Windows.Thickness(0, 0, 10, 6) };
+            bool skip = request && i is 3 or 4 or 5; // fiyat/KDV/iskonto talepte yok
+            if (skip) continue;
+            var box = new StackPanel { Width = 215, Margin = new System.Windows.Thickness(0, 0, 10, 6) };
             box.Children.Add(Ui.Text(TradeImport.Columns[i], 13, true));
             box.Children.Add(mapping[i]);
-            mapGrid.Children.Add(box);
+            mapPanel.Children.Add(box);
             mapping[i].SelectionChanged += (_, _) => UpdatePreview();
         }
         Fields.Children.Add(Ui.Note(request
