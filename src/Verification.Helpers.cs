@@ -169,7 +169,8 @@ public static partial class Verification
         await done.Task;
     }
 
-    internal static async Task closeRecoveryCode()
+    // The next recovery-code prompt is closed without confirming it.
+    internal static async Task CancelNextPromptAsync()
     {
         var done = new TaskCompletionSource();
         Application.Current.Dispatcher.BeginInvoke(async () =>
@@ -268,8 +269,6 @@ public static partial class Verification
     internal static void Ensure(bool value, string message = "4.0.1 kontrolü başarısız") { if (!value) throw new Exception(message); }
     internal static void Rejects(Action action) { try { action(); } catch (InvalidOperationException) { return; } catch (UnauthorizedAccessException) { return; } throw new Exception("İşlem reddedilmeliydi."); }
     internal static void c40174Ui(bool b, string message = "4.0.1 ekran kontrolü başarısız") { if (!b) throw new Exception(message); }
-    internal static TextBox f40174(FormWindow f, string start) { var label = f.Fields.Children.OfType<TextBlock>().Single(t => t.Text.StartsWith(start)); return (TextBox)f.Fields.Children[f.Fields.Children.IndexOf(label) + 1]; }
-    internal static Button b40174(DependencyObject w, string text) => Descendants(w).OfType<Button>().Single(b => b.Content?.ToString() == text);
 
     internal static async Task captureWindow<T>(Action launch, Func<T, Task> run)
     {
@@ -287,7 +286,6 @@ public static partial class Verification
 
     static LicenseToken VerifyToken(LicenseToken t, RSA rsa, string key, string device) { var b = JsonSerializer.SerializeToUtf8Bytes(t); return LicenseService.Verify(Convert.ToBase64String(b), Convert.ToBase64String(rsa.SignData(b, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)), device, key); }
     internal static void c4003(bool b, string message = "4.0.3 ekran kontrolü başarısız") { if (!b) throw new Exception(message); }
-    internal static TextBox f4003(FormWindow f, string prefix) { var label = f.Fields.Children.OfType<TextBlock>().Single(t => t.Text.StartsWith(prefix)); return (TextBox)f.Fields.Children[f.Fields.Children.IndexOf(label) + 1]; }
     internal static async Task c4003w(Func<bool> show, Func<FormWindow, Task> action) { var done = new TaskCompletionSource(); Application.Current.Dispatcher.BeginInvoke(async () => { FormWindow? f = null; try { f = Application.Current.Windows.OfType<FormWindow>().Last(); await action(f); done.SetResult(); } catch (Exception error) { done.SetException(error); } finally { if (f is { IsVisible: true, Busy: false }) f.Close(); } }); show(); await done.Task; }
     internal static void clickButton(Window w, string label) { Descendants(w).OfType<Button>().Single(b => b.Content?.ToString() == label).RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent)); }
     internal static void assertInside(Window w, FrameworkElement e) { var p = e.TranslatePoint(new Point(), w); var inside = p.X >= 0 && p.Y >= 0 && p.X + e.ActualWidth <= w.ActualWidth + 1 && p.Y + e.ActualHeight <= w.ActualHeight + 1; c4003(inside, "Düğme pencere dışında: " + (e as Button)?.Content); }
@@ -298,8 +296,6 @@ public static partial class Verification
     internal static void c400b(bool b, string message = "4.0 işlem doğrulaması başarısız") { if (!b) throw new Exception(message); }
     internal static void g400b(Action action) { try { action(); } catch (InvalidOperationException) { return; } catch (UnauthorizedAccessException) { return; } throw new Exception("İşlem reddedilmeliydi."); }
     internal static void c400UI(bool b, string message = "4.0 ekran doğrulaması başarısız") { if (!b) throw new Exception(message); }
-    internal static async Task c400wait(Func<bool> show, Func<FormWindow, Task> action) { var done = new TaskCompletionSource(); Application.Current.Dispatcher.BeginInvoke(async () => { FormWindow? f = null; try { f = Application.Current.Windows.OfType<FormWindow>().Last(); await action(f); done.TrySetResult(); } catch (Exception error) { done.TrySetException(error); } finally { if (f is { IsVisible: true, Busy: false }) f.Close(); } }, System.Windows.Threading.DispatcherPriority.Background); show(); await done.Task; }
-    internal static TextBox f400(FormWindow f, string start) { var label = f.Fields.Children.OfType<TextBlock>().Single(t => t.Text.StartsWith(start)); return (TextBox)f.Fields.Children[f.Fields.Children.IndexOf(label) + 1]; }
     private sealed class LicenseTransport : HttpMessageHandler
     {
         public LicenseReply Reply = new() { ok = true, price = 79m };

@@ -3,8 +3,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Runtime.InteropServices;
-using System.Security.Cryptography;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
@@ -152,6 +150,4 @@ public static partial class Verification{
   }
   internal bool IsNotMain(Window w)=>w!=main;
  }
- [StructLayout(LayoutKind.Auto)]private struct ProtectedPath{public string path;public byte[] entropy;}
- [StructLayout(LayoutKind.Auto)]private struct DeviceKey{public RSA rsa;public string device;public string key;}
 }

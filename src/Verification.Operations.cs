@@ -357,9 +357,5 @@ public static partial class Verification
         public TradeFile order = null!;
         public Product p = null!;
         public string root = "";
-        public Func<FormWindow, Task> firstFormStep = null!;
-        public Func<bool> firstStepDone = null!;
-        public Func<FormWindow, Task> secondFormStep = null!;
-        public Func<bool> secondStepDone = null!;
     }
 }

@@ -81,9 +81,6 @@ public static partial class Verification
         await test("3.0 çalışma ayarları küçük pencerede kaydedilir", s.ExerciseVisibleWorkingSettingsAsync);
     }
 
-    // The next recovery-code prompt is closed without confirming it.
-    static Task CancelNextPromptAsync() => closeRecoveryCode();
-
     // Confirms the next recovery-code window and returns its code.
     static async Task<string> UiRecoveryCodeAsync(Window owner)
     {
@@ -139,12 +136,12 @@ public static partial class Verification
                 window.Fields.Children.OfType<CheckBox>().Single(c => c.Content?.ToString() == "Yalnızca hatalı satırları göster").IsChecked = true;
                 c40174Ui(grid.Items.Count == 1 && ((ImportRow)grid.Items[0]).Row == 306);
                 grid.SelectedIndex = 0;
-                Action edit = () => b40174(window, "Seçili satırı düzelt").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+                Action edit = () => FindButton(window, "Seçili satırı düzelt").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
                 await captureWindow<FormWindow>(edit, form => { form.Close(); return Task.CompletedTask; });
                 await wait(() => window.SaveButton.IsEnabled);
                 await captureWindow<FormWindow>(edit, async form =>
                 {
-                    f40174(form, "Başlangıç stoğu").Text = "-2";
+                    Field(form, "Başlangıç stoğu").Text = "-2";
                     await form.Save();
                     c40174Ui(form.IsVisible && form.Message.Text.Contains("negatif"), form.Message.Text);
                     capture(form, "v401-aktarim-300-sonrasi-hata");
@@ -167,7 +164,7 @@ public static partial class Verification
                 {
                     await Task.Delay(80); w.UpdateLayout();
                     foreach (Button b in Descendants(w.Actions).OfType<Button>()) assertInside(w, b);
-                    c40174Ui(w is not OrderConfirmationWindow || f40174(w, "Sipariş onay metni").Text.Contains(vendor.Name));
+                    c40174Ui(w is not OrderConfirmationWindow || Field(w, "Sipariş onay metni").Text.Contains(vendor.Name));
                     capture(w, "v401-kucuk-" + w.GetType().Name);
                 }
                 finally { w.Close(); }
@@ -187,16 +184,16 @@ public static partial class Verification
             var settings = db.ReadSettings(); settings.ProductTaxEntry = true; db.SaveSettings(settings);
             await c4003w(() => CatalogForms.Product(owner, db, null, null), async form =>
             {
-                f4003(form, "Ürün / hizmet adı").Text = "Dahil fiyatlı ürün";
-                f4003(form, "Satış birim fiyatı").Text = "100";
+                Field(form, "Ürün / hizmet adı").Text = "Dahil fiyatlı ürün";
+                Field(form, "Satış birim fiyatı").Text = "100";
                 form.Fields.Children.OfType<CheckBox>().Single(c => c.Content?.ToString() == "Ürün fiyatlarını KDV dahil gir").IsChecked = true;
                 var summary = form.Fields.Children.OfType<TextBlock>().Single(t => t.Text.Contains("Satış: KDV hariç"));
                 string before = summary.Text;
                 c4003(before.Contains("Satış: KDV hariç " + N.Money(100m, "TRY")) && form.Fields.Children.OfType<TextBlock>().Any(t => t.Text.StartsWith("Satış birim fiyatı · TL / KDV dahil")));
-                f4003(form, "KDV oranı").Text = "10";
+                Field(form, "KDV oranı").Text = "10";
                 c4003(summary.Text != before);
-                f4003(form, "KDV oranı").Text = "20";
-                f4003(form, "Satış birim fiyatı").Text = "240";
+                Field(form, "KDV oranı").Text = "20";
+                Field(form, "Satış birim fiyatı").Text = "240";
                 capture(form, "v403-dahil-fiyat");
                 await form.Save();
                 c4003(!form.IsVisible, form.Message.Text);
@@ -208,7 +205,7 @@ public static partial class Verification
         async Task<DataGrid> Preview(FormWindow form, string increase)
         {
             form.Fields.Children.OfType<ComboBox>().First().SelectedItem = "Tüm ürünler";
-            f4003(form, "Satış fiyatı değişimi").Text = increase;
+            Field(form, "Satış fiyatı değişimi").Text = increase;
             await Task.Delay(50);
             clickButton(form, "Önizle");
             var grid = Descendants(form).OfType<DataGrid>().Single();
@@ -246,7 +243,7 @@ public static partial class Verification
                 var confirm = form.Fields.Children.OfType<CheckBox>().Single();
                 confirm.IsChecked = true;
                 c4003(form.SaveButton.IsEnabled);
-                f4003(form, "Satış fiyatı değişimi").Text = "20";
+                Field(form, "Satış fiyatı değişimi").Text = "20";
                 c4003(confirm.IsChecked == false && !form.SaveButton.IsEnabled && grid.Items.Count == 0);
                 capture(form, "v403-toplu-sifirlandi");
                 await form.Save();
@@ -265,7 +262,7 @@ public static partial class Verification
             {
                 await Task.Delay(150);
                 async Task<DataGridColumn> Barcode() { await ShowPage(main, "Ürünler"); return Descendants(main).OfType<DataGrid>().Single().Columns.Single(c => c.Header?.ToString() == "Barkod"); }
-                Task Choose(bool visible) => c400wait(() => { clickButton(main, "Sütunlar"); return true; }, async form =>
+                Task Choose(bool visible) => Drive(() => { clickButton(main, "Sütunlar"); return true; }, async form =>
                 {
                     form.Fields.Children.OfType<CheckBox>().Single(c => c.Content?.ToString() == "Barkod").IsChecked = visible;
                     capture(form, "v4-sutunlar");
@@ -290,7 +287,7 @@ public static partial class Verification
             TradeFile quote = new() { Kind = "Satış teklifi", Lines = [new TradeLine { Amount = new Line { ProductId = p.Id, Name = p.Name, Unit = p.Unit, Quantity = 2, Price = 100, Tax = 20 } }] };
             await captureWindow<TradeEditor>(() => { new TradeEditor(db, quote) { Owner = owner }.ShowDialog(); }, async editor =>
             {
-                f400(editor, "Belge başlığı").Text = "Yeni teklif";
+                Field(editor, "Belge başlığı").Text = "Yeni teklif";
                 capture(editor, "v4-yeni-teklif");
                 await Task.WhenAll(editor.Save(), editor.Save());
                 c400UI(!editor.IsVisible, editor.Message.Text);
@@ -319,7 +316,7 @@ public static partial class Verification
                 {
                     await quick.Save();
                     c400UI(quick.IsVisible && quick.Saved == null && quick.Message.Text.Contains("barkod"), quick.Message.Text);
-                    TextBox scan = f400(quick, "Barkod okut");
+                    TextBox scan = Field(quick, "Barkod okut");
                     foreach (var code in new[] { "869401", "869402", "869401" })
                     {
                         scan.Text = code;
@@ -345,9 +342,9 @@ public static partial class Verification
                 await delivery.Save();
                 c400UI(delivery.IsVisible && delivery.Message.Text.Contains("en az bir kalem"), delivery.Message.Text);
                 delivery.Fields.Children.OfType<DataGrid>().First().SelectedIndex = 0;
-                await c400wait(() => { clickButton(delivery, "Seçili kalemi teslim al"); return true; }, async entry =>
+                await Drive(() => { clickButton(delivery, "Seçili kalemi teslim al"); return true; }, async entry =>
                 {
-                    f400(entry, "Miktar").Text = "0";
+                    Field(entry, "Miktar").Text = "0";
                     await entry.Save();
                     c400UI(entry.IsVisible && entry.Message.Text.Contains("pozitif"), entry.Message.Text);
                 });

@@ -167,16 +167,15 @@ public static partial class Verification
         public Func<TradeImportWindow, Task> gne;
         public Action gnf;
         public Func<FormWindow, Task> gng;
-        public Action gnh;
 
         internal async Task gni()
         {
             await captureWindow<TradeEditor>(gmz ??= () => { new TradeEditor(db, f) { Owner = owner }.ShowDialog(); }, gna ??= async editor =>
             {
-                await captureWindow<FormWindow>(() => b40174(editor, "󰏗  Serbest ürün aç").RaiseEvent(new RoutedEventArgs(Button.ClickEvent)), async form =>
+                await captureWindow<FormWindow>(() => FindButton(editor, "󰏗  Serbest ürün aç").RaiseEvent(new RoutedEventArgs(Button.ClickEvent)), async form =>
                 {
-                    f40174(form, "Ürün / teknik").Text = "Özel üretim malzeme";
-                    f40174(form, "Miktar").Text = "1,5";
+                    Field(form, "Ürün / teknik").Text = "Özel üretim malzeme";
+                    Field(form, "Miktar").Text = "1,5";
                     await form.Save();
                     c40174Ui(!form.IsVisible, form.Message.Text);
                 });
@@ -199,17 +198,17 @@ public static partial class Verification
                 DataGrid grid = Descendants(w).OfType<DataGrid>().Single();
                 c40174Ui(grid.Items.Count == 1, "4.0.1 ekran kontrolü başarısız");
                 grid.SelectedIndex = 0;
-                await captureWindow<TradeReviewWindow>(() => b40174(w, " Ayrıntılar").RaiseEvent(new RoutedEventArgs(Button.ClickEvent)), gnb ??= async details =>
+                await captureWindow<TradeReviewWindow>(() => FindButton(w, " Ayrıntılar").RaiseEvent(new RoutedEventArgs(Button.ClickEvent)), gnb ??= async details =>
                 {
                     c40174Ui(Descendants(details).OfType<DataGrid>().Single().Items.Count == 1, "4.0.1 ekran kontrolü başarısız");
                     capture(details, "v401-kayit-yeniden-acildi");
                     await Task.CompletedTask;
                 });
-                for (int attempt = 0; attempt < 200 && !b40174(w, "Satır işlemleri").IsEnabled; attempt++)
+                for (int attempt = 0; attempt < 200 && !FindButton(w, "Satır işlemleri").IsEnabled; attempt++)
                     await Task.Delay(15);
-                c40174Ui(b40174(w, "Satır işlemleri").IsEnabled, "Ayrıntılar kapatıldıktan sonra liste işlemi tamamlanmadı.");
+                c40174Ui(FindButton(w, "Satır işlemleri").IsEnabled, "Ayrıntılar kapatıldıktan sonra liste işlemi tamamlanmadı.");
                 grid.SelectedIndex = 0;
-                await captureWindow<VendorComparisonWindow>(() => b40174(w, "󰀩  Teklif karşılaştır").RaiseEvent(new RoutedEventArgs(Button.ClickEvent)), gnc ??= async comparison =>
+                await captureWindow<VendorComparisonWindow>(() => FindButton(w, "󰀩  Teklif karşılaştır").RaiseEvent(new RoutedEventArgs(Button.ClickEvent)), gnc ??= async comparison =>
                 {
                     await Task.Delay(120);
                     c40174Ui(Descendants(comparison).OfType<DataGrid>().Single().Items.Count == 1, "4.0.1 ekran kontrolü başarısız");
@@ -227,11 +226,11 @@ public static partial class Verification
                 await captureWindow<TradeImportWindow>(gnd ??= () => { new TradeImportWindow(db.ReadSettings(), true, 1000, DateTime.Today) { Owner = owner }.ShowDialog(); }, gne ??= async form =>
                 {
                     Clipboard.SetText("Malzeme\tMiktar\tBirim\nCıvata\t-1\tAdet");
-                    b40174(form, "").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+                    FindButton(form, "").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
                     await form.Save();
                     c40174Ui(form.IsVisible && form.Message.Text.Contains("pozitif"), "4.0.1 ekran kontrolü başarısız");
                     Clipboard.SetText("Malzeme\tMiktar\tBirim\nCıvata\t1,5\tAdet\nÖzel set\t2.5\tSet");
-                    b40174(form, "").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+                    FindButton(form, "").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
                     capture(form, "v401-excel-onizleme");
                     await form.Save();
                     c40174Ui(!form.IsVisible && form.Lines.Count == 2 && form.Lines[0].Amount.Quantity == 1.5m, "4.0.1 ekran kontrolü başarısız");
@@ -253,9 +252,9 @@ public static partial class Verification
                 await (Task)typeof(QuickSaleWindow).GetMethod("Add", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!.Invoke(quick, [product])!;
                 DataGrid grid = Descendants(quick).OfType<DataGrid>().Single();
                 grid.SelectedIndex = 0;
-                await captureWindow<FormWindow>(() => b40174(quick, "Fiyat ve KDV").RaiseEvent(new RoutedEventArgs(Button.ClickEvent)), async price =>
+                await captureWindow<FormWindow>(() => FindButton(quick, "Fiyat ve KDV").RaiseEvent(new RoutedEventArgs(Button.ClickEvent)), async price =>
                 {
-                    f40174(price, "Birim fiyat").Text = "90"; price.Fields.Children.OfType<CheckBox>().Single().IsChecked = true;
+                    Field(price, "Birim fiyat").Text = "90"; price.Fields.Children.OfType<CheckBox>().Single().IsChecked = true;
                     await price.Save();
                 });
                 await (Task)typeof(QuickSaleWindow).GetField("pending", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!.GetValue(quick)!;
@@ -283,11 +282,11 @@ public static partial class Verification
                 await window.Save();
                 c40174Ui(window.IsVisible && imported.Products("", 0, 50, false).Count == 0, "4.0.1 ekran kontrolü başarısız");
                 grid.SelectedIndex = 1;
-                await captureWindow<FormWindow>(() => b40174(window, "Satır işlemleri").RaiseEvent(new RoutedEventArgs(Button.ClickEvent)), gng ??= async edit =>
+                await captureWindow<FormWindow>(() => FindButton(window, "Satır işlemleri").RaiseEvent(new RoutedEventArgs(Button.ClickEvent)), gng ??= async edit =>
                 {
                     await edit.Save();
                     c40174Ui(edit.IsVisible && edit.Message.Text.Contains("başka bir satır"), "4.0.1 ekran kontrolü başarısız");
-                    f40174(edit, "Barkod").Text = "";
+                    Field(edit, "Barkod").Text = "";
                     capture(edit, "v401-aktarim-satiri-duzelt"); await edit.Save();
                     c40174Ui(!edit.IsVisible, edit.Message.Text);
                 });
