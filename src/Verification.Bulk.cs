@@ -6,7 +6,7 @@ namespace StokDepo;
 public static partial class Verification
 {
     // V403Checks state: bulk price/tax update and tax helper setting
-    private sealed class Checks403
+    private sealed class V403CheckScope
     {
         public string root = "";
         Database Create(string name){var db=new Database(Path.Combine(root,"v403-"+name),true);db.Setup("4.0.3 Test","admin","Test406406!");return db;}

@@ -11,7 +11,7 @@ namespace StokDepo;
 
 public static partial class Verification
 {
-    private sealed partial class aaq
+    private sealed partial class V403UiScope
     {
         internal async Task CheckPaymentWindow()
         {
@@ -348,7 +348,7 @@ public static partial class Verification
         }
     }
 
-    private sealed partial class abf
+    private sealed partial class V4UiScope
     {
         public Database db = null!;
         public Window owner = null!;

@@ -9,7 +9,7 @@ namespace StokDepo;
 
 public static partial class Verification
 {
-    private sealed partial class Checks40
+    private sealed partial class V4CheckScope
     {
         internal void Purchase()
         {
@@ -218,7 +218,7 @@ public static partial class Verification
         }
     }
 
-    private sealed partial class Checks401
+    private sealed partial class V401CheckScope
     {
         public string root;
         public Database db;

@@ -121,7 +121,7 @@ public static partial class Verification
         };
     }
 
-    private sealed partial class zy
+    private sealed partial class V401UiScope
     {
         internal async Task ImportErrorScreen()
         {
@@ -172,7 +172,7 @@ public static partial class Verification
         }
     }
 
-    private sealed partial class aaq
+    private sealed partial class V403UiScope
     {
         public string root = "";
         public Window owner = null!;
@@ -253,7 +253,7 @@ public static partial class Verification
         }
     }
 
-    private sealed partial class abf
+    private sealed partial class V4UiScope
     {
         internal async Task ColumnScreen()
         {

@@ -164,7 +164,7 @@ public static partial class Verification
             finally { main.Close(); }
         }
     }
-    private sealed partial class Checks40
+    private sealed partial class V4CheckScope
     {
         public string root = "";
         internal Database Create(string name)

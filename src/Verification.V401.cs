@@ -11,7 +11,7 @@ namespace StokDepo;
 
 public static partial class Verification
 {
-    private sealed partial class Checks401
+    private sealed partial class V401CheckScope
     {
         internal void gll()
         {
@@ -152,7 +152,7 @@ public static partial class Verification
         internal void SaveTrade() => database.SaveTrade(trade);
     }
 
-    private sealed partial class zy
+    private sealed partial class V401UiScope
     {
         public Database db;
         public TradeFile f;

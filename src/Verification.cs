@@ -24,7 +24,7 @@ public static partial class Verification
 {
     private static void V4Checks(string root,Action<string,Action> test)
     {
-        var s=new Checks40{root=root};
+        var s=new V4CheckScope{root=root};
         test("4.0 özel ürün kodu tekildir, boş kod otomatik ve isim sütunu sadedir",s.CheckProductCodes);
         test("4.0 sütun tercihleri kullanıcıya özeldir ve yeniden açılışta korunur",s.CheckViewPreferences);
         test("4.0 ek gider KDV dahil/hariç doğru, iskontodan bağımsızdır",()=>
@@ -56,7 +56,7 @@ public static partial class Verification
     private static void V401Checks(string root,Action<string,Action> test)
     {
         // 4.0.1 serbest malzeme talebi
-        var s=new Checks401{root=root};
+        var s=new V401CheckScope{root=root};
         s.db=s.Create("materials"); s.vendor=new Party{Name="Örnek Tedarik A.Ş.",Email="supplier@example.com"};s.db.SaveParty(s.vendor);
         s.f=new TradeFile{Title="Teknik malzeme araştırması",Kind="Satın alma talebi",Lines=new(){new TradeLine{Amount=new Line{Name="Özel ölçü civata",Unit="Set",Quantity=1.5M,Tax=20}}}};
         test("4.0.1 hiç ürün yokken serbest malzeme kaydolur; stok ve borç oluşmaz",s.SaveFreeRequest);
@@ -121,7 +121,7 @@ public static partial class Verification
         db=new Database(Path.Combine(root,"v401-ui"),true);db.Setup("Çığ Teknik Satın Alma A.Ş.","admin","Test406406!");
         var uiSettings=db.ReadSettings();uiSettings.Purchasing=true;uiSettings.SalesQuotes=true;uiSettings.QuickSale=true;db.SaveSettings(uiSettings);
         f=new TradeFile{Title="Serbest malzeme projesi",Kind="Satın alma talebi"};
-        var s=new zy{db=db,f=f,owner=owner,capture=capture,root=root};
+        var s=new V401UiScope{db=db,f=f,owner=owner,capture=capture,root=root};
         await test("4.0.1 ürün olmadan serbest talep ekleme ve düzenleme ekranı kaydeder",s.gni);
         await test("4.0.1 kaydedilmiş talep gerçek listeden Aç düğmesiyle tekrar açılır",s.gnl);
         await test("4.0.1 Excel panosu önizleme hatalı satırda kaydetmez, doğru miktarı ekler",s.gno);
@@ -132,7 +132,7 @@ public static partial class Verification
     }
     private static void V403Checks(string root,Action<string,Action> test)
     {
-        var s=new Checks403{root=root};
+        var s=new V403CheckScope{root=root};
         // 4.0.3 toplu ürün fiyat güncellemesi
         test("4.0.3 tüm ürünler kapsamı ikinci sayfayı kapsar, arşiv ve belgeler korunur",s.BulkAllProducts);
         test("4.0.3 kategori ve seçim yalnız doğru ürünleri değiştirir",s.BulkCategorySelection);
@@ -168,7 +168,7 @@ public static partial class Verification
     {
         Database db=null!;
         db=new Database(Path.Combine(root,"v403-ui"),true);db.Setup("4.0.3 Ekran","admin","Demo406406!");
-        var s=new aaq{root=root,owner=owner,db=db,capture=capture};
+        var s=new V403UiScope{root=root,owner=owner,db=db,capture=capture};
         await test("4.0.3 ürün yardımında dahil fiyat net kaydedilir; oran ve özet anında değişir",s.PriceHelperScreen);
         await test("4.0.3 toplu kapsam 50 satırdan fazlasını önizler; onay ve küçük pencere",s.BulkPreviewScreen);
         await test("4.0.3 toplu kapsam değişince eski önizleme ve onay sıfırlanır",s.BulkResetScreen);
@@ -220,7 +220,7 @@ public static partial class Verification
         order=request.Copy();order.Id=N.Id();order.Number="";order.Revision=0;order.Kind="Alış siparişi";order.PartyId=party.Id;
         order.Lines.ForEach(l=>l.Id=N.Id());
         db.SaveTrade(order);db.SetTradeStatus(order.Id,order.Revision,"Onaylandı");order=db.GetTrade(order.Id)!;
-        var s=new abf{db=db,owner=owner,capture=capture,request=request,order=order,p=p,root=root};
+        var s=new V4UiScope{db=db,owner=owner,capture=capture,request=request,order=order,p=p,root=root};
         await test("4.0 sütunlar güncellemede açık; kullanıcı seçince gizlenir, yeniden açılır",s.ColumnScreen);
         await test("4.0 yeni teklif ekranı kaydeder, ikinci Kaydet ikinci teklif oluşturmaz",s.NewQuoteScreen);
         await test("4.0 tüm yeni pencereler küçük ekranda açılır; kaydetme erişilebilir",s.SmallWindowScreens);
