@@ -318,7 +318,7 @@ INSERT INTO Transactions VALUES(2,1,1,'Çıkış','Perakende Satış',1.5,20,'20
             var local = new Database(Path.Combine(root, "first-setup"), true);
             await Drive(() => new LoginWindow(local) { Owner = main }.ShowDialog() == true,
                 async form => {
-                    ((TextBox)TestSupport.F(form, "t")).Text = "Yeni işletmem";
+                    ((TextBox)TestSupport.Input(form, "t")).Text = "Yeni işletmem";
                     foreach (var p in ((Panel)form.Fields).Children.OfType<PasswordBox>()) p.Password = "MyPassword406!";
                     Shot(form, "ilk-kurulum-uyarisi");
                     Task<string> code = Code();
@@ -329,7 +329,7 @@ INSERT INTO Transactions VALUES(2,1,1,'Çıkış','Perakende Satış',1.5,20,'20
             Assert(!local.NeedsSetup && local.Session.Admin, "UI doğrulama başarısız");
             await Drive(() => new LoginWindow(local) { Owner = main }.ShowDialog() == true,
                 async form => {
-                    ((TextBox)TestSupport.F(form, "t")).Text = "admin";
+                    ((TextBox)TestSupport.Input(form, "t")).Text = "admin";
                     PasswordBox pass = ((Panel)form.Fields).Children.OfType<PasswordBox>().Single();
                     Shot(form, "giris-uyarisi");
                     pass.Password = "wrong";
@@ -346,12 +346,12 @@ INSERT INTO Transactions VALUES(2,1,1,'Çıkış','Perakende Satış',1.5,20,'20
             local.Setup("Test", "owner", "OldPass406!", old);
             await Drive(() => new LoginWindow(local) { Owner = main }.ShowDialog() == true,
                 async form => {
-                    ((TextBox)TestSupport.F(form, "t")).Text = "owner";
-                    ((TextBox)TestSupport.F(form, "c")).Text = Database.NewRecoveryCode();
-                    ((PasswordBox)TestSupport.F(form, "p")).Password = "NewPass406!";
+                    ((TextBox)TestSupport.Input(form, "t")).Text = "owner";
+                    ((TextBox)TestSupport.Input(form, "c")).Text = Database.NewRecoveryCode();
+                    ((PasswordBox)TestSupport.Input(form, "p")).Password = "NewPass406!";
                     await form.Save();
                     Assert(form.Message.Text.Contains("hatalı"), form.Message.Text);
-                    ((TextBox)TestSupport.F(form, "c")).Text = old;
+                    ((TextBox)TestSupport.Input(form, "c")).Text = old;
                     await form.Save();
                     Assert(!form.IsVisible, form.Message.Text);
                 });
@@ -362,8 +362,8 @@ INSERT INTO Transactions VALUES(2,1,1,'Çıkış','Perakende Satış',1.5,20,'20
             local.Setup("Eski işletme", "owner", "OldPass406!", null);
             await Drive(() => new LoginWindow(local) { Owner = main }.ShowDialog() == true,
                 async form => {
-                    ((TextBox)TestSupport.F(form, "t")).Text = "owner";
-                    ((PasswordBox)TestSupport.F(form, "p")).Password = "OtherPass406!";
+                    ((TextBox)TestSupport.Input(form, "t")).Text = "owner";
+                    ((PasswordBox)TestSupport.Input(form, "p")).Password = "OtherPass406!";
                     await form.Save();
                 });
         }

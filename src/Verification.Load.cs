@@ -13,39 +13,39 @@ public static partial class Verification{
  private sealed partial class LoadScope{
   internal Database db=null!;internal string root="";internal MainWindow main=null!;internal Dictionary<string,double> timings=new();internal Stopwatch clock=null!;internal double largestGap,lastTick;
   // runs work on the thread pool and records its duration in ms
-  internal async Task<T> gtg<T>(string key,Func<T> work){var sw=Stopwatch.StartNew();var result=await Task.Run(work);timings[key]=sw.Elapsed.TotalMilliseconds;return result;}
+  internal async Task<T> Timed<T>(string key,Func<T> work){var sw=Stopwatch.StartNew();var result=await Task.Run(work);timings[key]=sw.Elapsed.TotalMilliseconds;return result;}
   internal async Task VerifySearches(){
-   var barcode=await gtg("barcode_search_ms",()=>db.Products("YUK-49999",0,50,false));
+   var barcode=await Timed("barcode_search_ms",()=>db.Products("YUK-49999",0,50,false));
    LoadCheck(barcode.Rows.Single().Stock==8m,"Yük testi doğrulaması başarısız");
-   LoadCheck((await gtg("turkish_product_search_ms",()=>db.Products("cig urun 49999",0,50,false))).Rows.Single().Id==barcode.Rows[0].Id,"Yük testi doğrulaması başarısız");
-   var first=await gtg("product_first_page_ms",()=>db.Products("",0,50,false));
-   var last=await gtg("product_last_page_ms",()=>db.Products("",999,50,false));
+   LoadCheck((await Timed("turkish_product_search_ms",()=>db.Products("cig urun 49999",0,50,false))).Rows.Single().Id==barcode.Rows[0].Id,"Yük testi doğrulaması başarısız");
+   var first=await Timed("product_first_page_ms",()=>db.Products("",0,50,false));
+   var last=await Timed("product_last_page_ms",()=>db.Products("",999,50,false));
    LoadCheck(first.Rows.Count==50&&last.Rows.Count==50&&last.Number==999,"Yük testi doğrulaması başarısız");
-   var documents=await gtg("document_search_ms",()=>db.Documents("YUK-049999",0,50,"",false,null));
+   var documents=await Timed("document_search_ms",()=>db.Documents("YUK-049999",0,50,"",false,null));
    LoadCheck(documents.Rows.Single().Lines.Count==2&&documents.Rows[0].Total==30m,"Yük testi doğrulaması başarısız");
-   LoadCheck((await gtg("party_search_ms",()=>db.Parties("cig musteri 04999",0,50))).Rows.Single().Balance==299m,"Yük testi doğrulaması başarısız");
-   LoadCheck((await gtg("cash_search_ms",()=>db.Cash("cig musteri 04999",0,50,"",null))).Rows.Single().Amount==1m,"Yük testi doğrulaması başarısız");
+   LoadCheck((await Timed("party_search_ms",()=>db.Parties("cig musteri 04999",0,50))).Rows.Single().Balance==299m,"Yük testi doğrulaması başarısız");
+   LoadCheck((await Timed("cash_search_ms",()=>db.Cash("cig musteri 04999",0,50,"",null))).Rows.Single().Amount==1m,"Yük testi doğrulaması başarısız");
   }
   internal async Task VerifyInventory(){
    foreach(var method in new[]{"Ortalama","FIFO","LIFO"}){
-    var values=await gtg("inventory_"+method+"_ms",()=>db.InventoryValues(method));
+    var values=await Timed("inventory_"+method+"_ms",()=>db.InventoryValues(method));
     LoadCheck(values.Count==50_000&&values.Values.Sum()==4_000_000m,"Yük testi doğrulaması başarısız");
    }
-   var overview=await gtg("overview_ms",()=>db.Overview());
+   var overview=await Timed("overview_ms",()=>db.Overview());
    LoadCheck(overview.Products==50_000L&&overview.Receivable==1_495_000m&&overview.Cash==5000m&&overview.Inventory==4_000_000m,"Yük testi doğrulaması başarısız");
   }
   internal async Task VerifyReports(){
-   var filtered=await gtg("date_filtered_documents_ms",()=>db.Documents("",0,50,"",false,new RecordFilter(DateTime.Today,DateTime.Today,"sale","all")));
+   var filtered=await Timed("date_filtered_documents_ms",()=>db.Documents("",0,50,"",false,new RecordFilter(DateTime.Today,DateTime.Today,"sale","all")));
    LoadCheck(filtered.Count==50_000&&filtered.Rows.Count==50,"Yük testi doğrulaması başarısız");
-   var report=await gtg("report_50000_sales_ms",()=>db.ListReport("Alış / satış","",new RecordFilter(DateTime.Today,DateTime.Today,"sale","all"),false));
+   var report=await Timed("report_50000_sales_ms",()=>db.ListReport("Alış / satış","",new RecordFilter(DateTime.Today,DateTime.Today,"sale","all"),false));
    LoadCheck(report.Rows.Count==50_000&&report.Notes.Any(n=>n.Contains("1.500.000,00")),"Yük testi doğrulaması başarısız");
    var csv=Path.Combine(root,"50000-satis.csv");await Task.Run(()=>Tabular.Csv(csv,new[]{report.CsvHeaders??report.Headers}.Concat(report.CsvRows??report.Rows)));
    LoadCheck(Tabular.Read(csv).Count==50_001,"Yük testi doğrulaması başarısız");
    var refused=false;try{await Task.Run(()=>db.ListReport("Alış / satış","",new RecordFilter(null,null,"","all"),true));}catch(InvalidOperationException error){refused=error.Message.Contains("CSV");}
    LoadCheck(refused,"");
-   var ledger=await gtg("account_ledger_ms",()=>db.Ledger("party-04999",false,new RecordFilter(null,null,"","all"),0,50));
+   var ledger=await Timed("account_ledger_ms",()=>db.Ledger("party-04999",false,new RecordFilter(null,null,"","all"),0,50));
    LoadCheck(ledger.Page.Count==11&&ledger.Closing==299m,"Yük testi doğrulaması başarısız");
-   var stock=await gtg("product_ledger_ms",()=>db.Ledger("prod-49999",true,new RecordFilter(null,null,"","all"),0,50));
+   var stock=await Timed("product_ledger_ms",()=>db.Ledger("prod-49999",true,new RecordFilter(null,null,"","all"),0,50));
    LoadCheck(stock.Closing==8m&&stock.Page.Count==3,"Yük testi doğrulaması başarısız");
   }
   internal async Task VerifyManyLots(){
@@ -59,7 +59,7 @@ public static partial class Verification{
      Database.Execute(c,"INSERT INTO lines(id,document,position,product,name,unit,quantity,price,discount,tax,total)VALUES(lower(hex(randomblob(16))),'lots-1',0,$p,'Çıkış','Adet',299990000,0,0,0,0)",transaction,("$p",item.Id));
      transaction.Commit();
    });
-   var fifo=await gtg("fifo_30000_lots_ms",()=>lots.InventoryValues("FIFO"));
+   var fifo=await Timed("fifo_30000_lots_ms",()=>lots.InventoryValues("FIFO"));
    LoadCheck(fifo[item.Id]==10m,"Yük testi doğrulaması başarısız");
   }
   internal async Task VerifyFullBackup(){
@@ -68,11 +68,11 @@ public static partial class Verification{
    db.SaveDraft(new Document{Note="Büyük arşiv taslağı"});
    var before=await Task.Run(()=>ArchiveFingerprint(db));
    var backup=Path.Combine(root,"buyuk-arsiv.stokyedek");
-   await gtg("full_backup_ms",()=>{db.Backup(backup,false);return true;});
+   await Timed("full_backup_ms",()=>{db.Backup(backup,false);return true;});
    var restored=new Database(Path.Combine(root,"full-restore"),true,null,null);
    restored.Setup("Geçici işletme","admin","Load406406!",null);
    restored.SaveProduct(new Product{Name="Güvenlik yedeğinde kalacak"},null,0m);
-   var safety=await gtg("full_restore_ms",()=>restored.Restore(backup));
+   var safety=await Timed("full_restore_ms",()=>restored.Restore(backup));
    LoadCheck(File.Exists(safety),"Yük testi doğrulaması başarısız");
    var after=await Task.Run(()=>ArchiveFingerprint(restored));
    LoadCheck(before==after,"Yedekte kayıt içeriği değişti");

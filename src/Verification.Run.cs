@@ -151,7 +151,7 @@ public static partial class Verification
         var scope = new LoadScope { db = db, root = root, timings = timings };
         Stage("50.000 ürün hazırlanıyor");
         await LoadCheck("50.000 ürün ve açılış stoğu toplu aktarımı", async () => {
-            await scope.gtg("import_50000_products_ms", () => { db.ImportProducts(Enumerable.Range(0, 50_000).Select(i => new Product { Id = $"prod-{i:00000}", Name = $"Çığ ürün {i:00000}", Barcode = $"YUK-{i:00000}", Buy = 10m, Sell = 12.5m, Tax = 20m, Stock = 10m }).ToList(), false); return true; });
+            await scope.Timed("import_50000_products_ms", () => { db.ImportProducts(Enumerable.Range(0, 50_000).Select(i => new Product { Id = $"prod-{i:00000}", Name = $"Çığ ürün {i:00000}", Barcode = $"YUK-{i:00000}", Buy = 10m, Sell = 12.5m, Tax = 20m, Stock = 10m }).ToList(), false); return true; });
             Require(db.Products("", 0, 50, false).Count == 50_000 && db.GetProduct("prod-49999")!.Stock == 10m, "Toplu ürün aktarımı eksik kaldı");
         });
         await LoadCheck("50.000 satış, 100.000 satış kalemi, 5.000 hesap hazırlanır", () => { SeedLargeArchive(db); return Task.CompletedTask; });

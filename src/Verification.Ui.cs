@@ -113,7 +113,7 @@ public static partial class Verification
     private static class TestSupport
     {
         // t: first text box, c: recovery code box, p: first password box
-        internal static FrameworkElement F(FormWindow form, string key) => key switch
+        internal static FrameworkElement Input(FormWindow form, string key) => key switch
         {
             "p" => form.Fields.Children.OfType<PasswordBox>().First(),
             "c" => TextField(form, "Kurtarma kodu"),

@@ -13,7 +13,7 @@ public static partial class Verification
 {
     private sealed partial class V401CheckScope
     {
-        internal void gll()
+        internal void FreeSalesQuote()
         {
             Database database = Create("free-sale");
             Party customer = new() { Name = "Müşteri" };
@@ -37,7 +37,7 @@ public static partial class Verification
             Ensure(database.GetProduct(product.Id).Stock == 1.5m && database.GetParty(customer.Id).Balance == 180 && database.GetDocument(documentId).Total == 180, "4.0.1 kontrolü başarısız");
         }
 
-        internal void glm()
+        internal void QuickSalePrice()
         {
             Database database = Create("quick-price");
             Product product = new() { Name = "Fiyat ürünü", Sell = 100, Tax = 20 };
@@ -56,7 +56,7 @@ public static partial class Verification
             Ensure(database.GetProduct(product.Id).Sell == 100 && database.GetProduct(product.Id).Stock == 3 && database.GetDocument(sale.Id).Total == 210 && database.Overview().Cash == 210, "4.0.1 kontrolü başarısız");
         }
 
-        internal void gln()
+        internal void LogoScaling()
         {
             byte[] logo = LogoFixture(1600, 400);
             logoDb.SetCompanyLogo(logo, "");
@@ -67,7 +67,7 @@ public static partial class Verification
             Ensure(logoDb.ReadSettings().LogoKey == settings.LogoKey, "4.0.1 kontrolü başarısız");
         }
 
-        internal void glo()
+        internal void LogoBackup()
         {
             Settings old = logoDb.ReadSettings();
             logoDb.SetCompanyLogo(LogoFixture(100, 100), old.LogoKey);
@@ -85,7 +85,7 @@ public static partial class Verification
             Ensure(logoDb.ReadSettings().LogoBytes!.SequenceEqual(current.LogoBytes!), "4.0.1 kontrolü başarısız");
         }
 
-        internal void glp()
+        internal void LogoConfirmationPdf()
         {
             TradeFile order = new() { Kind = "Alış siparişi", Status = "Onaylandı", Title = "Bakım", PartyName = vendor.Name, Number = "SP-TEST", Note = "GİZLİ İÇ NOT", Lines = [.. Enumerable.Range(0, 45).Select(i => new TradeLine { Amount = new() { Name = "Malzeme " + i + " " + new string('İ', 120), Quantity = 1.5m, Price = 123.45m, Tax = 20 }, Delivery = DateTime.Today.AddDays(7) })] };
             Report report = OrderConfirmation.Report(order, OrderConfirmation.DefaultMessage(order, logoDb.ReadSettings().Company));
@@ -94,7 +94,7 @@ public static partial class Verification
             File.WriteAllBytes(Path.Combine(root, "v401-logo-onay.pdf"), Outputs.Work(() => Outputs.Pdf(pages)).GetAwaiter().GetResult());
         }
 
-        internal void glq()
+        internal void FreeRecordLimits()
         {
             TrialScope scope = new();
             db.SaveUser("viewer401", "izleyici401", "Test406406!", "İzleyici", false, null);
@@ -120,7 +120,7 @@ public static partial class Verification
         internal void SaveUnauthorizedTrade() { Database unauthorized = db; unauthorized.SaveTrade(new() { Title = "Yetkisiz", Lines = [new() { Amount = new() { Name = "A", Quantity = 1 } }] }); }
         internal void ChangeLogo() => db.SetCompanyLogo(LogoFixture(180, 70), "");
 
-        internal void glt()
+        internal void OutlookDraft()
         {
             string path = Path.Combine(root, "v401-logo-onay.pdf");
             EmailDraft draft = new("supplier@example.com", "Sipariş onayı", "Sayın firma", path);
@@ -129,7 +129,7 @@ public static partial class Verification
             Rejects(() => new EmailDraft("bad-address", "Konu", "Metin", path).Validate());
         }
 
-        internal void glu()
+        internal void OutlookPending()
         {
             EmailDraft draft = new("supplier@example.com", "Sipariş", "Onay", Path.Combine(root, "v401-logo-onay.pdf"));
             var ready = new TaskCompletionSource<DraftResult>(TaskCreationOptions.RunContinuationsAsynchronously);
@@ -159,18 +159,18 @@ public static partial class Verification
         public Window owner;
         public Action<Window, string> capture;
         public string root;
-        public Action gmz;
-        public Func<TradeEditor, Task> gna;
-        public Func<TradeReviewWindow, Task> gnb;
-        public Func<VendorComparisonWindow, Task> gnc;
-        public Action gnd;
-        public Func<TradeImportWindow, Task> gne;
-        public Action gnf;
-        public Func<FormWindow, Task> gng;
+        public Action openEditor;
+        public Func<TradeEditor, Task> editRequest;
+        public Func<TradeReviewWindow, Task> checkDetails;
+        public Func<VendorComparisonWindow, Task> checkComparison;
+        public Action openImport;
+        public Func<TradeImportWindow, Task> pasteRows;
+        public Action openQuickSale;
+        public Func<FormWindow, Task> fixRow;
 
-        internal async Task gni()
+        internal async Task FreeRequestScreen()
         {
-            await captureWindow<TradeEditor>(gmz ??= () => { new TradeEditor(db, f) { Owner = owner }.ShowDialog(); }, gna ??= async editor =>
+            await captureWindow<TradeEditor>(openEditor ??= () => { new TradeEditor(db, f) { Owner = owner }.ShowDialog(); }, editRequest ??= async editor =>
             {
                 await captureWindow<FormWindow>(() => FindButton(editor, "󰏗  Serbest ürün aç").RaiseEvent(new RoutedEventArgs(Button.ClickEvent)), async form =>
                 {
@@ -186,7 +186,7 @@ public static partial class Verification
             c40174Ui(db.GetTrade(f.Id).Lines[0].Amount.Quantity == 1.5m, "4.0.1 ekran kontrolü başarısız");
         }
 
-        internal async Task gnl()
+        internal async Task ReopenRequestScreen()
         {
             Window w = new() { Owner = owner };
             Ui.Size(w, "Teklif listesi testi", 1080, 720);
@@ -198,7 +198,7 @@ public static partial class Verification
                 DataGrid grid = Descendants(w).OfType<DataGrid>().Single();
                 c40174Ui(grid.Items.Count == 1, "4.0.1 ekran kontrolü başarısız");
                 grid.SelectedIndex = 0;
-                await captureWindow<TradeReviewWindow>(() => FindButton(w, " Ayrıntılar").RaiseEvent(new RoutedEventArgs(Button.ClickEvent)), gnb ??= async details =>
+                await captureWindow<TradeReviewWindow>(() => FindButton(w, " Ayrıntılar").RaiseEvent(new RoutedEventArgs(Button.ClickEvent)), checkDetails ??= async details =>
                 {
                     c40174Ui(Descendants(details).OfType<DataGrid>().Single().Items.Count == 1, "4.0.1 ekran kontrolü başarısız");
                     capture(details, "v401-kayit-yeniden-acildi");
@@ -208,7 +208,7 @@ public static partial class Verification
                     await Task.Delay(15);
                 c40174Ui(FindButton(w, "Satır işlemleri").IsEnabled, "Ayrıntılar kapatıldıktan sonra liste işlemi tamamlanmadı.");
                 grid.SelectedIndex = 0;
-                await captureWindow<VendorComparisonWindow>(() => FindButton(w, "󰀩  Teklif karşılaştır").RaiseEvent(new RoutedEventArgs(Button.ClickEvent)), gnc ??= async comparison =>
+                await captureWindow<VendorComparisonWindow>(() => FindButton(w, "󰀩  Teklif karşılaştır").RaiseEvent(new RoutedEventArgs(Button.ClickEvent)), checkComparison ??= async comparison =>
                 {
                     await Task.Delay(120);
                     c40174Ui(Descendants(comparison).OfType<DataGrid>().Single().Items.Count == 1, "4.0.1 ekran kontrolü başarısız");
@@ -218,12 +218,12 @@ public static partial class Verification
             finally { w.Close(); }
         }
 
-        internal async Task gno()
+        internal async Task ClipboardImportScreen()
         {
             IDataObject old = Clipboard.GetDataObject();
             try
             {
-                await captureWindow<TradeImportWindow>(gnd ??= () => { new TradeImportWindow(db.ReadSettings(), true, 1000, DateTime.Today) { Owner = owner }.ShowDialog(); }, gne ??= async form =>
+                await captureWindow<TradeImportWindow>(openImport ??= () => { new TradeImportWindow(db.ReadSettings(), true, 1000, DateTime.Today) { Owner = owner }.ShowDialog(); }, pasteRows ??= async form =>
                 {
                     Clipboard.SetText("Malzeme\tMiktar\tBirim\nCıvata\t-1\tAdet");
                     FindButton(form, "").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
@@ -243,11 +243,11 @@ public static partial class Verification
             }
         }
 
-        internal async Task gnr()
+        internal async Task QuickSalePriceScreen()
         {
             Product product = new() { Name = "Test ürünü", Sell = 100, Tax = 20 };
             db.SaveProduct(product, null, 5);
-            await captureWindow<QuickSaleWindow>(gnf ??= () => { new QuickSaleWindow(db) { Owner = owner }.ShowDialog(); }, async quick =>
+            await captureWindow<QuickSaleWindow>(openQuickSale ??= () => { new QuickSaleWindow(db) { Owner = owner }.ShowDialog(); }, async quick =>
             {
                 await (Task)typeof(QuickSaleWindow).GetMethod("Add", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!.Invoke(quick, [product])!;
                 DataGrid grid = Descendants(quick).OfType<DataGrid>().Single();
@@ -267,7 +267,7 @@ public static partial class Verification
             c40174Ui(db.Products("", 0, 50, false).Rows.Single().Sell == 100, "4.0.1 ekran kontrolü başarısız");
         }
 
-        internal async Task gnt()
+        internal async Task ProductImportScreen()
         {
             Database imported = new(Path.Combine(root, "v401-ui-import"), true, null, null);
             imported.Setup("Aktarım", "admin", "Test406406!", null);
@@ -282,7 +282,7 @@ public static partial class Verification
                 await window.Save();
                 c40174Ui(window.IsVisible && imported.Products("", 0, 50, false).Count == 0, "4.0.1 ekran kontrolü başarısız");
                 grid.SelectedIndex = 1;
-                await captureWindow<FormWindow>(() => FindButton(window, "Satır işlemleri").RaiseEvent(new RoutedEventArgs(Button.ClickEvent)), gng ??= async edit =>
+                await captureWindow<FormWindow>(() => FindButton(window, "Satır işlemleri").RaiseEvent(new RoutedEventArgs(Button.ClickEvent)), fixRow ??= async edit =>
                 {
                     await edit.Save();
                     c40174Ui(edit.IsVisible && edit.Message.Text.Contains("başka bir satır"), "4.0.1 ekran kontrolü başarısız");

@@ -92,8 +92,8 @@ public static partial class Verification
         test("4.0.1 CSV dosyasından serbest malzeme okuma",s.CsvImport);
         test("4.0.1 gerçek XLSX sayfasında serbest malzeme, sayısal miktar ve Excel tarihi",s.DeliveryDateImport);
         test("4.0.1 barkodsuz ürün aktarımı çoklu boşları kabul eder, tekrarlı dolu barkod atomik reddedilir",s.BarcodeImportIdentity);
-        test("4.0.1 serbest satış teklifi siparişe ve ürün bağlantısı sonrası sevkiyata dönüşür",s.gll);
-        test("4.0.1 hızlı satış fiyatı yalnızca satışı değiştirir; KDV dahil doğru",s.glm);
+        test("4.0.1 serbest satış teklifi siparişe ve ürün bağlantısı sonrası sevkiyata dönüşür",s.FreeSalesQuote);
+        test("4.0.1 hızlı satış fiyatı yalnızca satışı değiştirir; KDV dahil doğru",s.QuickSalePrice);
         test("4.0.1 hızlı satış geçersiz fiyat satırı değiştirmez",()=>
         {
             var basket=new Document();QuickBasket.Add(basket,new Product{Name="A",Sell=100},null);var line=basket.Lines[0];
@@ -102,13 +102,13 @@ public static partial class Verification
         });
         // 4.0.1 firma logosu
         s.logoDb=s.Create("logo");
-        test("4.0.1 logo oranı korunur küçültülür; bozuk dosya mevcut logoyu bozmaz",s.gln);
-        test("4.0.1 logo değişimi normal ayar kaydından bağımsız ve tam yedekte",s.glo);
-        test("4.0.1 logolu uzun onay PDF'sinde sınırlar ve iç bilgi ayrımı",s.glp);
-        test("4.0.1 rol ve süresi bitmiş denemede serbest kayıt da sınırlıdır",s.glq);
+        test("4.0.1 logo oranı korunur küçültülür; bozuk dosya mevcut logoyu bozmaz",s.LogoScaling);
+        test("4.0.1 logo değişimi normal ayar kaydından bağımsız ve tam yedekte",s.LogoBackup);
+        test("4.0.1 logolu uzun onay PDF'sinde sınırlar ve iç bilgi ayrımı",s.LogoConfirmationPdf);
+        test("4.0.1 rol ve süresi bitmiş denemede serbest kayıt da sınırlıdır",s.FreeRecordLimits);
         // 4.0.1 Outlook taslağı ve güncelleme sürümü
-        test("4.0.1 Outlook taslağı alıcı konu metin ve PDF ile hazırlanır; gönderme yok",s.glt);
-        test("4.0.1 Outlook beklerken ikinci taslak başlatılmaz; başarısızlık ödeme veya kayıt değiştirmez",s.glu);
+        test("4.0.1 Outlook taslağı alıcı konu metin ve PDF ile hazırlanır; gönderme yok",s.OutlookDraft);
+        test("4.0.1 Outlook beklerken ikinci taslak başlatılmaz; başarısızlık ödeme veya kayıt değiştirmez",s.OutlookPending);
         test("4.0.1 güncelleme sürümü assembly ile aynıdır ve aynı sürüm yeniden önerilmez",()=>
         {
             Ensure(UpdateService.Current.ToString(3)==typeof(Verification).Assembly.GetName().Version!.ToString(3),"4.0.1 kontrolü başarısız");
@@ -122,11 +122,11 @@ public static partial class Verification
         var uiSettings=db.ReadSettings();uiSettings.Purchasing=true;uiSettings.SalesQuotes=true;uiSettings.QuickSale=true;db.SaveSettings(uiSettings);
         f=new TradeFile{Title="Serbest malzeme projesi",Kind="Satın alma talebi"};
         var s=new V401UiScope{db=db,f=f,owner=owner,capture=capture,root=root};
-        await test("4.0.1 ürün olmadan serbest talep ekleme ve düzenleme ekranı kaydeder",s.gni);
-        await test("4.0.1 kaydedilmiş talep gerçek listeden Aç düğmesiyle tekrar açılır",s.gnl);
-        await test("4.0.1 Excel panosu önizleme hatalı satırda kaydetmez, doğru miktarı ekler",s.gno);
-        await test("4.0.1 hızlı satışta fiyat düğmesi, KDV dahil toplam ve tahsilat",s.gnr);
-        await test("4.0.1 Excel ürün aktarımında tekrarlı barkod ekranda düzeltilir; boş barkod kabul edilir",s.gnt);
+        await test("4.0.1 ürün olmadan serbest talep ekleme ve düzenleme ekranı kaydeder",s.FreeRequestScreen);
+        await test("4.0.1 kaydedilmiş talep gerçek listeden Aç düğmesiyle tekrar açılır",s.ReopenRequestScreen);
+        await test("4.0.1 Excel panosu önizleme hatalı satırda kaydetmez, doğru miktarı ekler",s.ClipboardImportScreen);
+        await test("4.0.1 hızlı satışta fiyat düğmesi, KDV dahil toplam ve tahsilat",s.QuickSalePriceScreen);
+        await test("4.0.1 Excel ürün aktarımında tekrarlı barkod ekranda düzeltilir; boş barkod kabul edilir",s.ProductImportScreen);
         await test("4.0.1 aktarımda 300 sonrasındaki hata seçilir; vazgeçme ve geçersiz düzeltme kaydetmez",s.ImportErrorScreen);
         await test("4.0.1 logo ve sipariş onay metni küçük pencerede erişilebilir",s.LogoSmallWindowScreen);
     }
