@@ -145,22 +145,22 @@ public static partial class Verification
         await Check("Ödemesi bulunmayan bilgisayar lisans almaz; istek ürün ve cihazı bildirir", async () =>
         {
             var service = new LicenseService(home, false, device, key, transport);
-            license(!await service.RefreshAsync() && !File.Exists(Path.Combine(home, "lisans.bin")) && transport.Request.Contains(device) && transport.Request.Contains("stok-depo-1"));
+            LicenseCheck(!await service.RefreshAsync() && !File.Exists(Path.Combine(home, "lisans.bin")) && transport.Request.Contains(device) && transport.Request.Contains("stok-depo-1"));
         });
         await Check("Başka anahtarla imzalanmış ödeme yanıtı lisans açmaz", async () =>
         {
             using var forger = RSA.Create(2048);
             transport.Reply = Paid(forger);
             var service = new LicenseService(home, false, device, key, transport);
-            license(!await service.RefreshAsync() && service.Message.StartsWith("Lisans doğrulanamadı"));
+            LicenseCheck(!await service.RefreshAsync() && service.Message.StartsWith("Lisans doğrulanamadı"));
         });
         await Check("İmzalı ödeme lisansı açar; bağlantı kesilince kayıtlı lisans geçerli kalır", async () =>
         {
             transport.Reply = Paid(rsa);
-            license(await new LicenseService(home, false, device, key, transport).RefreshAsync());
+            LicenseCheck(await new LicenseService(home, false, device, key, transport).RefreshAsync());
             transport.Offline = true;
             var offline = new LicenseService(home, false, device, key, transport);
-            license(offline.Active && await offline.RefreshAsync() && offline.Message.Contains("ulaşılamadı") && !new LicenseService(home, false, new('e', 64), key, transport).Active);
+            LicenseCheck(offline.Active && await offline.RefreshAsync() && offline.Message.Contains("ulaşılamadı") && !new LicenseService(home, false, new('e', 64), key, transport).Active);
         });
         await Check("Biten deneme ödenmiş lisansla yazmaya açılır, ödemesiz görüntüleme modunda kalır", () =>
         {
@@ -176,7 +176,7 @@ public static partial class Verification
             var unpaid = Expired("payment-unpaid", new LicenseService(Path.Combine(root, "payment-unpaid"), false, device, key, transport, true));
             clock = now.AddDays(11);
             paid.SaveProduct(new Product { Name = "Ödenmiş ürün" });
-            license(paid.Trial.Active && !unpaid.Trial.Active && unpaid.Trial.Label == "Görüntüleme modu");
+            LicenseCheck(paid.Trial.Active && !unpaid.Trial.Active && unpaid.Trial.Label == "Görüntüleme modu");
             mustFail(() => unpaid.SaveProduct(new Product { Name = "Ödemesiz ürün" }));
             return Task.CompletedTask;
         });

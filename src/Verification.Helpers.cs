@@ -24,7 +24,7 @@ public static partial class Verification
         }
     }
 
-    internal static void license(bool valid, string message = "Lisans doğrulaması başarısız")
+    internal static void LicenseCheck(bool valid, string message = "Lisans doğrulaması başarısız")
     {
         if (!valid) throw new Exception(message);
     }
@@ -203,7 +203,7 @@ public static partial class Verification
         if (!condition) throw new Exception("Sürüm geçişi doğrulanamadı.");
     }
 
-    static JsonDocument readAccount(string path, byte[] entropy) => JsonDocument.Parse(ProtectedData.Unprotect(File.ReadAllBytes(path), entropy, DataProtectionScope.CurrentUser));
+    static JsonDocument ReadProtected(string path, byte[] entropy) => JsonDocument.Parse(ProtectedData.Unprotect(File.ReadAllBytes(path), entropy, DataProtectionScope.CurrentUser));
 
     internal static void check30(bool value, string why = "3.0 doğrulaması başarısız")
     {
@@ -268,7 +268,7 @@ public static partial class Verification
 
     internal static void Ensure(bool value, string message = "4.0.1 kontrolü başarısız") { if (!value) throw new Exception(message); }
     internal static void Rejects(Action action) { try { action(); } catch (InvalidOperationException) { return; } catch (UnauthorizedAccessException) { return; } throw new Exception("İşlem reddedilmeliydi."); }
-    internal static void c40174Ui(bool b, string message = "4.0.1 ekran kontrolü başarısız") { if (!b) throw new Exception(message); }
+    internal static void EnsureScreen(bool b, string message = "4.0.1 ekran kontrolü başarısız") { if (!b) throw new Exception(message); }
 
     internal static async Task captureWindow<T>(Action launch, Func<T, Task> run)
     {
@@ -285,17 +285,17 @@ public static partial class Verification
     }
 
     static LicenseToken VerifyToken(LicenseToken t, RSA rsa, string key, string device) { var b = JsonSerializer.SerializeToUtf8Bytes(t); return LicenseService.Verify(Convert.ToBase64String(b), Convert.ToBase64String(rsa.SignData(b, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)), device, key); }
-    internal static void c4003(bool b, string message = "4.0.3 ekran kontrolü başarısız") { if (!b) throw new Exception(message); }
-    internal static async Task c4003w(Func<bool> show, Func<FormWindow, Task> action) { var done = new TaskCompletionSource(); Application.Current.Dispatcher.BeginInvoke(async () => { FormWindow? f = null; try { f = Application.Current.Windows.OfType<FormWindow>().Last(); await action(f); done.SetResult(); } catch (Exception error) { done.SetException(error); } finally { if (f is { IsVisible: true, Busy: false }) f.Close(); } }); show(); await done.Task; }
+    internal static void ExpectScreen(bool b, string message = "4.0.3 ekran kontrolü başarısız") { if (!b) throw new Exception(message); }
+    internal static async Task DriveForm(Func<bool> show, Func<FormWindow, Task> action) { var done = new TaskCompletionSource(); Application.Current.Dispatcher.BeginInvoke(async () => { FormWindow? f = null; try { f = Application.Current.Windows.OfType<FormWindow>().Last(); await action(f); done.SetResult(); } catch (Exception error) { done.SetException(error); } finally { if (f is { IsVisible: true, Busy: false }) f.Close(); } }); show(); await done.Task; }
     internal static void clickButton(Window w, string label) { Descendants(w).OfType<Button>().Single(b => b.Content?.ToString() == label).RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent)); }
-    internal static void assertInside(Window w, FrameworkElement e) { var p = e.TranslatePoint(new Point(), w); var inside = p.X >= 0 && p.Y >= 0 && p.X + e.ActualWidth <= w.ActualWidth + 1 && p.Y + e.ActualHeight <= w.ActualHeight + 1; c4003(inside, "Düğme pencere dışında: " + (e as Button)?.Content); }
-    internal static void c400(bool b) { if (!b) throw new Exception("4.0 sınır durumu doğrulanamadı."); }
-    internal static void g400(Action a) { try { a(); } catch (InvalidOperationException) { return; } throw new Exception("İşlem reddedilmeliydi."); }
+    internal static void assertInside(Window w, FrameworkElement e) { var p = e.TranslatePoint(new Point(), w); var inside = p.X >= 0 && p.Y >= 0 && p.X + e.ActualWidth <= w.ActualWidth + 1 && p.Y + e.ActualHeight <= w.ActualHeight + 1; ExpectScreen(inside, "Düğme pencere dışında: " + (e as Button)?.Content); }
+    internal static void EdgeCheck(bool b) { if (!b) throw new Exception("4.0 sınır durumu doğrulanamadı."); }
+    internal static void EdgeRejected(Action a) { try { a(); } catch (InvalidOperationException) { return; } throw new Exception("İşlem reddedilmeliydi."); }
     internal static void Expect(bool b) { if (!b) throw new Exception("4.0.3 kontrolü başarısız."); }
     internal static void Fail(Action action) { try { action(); } catch (InvalidOperationException) { return; } catch (UnauthorizedAccessException) { return; } throw new Exception("İşlem reddedilmedi."); }
-    internal static void c400b(bool b, string message = "4.0 işlem doğrulaması başarısız") { if (!b) throw new Exception(message); }
-    internal static void g400b(Action action) { try { action(); } catch (InvalidOperationException) { return; } catch (UnauthorizedAccessException) { return; } throw new Exception("İşlem reddedilmeliydi."); }
-    internal static void c400UI(bool b, string message = "4.0 ekran doğrulaması başarısız") { if (!b) throw new Exception(message); }
+    internal static void OperationCheck(bool b, string message = "4.0 işlem doğrulaması başarısız") { if (!b) throw new Exception(message); }
+    internal static void OperationRejected(Action action) { try { action(); } catch (InvalidOperationException) { return; } catch (UnauthorizedAccessException) { return; } throw new Exception("İşlem reddedilmeliydi."); }
+    internal static void CheckScreen(bool b, string message = "4.0 ekran doğrulaması başarısız") { if (!b) throw new Exception(message); }
     private sealed class LicenseTransport : HttpMessageHandler
     {
         public LicenseReply Reply = new() { ok = true, price = 79m };

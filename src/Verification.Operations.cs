@@ -24,14 +24,14 @@ public static partial class Verification
             {
                 window.Show();
                 await Task.Delay(50);
-                c4003(Descendants(window).OfType<Button>().Any(item => item.Content?.ToString() == "Kontrol ediliyor…" && !item.IsEnabled), "4.0.3 ekran kontrolü başarısız");
+                ExpectScreen(Descendants(window).OfType<Button>().Any(item => item.Content?.ToString() == "Kontrol ediliyor…" && !item.IsEnabled), "4.0.3 ekran kontrolü başarısız");
                 transport.Hold!.SetResult();
                 await Task.Delay(100);
-                c4003(Descendants(window).OfType<TextBlock>().Any(item => item.Text.Contains("aktif ödeme bulunamadı")), "4.0.3 ekran kontrolü başarısız");
+                ExpectScreen(Descendants(window).OfType<TextBlock>().Any(item => item.Text.Contains("aktif ödeme bulunamadı")), "4.0.3 ekran kontrolü başarısız");
                 var limit = Descendants(window).OfType<ComboBox>().Single();
-                c4003(limit.Items.Count == 4, "4.0.3 ekran kontrolü başarısız");
+                ExpectScreen(limit.Items.Count == 4, "4.0.3 ekran kontrolü başarısız");
                 limit.SelectedIndex = 3;
-                c4003(Descendants(window).OfType<TextBlock>().Any(item => item.Text.Contains("7.000,00")), "4.0.3 ekran kontrolü başarısız");
+                ExpectScreen(Descendants(window).OfType<TextBlock>().Any(item => item.Text.Contains("7.000,00")), "4.0.3 ekran kontrolü başarısız");
                 window.Width = 500;
                 window.Height = 450;
                 window.UpdateLayout();
@@ -43,10 +43,10 @@ public static partial class Verification
                 transport.Hold = new TaskCompletionSource();
                 var pending = window.Check();
                 await Task.Delay(30);
-                c4003(Descendants(window).OfType<Button>().Any(item => item.Content?.ToString() == "Kontrol ediliyor…"), "4.0.3 ekran kontrolü başarısız");
+                ExpectScreen(Descendants(window).OfType<Button>().Any(item => item.Content?.ToString() == "Kontrol ediliyor…"), "4.0.3 ekran kontrolü başarısız");
                 transport.Hold.SetResult();
                 await pending;
-                c4003(window.Title.Contains("4.0.3"), "4.0.3 ekran kontrolü başarısız");
+                ExpectScreen(window.Title.Contains("4.0.3"), "4.0.3 ekran kontrolü başarısız");
                 window.Width = 760;
                 window.Height = 760;
                 capture(window, "v403-odeme");
@@ -65,7 +65,7 @@ public static partial class Verification
             {
                 daily.Show();
                 await Task.Delay(80);
-                c4003(!Descendants(daily).OfType<TextBlock>().Any(item => Regex.IsMatch(item.Text, "\\d+ gün.*(kaldı|deneme)|deneme.*\\d+ gün", RegexOptions.IgnoreCase)), "4.0.3 ekran kontrolü başarısız");
+                ExpectScreen(!Descendants(daily).OfType<TextBlock>().Any(item => Regex.IsMatch(item.Text, "\\d+ gün.*(kaldı|deneme)|deneme.*\\d+ gün", RegexOptions.IgnoreCase)), "4.0.3 ekran kontrolü başarısız");
                 capture(daily, "v403-ana-ekran");
             }
             finally
@@ -127,10 +127,10 @@ public static partial class Verification
                 amount.Quantity = 1;
                 ids.Add(db.ReceiveTrade(N.Id(), order.Id, order.Revision, DateTime.Today, [new TradeReceipt(order.Lines[0].Id, amount)]));
             }
-            c400(ids.Sum(id => db.GetDocument(id).Lines[0].Extra) == .01m && db.GetProduct(product.Id).Stock == 3 && db.TradeReminders(DateTime.Today).Count == 0);
+            EdgeCheck(ids.Sum(id => db.GetDocument(id).Lines[0].Extra) == .01m && db.GetProduct(product.Id).Stock == 3 && db.TradeReminders(DateTime.Today).Count == 0);
             db.CancelDocumentWithPayment(db.GetDocument(ids[1]));
-            c400(db.GetProduct(product.Id).Stock == 2 && db.GetTrade(order.Id).Lines[0].Remaining == 1);
-            c400(db.TradeProgressReport(order.Id).Rows.Count > 0);
+            EdgeCheck(db.GetProduct(product.Id).Stock == 2 && db.GetTrade(order.Id).Lines[0].Remaining == 1);
+            EdgeCheck(db.TradeProgressReport(order.Id).Rows.Count > 0);
         }
 
         internal void UnitHistory()
@@ -141,16 +141,16 @@ public static partial class Verification
             db.SaveProductOptions(product.Id, product.Revision, [new UnitRule(product.Id, "Koli", 12)], []);
             product = db.GetProduct(product.Id);
             product.Unit = "Kg";
-            g400(() => db.SaveProduct(product, null));
-            c400(db.GetProduct(product.Id).Unit == "Adet");
+            EdgeRejected(() => db.SaveProduct(product, null));
+            EdgeCheck(db.GetProduct(product.Id).Unit == "Adet");
         }
 
         internal void TurkishCode()
         {
             var db = Open("turkish-code");
             db.SaveProduct(new Product { Name = "Birinci", Code = "İŞ-ÇÖZ-01" }, null);
-            g400(() => db.SaveProduct(new Product { Name = "İkinci", Code = "iş-çöz-01" }, null));
-            c400(db.Products("", 0, 50).Count == 1);
+            EdgeRejected(() => db.SaveProduct(new Product { Name = "İkinci", Code = "iş-çöz-01" }, null));
+            EdgeCheck(db.Products("", 0, 50).Count == 1);
         }
 
         internal void LegacyNegative()
@@ -170,9 +170,9 @@ public static partial class Verification
                     ("$day", N.Date(DateTime.Today.AddDays(-3))), ("$id", sale.Id));
                 return 0;
             });
-            c400(db.Overview().Products == 1 && db.InventoryCostWarning.Length > 0
+            EdgeCheck(db.Overview().Products == 1 && db.InventoryCostWarning.Length > 0
                 && db.GetProduct(product.Id).Stock == 2);
-            g400(() => db.ProfitReport(DateTime.Today.AddDays(-4), DateTime.Today));
+            EdgeRejected(() => db.ProfitReport(DateTime.Today.AddDays(-4), DateTime.Today));
         }
 
         internal void Reminders()
@@ -189,10 +189,10 @@ public static partial class Verification
             };
             db.SaveTrade(request);
             db.SetTradeStatus(request.Id, request.Revision, "Gönderildi");
-            c400(db.TradeReminders(DateTime.Today).Count == 2);
+            EdgeCheck(db.TradeReminders(DateTime.Today).Count == 2);
             request = db.GetTrade(request.Id);
             db.SetTradeStatus(request.Id, request.Revision, "İptal");
-            c400(db.TradeReminders(DateTime.Today).Count == 0);
+            EdgeCheck(db.TradeReminders(DateTime.Today).Count == 0);
         }
     }
 
@@ -218,33 +218,33 @@ public static partial class Verification
             line.ConvertUnit("Koli", 12, 2, 100);
             var purchase = new Document { TypeId = "purchase", Lines = [line] };
             db.SaveDocument(purchase);
-            c400b(db.GetProduct(product.Id).Stock == 24 && purchase.Total == 240, "4.0 işlem doğrulaması başarısız");
+            OperationCheck(db.GetProduct(product.Id).Stock == 24 && purchase.Total == 240, "4.0 işlem doğrulaması başarısız");
             var saved = db.GetDocument(purchase.Id).Lines[0];
-            c400b(saved.InputUnit == "Koli" && saved.UnitFactor == 12 && saved.InputPrice == 100 && saved.Quantity == 24 && saved.Total == 240, "4.0 işlem doğrulaması başarısız");
+            OperationCheck(saved.InputUnit == "Koli" && saved.UnitFactor == 12 && saved.InputPrice == 100 && saved.Quantity == 24 && saved.Total == 240, "4.0 işlem doğrulaması başarısız");
 
             var current = db.GetProduct(product.Id);
             db.SaveProductOptions(product.Id, current.Revision, [new UnitRule(product.Id, "Koli", 10)],
                 [new PriceRule(product.Id, "Toptan", 15)]);
-            c400b(db.GetDocument(purchase.Id).Total == 240 && db.GetDocument(purchase.Id).Lines[0].UnitFactor == 12, "4.0 işlem doğrulaması başarısız");
+            OperationCheck(db.GetDocument(purchase.Id).Total == 240 && db.GetDocument(purchase.Id).Lines[0].UnitFactor == 12, "4.0 işlem doğrulaması başarısız");
 
             var replace = new Line { ProductId = product.Id, Name = product.Name, Tax = 20 };
             replace.ConvertUnit("Koli", 12, 1, 200);
             var replacement = new Document { Lines = [replace] };
             db.SaveDocument(replacement);
-            c400b(db.GetProduct(product.Id).Stock == 12 && replacement.Total == 240, "4.0 işlem doğrulaması başarısız");
+            OperationCheck(db.GetProduct(product.Id).Stock == 12 && replacement.Total == 240, "4.0 işlem doğrulaması başarısız");
             var full = db.CreateReturn(replacement.Id);
             full.Lines[0].Quantity = 3;
             db.SaveDocument(full);
-            c400b(full.Total == 60 && db.GetProduct(product.Id).Stock == 15, "4.0 işlem doğrulaması başarısız");
+            OperationCheck(full.Total == 60 && db.GetProduct(product.Id).Stock == 15, "4.0 işlem doğrulaması başarısız");
             var rest = db.CreateReturn(replacement.Id);
             db.SaveDocument(rest);
-            c400b(rest.Total == 180 && db.GetProduct(product.Id).Stock == 24, "4.0 işlem doğrulaması başarısız");
+            OperationCheck(rest.Total == 180 && db.GetProduct(product.Id).Stock == 24, "4.0 işlem doğrulaması başarısız");
 
             string file = Path.Combine(root, "v4-unit-backup.stokyedek");
             db.Backup(file);
             db.Restore(file);
             db.Login("admin", "Test406406!");
-            c400b(db.UnitRules(product.Id).Single().Factor == 10
+            OperationCheck(db.UnitRules(product.Id).Single().Factor == 10
                 && db.PriceRules(product.Id).Single().Price == 15
                 && db.GetDocument(purchase.Id).Total == 240, "4.0 işlem doğrulaması başarısız");
         }
@@ -257,18 +257,18 @@ public static partial class Verification
             var transfer = new MoneyTransfer(N.Id(), DateTime.Today, "cash", "bank", 250, "Bankaya yatırıldı", false, 1);
             db.SaveMoneyTransfer(transfer);
             db.SaveMoneyTransfer(transfer);
-            c400b(db.MoneyTransfers().Count == 1
+            OperationCheck(db.MoneyTransfers().Count == 1
                 && db.MoneyAccounts().Single(a => a.Id == "cash").Balance == 750
                 && db.MoneyAccounts().Single(a => a.Id == "bank").Balance == 250
                 && db.Overview().Cash == before
                 && db.Cash().Count == 1);
-            g400b(() => db.SaveMoneyTransfer(transfer with { Amount = 300 }));
+            OperationRejected(() => db.SaveMoneyTransfer(transfer with { Amount = 300 }));
             db.CancelMoneyTransfer(transfer);
-            c400b(db.MoneyAccounts().Single(a => a.Id == "cash").Balance == 1000
+            OperationCheck(db.MoneyAccounts().Single(a => a.Id == "cash").Balance == 1000
                 && db.MoneyAccounts().Single(a => a.Id == "bank").Balance == 0, "4.0 işlem doğrulaması başarısız");
-            g400b(() => db.SaveMoneyTransfer(transfer));
+            OperationRejected(() => db.SaveMoneyTransfer(transfer));
             db.SetPeriodLock(DateTime.Today, null, "Test406406!");
-            g400b(() => db.SaveMoneyTransfer(transfer with { Id = N.Id() }));
+            OperationRejected(() => db.SaveMoneyTransfer(transfer with { Id = N.Id() }));
         }
 
         internal void Basket()
@@ -280,15 +280,15 @@ public static partial class Verification
             QuickBasket.Add(sale, db.ProductByBarcode("869000123")!);
             QuickBasket.Add(sale, product);
             QuickBasket.Add(sale, product);
-            c400b(sale.Lines.Count == 1 && sale.Lines[0].Quantity == 3 && sale.Total == 360, "4.0 işlem doğrulaması başarısız");
+            OperationCheck(sale.Lines.Count == 1 && sale.Lines[0].Quantity == 3 && sale.Total == 360, "4.0 işlem doğrulaması başarısız");
             db.SaveDraft(sale);
-            c400b(db.GetProduct(product.Id).Stock == 10, "4.0 işlem doğrulaması başarısız");
+            OperationCheck(db.GetProduct(product.Id).Stock == 10, "4.0 işlem doğrulaması başarısız");
             sale.Payment = new Settlement { Enabled = true, AccountId = "card" };
             db.SaveDocument(sale);
             var saved = sale.Copy();
             saved.Revision = 0;
             db.SaveDocument(saved);
-            c400b(db.GetProduct(product.Id).Stock == 7
+            OperationCheck(db.GetProduct(product.Id).Stock == 7
                 && db.Cash().Rows.Count(cash => cash.DocumentId == sale.Id) == 1
                 && db.MoneyAccounts().Single(a => a.Id == "card").Balance == 360
                 && db.Drafts().Count == 0);
@@ -312,13 +312,13 @@ public static partial class Verification
             var returned = db.CreateReturn(sale.Id);
             returned.Lines[0].Quantity = 1;
             db.SaveDocument(returned);
-            c400b(db.InventoryValues(db.ReadSettings().CostMethod)[product.Id] == 77, "4.0 işlem doğrulaması başarısız");
+            OperationCheck(db.InventoryValues(db.ReadSettings().CostMethod)[product.Id] == 77, "4.0 işlem doğrulaması başarısız");
             var profit = db.ProfitReport(DateTime.Today, DateTime.Today).Rows.Single();
-            c400b(profit[2] == N.Money(60) && profit[3] == N.Money(33) && profit[4] == N.Money(27), "4.0 işlem doğrulaması başarısız");
+            OperationCheck(profit[2] == N.Money(60) && profit[3] == N.Money(33) && profit[4] == N.Money(27), "4.0 işlem doğrulaması başarısız");
             product = db.GetProduct(product.Id);
             product.Buy = 999;
             db.SaveProduct(product, null);
-            c400b(db.ProfitReport(DateTime.Today, DateTime.Today).Rows.Single()[3] == N.Money(33), "4.0 işlem doğrulaması başarısız");
+            OperationCheck(db.ProfitReport(DateTime.Today, DateTime.Today).Rows.Single()[3] == N.Money(33), "4.0 işlem doğrulaması başarısız");
         }
 
         internal void Attachments()
@@ -340,11 +340,11 @@ public static partial class Verification
             db.RemoveTradeAttachment(attachment);
             db.Restore(file);
             db.Login("admin", "Test406406!");
-            c400b(db.Attachments(request.Id).Count == 1
+            OperationCheck(db.Attachments(request.Id).Count == 1
                 && db.TradeAttachmentBytes(attachment).Length == 6
                 && !db.ViewSettings("main-Ürünler").Columns.Single().Visible, "4.0 işlem doğrulaması başarısız");
-            g400b(() => db.AddTradeAttachment(N.Id(), request.Id, "run.exe", [1, 2, 3]));
-            g400b(() => db.DeleteUnusedProduct(db.GetProduct(product.Id)));
+            OperationRejected(() => db.AddTradeAttachment(N.Id(), request.Id, "run.exe", [1, 2, 3]));
+            OperationRejected(() => db.DeleteUnusedProduct(db.GetProduct(product.Id)));
         }
     }
 

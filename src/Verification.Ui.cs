@@ -132,9 +132,9 @@ public static partial class Verification
             {
                 await window.LoadFile(path);
                 DataGrid grid = Descendants(window).OfType<DataGrid>().Single();
-                c40174Ui(grid.Items.Count == 300 && grid.Items.Cast<ImportRow>().All(r => r.Error.Length == 0));
+                EnsureScreen(grid.Items.Count == 300 && grid.Items.Cast<ImportRow>().All(r => r.Error.Length == 0));
                 window.Fields.Children.OfType<CheckBox>().Single(c => c.Content?.ToString() == "Yalnızca hatalı satırları göster").IsChecked = true;
-                c40174Ui(grid.Items.Count == 1 && ((ImportRow)grid.Items[0]).Row == 306);
+                EnsureScreen(grid.Items.Count == 1 && ((ImportRow)grid.Items[0]).Row == 306);
                 grid.SelectedIndex = 0;
                 Action edit = () => FindButton(window, "Seçili satırı düzelt").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
                 await captureWindow<FormWindow>(edit, form => { form.Close(); return Task.CompletedTask; });
@@ -143,12 +143,12 @@ public static partial class Verification
                 {
                     Field(form, "Başlangıç stoğu").Text = "-2";
                     await form.Save();
-                    c40174Ui(form.IsVisible && form.Message.Text.Contains("negatif"), form.Message.Text);
+                    EnsureScreen(form.IsVisible && form.Message.Text.Contains("negatif"), form.Message.Text);
                     capture(form, "v401-aktarim-300-sonrasi-hata");
                 });
                 await wait(() => window.SaveButton.IsEnabled);
                 await window.Save();
-                c40174Ui(window.IsVisible && ((ImportRow)grid.Items[0]).Error.Length > 0 && imported.Products("", 0, 50, false).Count == 0);
+                EnsureScreen(window.IsVisible && ((ImportRow)grid.Items[0]).Error.Length > 0 && imported.Products("", 0, 50, false).Count == 0);
             });
         }
 
@@ -164,7 +164,7 @@ public static partial class Verification
                 {
                     await Task.Delay(80); w.UpdateLayout();
                     foreach (Button b in Descendants(w.Actions).OfType<Button>()) assertInside(w, b);
-                    c40174Ui(w is not OrderConfirmationWindow || Field(w, "Sipariş onay metni").Text.Contains(vendor.Name));
+                    EnsureScreen(w is not OrderConfirmationWindow || Field(w, "Sipariş onay metni").Text.Contains(vendor.Name));
                     capture(w, "v401-kucuk-" + w.GetType().Name);
                 }
                 finally { w.Close(); }
@@ -182,23 +182,23 @@ public static partial class Verification
         internal async Task PriceHelperScreen()
         {
             var settings = db.ReadSettings(); settings.ProductTaxEntry = true; db.SaveSettings(settings);
-            await c4003w(() => CatalogForms.Product(owner, db, null, null), async form =>
+            await DriveForm(() => CatalogForms.Product(owner, db, null, null), async form =>
             {
                 Field(form, "Ürün / hizmet adı").Text = "Dahil fiyatlı ürün";
                 Field(form, "Satış birim fiyatı").Text = "100";
                 form.Fields.Children.OfType<CheckBox>().Single(c => c.Content?.ToString() == "Ürün fiyatlarını KDV dahil gir").IsChecked = true;
                 var summary = form.Fields.Children.OfType<TextBlock>().Single(t => t.Text.Contains("Satış: KDV hariç"));
                 string before = summary.Text;
-                c4003(before.Contains("Satış: KDV hariç " + N.Money(100m, "TRY")) && form.Fields.Children.OfType<TextBlock>().Any(t => t.Text.StartsWith("Satış birim fiyatı · TL / KDV dahil")));
+                ExpectScreen(before.Contains("Satış: KDV hariç " + N.Money(100m, "TRY")) && form.Fields.Children.OfType<TextBlock>().Any(t => t.Text.StartsWith("Satış birim fiyatı · TL / KDV dahil")));
                 Field(form, "KDV oranı").Text = "10";
-                c4003(summary.Text != before);
+                ExpectScreen(summary.Text != before);
                 Field(form, "KDV oranı").Text = "20";
                 Field(form, "Satış birim fiyatı").Text = "240";
                 capture(form, "v403-dahil-fiyat");
                 await form.Save();
-                c4003(!form.IsVisible, form.Message.Text);
+                ExpectScreen(!form.IsVisible, form.Message.Text);
             });
-            c4003(db.Products("Dahil fiyatlı ürün", 0, 50, false).Rows.Single().Sell == 200m);
+            ExpectScreen(db.Products("Dahil fiyatlı ürün", 0, 50, false).Rows.Single().Sell == 200m);
         }
 
         // Opens the bulk window for all products and waits for its preview.
@@ -217,39 +217,39 @@ public static partial class Verification
         {
             for (var i = 0; i < 60; i++) db.SaveProduct(new Product { Name = "Toplu ürün " + i, Sell = 10, Tax = 20 }, null, 0);
             long count = db.Products("", 0, 50, false).Count;
-            await c4003w(() => new BulkPriceWindow(db, []) { Owner = owner }.ShowDialog() == true, async form =>
+            await DriveForm(() => new BulkPriceWindow(db, []) { Owner = owner }.ShowDialog() == true, async form =>
             {
                 var grid = await Preview(form, "10");
-                c4003(grid.Items.Count == 50 && form.Fields.Children.OfType<TextBlock>().Any(t => t.Text.Contains("ürün etkilenecek · Önizleme sayfası 1 / 2")));
+                ExpectScreen(grid.Items.Count == 50 && form.Fields.Children.OfType<TextBlock>().Any(t => t.Text.Contains("ürün etkilenecek · Önizleme sayfası 1 / 2")));
                 clickButton(form, "Sonraki ›");
-                c4003(grid.Items.Count == count - 50);
+                ExpectScreen(grid.Items.Count == count - 50);
                 await form.Save();
-                c4003(form.IsVisible && !form.SaveButton.IsEnabled);
+                ExpectScreen(form.IsVisible && !form.SaveButton.IsEnabled);
                 form.Fields.Children.OfType<CheckBox>().Single().IsChecked = true;
                 form.Width = 520; form.Height = 560; form.UpdateLayout();
                 assertInside(form, form.SaveButton);
                 capture(form, "v403-toplu-onizleme");
                 await form.Save();
-                c4003(!form.IsVisible, form.Message.Text);
+                ExpectScreen(!form.IsVisible, form.Message.Text);
             });
-            c4003(db.Products("Toplu ürün 0", 0, 50, false).Rows.Single().Sell == 11m);
+            ExpectScreen(db.Products("Toplu ürün 0", 0, 50, false).Rows.Single().Sell == 11m);
         }
 
         internal async Task BulkResetScreen()
         {
-            await c4003w(() => new BulkPriceWindow(db, []) { Owner = owner }.ShowDialog() == true, async form =>
+            await DriveForm(() => new BulkPriceWindow(db, []) { Owner = owner }.ShowDialog() == true, async form =>
             {
                 var grid = await Preview(form, "10");
                 var confirm = form.Fields.Children.OfType<CheckBox>().Single();
                 confirm.IsChecked = true;
-                c4003(form.SaveButton.IsEnabled);
+                ExpectScreen(form.SaveButton.IsEnabled);
                 Field(form, "Satış fiyatı değişimi").Text = "20";
-                c4003(confirm.IsChecked == false && !form.SaveButton.IsEnabled && grid.Items.Count == 0);
+                ExpectScreen(confirm.IsChecked == false && !form.SaveButton.IsEnabled && grid.Items.Count == 0);
                 capture(form, "v403-toplu-sifirlandi");
                 await form.Save();
-                c4003(form.IsVisible && form.Message.Text.Contains("önizleme"), form.Message.Text);
+                ExpectScreen(form.IsVisible && form.Message.Text.Contains("önizleme"), form.Message.Text);
             });
-            c4003(db.Products("Toplu ürün 0", 0, 50, false).Rows.Single().Sell == 11m);
+            ExpectScreen(db.Products("Toplu ürün 0", 0, 50, false).Rows.Single().Sell == 11m);
         }
     }
 
@@ -269,14 +269,14 @@ public static partial class Verification
                     await form.Save();
                 });
                 var column = await Barcode();
-                c400UI(column.Visibility == Visibility.Visible);
+                CheckScreen(column.Visibility == Visibility.Visible);
                 await Choose(false);
-                c400UI(column.Visibility == Visibility.Collapsed);
+                CheckScreen(column.Visibility == Visibility.Collapsed);
                 await ShowPage(main, "Özet");
                 column = await Barcode();
-                c400UI(column.Visibility == Visibility.Collapsed && !db.ViewSettings("main-Ürünler").Columns.Single(c => c.Key == "Barcode").Visible);
+                CheckScreen(column.Visibility == Visibility.Collapsed && !db.ViewSettings("main-Ürünler").Columns.Single(c => c.Key == "Barcode").Visible);
                 await Choose(true);
-                c400UI(column.Visibility == Visibility.Visible);
+                CheckScreen(column.Visibility == Visibility.Visible);
             }
             finally { main.Close(); }
         }
@@ -290,9 +290,9 @@ public static partial class Verification
                 Field(editor, "Belge başlığı").Text = "Yeni teklif";
                 capture(editor, "v4-yeni-teklif");
                 await Task.WhenAll(editor.Save(), editor.Save());
-                c400UI(!editor.IsVisible, editor.Message.Text);
+                CheckScreen(!editor.IsVisible, editor.Message.Text);
             });
-            c400UI(db.TradeFiles("Satış teklifi").Count == before + 1 && db.GetTrade(quote.Id)!.Title == "Yeni teklif");
+            CheckScreen(db.TradeFiles("Satış teklifi").Count == before + 1 && db.GetTrade(quote.Id)!.Title == "Yeni teklif");
         }
 
         internal async Task SmallWindowScreens()
@@ -315,7 +315,7 @@ public static partial class Verification
                 await captureWindow<QuickSaleWindow>(() => { new QuickSaleWindow(db) { Owner = owner }.ShowDialog(); }, async quick =>
                 {
                     await quick.Save();
-                    c400UI(quick.IsVisible && quick.Saved == null && quick.Message.Text.Contains("barkod"), quick.Message.Text);
+                    CheckScreen(quick.IsVisible && quick.Saved == null && quick.Message.Text.Contains("barkod"), quick.Message.Text);
                     TextBox scan = Field(quick, "Barkod okut");
                     foreach (var code in new[] { "869401", "869402", "869401" })
                     {
@@ -324,12 +324,12 @@ public static partial class Verification
                     }
                     await (Task)typeof(QuickSaleWindow).GetField("pending", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(quick)!;
                     var lines = Descendants(quick).OfType<DataGrid>().Single().Items.Cast<Line>().ToList();
-                    c400UI(lines.Count == 2 && lines[0].ProductId == p.Id && lines[0].Quantity == 2 && lines[1].ProductId == second.Id);
+                    CheckScreen(lines.Count == 2 && lines[0].ProductId == p.Id && lines[0].Quantity == 2 && lines[1].ProductId == second.Id);
                     capture(quick, "v4-hizli-satis");
                     await quick.Save();
-                    c400UI(!quick.IsVisible && quick.Saved!.Lines.Count == 2, quick.Message.Text);
+                    CheckScreen(!quick.IsVisible && quick.Saved!.Lines.Count == 2, quick.Message.Text);
                 });
-                c400UI(db.GetProduct(p.Id)!.Stock == stock - 2);
+                CheckScreen(db.GetProduct(p.Id)!.Stock == stock - 2);
             }
             finally { settings.Warehouses = true; db.SaveSettings(settings); }
         }
@@ -340,19 +340,19 @@ public static partial class Verification
             await captureWindow<TradeDeliveryWindow>(() => { new TradeDeliveryWindow(db, order) { Owner = owner }.ShowDialog(); }, async delivery =>
             {
                 await delivery.Save();
-                c400UI(delivery.IsVisible && delivery.Message.Text.Contains("en az bir kalem"), delivery.Message.Text);
+                CheckScreen(delivery.IsVisible && delivery.Message.Text.Contains("en az bir kalem"), delivery.Message.Text);
                 delivery.Fields.Children.OfType<DataGrid>().First().SelectedIndex = 0;
                 await Drive(() => { clickButton(delivery, "Seçili kalemi teslim al"); return true; }, async entry =>
                 {
                     Field(entry, "Miktar").Text = "0";
                     await entry.Save();
-                    c400UI(entry.IsVisible && entry.Message.Text.Contains("pozitif"), entry.Message.Text);
+                    CheckScreen(entry.IsVisible && entry.Message.Text.Contains("pozitif"), entry.Message.Text);
                 });
                 capture(delivery, "v4-eksik-teslim");
                 await delivery.Save();
-                c400UI(delivery.IsVisible, delivery.Message.Text);
+                CheckScreen(delivery.IsVisible, delivery.Message.Text);
             });
-            c400UI(db.Documents("", 0, 50, "", false, null).Count == documents && db.GetTrade(order.Id)!.Lines[0].Received == 0);
+            CheckScreen(db.Documents("", 0, 50, "", false, null).Count == documents && db.GetTrade(order.Id)!.Lines[0].Received == 0);
         }
 
         internal async Task LongPdfScreen()
@@ -363,7 +363,7 @@ public static partial class Verification
             foreach (var (report, name) in new[] { (TradeOutputs.External(quote), "v4-uzun-teklif"), (TradeOutputs.Comparison(quote, []), "v4-uzun-karsilastirma") })
             {
                 var pages = await Outputs.Work(() => Outputs.Build(settings, report));
-                c400UI(pages.Count > 1 && pages.All(page => page.Cells.All(c => c.X + c.Width <= 595 && c.Y + c.Height <= 842)), name);
+                CheckScreen(pages.Count > 1 && pages.All(page => page.Cells.All(c => c.X + c.Width <= 595 && c.Y + c.Height <= 842)), name);
                 File.WriteAllBytes(Path.Combine(root, name + ".pdf"), await Outputs.Work(() => Outputs.Pdf(pages)));
                 var output = new OutputWindow(settings, report, name) { Owner = owner }; output.Show();
                 try { await wait(() => Descendants(output).OfType<DocumentPageView>().Single().DocumentPaginator != null); capture(output, name); }

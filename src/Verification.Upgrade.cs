@@ -39,7 +39,7 @@ public static partial class Verification
         old.SaveParty(party);
         old.SaveDocument(new Document { TypeId = "sale", PartyId = party.Id, Lines = [new Line { ProductId = product.Id, Name = product.Name, Quantity = 2, Price = 15, Tax = 20 }] });
         string rows = Rows(old);
-        long started = dpapi ? readAccount(trialFile, trialEntropy).RootElement.GetProperty("Started").GetInt64() : 0;
+        long started = dpapi ? ReadProtected(trialFile, trialEntropy).RootElement.GetProperty("Started").GetInt64() : 0;
         byte[] licenseBytes = dpapi ? File.ReadAllBytes(licenseFile) : [];
         // back to the 3.0 schema: drop what UpgradeSafety, UpgradeV4 and UpgradeV401 create again
         using (var c = old.Open())
@@ -67,7 +67,7 @@ PRAGMA user_version=4;
             assertVersion(Convert.ToInt32(Database.Scalar(c, "PRAGMA user_version")) == 4 && Convert.ToInt32(Database.Scalar(c, "SELECT COUNT(*) FROM products")) == 1);
         });
         if (dpapi) Check("Deneme ve lisans dosyaları geçişten sonra okunur", () =>
-            assertVersion(readAccount(trialFile, trialEntropy).RootElement.GetProperty("Started").GetInt64() == started && File.ReadAllBytes(licenseFile).AsSpan().SequenceEqual(licenseBytes) && current.License.Active && current.Trial.Active));
+            assertVersion(ReadProtected(trialFile, trialEntropy).RootElement.GetProperty("Started").GetInt64() == started && File.ReadAllBytes(licenseFile).AsSpan().SequenceEqual(licenseBytes) && current.License.Active && current.Trial.Active));
         File.WriteAllText(Path.Combine(root, "upgrade-tests.json"), JsonSerializer.Serialize(new { Passed = failures == 0, Tests = tests }, new JsonSerializerOptions { WriteIndented = true }));
         return failures == 0 ? 0 : 1;
     }

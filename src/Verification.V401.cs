@@ -177,13 +177,13 @@ public static partial class Verification
                     Field(form, "Ürün / teknik").Text = "Özel üretim malzeme";
                     Field(form, "Miktar").Text = "1,5";
                     await form.Save();
-                    c40174Ui(!form.IsVisible, form.Message.Text);
+                    EnsureScreen(!form.IsVisible, form.Message.Text);
                 });
-                c40174Ui(editor.File.Lines.Count == 1 && db.Products("", 0, 50, false).Count == 0, "4.0.1 ekran kontrolü başarısız");
+                EnsureScreen(editor.File.Lines.Count == 1 && db.Products("", 0, 50, false).Count == 0, "4.0.1 ekran kontrolü başarısız");
                 capture(editor, "v401-serbest-talep"); await editor.Save();
-                c40174Ui(!editor.IsVisible, editor.Message.Text);
+                EnsureScreen(!editor.IsVisible, editor.Message.Text);
             });
-            c40174Ui(db.GetTrade(f.Id).Lines[0].Amount.Quantity == 1.5m, "4.0.1 ekran kontrolü başarısız");
+            EnsureScreen(db.GetTrade(f.Id).Lines[0].Amount.Quantity == 1.5m, "4.0.1 ekran kontrolü başarısız");
         }
 
         internal async Task ReopenRequestScreen()
@@ -196,22 +196,22 @@ public static partial class Verification
             try
             {
                 DataGrid grid = Descendants(w).OfType<DataGrid>().Single();
-                c40174Ui(grid.Items.Count == 1, "4.0.1 ekran kontrolü başarısız");
+                EnsureScreen(grid.Items.Count == 1, "4.0.1 ekran kontrolü başarısız");
                 grid.SelectedIndex = 0;
                 await captureWindow<TradeReviewWindow>(() => FindButton(w, " Ayrıntılar").RaiseEvent(new RoutedEventArgs(Button.ClickEvent)), checkDetails ??= async details =>
                 {
-                    c40174Ui(Descendants(details).OfType<DataGrid>().Single().Items.Count == 1, "4.0.1 ekran kontrolü başarısız");
+                    EnsureScreen(Descendants(details).OfType<DataGrid>().Single().Items.Count == 1, "4.0.1 ekran kontrolü başarısız");
                     capture(details, "v401-kayit-yeniden-acildi");
                     await Task.CompletedTask;
                 });
                 for (int attempt = 0; attempt < 200 && !FindButton(w, "Satır işlemleri").IsEnabled; attempt++)
                     await Task.Delay(15);
-                c40174Ui(FindButton(w, "Satır işlemleri").IsEnabled, "Ayrıntılar kapatıldıktan sonra liste işlemi tamamlanmadı.");
+                EnsureScreen(FindButton(w, "Satır işlemleri").IsEnabled, "Ayrıntılar kapatıldıktan sonra liste işlemi tamamlanmadı.");
                 grid.SelectedIndex = 0;
                 await captureWindow<VendorComparisonWindow>(() => FindButton(w, "󰀩  Teklif karşılaştır").RaiseEvent(new RoutedEventArgs(Button.ClickEvent)), checkComparison ??= async comparison =>
                 {
                     await Task.Delay(120);
-                    c40174Ui(Descendants(comparison).OfType<DataGrid>().Single().Items.Count == 1, "4.0.1 ekran kontrolü başarısız");
+                    EnsureScreen(Descendants(comparison).OfType<DataGrid>().Single().Items.Count == 1, "4.0.1 ekran kontrolü başarısız");
                     capture(comparison, "v401-denemede-karsilastirma");
                 });
             }
@@ -228,12 +228,12 @@ public static partial class Verification
                     Clipboard.SetText("Malzeme\tMiktar\tBirim\nCıvata\t-1\tAdet");
                     FindButton(form, "").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
                     await form.Save();
-                    c40174Ui(form.IsVisible && form.Message.Text.Contains("pozitif"), "4.0.1 ekran kontrolü başarısız");
+                    EnsureScreen(form.IsVisible && form.Message.Text.Contains("pozitif"), "4.0.1 ekran kontrolü başarısız");
                     Clipboard.SetText("Malzeme\tMiktar\tBirim\nCıvata\t1,5\tAdet\nÖzel set\t2.5\tSet");
                     FindButton(form, "").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
                     capture(form, "v401-excel-onizleme");
                     await form.Save();
-                    c40174Ui(!form.IsVisible && form.Lines.Count == 2 && form.Lines[0].Amount.Quantity == 1.5m, "4.0.1 ekran kontrolü başarısız");
+                    EnsureScreen(!form.IsVisible && form.Lines.Count == 2 && form.Lines[0].Amount.Quantity == 1.5m, "4.0.1 ekran kontrolü başarısız");
                 });
             }
             finally
@@ -259,12 +259,12 @@ public static partial class Verification
                 });
                 await (Task)typeof(QuickSaleWindow).GetField("pending", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!.GetValue(quick)!;
                 Line line = (Line)grid.Items[0];
-                c40174Ui(line.Total == 90 && line.TaxIncluded, "4.0.1 ekran kontrolü başarısız");
+                EnsureScreen(line.Total == 90 && line.TaxIncluded, "4.0.1 ekran kontrolü başarısız");
                 capture(quick, "v401-hizli-fiyat");
                 await quick.Save();
-                c40174Ui(!quick.IsVisible && quick.Saved.Total == 90, "4.0.1 ekran kontrolü başarısız");
+                EnsureScreen(!quick.IsVisible && quick.Saved.Total == 90, "4.0.1 ekran kontrolü başarısız");
             });
-            c40174Ui(db.Products("", 0, 50, false).Rows.Single().Sell == 100, "4.0.1 ekran kontrolü başarısız");
+            EnsureScreen(db.Products("", 0, 50, false).Rows.Single().Sell == 100, "4.0.1 ekran kontrolü başarısız");
         }
 
         internal async Task ProductImportScreen()
@@ -278,29 +278,29 @@ public static partial class Verification
             {
                 await window.LoadFile(path);
                 DataGrid grid = Descendants(window).OfType<DataGrid>().Single();
-                c40174Ui(grid.Items.Cast<ImportRow>().Count(r => r.Error.Length > 0) == 1, "4.0.1 ekran kontrolü başarısız");
+                EnsureScreen(grid.Items.Cast<ImportRow>().Count(r => r.Error.Length > 0) == 1, "4.0.1 ekran kontrolü başarısız");
                 await window.Save();
-                c40174Ui(window.IsVisible && imported.Products("", 0, 50, false).Count == 0, "4.0.1 ekran kontrolü başarısız");
+                EnsureScreen(window.IsVisible && imported.Products("", 0, 50, false).Count == 0, "4.0.1 ekran kontrolü başarısız");
                 grid.SelectedIndex = 1;
                 await captureWindow<FormWindow>(() => FindButton(window, "Satır işlemleri").RaiseEvent(new RoutedEventArgs(Button.ClickEvent)), fixRow ??= async edit =>
                 {
                     await edit.Save();
-                    c40174Ui(edit.IsVisible && edit.Message.Text.Contains("başka bir satır"), "4.0.1 ekran kontrolü başarısız");
+                    EnsureScreen(edit.IsVisible && edit.Message.Text.Contains("başka bir satır"), "4.0.1 ekran kontrolü başarısız");
                     Field(edit, "Barkod").Text = "";
                     capture(edit, "v401-aktarim-satiri-duzelt"); await edit.Save();
-                    c40174Ui(!edit.IsVisible, edit.Message.Text);
+                    EnsureScreen(!edit.IsVisible, edit.Message.Text);
                 });
                 for (int attempt = 0; attempt < 200 && !window.SaveButton.IsEnabled; attempt++) await Task.Delay(15);
-                c40174Ui(grid.Items.Cast<ImportRow>().All(r => r.Error.Length == 0), "4.0.1 ekran kontrolü başarısız");
+                EnsureScreen(grid.Items.Cast<ImportRow>().All(r => r.Error.Length == 0), "4.0.1 ekran kontrolü başarısız");
                 capture(window, "v401-urun-aktarim-duzeltildi");
                 Task[] submissions = [window.Save(), window.Save()];
                 await Task.WhenAll(submissions);
-                c40174Ui(!window.IsVisible, window.Message.Text);
+                EnsureScreen(!window.IsVisible, window.Message.Text);
             });
             bool valid = imported.Products("", 0, 50, false).Count == 3
                          && imported.Products("", 0, 50, false).Rows.Count(p => p.Barcode == "") == 2
                          && imported.Products("", 0, 50, false).Rows.Sum(p => p.Stock) == 6.5m;
-            c40174Ui(valid && File.ReadAllBytes(path).SequenceEqual(before), "Ürün Excel aktarımı ekranı başarısız");
+            EnsureScreen(valid && File.ReadAllBytes(path).SequenceEqual(before), "Ürün Excel aktarımı ekranı başarısız");
         }
     }
 }
