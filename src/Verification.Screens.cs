@@ -224,8 +224,6 @@ public static partial class Verification
         window.Close();
     }
 
-    public static Task UiLineChecksAsync(MainWindow main, Database db) => UiLineChecks(db, main);
-
     public static async Task UiEditCorrectionChecksAsync(MainWindow main, Database db)
     {
         var document = db.Documents("", 0, 50, "", false, null).Rows.First(d => d.TypeId == "sale");
@@ -308,11 +306,6 @@ public static partial class Verification
         Assert(Descendants(main).OfType<DataGrid>().Single().Items.Count == 0 &&
             Descendants(main).OfType<TextBlock>().Any(t => t.Text.Contains("İşlem kaydedildi.") &&
             t.Text.Contains("filtrelerini")), "UI doğrulama başarısız");
-        UiDocumentFilterCaptured(main);
-    }
-
-    static void UiDocumentFilterCaptured(MainWindow main)
-    {
         Capture(main, "duzenleme-filtre-korunur");
     }
 

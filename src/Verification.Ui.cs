@@ -40,7 +40,7 @@ public static partial class Verification
         await test("Pencereler çalışma alanına sığar", () => UiWindowSizeChecksAsync(main, db));
         await test("Belge küçük ekranda kaydırılır, Kaydet sabit kalır", () => UiDocumentSmallScreenChecksAsync(main, db));
         await test("Belge önizlemesi sayfa gösterir", () => UiDocumentPreviewChecksAsync(main, db));
-        await test("Belge satırı ve Ürün ekle düğmesi", () => UiLineChecksAsync(main, db));
+        await test("Belge satırı ve Ürün ekle düğmesi", () => UiLineChecks(db, main));
         await test("Hatalı KDV ekranda düzeltilir", () => UiEditCorrectionChecksAsync(main, db));
         await test("Belge düzenleme liste filtrelerini korur", () => UiDocumentEditChecksAsync(main, db));
         await test("Boş arşivde ilk ürün yönlendirmesi", () => UiEmptyGuidanceChecksAsync(main, root));
