@@ -1,9 +1,10 @@
 #pragma warning disable CA2007, CA1806
 using Microsoft.Data.Sqlite;
 using System.Net;
+using System.Reflection;
 using System.Windows;
 using System.Windows.Controls;
-using FMS = System.IO.File;
+using File = System.IO.File;
 using IO = System.IO;
 
 namespace StokDepo;
@@ -20,7 +21,7 @@ public static partial class Verification
         CheckReport();
         {
             string obstacle = IO.Path.Combine(root, "reset-engel");
-            FMS.WriteAllText(obstacle, "");
+            File.WriteAllText(obstacle, "");
             Denied(() => db.ResetBusiness("Test406406!", "İŞLETMEMİ SIFIRLA", IO.Path.Combine(obstacle, "reset.stokyedek")));
         }
         if (main is null || capture is null) return;
@@ -45,7 +46,7 @@ public static partial class Verification
             try
             {
                 SupportReport.EventRoot = db.Root;
-                FMS.WriteAllText(IO.Path.Combine(db.Root, "hatalar.log"), "SIR-PASSWORD guvend@example.com Gizli firma");
+                File.WriteAllText(IO.Path.Combine(db.Root, "hatalar.log"), "SIR-PASSWORD guvend@example.com Gizli firma");
                 SupportReport.Record(new IO.IOException($"SIR-PASSWORD {db.Root}"));
                 string text = SupportReport.Preview(db);
                 string archive = IO.Path.Combine(root, "support.zip");
@@ -75,21 +76,21 @@ public static partial class Verification
             async Task CheckActions()
             {
                 (main.Width, main.Height) = (width, 640);
-                await (Task)typeof(MainWindow).GetMethod("Navigate", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.Invoke(main, [page])!;
+                await (Task)typeof(MainWindow).GetMethod("Navigate", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(main, [page])!;
                 main.UpdateLayout(); await Task.Delay(30);
                 WrapPanel actions = Descendants(main).OfType<WrapPanel>().Single(w => w.Name == "ListActions");
                 Button[] buttons = [.. actions.Children.OfType<Button>()];
                 RequireScreen(buttons.Length > 2, "3.0.1 ekran kontrolü başarısız");
                 foreach (Button b in buttons)
                 {
-                    System.Windows.Point p = b.TranslatePoint(new System.Windows.Point(), actions);
+                    Point p = b.TranslatePoint(new Point(), actions);
                     RequireScreen(Math.Abs(b.ActualHeight - 36) < .1, $"{b.Content}: yükseklik");
                     RequireScreen(p.X >= 0 && p.X + b.ActualWidth <= actions.ActualWidth + 1, $"{b.Content}: taşma");
                     RequireScreen(Math.Abs(p.Y / 44 - Math.Round(p.Y / 44)) < .01, $"{b.Content}: hizalama");
                 }
                 for (int i = 0; i < buttons.Length; i++) for (int j = i + 1; j < buttons.Length; j++)
                 {
-                    Rect a = new(buttons[i].TranslatePoint(new System.Windows.Point(), actions), buttons[i].RenderSize), c = new(buttons[j].TranslatePoint(new System.Windows.Point(), actions), buttons[j].RenderSize);
+                    Rect a = new(buttons[i].TranslatePoint(new Point(), actions), buttons[i].RenderSize), c = new(buttons[j].TranslatePoint(new Point(), actions), buttons[j].RenderSize);
                     RequireScreen(!a.IntersectsWith(c), "Düğmeler üst üste bindi");
                 }
                 if (page is "Müşteriler ve tedarikçiler" or "Ürünler") capture(main, $"301-{(page == "Ürünler" ? "urun" : "musteri")}-{width}");
@@ -103,7 +104,7 @@ public static partial class Verification
             banner.Content = "Yeni sürüm 3.2.0 · Ayrıntılar"; banner.Visibility = Visibility.Visible;
             foreach (string section in new[] { "Ürünler", "Müşteriler ve tedarikçiler", "Alış / satış", "Kasa ve borçlar" })
             {
-                await (Task)typeof(MainWindow).GetMethod("Navigate", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.Invoke(main, [section])!;
+                await (Task)typeof(MainWindow).GetMethod("Navigate", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(main, [section])!;
                 main.UpdateLayout(); await Task.Delay(40);
                 DataGrid grid = Descendants(main).OfType<DataGrid>().Single();
                 RequireScreen(grid.ActualHeight >= 60, $"{section}: liste yüksekliği {grid.ActualHeight}");
@@ -121,7 +122,7 @@ public static partial class Verification
                 RequireScreen(!w.Fields.Children.OfType<DatePicker>().Single().IsEnabled, "3.0.1 ekran kontrolü başarısız");
                 w.Fields.Children.OfType<CheckBox>().Single().IsChecked = true;
                 RequireScreen(w.Fields.Children.OfType<DatePicker>().Single().IsEnabled, "3.0.1 ekran kontrolü başarısız");
-                System.Windows.Point pos = w.SaveButton.TranslatePoint(new System.Windows.Point(), w);
+                Point pos = w.SaveButton.TranslatePoint(new Point(), w);
                 RequireScreen(pos.Y + w.SaveButton.ActualHeight < w.ActualHeight, "3.0.1 ekran kontrolü başarısız");
                 await w.Save();
                 RequireScreen(w.IsVisible && w.Message.Text.Contains("şifre"), "3.0.1 ekran kontrolü başarısız");
@@ -165,7 +166,7 @@ public static partial class Verification
                 await Task.Delay(30); w.UpdateLayout();
                 foreach (Button b in Descendants(w).OfType<Button>().Where(b => b.Content is string))
                 {
-                    System.Windows.Point p = b.TranslatePoint(new System.Windows.Point(), w);
+                    Point p = b.TranslatePoint(new Point(), w);
                     RequireScreen(p.Y + b.ActualHeight < w.ActualHeight && p.X + b.ActualWidth < w.ActualWidth, "3.0.1 ekran kontrolü başarısız");
                 }
                 capture(w, "301-guncelleme");

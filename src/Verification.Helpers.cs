@@ -9,6 +9,7 @@ using System.Text.Json;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows;
+using System.Windows.Threading;
 
 namespace StokDepo;
 
@@ -72,7 +73,7 @@ public static partial class Verification
             }
             catch (Exception error) { done.TrySetException(error); }
             finally { if (w is { IsVisible: true, Busy: false }) w.Close(); }
-        }, System.Windows.Threading.DispatcherPriority.Background);
+        }, DispatcherPriority.Background);
         show();
         await done.Task;
     }
@@ -164,7 +165,7 @@ public static partial class Verification
             }
             catch (Exception error) { done.TrySetException(error); }
             finally { if (dialog is { IsVisible: true, Busy: false }) dialog.Close(); }
-        }, System.Windows.Threading.DispatcherPriority.Background);
+        }, DispatcherPriority.Background);
         show();
         await done.Task;
     }
@@ -256,7 +257,7 @@ public static partial class Verification
             }
             catch (Exception error) { done.TrySetException(error); }
             finally { if (f is { IsVisible: true, Busy: false }) f.Close(); }
-        }, System.Windows.Threading.DispatcherPriority.Background);
+        }, DispatcherPriority.Background);
         show();
         await done.Task;
     }
@@ -279,7 +280,7 @@ public static partial class Verification
             try { var window = Application.Current.Windows.Cast<Window>().Where(w => w is T && !before.Contains(w)).DefaultIfEmpty<Window>().Last(); await run((T)(object)window!); done.TrySetResult(); }
             catch (Exception error) { done.TrySetException(error); }
             finally { if (Application.Current.Windows.Cast<Window>().LastOrDefault(w => w is T && !before.Contains(w)) is { IsVisible: true } last) last.Close(); }
-        }, System.Windows.Threading.DispatcherPriority.Background);
+        }, DispatcherPriority.Background);
         launch();
         await done.Task;
     }
