@@ -46,13 +46,13 @@ internal sealed class ExpandedUiAudit
     private async Task Dialog(Action launch, Func<FormWindow, Task> act)
     {
         var done = new TaskCompletionSource();
-        Dispatcher.BeginInvoke(new Func<Task>(async () =>
+        Dispatcher.BeginInvoke(async () =>
         {
             FormWindow? w = null;
             try { w = Windows.OfType<FormWindow>().Last(); await act(w); done.SetResult(); }
             catch (Exception exception) { done.SetException(exception); }
             finally { if (w?.IsVisible == true) w.Close(); }
-        }), DispatcherPriority.Background);
+        }, DispatcherPriority.Background);
         launch();
         await done.Task;
     }
@@ -125,7 +125,7 @@ internal sealed class ExpandedUiAudit
         var main = new MainWindow(db);
         main.Show();
         await Task.Delay(150);
-        var dpi = System.Windows.Media.VisualTreeHelper.GetDpi(main);
+        var dpi = VisualTreeHelper.GetDpi(main);
         layout.Add(new { session = "Windows session DPI", dpiX = dpi.PixelsPerInchX, dpiY = dpi.PixelsPerInchY });
         var nav = typeof(MainWindow).GetMethod("Navigate", BindingFlags.Instance | BindingFlags.NonPublic)!;
         var pages = new[] { "Özet", "Ürünler", "Müşteriler ve tedarikçiler", "Alış / satış", "Kasa ve borçlar", "Teklifler ve siparişler", "Raporlar", "İşletmem ve ayarlar" };

@@ -319,7 +319,7 @@ INSERT INTO Transactions VALUES(2,1,1,'Çıkış','Perakende Satış',1.5,20,'20
             await Drive(() => new LoginWindow(local) { Owner = main }.ShowDialog() == true,
                 async form => {
                     ((TextBox)TestSupport.Input(form, "t")).Text = "Yeni işletmem";
-                    foreach (var p in ((Panel)form.Fields).Children.OfType<PasswordBox>()) p.Password = "MyPassword406!";
+                    foreach (var p in form.Fields.Children.OfType<PasswordBox>()) p.Password = "MyPassword406!";
                     Shot(form, "ilk-kurulum-uyarisi");
                     Task<string> code = Code();
                     await form.Save();
@@ -330,7 +330,7 @@ INSERT INTO Transactions VALUES(2,1,1,'Çıkış','Perakende Satış',1.5,20,'20
             await Drive(() => new LoginWindow(local) { Owner = main }.ShowDialog() == true,
                 async form => {
                     ((TextBox)TestSupport.Input(form, "t")).Text = "admin";
-                    PasswordBox pass = ((Panel)form.Fields).Children.OfType<PasswordBox>().Single();
+                    PasswordBox pass = form.Fields.Children.OfType<PasswordBox>().Single();
                     Shot(form, "giris-uyarisi");
                     pass.Password = "wrong";
                     await form.Save();

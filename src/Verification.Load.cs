@@ -132,7 +132,7 @@ public static partial class Verification{
   }
   internal async Task VerifyBulkPrices(){
    var timer=Stopwatch.StartNew();
-   var preview=await Task.Run(()=>{var percent=10;return db.PreviewBulkPrices("Tüm ürünler","",[],null,percent);});
+   var preview=await Task.Run(()=>db.PreviewBulkPrices("Tüm ürünler","",[],null,10));
    LoadCheck(preview.Rows.Count==50_000,"Yük testi doğrulaması başarısız");
    timings["bulk_50000_preview_ms"]=timer.Elapsed.TotalMilliseconds;
    timer.Restart();

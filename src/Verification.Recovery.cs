@@ -77,7 +77,7 @@ public static partial class Verification
 			Throws(() => reopened.CheckRecoveryCode("owner", code));
 			True(reopened.Login("owner", "OldPass406!").Admin);
 			using (var release = db.Open())
-				Database.Execute(release, "UPDATE recovery_limit SET locked_until=$t", null, ("$t", (object)DateTimeOffset.UtcNow.AddSeconds(-1).ToUnixTimeSeconds()));
+				Database.Execute(release, "UPDATE recovery_limit SET locked_until=$t", null, ("$t", DateTimeOffset.UtcNow.AddSeconds(-1).ToUnixTimeSeconds()));
 			True(reopened.CheckRecoveryCode("owner", code).Admin);
 			using var counter = db.Open();
 			True(Convert.ToInt32(Database.Scalar(counter, "SELECT failures FROM recovery_limit")) == 0);

@@ -2,10 +2,12 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
+using System.Reflection;
 using System.Text.Json;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Media.Imaging;
 
 namespace StokDepo;
 
@@ -61,7 +63,7 @@ public static partial class Verification
             byte[] logo = LogoFixture(1600, 400);
             logoDb.SetCompanyLogo(logo, "");
             Settings settings = logoDb.ReadSettings();
-            System.Windows.Media.Imaging.BitmapSource image = CompanyLogo.Decode(settings.LogoBytes)!;
+            BitmapSource image = CompanyLogo.Decode(settings.LogoBytes)!;
             Ensure(image.PixelWidth == 1024 && image.PixelHeight == 256, "4.0.1 kontrolü başarısız");
             Rejects(() => logoDb.SetCompanyLogo([1, 2, 3], settings.LogoKey));
             Ensure(logoDb.ReadSettings().LogoKey == settings.LogoKey, "4.0.1 kontrolü başarısız");
@@ -113,11 +115,11 @@ public static partial class Verification
             scope.database.SaveTrade(scope.trade);
             Ensure(scope.database.Trial.Active, "4.0.1 kontrolü başarısız");
             scope.now = scope.now.AddDays(11);
-            Rejects(new Action(scope.SaveTrade));
+            Rejects(scope.SaveTrade);
             Ensure(scope.database.GetTrade(scope.trade.Id) != null && scope.database.Products("", 0, 50, false).Count == 0, "4.0.1 kontrolü başarısız");
         }
 
-        internal void SaveUnauthorizedTrade() { Database unauthorized = db; unauthorized.SaveTrade(new() { Title = "Yetkisiz", Lines = [new() { Amount = new() { Name = "A", Quantity = 1 } }] }); }
+        internal void SaveUnauthorizedTrade() { db.SaveTrade(new() { Title = "Yetkisiz", Lines = [new() { Amount = new() { Name = "A", Quantity = 1 } }] }); }
         internal void ChangeLogo() => db.SetCompanyLogo(LogoFixture(180, 70), "");
 
         internal void OutlookDraft()
@@ -249,7 +251,7 @@ public static partial class Verification
             db.SaveProduct(product, null, 5);
             await captureWindow<QuickSaleWindow>(openQuickSale ??= () => { new QuickSaleWindow(db) { Owner = owner }.ShowDialog(); }, async quick =>
             {
-                await (Task)typeof(QuickSaleWindow).GetMethod("Add", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!.Invoke(quick, [product])!;
+                await (Task)typeof(QuickSaleWindow).GetMethod("Add", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(quick, [product])!;
                 DataGrid grid = Descendants(quick).OfType<DataGrid>().Single();
                 grid.SelectedIndex = 0;
                 await captureWindow<FormWindow>(() => FindButton(quick, "Fiyat ve KDV").RaiseEvent(new RoutedEventArgs(Button.ClickEvent)), async price =>
@@ -257,7 +259,7 @@ public static partial class Verification
                     Field(price, "Birim fiyat").Text = "90"; price.Fields.Children.OfType<CheckBox>().Single().IsChecked = true;
                     await price.Save();
                 });
-                await (Task)typeof(QuickSaleWindow).GetField("pending", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!.GetValue(quick)!;
+                await (Task)typeof(QuickSaleWindow).GetField("pending", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(quick)!;
                 Line line = (Line)grid.Items[0];
                 EnsureScreen(line.Total == 90 && line.TaxIncluded, "4.0.1 ekran kontrolü başarısız");
                 capture(quick, "v401-hizli-fiyat");

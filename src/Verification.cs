@@ -64,7 +64,7 @@ public static partial class Verification
         test("4.0.1 serbest malzeme düzenlenir; eski revizyon ve silinmiş kayıt korunur",s.RejectStaleAndInvalid);
         s.offer=new VendorOffer{FileId=s.f.Id,LineId=s.f.Lines[0].Id,PartyId=s.vendor.Id,Amount=s.f.Lines[0].Amount.Copy(),Delivery=DateTime.Today.AddDays(5)};s.offer.Amount.Price=100.50M;
         test("4.0.1 serbest malzeme firma fiyatı toplar; fiyat ilerlemesi güncellenir",s.SaveVendorOffer);
-        s.order=null!; test("4.0.1 serbest talep siparişe dönüşür; ürün kartı kendiliğinden açılmaz",s.ConvertToOrder);
+        test("4.0.1 serbest talep siparişe dönüşür; ürün kartı kendiliğinden açılmaz",s.ConvertToOrder);
         test("4.0.1 serbest sipariş ürüne bağlanmadan teslim edilemez; yarım kayıt yok",s.RejectUnlinkedReceipt);
         s.product=new Product{Name="Stokta izlenecek civata",Unit="Set"};
         test("4.0.1 ürün eşleştirme birim ve revizyonu doğrular; seçili fiyat korunur",s.LinkProduct);
@@ -117,10 +117,9 @@ public static partial class Verification
     }
     private static async Task V401UiChecks(Window owner,string root,Func<string,Func<Task>,Task> test,Action<Window,string> capture)
     {
-        Database db=null!;TradeFile f=null!;
-        db=new Database(Path.Combine(root,"v401-ui"),true);db.Setup("Çığ Teknik Satın Alma A.Ş.","admin","Test406406!");
+        var db=new Database(Path.Combine(root,"v401-ui"),true);db.Setup("Çığ Teknik Satın Alma A.Ş.","admin","Test406406!");
         var uiSettings=db.ReadSettings();uiSettings.Purchasing=true;uiSettings.SalesQuotes=true;uiSettings.QuickSale=true;db.SaveSettings(uiSettings);
-        f=new TradeFile{Title="Serbest malzeme projesi",Kind="Satın alma talebi"};
+        var f=new TradeFile{Title="Serbest malzeme projesi",Kind="Satın alma talebi"};
         var s=new V401UiScope{db=db,f=f,owner=owner,capture=capture,root=root};
         await test("4.0.1 ürün olmadan serbest talep ekleme ve düzenleme ekranı kaydeder",s.FreeRequestScreen);
         await test("4.0.1 kaydedilmiş talep gerçek listeden Aç düğmesiyle tekrar açılır",s.ReopenRequestScreen);
@@ -166,8 +165,7 @@ public static partial class Verification
     }
     private static async Task V403UiChecks(Window owner,string root,Func<string,Func<Task>,Task> test,Action<Window,string> capture)
     {
-        Database db=null!;
-        db=new Database(Path.Combine(root,"v403-ui"),true);db.Setup("4.0.3 Ekran","admin","Demo406406!");
+        var db=new Database(Path.Combine(root,"v403-ui"),true);db.Setup("4.0.3 Ekran","admin","Demo406406!");
         var s=new V403UiScope{root=root,owner=owner,db=db,capture=capture};
         await test("4.0.3 ürün yardımında dahil fiyat net kaydedilir; oran ve özet anında değişir",s.PriceHelperScreen);
         await test("4.0.3 toplu kapsam 50 satırdan fazlasını önizler; onay ve küçük pencere",s.BulkPreviewScreen);
@@ -182,8 +180,8 @@ public static partial class Verification
             using var writer=new StreamWriter(Path.Combine(root,"arithmetic-v4.jsonl"));var random=new Random(4002026);
             for(var i=0;i<5000;i++)
             {
-                var source=(decimal)random.Next(1,20000)/100M;var cost=(decimal)random.Next(0,10000000)/10000M;var line=new Line{Quantity=source,Price=cost,Extra=(decimal)random.Next(0,100000)/100M,
-                    Tax=new[]{0M,1,10,20,8,18,100}[i%7],Discount=(decimal)random.Next(0,10001)/100M,TaxIncluded=i%2==0};
+                var source=random.Next(1,20000)/100M;var cost=random.Next(0,10000000)/10000M;var line=new Line{Quantity=source,Price=cost,Extra=random.Next(0,100000)/100M,
+                    Tax=new[]{0M,1,10,20,8,18,100}[i%7],Discount=random.Next(0,10001)/100M,TaxIncluded=i%2==0};
                 if(i%3!=0)line.ConvertUnit("Koli",new[]{3,12,24,.5M}[i%4],source,cost);
                 line.ValidateConversion();
                 writer.WriteLine(JsonSerializer.Serialize(new{source,cost,extra=line.Extra,discount=line.Discount,tax=line.Tax,included=line.TaxIncluded,gross=line.Gross,discounted=line.DiscountAmount,net=line.Net,taxAmount=line.TaxAmount,total=line.Total}));
@@ -210,14 +208,13 @@ public static partial class Verification
     }
     private static async Task V4UiChecks(Window owner,string root,Func<string,Func<Task>,Task> test,Action<Window,string> capture)
     {
-        Database db=null!;Product p=null!;TradeFile request=null!;TradeFile order=null!;
-        db=new Database(Path.Combine(root,"v4-ui"),true);db.Setup("4.0 İstanbul İşletmesi","admin","Test406406!");
-        p=new Product{Name="Paslanmaz çelik civata",Barcode="869401",Sell=100,Tax=20};db.SaveProduct(p,null,20);
+        var db=new Database(Path.Combine(root,"v4-ui"),true);db.Setup("4.0 İstanbul İşletmesi","admin","Test406406!");
+        var p=new Product{Name="Paslanmaz çelik civata",Barcode="869401",Sell=100,Tax=20};db.SaveProduct(p,null,20);
         var party=new Party{Name="Tedarikçi Firma"};db.SaveParty(party);
         var settings=db.ReadSettings();settings.SalesQuotes=true;settings.Purchasing=true;settings.Projects=true;settings.Deadlines=true;settings.QuickSale=true;settings.UnitConversions=true;settings.PriceLists=true;settings.Reservations=true;settings.PickingMethod="FEFO";settings.Warehouses=true;settings.Tracking=true;settings.PaymentAccounts=true;db.SaveSettings(settings);
-        request=new TradeFile{Title="Bakım malzemeleri",Kind="Satın alma talebi",Lines=new(){new TradeLine{Amount=new Line{ProductId=p.Id,Name=p.Name,Quantity=3,Price=100,Tax=20},Delivery=DateTime.Today.AddDays(2)}}};
+        var request=new TradeFile{Title="Bakım malzemeleri",Kind="Satın alma talebi",Lines=new(){new TradeLine{Amount=new Line{ProductId=p.Id,Name=p.Name,Quantity=3,Price=100,Tax=20},Delivery=DateTime.Today.AddDays(2)}}};
         db.SaveTrade(request);
-        order=request.Copy();order.Id=N.Id();order.Number="";order.Revision=0;order.Kind="Alış siparişi";order.PartyId=party.Id;
+        var order=request.Copy();order.Id=N.Id();order.Number="";order.Revision=0;order.Kind="Alış siparişi";order.PartyId=party.Id;
         order.Lines.ForEach(l=>l.Id=N.Id());
         db.SaveTrade(order);db.SetTradeStatus(order.Id,order.Revision,"Onaylandı");order=db.GetTrade(order.Id)!;
         var s=new V4UiScope{db=db,owner=owner,capture=capture,request=request,order=order,p=p,root=root};
