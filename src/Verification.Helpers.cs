@@ -53,12 +53,6 @@ public static partial class Verification
         if (!value) throw new Exception(message);
     }
 
-    internal static TextBox TextField(FormWindow f, string prefix)
-    {
-        var label = f.Fields.Children.OfType<TextBlock>().Single(t => t.Text.StartsWith(prefix));
-        return (TextBox)f.Fields.Children[f.Fields.Children.IndexOf(label) + 1];
-    }
-
     internal static async Task Drive(Func<bool> show, Func<FormWindow, Task> action)
     {
         var done = new TaskCompletionSource();
@@ -235,12 +229,6 @@ public static partial class Verification
     internal static void VerifyScreen(bool value, string why = "3.0 ekran doğrulaması başarısız")
     {
         if (!value) throw new Exception(why);
-    }
-
-    internal static TextBox SetField(FormWindow f, string prefix)
-    {
-        var label = f.Fields.Children.OfType<TextBlock>().Single(t => t.Text.StartsWith(prefix));
-        return (TextBox)f.Fields.Children[f.Fields.Children.IndexOf(label) + 1];
     }
 
     internal static async Task ConfirmVisibleDialog(Func<bool> show, Func<FormWindow, Task> action)

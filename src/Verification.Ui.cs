@@ -116,7 +116,7 @@ public static partial class Verification
         internal static FrameworkElement Input(FormWindow form, string key) => key switch
         {
             "p" => form.Fields.Children.OfType<PasswordBox>().First(),
-            "c" => TextField(form, "Kurtarma kodu"),
+            "c" => Field(form, "Kurtarma kodu"),
             _ => form.Fields.Children.OfType<TextBox>().First()
         };
     }
