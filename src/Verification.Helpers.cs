@@ -145,25 +145,6 @@ public static partial class Verification
         if (!value) throw new Exception(message);
     }
 
-    internal static async Task ShowDialogAsync(Func<bool> show, Func<FormWindow, Task> action)
-    {
-        var done = new TaskCompletionSource();
-        Application.Current.Dispatcher.BeginInvoke(async () =>
-        {
-            FormWindow? dialog = null;
-            try
-            {
-                dialog = Application.Current.Windows.OfType<FormWindow>().Last();
-                await action(dialog);
-                done.TrySetResult();
-            }
-            catch (Exception error) { done.TrySetException(error); }
-            finally { if (dialog is { IsVisible: true, Busy: false }) dialog.Close(); }
-        }, DispatcherPriority.Background);
-        show();
-        await done.Task;
-    }
-
     // The next recovery-code prompt is closed without confirming it.
     internal static async Task CancelNextPromptAsync()
     {
@@ -229,25 +210,6 @@ public static partial class Verification
     internal static void VerifyScreen(bool value, string why = "3.0 ekran doğrulaması başarısız")
     {
         if (!value) throw new Exception(why);
-    }
-
-    internal static async Task ConfirmVisibleDialog(Func<bool> show, Func<FormWindow, Task> action)
-    {
-        var done = new TaskCompletionSource();
-        Application.Current.Dispatcher.BeginInvoke(async () =>
-        {
-            FormWindow? f = null;
-            try
-            {
-                f = Application.Current.Windows.OfType<FormWindow>().Last();
-                await action(f);
-                done.TrySetResult();
-            }
-            catch (Exception error) { done.TrySetException(error); }
-            finally { if (f is { IsVisible: true, Busy: false }) f.Close(); }
-        }, DispatcherPriority.Background);
-        show();
-        await done.Task;
     }
 
     internal static void Check(bool v, string message = "4.0 doğrulaması başarısız") { if (!v) throw new Exception(message); }

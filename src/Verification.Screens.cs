@@ -14,7 +14,7 @@ public static partial class Verification
     public static async Task UiRecoveryCancelChecksAsync(MainWindow main, string root)
     {
         var local = new Database(Path.Combine(root, "cancel-recovery"), true, null, null);
-        await ShowDialogAsync(() => new LoginWindow(local) { Owner = main }.ShowDialog().GetValueOrDefault(),
+        await Drive(() => new LoginWindow(local) { Owner = main }.ShowDialog().GetValueOrDefault(),
             async form =>
             {
                 Field(form, "").Text = "İptal";
@@ -27,7 +27,7 @@ public static partial class Verification
             });
         string code = Database.NewRecoveryCode();
         local.Setup("Test", "owner", "OldPass406!", code);
-        await ShowDialogAsync(() => new RecoveryWindow(local, "owner") { Owner = main }.ShowDialog().GetValueOrDefault(),
+        await Drive(() => new RecoveryWindow(local, "owner") { Owner = main }.ShowDialog().GetValueOrDefault(),
             async form =>
             {
                 Field(form, "").Text = code;
@@ -44,7 +44,7 @@ public static partial class Verification
 
     public static async Task UiRecoverySettingsChecksAsync(MainWindow main, Database db)
     {
-        await ShowDialogAsync(() =>
+        await Drive(() =>
         {
             typeof(MainWindow).GetMethod("RecoverySettings", BindingFlags.Instance | BindingFlags.NonPublic)!
                 .Invoke(main, null);
@@ -82,7 +82,7 @@ public static partial class Verification
     public static async Task UiProductChecksAsync(MainWindow main, Database db)
     {
         long productCount = db.Products("", 0, 50, false).Count;
-        await ShowDialogAsync(() => CatalogForms.Product(main, db, null, null), async form =>
+        await Drive(() => CatalogForms.Product(main, db, null, null), async form =>
         {
             Field(form, "Product.Name").Text = "UI deneme ürünü";
             Field(form, "Product.Code").Text = "UI-001";
@@ -104,7 +104,7 @@ public static partial class Verification
     public static async Task UiPriceStepChecksAsync(MainWindow main, Database db)
     {
         var product = db.Products("UI-001", 0, 50, false).Rows.Single();
-        await ShowDialogAsync(() => CatalogForms.Product(main, db, product, null), form =>
+        await Drive(() => CatalogForms.Product(main, db, product, null), form =>
         {
             Assert(Field(form, "Product.Sell").Text == "25,5", "UI doğrulama başarısız");
             Field(form, "Product.Name").Text = "Düzeltilmiş UI ürünü";
@@ -115,7 +115,7 @@ public static partial class Verification
 
     public static async Task UiPartyChecksAsync(MainWindow main, Database db)
     {
-        await ShowDialogAsync(() => CatalogForms.Party(main, db, null), form =>
+        await Drive(() => CatalogForms.Party(main, db, null), form =>
         {
             Field(form, "Party.Name").Text = "Şule Çığ";
             Field(form, "Party.Phone").Text = "0555 000 00 00";
@@ -143,7 +143,7 @@ public static partial class Verification
         db.SaveCash(debt, "");
         var payment = new CashEntry { PartyId = first.Id, Amount = 100m };
         db.SaveCash(payment, debt.Id);
-        await ShowDialogAsync(() => new CashWindow(db, payment) { Owner = main }.ShowDialog().GetValueOrDefault(),
+        await Drive(() => new CashWindow(db, payment) { Owner = main }.ShowDialog().GetValueOrDefault(),
             async form =>
             {
                 await Task.Delay(250);
@@ -231,7 +231,7 @@ public static partial class Verification
         await ShowPage(main, "İşletmem ve ayarlar");
         var settingsButton = Descendants(main).OfType<Button>().Single(b => b.Content?.ToString() ==
             "Firma bilgilerini ve tercihleri düzenle");
-        await ShowDialogAsync(() => { settingsButton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent)); return true; },
+        await Drive(() => { settingsButton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent)); return true; },
             async form =>
             {
                 Field(form, "Settings.DefaultTax").Text = "101";
@@ -241,7 +241,7 @@ public static partial class Verification
                 await form.Save();
             });
         Assert(db.ReadSettings().DefaultTax == 0m, "UI doğrulama başarısız");
-        await ShowDialogAsync(() => CatalogForms.Product(main, db, null, null), async form =>
+        await Drive(() => CatalogForms.Product(main, db, null, null), async form =>
         {
             Assert(Field(form, "Product.Tax").Text == "0", "UI doğrulama başarısız");
             Field(form, "Product.Name").Text = "KDV sıfır UI";

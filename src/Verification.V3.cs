@@ -65,7 +65,7 @@ public static partial class Verification
         {
             Func<bool> open = () => CatalogForms.Product(owner, db, null, null);
             Func<FormWindow, Task> initialize = async form => { Field(form, "").Text = "Serili ekran ürünü"; Field(form, "Brand").Text = "Atlas"; Field(form, "Model").Text = "X3"; Field(form, "Shelf").Text = "A2"; form.Fields.Children.OfType<ComboBox>().Single(box => box.Items.Cast<object>().Any(item => item.ToString() == "Seri")).SelectedItem = "Seri"; capture(form, "v3-urun-gelismis"); await form.Save(); VerifyScreen(!form.IsVisible, form.Message.Text); };
-            await ConfirmVisibleDialog(open, initialize);
+            await Drive(open, initialize);
             Product saved = db.Products("Atlas X3", 0, 50, false).Rows.Single(); VerifyScreen(saved.Code.Length > 0 && saved.Tracking == "Seri" && saved.Shelf == "A2", "3.0 ekran doğrulaması başarısız");
         }
         internal async Task ExerciseVisibleStockCountScreenAsync()
@@ -73,14 +73,14 @@ public static partial class Verification
             StockBin bin = db.StockBins(product.Id, "", "", 5000).Single();
             Func<bool> open = () => new StockCountWindow(db, [bin]) { Owner = owner }.ShowDialog().GetValueOrDefault();
             Func<FormWindow, Task> initialize = async form => { Field(form, "").Text = "Ekran sayımı"; form.Fields.Children.OfType<DataGrid>().Single().SelectedIndex = 0; Button continueButton = form.Fields.Children.OfType<Button>().Single(); TaskCompletionSource done = new(); Application.Current.Dispatcher.BeginInvoke(async () => { try { FormWindow counting = Application.Current.Windows.OfType<FormWindow>().Last(); counting.Fields.Children.OfType<TextBox>().Single().Text = "8"; await counting.Save(); done.TrySetResult(); } catch (Exception ex) { done.TrySetException(ex); } }); continueButton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent)); await done.Task; capture(form, "v3-sayim"); await form.Save(); VerifyScreen(!form.IsVisible, form.Message.Text); };
-            await ConfirmVisibleDialog(open, initialize);
+            await Drive(open, initialize);
             VerifyScreen(db.GetProduct(product.Id).Stock == 8, "3.0 ekran doğrulaması başarısız");
         }
         internal async Task ExerciseVisibleTransferScreenAsync()
         {
             Func<bool> open = () => new TransferWindow(db, [db.StockBins(product.Id, "", "", 5000).Single()]) { Owner = owner }.ShowDialog().GetValueOrDefault();
             Func<FormWindow, Task> initialize = async form => { form.Fields.Children.OfType<ComboBox>().Single().SelectedValue = "other"; Field(form, "Shelf").Text = "B1"; Field(form, "Note").Text = "Şube sevki"; capture(form, "v3-transfer"); await form.Save(); VerifyScreen(!form.IsVisible, form.Message.Text); };
-            await ConfirmVisibleDialog(open, initialize);
+            await Drive(open, initialize);
             VerifyScreen(db.StockBins(product.Id, "", "", 5000).Single().WarehouseId == "other" && db.GetProduct(product.Id).Stock == 8, "3.0 ekran doğrulaması başarısız");
         }
         internal async Task ExerciseVisibleStockLocationScreenAsync()
@@ -127,7 +127,7 @@ public static partial class Verification
         {
             Func<bool> open = () => { new BulkPriceWindow(db, [db.GetProduct(product.Id)]) { Owner = owner }.ShowDialog(); return true; };
             Func<FormWindow, Task> initialize = async form => { Field(form, "Increase").Text = "10"; Field(form, "Decrease").Text = "0"; await form.Save(); VerifyScreen(form.IsVisible && form.Message.Text.Contains("Önizle"), "3.0 ekran doğrulaması başarısız"); form.Fields.Children.OfType<Button>().Single().RaiseEvent(new RoutedEventArgs(Button.ClickEvent)); capture(form, "v3-toplu-fiyat"); await form.Save(); VerifyScreen(!form.IsVisible, form.Message.Text); };
-            await ConfirmVisibleDialog(open, initialize);
+            await Drive(open, initialize);
             VerifyScreen(db.GetProduct(product.Id).Sell == 110 && db.GetProduct(product.Id).Tax == 0, "3.0 ekran doğrulaması başarısız");
         }
         internal async Task ExerciseVisibleDocumentPaymentAsync()
@@ -158,7 +158,7 @@ public static partial class Verification
             {
                 Func<bool> open = () => { typeof(MainWindow).GetMethod("WorkOptions", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(main, null); return true; };
                 Func<FormWindow, Task> initialize = async form => { form.Width = 600; form.Height = 540; form.UpdateLayout(); Point corner = form.SaveButton.TranslatePoint(default, form); VerifyScreen(corner.Y + form.SaveButton.ActualHeight <= form.ActualHeight, "3.0 ekran doğrulaması başarısız"); Field(form, "").Text = "7"; Field(form, "").Text = "2"; Field(form, "").Text = "15"; capture(form, "v3-calisma-ayarlari"); await form.Save(); VerifyScreen(!form.IsVisible, form.Message.Text); };
-                await ConfirmVisibleDialog(open, initialize);
+                await Drive(open, initialize);
                 VerifyScreen(db.ReadSettings().BackupKeep == 7 && db.ReadSettings().LabelColumns == 2 && db.ReadSettings().ExpiryWarningDays == 15, "3.0 ekran doğrulaması başarısız");
             }
             finally { main.Close(); }
