@@ -48,11 +48,6 @@ public static partial class Verification
         return product;
     }
 
-    internal static void assertUi(bool value, string message = "Stok arayüz kontrolü başarısız")
-    {
-        if (!value) throw new Exception(message);
-    }
-
     internal static async Task Drive(Func<bool> show, Func<FormWindow, Task> action)
     {
         var done = new TaskCompletionSource();
@@ -70,11 +65,6 @@ public static partial class Verification
         }, DispatcherPriority.Background);
         show();
         await done.Task;
-    }
-
-    internal static void assertRecovery(bool value)
-    {
-        if (!value) throw new Exception("Kurtarma doğrulaması başarısız.");
     }
 
     internal static bool Throws(Action action)
@@ -102,11 +92,6 @@ public static partial class Verification
     }
 
     internal static DateTime Day(int day) => new(2024, 1, day);
-
-    internal static void check21Ui(bool value)
-    {
-        if (!value) throw new Exception("2.1 arayüz doğrulaması başarısız.");
-    }
 
     internal static void Verify(bool b, string why = "3.0.1 kontrolü başarısız")
     {

@@ -226,21 +226,8 @@ public static partial class Verification
         await test("4.0 uzun teklif ve karşılaştırma PDF sayfaları oluşur",s.LongPdfScreen);
     }
     internal static void Require(bool b,string message="Doğrulama başarısız"){if(!b)throw new Exception(message);}
-    internal static void ExpectRejected(Action action){
-        try{action();}
-        catch(InvalidOperationException){return;}
-        catch(UnauthorizedAccessException){return;}
-        throw new Exception("İşlem reddedilmeliydi.");
-    }
-
-    internal static void RowCheck(bool value){if(!value)throw new Exception("Satır ekleme / arama / düzenleme doğrulanamadı.");}
     internal static IEnumerable<DependencyObject> Descendants(DependencyObject root)=>ExpandedUiAudit.Walk(root);
     internal static Button FindButton(Window w,string text)=>Descendants(w).OfType<Button>().Single(b=>b.Content?.ToString()==text);
-    internal static async Task WaitFor(Func<bool> check)
-    {
-        for(var i=0;i<100;i++){if(check())return;await Task.Delay(25);}
-        throw new TimeoutException("Pencere hazır olmadı.");
-    }
 
     internal static void LoadCheck(bool value,string text="Yük testi doğrulaması başarısız"){if(!value)throw new Exception(text);}
 }
