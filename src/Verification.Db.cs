@@ -64,13 +64,13 @@ public static partial class Verification
             var sale = doc30(stock.item, scope.party.Id, 2);
             scope.store.SaveDocument(sale);
             check30(scope.store.GetDocument(sale.Id)!.Total == 240 && scope.store.GetParty(scope.party.Id).Balance == 240);
-            guard30(() => scope.store.SaveDocument(doc30(stock.item, scope.party.Id, 4)));
+            Rejects(() => scope.store.SaveDocument(doc30(stock.item, scope.party.Id, 4)));
         });
         test("3.0 toplu fiyat ve KDV güncellenir, değişmiş seçim hiçbir ürünü değiştirmez", () =>
         {
             price.ApplyBulkPrices();
             check30(scope.store.GetProduct(price.first.Id)!.Sell == 132 && scope.store.GetProduct(price.second.Id)!.Sell == 132);
-            guard30(price.ApplyBulkPrices);
+            Rejects(price.ApplyBulkPrices);
             check30(scope.store.GetProduct(price.first.Id)!.Sell == 132);
         });
         test("3.0 ürün kartından stok eklenir", () =>
@@ -122,9 +122,9 @@ public static partial class Verification
             db.ChangeProductStock(request);
             db.ChangeProductStock(request);
             assertStock(db.GetProduct(item.Id)!.Stock == 21);
-            mustFail(() => db.ChangeProductStock(request with { Id = N.Id() }));
-            mustFail(() => db.ChangeProductStock(StockRequest(db, item.Id, "remove", 22, null)));
-            mustFail(() => db.ChangeProductStock(StockRequest(db, item.Id, "set", 21, null)));
+            Rejects(() => db.ChangeProductStock(request with { Id = N.Id() }));
+            Rejects(() => db.ChangeProductStock(StockRequest(db, item.Id, "remove", 22, null)));
+            Rejects(() => db.ChangeProductStock(StockRequest(db, item.Id, "set", 21, null)));
             assertStock(db.GetProduct(item.Id)!.Stock == 21 && db.Documents("", 0, 50).Count == 5);
         });
     }
@@ -177,7 +177,7 @@ public static partial class Verification
             clock = now.AddDays(11);
             paid.SaveProduct(new Product { Name = "Ödenmiş ürün" });
             LicenseCheck(paid.Trial.Active && !unpaid.Trial.Active && unpaid.Trial.Label == "Görüntüleme modu");
-            mustFail(() => unpaid.SaveProduct(new Product { Name = "Ödemesiz ürün" }));
+            Rejects(() => unpaid.SaveProduct(new Product { Name = "Ödemesiz ürün" }));
             return Task.CompletedTask;
         });
     }

@@ -35,12 +35,6 @@ public static partial class Verification
         if (!value) throw new Exception("Ürün stok kontrolü başarısız.");
     }
 
-    internal static void mustFail(Action action)
-    {
-        try { action(); } catch (InvalidOperationException) { return; } catch (UnauthorizedAccessException) { return; }
-        throw new Exception("İşlem reddedilmeliydi.");
-    }
-
     internal static Product product(Database db, decimal opening = 0m)
     {
         var product = new Product { Name = "Özel takım", Unit = "Takım", Buy = 12.5m, Tax = 20m };
@@ -171,14 +165,6 @@ public static partial class Verification
         if (!value) throw new Exception(why);
     }
 
-    internal static void guard30(Action action)
-    {
-        try { action(); }
-        catch (InvalidOperationException) { return; }
-        catch (UnauthorizedAccessException) { return; }
-        throw new Exception("İşlem reddedilmeliydi.");
-    }
-
     internal static Product product30(Database db, string name = "Ürün", decimal stock = 20m)
     {
         var product = new Product { Name = name, Buy = 10m, Sell = 120m, Tax = 20m };
@@ -198,7 +184,6 @@ public static partial class Verification
     }
 
     internal static void Check(bool v, string message = "4.0 doğrulaması başarısız") { if (!v) throw new Exception(message); }
-    internal static void Fails(Action a) { try { a(); } catch (InvalidOperationException) { return; } catch (UnauthorizedAccessException) { return; } throw new Exception("İşlem reddedilmeliydi."); }
     internal static Product BaseProduct(Database d, decimal stock = 10) { var p = new Product { Name = "Çelik civata", Buy = 10, Sell = 20, Tax = 20 }; d.SaveProduct(p, null, stock); return p; }
     internal static TradeFile BaseFile(Product p) => new() { Kind = "Satın alma talebi", Title = "Bakım projesi", Project = "Proje A", Lines = [new TradeLine { Amount = new Line { ProductId = p.Id, Name = p.Name, Unit = p.Unit, Quantity = 6, Tax = 20 } }] };
 
@@ -230,7 +215,6 @@ public static partial class Verification
     internal static void Expect(bool b) { if (!b) throw new Exception("4.0.3 kontrolü başarısız."); }
     internal static void Fail(Action action) { try { action(); } catch (InvalidOperationException) { return; } catch (UnauthorizedAccessException) { return; } throw new Exception("İşlem reddedilmedi."); }
     internal static void OperationCheck(bool b, string message = "4.0 işlem doğrulaması başarısız") { if (!b) throw new Exception(message); }
-    internal static void OperationRejected(Action action) { try { action(); } catch (InvalidOperationException) { return; } catch (UnauthorizedAccessException) { return; } throw new Exception("İşlem reddedilmeliydi."); }
     internal static void CheckScreen(bool b, string message = "4.0 ekran doğrulaması başarısız") { if (!b) throw new Exception(message); }
     private sealed class LicenseTransport : HttpMessageHandler
     {

@@ -262,13 +262,13 @@ public static partial class Verification
                 && db.MoneyAccounts().Single(a => a.Id == "bank").Balance == 250
                 && db.Overview().Cash == before
                 && db.Cash().Count == 1);
-            OperationRejected(() => db.SaveMoneyTransfer(transfer with { Amount = 300 }));
+            Rejects(() => db.SaveMoneyTransfer(transfer with { Amount = 300 }));
             db.CancelMoneyTransfer(transfer);
             OperationCheck(db.MoneyAccounts().Single(a => a.Id == "cash").Balance == 1000
                 && db.MoneyAccounts().Single(a => a.Id == "bank").Balance == 0, "4.0 işlem doğrulaması başarısız");
-            OperationRejected(() => db.SaveMoneyTransfer(transfer));
+            Rejects(() => db.SaveMoneyTransfer(transfer));
             db.SetPeriodLock(DateTime.Today, null, "Test406406!");
-            OperationRejected(() => db.SaveMoneyTransfer(transfer with { Id = N.Id() }));
+            Rejects(() => db.SaveMoneyTransfer(transfer with { Id = N.Id() }));
         }
 
         internal void Basket()
@@ -343,8 +343,8 @@ public static partial class Verification
             OperationCheck(db.Attachments(request.Id).Count == 1
                 && db.TradeAttachmentBytes(attachment).Length == 6
                 && !db.ViewSettings("main-Ürünler").Columns.Single().Visible, "4.0 işlem doğrulaması başarısız");
-            OperationRejected(() => db.AddTradeAttachment(N.Id(), request.Id, "run.exe", [1, 2, 3]));
-            OperationRejected(() => db.DeleteUnusedProduct(db.GetProduct(product.Id)));
+            Rejects(() => db.AddTradeAttachment(N.Id(), request.Id, "run.exe", [1, 2, 3]));
+            Rejects(() => db.DeleteUnusedProduct(db.GetProduct(product.Id)));
         }
     }
 

@@ -63,10 +63,10 @@ public static partial class Verification
             Check(db.GetDocument(doc).Total == 244m &&
                   db.GetParty(vendor.Id).Balance == -244m,
                 "4.0 doğrulaması başarısız");
-            Fails(() => db.SaveDocument(db.GetDocument(doc)));
+            Rejects(() => db.SaveDocument(db.GetDocument(doc)));
             TradeFile current = db.GetTrade(order.Id);
             amount.Quantity = 5;
-            Fails(() => db.ReceiveTrade(N.Id(), current.Id,
+            Rejects(() => db.ReceiveTrade(N.Id(), current.Id,
                 current.Revision, DateTime.Today, rows));
             Check(db.GetProduct(product.Id).Stock == 2m, "4.0 doğrulaması başarısız");
             amount.Quantity = 4;
@@ -116,13 +116,13 @@ public static partial class Verification
             f = db.GetTrade(f.Id);
             Check(f.Lines[0].SelectedOffer == "" && db.TradeHistory(offer.Id).Count == 2,
                 "4.0 doğrulaması başarısız");
-            Fails(() => db.ConvertTrade(N.Id(), f.Id, f.Revision));
+            Rejects(() => db.ConvertTrade(N.Id(), f.Id, f.Revision));
             TradeFile stale = f.Copy();
             f.Title = "Güncel";
             db.SaveTrade(f);
-            Fails(() => db.SaveTrade(stale));
+            Rejects(() => db.SaveTrade(stale));
             f.Lines[0].Amount.Quantity = 3m;
-            Fails(() => db.SaveTrade(f));
+            Rejects(() => db.SaveTrade(f));
         }
 
         internal void Reserve()
@@ -150,7 +150,7 @@ public static partial class Verification
             db.SetTradeStatus(order.Id, order.Revision, "Onaylandı");
             order = db.GetTrade(order.Id);
             Check(db.ReservedStock(product.Id, "") == 6m, "4.0 doğrulaması başarısız");
-            Fails(() => db.SaveDocument(new Document
+            Rejects(() => db.SaveDocument(new Document
             {
                 Lines = [new Line
                 {
@@ -195,9 +195,9 @@ public static partial class Verification
             var fefo = db.SuggestStock(request, DateTime.Today, "FEFO", "");
             Check(fefo[0].Lot == "NEW" && fefo[0].Quantity == 3m && fefo[1].Quantity == 1m,
                 "4.0 doğrulaması başarısız");
-            Fails(() => db.SuggestStock(request, DateTime.Today.AddDays(-3), "FIFO", ""));
+            Rejects(() => db.SuggestStock(request, DateTime.Today.AddDays(-3), "FIFO", ""));
             request.Quantity = 6m;
-            Fails(() => db.SuggestStock(request, DateTime.Today, "FIFO", ""));
+            Rejects(() => db.SuggestStock(request, DateTime.Today, "FIFO", ""));
         }
 
         internal void Access()
@@ -209,11 +209,11 @@ public static partial class Verification
             db.SaveUser("staff", "personel", "Test406406!", "Personel",
                 false, ["catalog"]);
             db.Login("personel", "Test406406!");
-            Fails(() => db.SaveTrade(BaseFile(product)));
+            Rejects(() => db.SaveTrade(BaseFile(product)));
             db.Login("admin", "Test406406!");
             db.SetPeriodLock(DateTime.Today, null, "Test406406!");
-            Fails(() => db.SetTradeStatus(file.Id, file.Revision, "Gönderildi"));
-            Fails(() => db.SaveTrade(BaseFile(product)));
+            Rejects(() => db.SetTradeStatus(file.Id, file.Revision, "Gönderildi"));
+            Rejects(() => db.SaveTrade(BaseFile(product)));
             Check(db.GetTrade(file.Id).Revision == 1, "4.0 doğrulaması başarısız");
         }
     }

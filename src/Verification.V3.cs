@@ -180,7 +180,7 @@ public static partial class Verification
             Product generated = new() { Name = "Ürün" }; database.SaveProduct(generated, null, 0);
             Check(coded.Code != generated.Code && !coded.Identity.Contains(coded.Code), "4.0 doğrulaması başarısız");
             Product duplicate = new() { Name = "Başka", Code = coded.Code.ToLowerInvariant() };
-            Fails(() => database.SaveProduct(duplicate, null, 0));
+            Rejects(() => database.SaveProduct(duplicate, null, 0));
             coded.Code = "CVT-001"; database.SaveProduct(coded, null, 0);
             Check(database.GetProduct(coded.Id).Code == "CVT-001" && database.Products("cvt-001", 0, 50, false).Count == 1, "4.0 doğrulaması başarısız");
         }
