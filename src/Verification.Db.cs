@@ -64,13 +64,13 @@ public static partial class Verification
             var sale = doc30(stock.item, scope.party.Id, 2);
             scope.store.SaveDocument(sale);
             check30(scope.store.GetDocument(sale.Id)!.Total == 240 && scope.store.GetParty(scope.party.Id).Balance == 240);
-            guard30(() => scope.store.SaveDocument(doc30(stock.item, scope.party.Id, 4)));
+            Rejects(() => scope.store.SaveDocument(doc30(stock.item, scope.party.Id, 4)));
         });
         test("3.0 toplu fiyat ve KDV güncellenir, değişmiş seçim hiçbir ürünü değiştirmez", () =>
         {
             price.ApplyBulkPrices();
             check30(scope.store.GetProduct(price.first.Id)!.Sell == 132 && scope.store.GetProduct(price.second.Id)!.Sell == 132);
-            guard30(price.ApplyBulkPrices);
+            Rejects(price.ApplyBulkPrices);
             check30(scope.store.GetProduct(price.first.Id)!.Sell == 132);
         });
         test("3.0 ürün kartından stok eklenir", () =>
@@ -122,9 +122,9 @@ public static partial class Verification
             db.ChangeProductStock(request);
             db.ChangeProductStock(request);
             assertStock(db.GetProduct(item.Id)!.Stock == 21);
-            mustFail(() => db.ChangeProductStock(request with { Id = N.Id() }));
-            mustFail(() => db.ChangeProductStock(StockRequest(db, item.Id, "remove", 22, null)));
-            mustFail(() => db.ChangeProductStock(StockRequest(db, item.Id, "set", 21, null)));
+            Rejects(() => db.ChangeProductStock(request with { Id = N.Id() }));
+            Rejects(() => db.ChangeProductStock(StockRequest(db, item.Id, "remove", 22, null)));
+            Rejects(() => db.ChangeProductStock(StockRequest(db, item.Id, "set", 21, null)));
             assertStock(db.GetProduct(item.Id)!.Stock == 21 && db.Documents("", 0, 50).Count == 5);
         });
     }
@@ -145,22 +145,22 @@ public static partial class Verification
         await Check("Ödemesi bulunmayan bilgisayar lisans almaz; istek ürün ve cihazı bildirir", async () =>
         {
             var service = new LicenseService(home, false, device, key, transport);
-            license(!await service.RefreshAsync() && !File.Exists(Path.Combine(home, "lisans.bin")) && transport.Request.Contains(device) && transport.Request.Contains("stok-depo-1"));
+            LicenseCheck(!await service.RefreshAsync() && !File.Exists(Path.Combine(home, "lisans.bin")) && transport.Request.Contains(device) && transport.Request.Contains("stok-depo-1"));
         });
         await Check("Başka anahtarla imzalanmış ödeme yanıtı lisans açmaz", async () =>
         {
             using var forger = RSA.Create(2048);
             transport.Reply = Paid(forger);
             var service = new LicenseService(home, false, device, key, transport);
-            license(!await service.RefreshAsync() && service.Message.StartsWith("Lisans doğrulanamadı"));
+            LicenseCheck(!await service.RefreshAsync() && service.Message.StartsWith("Lisans doğrulanamadı"));
         });
         await Check("İmzalı ödeme lisansı açar; bağlantı kesilince kayıtlı lisans geçerli kalır", async () =>
         {
             transport.Reply = Paid(rsa);
-            license(await new LicenseService(home, false, device, key, transport).RefreshAsync());
+            LicenseCheck(await new LicenseService(home, false, device, key, transport).RefreshAsync());
             transport.Offline = true;
             var offline = new LicenseService(home, false, device, key, transport);
-            license(offline.Active && await offline.RefreshAsync() && offline.Message.Contains("ulaşılamadı") && !new LicenseService(home, false, new('e', 64), key, transport).Active);
+            LicenseCheck(offline.Active && await offline.RefreshAsync() && offline.Message.Contains("ulaşılamadı") && !new LicenseService(home, false, new('e', 64), key, transport).Active);
         });
         await Check("Biten deneme ödenmiş lisansla yazmaya açılır, ödemesiz görüntüleme modunda kalır", () =>
         {
@@ -176,8 +176,8 @@ public static partial class Verification
             var unpaid = Expired("payment-unpaid", new LicenseService(Path.Combine(root, "payment-unpaid"), false, device, key, transport, true));
             clock = now.AddDays(11);
             paid.SaveProduct(new Product { Name = "Ödenmiş ürün" });
-            license(paid.Trial.Active && !unpaid.Trial.Active && unpaid.Trial.Label == "Görüntüleme modu");
-            mustFail(() => unpaid.SaveProduct(new Product { Name = "Ödemesiz ürün" }));
+            LicenseCheck(paid.Trial.Active && !unpaid.Trial.Active && unpaid.Trial.Label == "Görüntüleme modu");
+            Rejects(() => unpaid.SaveProduct(new Product { Name = "Ödemesiz ürün" }));
             return Task.CompletedTask;
         });
     }

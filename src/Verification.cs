@@ -24,7 +24,7 @@ public static partial class Verification
 {
     private static void V4Checks(string root,Action<string,Action> test)
     {
-        var s=new Checks40{root=root};
+        var s=new V4CheckScope{root=root};
         test("4.0 özel ürün kodu tekildir, boş kod otomatik ve isim sütunu sadedir",s.CheckProductCodes);
         test("4.0 sütun tercihleri kullanıcıya özeldir ve yeniden açılışta korunur",s.CheckViewPreferences);
         test("4.0 ek gider KDV dahil/hariç doğru, iskontodan bağımsızdır",()=>
@@ -56,7 +56,7 @@ public static partial class Verification
     private static void V401Checks(string root,Action<string,Action> test)
     {
         // 4.0.1 serbest malzeme talebi
-        var s=new Checks401{root=root};
+        var s=new V401CheckScope{root=root};
         s.db=s.Create("materials"); s.vendor=new Party{Name="Örnek Tedarik A.Ş.",Email="supplier@example.com"};s.db.SaveParty(s.vendor);
         s.f=new TradeFile{Title="Teknik malzeme araştırması",Kind="Satın alma talebi",Lines=new(){new TradeLine{Amount=new Line{Name="Özel ölçü civata",Unit="Set",Quantity=1.5M,Tax=20}}}};
         test("4.0.1 hiç ürün yokken serbest malzeme kaydolur; stok ve borç oluşmaz",s.SaveFreeRequest);
@@ -64,7 +64,7 @@ public static partial class Verification
         test("4.0.1 serbest malzeme düzenlenir; eski revizyon ve silinmiş kayıt korunur",s.RejectStaleAndInvalid);
         s.offer=new VendorOffer{FileId=s.f.Id,LineId=s.f.Lines[0].Id,PartyId=s.vendor.Id,Amount=s.f.Lines[0].Amount.Copy(),Delivery=DateTime.Today.AddDays(5)};s.offer.Amount.Price=100.50M;
         test("4.0.1 serbest malzeme firma fiyatı toplar; fiyat ilerlemesi güncellenir",s.SaveVendorOffer);
-        s.order=null!; test("4.0.1 serbest talep siparişe dönüşür; ürün kartı kendiliğinden açılmaz",s.ConvertToOrder);
+        test("4.0.1 serbest talep siparişe dönüşür; ürün kartı kendiliğinden açılmaz",s.ConvertToOrder);
         test("4.0.1 serbest sipariş ürüne bağlanmadan teslim edilemez; yarım kayıt yok",s.RejectUnlinkedReceipt);
         s.product=new Product{Name="Stokta izlenecek civata",Unit="Set"};
         test("4.0.1 ürün eşleştirme birim ve revizyonu doğrular; seçili fiyat korunur",s.LinkProduct);
@@ -92,8 +92,8 @@ public static partial class Verification
         test("4.0.1 CSV dosyasından serbest malzeme okuma",s.CsvImport);
         test("4.0.1 gerçek XLSX sayfasında serbest malzeme, sayısal miktar ve Excel tarihi",s.DeliveryDateImport);
         test("4.0.1 barkodsuz ürün aktarımı çoklu boşları kabul eder, tekrarlı dolu barkod atomik reddedilir",s.BarcodeImportIdentity);
-        test("4.0.1 serbest satış teklifi siparişe ve ürün bağlantısı sonrası sevkiyata dönüşür",s.gll);
-        test("4.0.1 hızlı satış fiyatı yalnızca satışı değiştirir; KDV dahil doğru",s.glm);
+        test("4.0.1 serbest satış teklifi siparişe ve ürün bağlantısı sonrası sevkiyata dönüşür",s.FreeSalesQuote);
+        test("4.0.1 hızlı satış fiyatı yalnızca satışı değiştirir; KDV dahil doğru",s.QuickSalePrice);
         test("4.0.1 hızlı satış geçersiz fiyat satırı değiştirmez",()=>
         {
             var basket=new Document();QuickBasket.Add(basket,new Product{Name="A",Sell=100},null);var line=basket.Lines[0];
@@ -102,13 +102,13 @@ public static partial class Verification
         });
         // 4.0.1 firma logosu
         s.logoDb=s.Create("logo");
-        test("4.0.1 logo oranı korunur küçültülür; bozuk dosya mevcut logoyu bozmaz",s.gln);
-        test("4.0.1 logo değişimi normal ayar kaydından bağımsız ve tam yedekte",s.glo);
-        test("4.0.1 logolu uzun onay PDF'sinde sınırlar ve iç bilgi ayrımı",s.glp);
-        test("4.0.1 rol ve süresi bitmiş denemede serbest kayıt da sınırlıdır",s.glq);
+        test("4.0.1 logo oranı korunur küçültülür; bozuk dosya mevcut logoyu bozmaz",s.LogoScaling);
+        test("4.0.1 logo değişimi normal ayar kaydından bağımsız ve tam yedekte",s.LogoBackup);
+        test("4.0.1 logolu uzun onay PDF'sinde sınırlar ve iç bilgi ayrımı",s.LogoConfirmationPdf);
+        test("4.0.1 rol ve süresi bitmiş denemede serbest kayıt da sınırlıdır",s.FreeRecordLimits);
         // 4.0.1 Outlook taslağı ve güncelleme sürümü
-        test("4.0.1 Outlook taslağı alıcı konu metin ve PDF ile hazırlanır; gönderme yok",s.glt);
-        test("4.0.1 Outlook beklerken ikinci taslak başlatılmaz; başarısızlık ödeme veya kayıt değiştirmez",s.glu);
+        test("4.0.1 Outlook taslağı alıcı konu metin ve PDF ile hazırlanır; gönderme yok",s.OutlookDraft);
+        test("4.0.1 Outlook beklerken ikinci taslak başlatılmaz; başarısızlık ödeme veya kayıt değiştirmez",s.OutlookPending);
         test("4.0.1 güncelleme sürümü assembly ile aynıdır ve aynı sürüm yeniden önerilmez",()=>
         {
             Ensure(UpdateService.Current.ToString(3)==typeof(Verification).Assembly.GetName().Version!.ToString(3),"4.0.1 kontrolü başarısız");
@@ -117,22 +117,21 @@ public static partial class Verification
     }
     private static async Task V401UiChecks(Window owner,string root,Func<string,Func<Task>,Task> test,Action<Window,string> capture)
     {
-        Database db=null!;TradeFile f=null!;
-        db=new Database(Path.Combine(root,"v401-ui"),true);db.Setup("Çığ Teknik Satın Alma A.Ş.","admin","Test406406!");
+        var db=new Database(Path.Combine(root,"v401-ui"),true);db.Setup("Çığ Teknik Satın Alma A.Ş.","admin","Test406406!");
         var uiSettings=db.ReadSettings();uiSettings.Purchasing=true;uiSettings.SalesQuotes=true;uiSettings.QuickSale=true;db.SaveSettings(uiSettings);
-        f=new TradeFile{Title="Serbest malzeme projesi",Kind="Satın alma talebi"};
-        var s=new zy{db=db,f=f,owner=owner,capture=capture,root=root};
-        await test("4.0.1 ürün olmadan serbest talep ekleme ve düzenleme ekranı kaydeder",s.gni);
-        await test("4.0.1 kaydedilmiş talep gerçek listeden Aç düğmesiyle tekrar açılır",s.gnl);
-        await test("4.0.1 Excel panosu önizleme hatalı satırda kaydetmez, doğru miktarı ekler",s.gno);
-        await test("4.0.1 hızlı satışta fiyat düğmesi, KDV dahil toplam ve tahsilat",s.gnr);
-        await test("4.0.1 Excel ürün aktarımında tekrarlı barkod ekranda düzeltilir; boş barkod kabul edilir",s.gnt);
+        var f=new TradeFile{Title="Serbest malzeme projesi",Kind="Satın alma talebi"};
+        var s=new V401UiScope{db=db,f=f,owner=owner,capture=capture,root=root};
+        await test("4.0.1 ürün olmadan serbest talep ekleme ve düzenleme ekranı kaydeder",s.FreeRequestScreen);
+        await test("4.0.1 kaydedilmiş talep gerçek listeden Aç düğmesiyle tekrar açılır",s.ReopenRequestScreen);
+        await test("4.0.1 Excel panosu önizleme hatalı satırda kaydetmez, doğru miktarı ekler",s.ClipboardImportScreen);
+        await test("4.0.1 hızlı satışta fiyat düğmesi, KDV dahil toplam ve tahsilat",s.QuickSalePriceScreen);
+        await test("4.0.1 Excel ürün aktarımında tekrarlı barkod ekranda düzeltilir; boş barkod kabul edilir",s.ProductImportScreen);
         await test("4.0.1 aktarımda 300 sonrasındaki hata seçilir; vazgeçme ve geçersiz düzeltme kaydetmez",s.ImportErrorScreen);
         await test("4.0.1 logo ve sipariş onay metni küçük pencerede erişilebilir",s.LogoSmallWindowScreen);
     }
     private static void V403Checks(string root,Action<string,Action> test)
     {
-        var s=new Checks403{root=root};
+        var s=new V403CheckScope{root=root};
         // 4.0.3 toplu ürün fiyat güncellemesi
         test("4.0.3 tüm ürünler kapsamı ikinci sayfayı kapsar, arşiv ve belgeler korunur",s.BulkAllProducts);
         test("4.0.3 kategori ve seçim yalnız doğru ürünleri değiştirir",s.BulkCategorySelection);
@@ -166,9 +165,8 @@ public static partial class Verification
     }
     private static async Task V403UiChecks(Window owner,string root,Func<string,Func<Task>,Task> test,Action<Window,string> capture)
     {
-        Database db=null!;
-        db=new Database(Path.Combine(root,"v403-ui"),true);db.Setup("4.0.3 Ekran","admin","Demo406406!");
-        var s=new aaq{root=root,owner=owner,db=db,capture=capture};
+        var db=new Database(Path.Combine(root,"v403-ui"),true);db.Setup("4.0.3 Ekran","admin","Demo406406!");
+        var s=new V403UiScope{root=root,owner=owner,db=db,capture=capture};
         await test("4.0.3 ürün yardımında dahil fiyat net kaydedilir; oran ve özet anında değişir",s.PriceHelperScreen);
         await test("4.0.3 toplu kapsam 50 satırdan fazlasını önizler; onay ve küçük pencere",s.BulkPreviewScreen);
         await test("4.0.3 toplu kapsam değişince eski önizleme ve onay sıfırlanır",s.BulkResetScreen);
@@ -182,8 +180,8 @@ public static partial class Verification
             using var writer=new StreamWriter(Path.Combine(root,"arithmetic-v4.jsonl"));var random=new Random(4002026);
             for(var i=0;i<5000;i++)
             {
-                var source=(decimal)random.Next(1,20000)/100M;var cost=(decimal)random.Next(0,10000000)/10000M;var line=new Line{Quantity=source,Price=cost,Extra=(decimal)random.Next(0,100000)/100M,
-                    Tax=new[]{0M,1,10,20,8,18,100}[i%7],Discount=(decimal)random.Next(0,10001)/100M,TaxIncluded=i%2==0};
+                var source=random.Next(1,20000)/100M;var cost=random.Next(0,10000000)/10000M;var line=new Line{Quantity=source,Price=cost,Extra=random.Next(0,100000)/100M,
+                    Tax=new[]{0M,1,10,20,8,18,100}[i%7],Discount=random.Next(0,10001)/100M,TaxIncluded=i%2==0};
                 if(i%3!=0)line.ConvertUnit("Koli",new[]{3,12,24,.5M}[i%4],source,cost);
                 line.ValidateConversion();
                 writer.WriteLine(JsonSerializer.Serialize(new{source,cost,extra=line.Extra,discount=line.Discount,tax=line.Tax,included=line.TaxIncluded,gross=line.Gross,discounted=line.DiscountAmount,net=line.Net,taxAmount=line.TaxAmount,total=line.Total}));
@@ -210,17 +208,16 @@ public static partial class Verification
     }
     private static async Task V4UiChecks(Window owner,string root,Func<string,Func<Task>,Task> test,Action<Window,string> capture)
     {
-        Database db=null!;Product p=null!;TradeFile request=null!;TradeFile order=null!;
-        db=new Database(Path.Combine(root,"v4-ui"),true);db.Setup("4.0 İstanbul İşletmesi","admin","Test406406!");
-        p=new Product{Name="Paslanmaz çelik civata",Barcode="869401",Sell=100,Tax=20};db.SaveProduct(p,null,20);
+        var db=new Database(Path.Combine(root,"v4-ui"),true);db.Setup("4.0 İstanbul İşletmesi","admin","Test406406!");
+        var p=new Product{Name="Paslanmaz çelik civata",Barcode="869401",Sell=100,Tax=20};db.SaveProduct(p,null,20);
         var party=new Party{Name="Tedarikçi Firma"};db.SaveParty(party);
         var settings=db.ReadSettings();settings.SalesQuotes=true;settings.Purchasing=true;settings.Projects=true;settings.Deadlines=true;settings.QuickSale=true;settings.UnitConversions=true;settings.PriceLists=true;settings.Reservations=true;settings.PickingMethod="FEFO";settings.Warehouses=true;settings.Tracking=true;settings.PaymentAccounts=true;db.SaveSettings(settings);
-        request=new TradeFile{Title="Bakım malzemeleri",Kind="Satın alma talebi",Lines=new(){new TradeLine{Amount=new Line{ProductId=p.Id,Name=p.Name,Quantity=3,Price=100,Tax=20},Delivery=DateTime.Today.AddDays(2)}}};
+        var request=new TradeFile{Title="Bakım malzemeleri",Kind="Satın alma talebi",Lines=new(){new TradeLine{Amount=new Line{ProductId=p.Id,Name=p.Name,Quantity=3,Price=100,Tax=20},Delivery=DateTime.Today.AddDays(2)}}};
         db.SaveTrade(request);
-        order=request.Copy();order.Id=N.Id();order.Number="";order.Revision=0;order.Kind="Alış siparişi";order.PartyId=party.Id;
+        var order=request.Copy();order.Id=N.Id();order.Number="";order.Revision=0;order.Kind="Alış siparişi";order.PartyId=party.Id;
         order.Lines.ForEach(l=>l.Id=N.Id());
         db.SaveTrade(order);db.SetTradeStatus(order.Id,order.Revision,"Onaylandı");order=db.GetTrade(order.Id)!;
-        var s=new abf{db=db,owner=owner,capture=capture,request=request,order=order,p=p,root=root};
+        var s=new V4UiScope{db=db,owner=owner,capture=capture,request=request,order=order,p=p,root=root};
         await test("4.0 sütunlar güncellemede açık; kullanıcı seçince gizlenir, yeniden açılır",s.ColumnScreen);
         await test("4.0 yeni teklif ekranı kaydeder, ikinci Kaydet ikinci teklif oluşturmaz",s.NewQuoteScreen);
         await test("4.0 tüm yeni pencereler küçük ekranda açılır; kaydetme erişilebilir",s.SmallWindowScreens);
@@ -229,21 +226,8 @@ public static partial class Verification
         await test("4.0 uzun teklif ve karşılaştırma PDF sayfaları oluşur",s.LongPdfScreen);
     }
     internal static void Require(bool b,string message="Doğrulama başarısız"){if(!b)throw new Exception(message);}
-    internal static void ExpectRejected(Action action){
-        try{action();}
-        catch(InvalidOperationException){return;}
-        catch(UnauthorizedAccessException){return;}
-        throw new Exception("İşlem reddedilmeliydi.");
-    }
-
-    internal static void RowCheck(bool value){if(!value)throw new Exception("Satır ekleme / arama / düzenleme doğrulanamadı.");}
     internal static IEnumerable<DependencyObject> Descendants(DependencyObject root)=>ExpandedUiAudit.Walk(root);
     internal static Button FindButton(Window w,string text)=>Descendants(w).OfType<Button>().Single(b=>b.Content?.ToString()==text);
-    internal static async Task WaitFor(Func<bool> check)
-    {
-        for(var i=0;i<100;i++){if(check())return;await Task.Delay(25);}
-        throw new TimeoutException("Pencere hazır olmadı.");
-    }
 
     internal static void LoadCheck(bool value,string text="Yük testi doğrulaması başarısız"){if(!value)throw new Exception(text);}
 }

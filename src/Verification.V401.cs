@@ -2,18 +2,20 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
+using System.Reflection;
 using System.Text.Json;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Media.Imaging;
 
 namespace StokDepo;
 
 public static partial class Verification
 {
-    private sealed partial class Checks401
+    private sealed partial class V401CheckScope
     {
-        internal void gll()
+        internal void FreeSalesQuote()
         {
             Database database = Create("free-sale");
             Party customer = new() { Name = "Müşteri" };
@@ -37,7 +39,7 @@ public static partial class Verification
             Ensure(database.GetProduct(product.Id).Stock == 1.5m && database.GetParty(customer.Id).Balance == 180 && database.GetDocument(documentId).Total == 180, "4.0.1 kontrolü başarısız");
         }
 
-        internal void glm()
+        internal void QuickSalePrice()
         {
             Database database = Create("quick-price");
             Product product = new() { Name = "Fiyat ürünü", Sell = 100, Tax = 20 };
@@ -56,18 +58,18 @@ public static partial class Verification
             Ensure(database.GetProduct(product.Id).Sell == 100 && database.GetProduct(product.Id).Stock == 3 && database.GetDocument(sale.Id).Total == 210 && database.Overview().Cash == 210, "4.0.1 kontrolü başarısız");
         }
 
-        internal void gln()
+        internal void LogoScaling()
         {
             byte[] logo = LogoFixture(1600, 400);
             logoDb.SetCompanyLogo(logo, "");
             Settings settings = logoDb.ReadSettings();
-            System.Windows.Media.Imaging.BitmapSource image = CompanyLogo.Decode(settings.LogoBytes)!;
+            BitmapSource image = CompanyLogo.Decode(settings.LogoBytes)!;
             Ensure(image.PixelWidth == 1024 && image.PixelHeight == 256, "4.0.1 kontrolü başarısız");
             Rejects(() => logoDb.SetCompanyLogo([1, 2, 3], settings.LogoKey));
             Ensure(logoDb.ReadSettings().LogoKey == settings.LogoKey, "4.0.1 kontrolü başarısız");
         }
 
-        internal void glo()
+        internal void LogoBackup()
         {
             Settings old = logoDb.ReadSettings();
             logoDb.SetCompanyLogo(LogoFixture(100, 100), old.LogoKey);
@@ -85,7 +87,7 @@ public static partial class Verification
             Ensure(logoDb.ReadSettings().LogoBytes!.SequenceEqual(current.LogoBytes!), "4.0.1 kontrolü başarısız");
         }
 
-        internal void glp()
+        internal void LogoConfirmationPdf()
         {
             TradeFile order = new() { Kind = "Alış siparişi", Status = "Onaylandı", Title = "Bakım", PartyName = vendor.Name, Number = "SP-TEST", Note = "GİZLİ İÇ NOT", Lines = [.. Enumerable.Range(0, 45).Select(i => new TradeLine { Amount = new() { Name = "Malzeme " + i + " " + new string('İ', 120), Quantity = 1.5m, Price = 123.45m, Tax = 20 }, Delivery = DateTime.Today.AddDays(7) })] };
             Report report = OrderConfirmation.Report(order, OrderConfirmation.DefaultMessage(order, logoDb.ReadSettings().Company));
@@ -94,7 +96,7 @@ public static partial class Verification
             File.WriteAllBytes(Path.Combine(root, "v401-logo-onay.pdf"), Outputs.Work(() => Outputs.Pdf(pages)).GetAwaiter().GetResult());
         }
 
-        internal void glq()
+        internal void FreeRecordLimits()
         {
             TrialScope scope = new();
             db.SaveUser("viewer401", "izleyici401", "Test406406!", "İzleyici", false, null);
@@ -113,14 +115,14 @@ public static partial class Verification
             scope.database.SaveTrade(scope.trade);
             Ensure(scope.database.Trial.Active, "4.0.1 kontrolü başarısız");
             scope.now = scope.now.AddDays(11);
-            Rejects(new Action(scope.SaveTrade));
+            Rejects(scope.SaveTrade);
             Ensure(scope.database.GetTrade(scope.trade.Id) != null && scope.database.Products("", 0, 50, false).Count == 0, "4.0.1 kontrolü başarısız");
         }
 
-        internal void SaveUnauthorizedTrade() { Database unauthorized = db; unauthorized.SaveTrade(new() { Title = "Yetkisiz", Lines = [new() { Amount = new() { Name = "A", Quantity = 1 } }] }); }
+        internal void SaveUnauthorizedTrade() { db.SaveTrade(new() { Title = "Yetkisiz", Lines = [new() { Amount = new() { Name = "A", Quantity = 1 } }] }); }
         internal void ChangeLogo() => db.SetCompanyLogo(LogoFixture(180, 70), "");
 
-        internal void glt()
+        internal void OutlookDraft()
         {
             string path = Path.Combine(root, "v401-logo-onay.pdf");
             EmailDraft draft = new("supplier@example.com", "Sipariş onayı", "Sayın firma", path);
@@ -129,7 +131,7 @@ public static partial class Verification
             Rejects(() => new EmailDraft("bad-address", "Konu", "Metin", path).Validate());
         }
 
-        internal void glu()
+        internal void OutlookPending()
         {
             EmailDraft draft = new("supplier@example.com", "Sipariş", "Onay", Path.Combine(root, "v401-logo-onay.pdf"));
             var ready = new TaskCompletionSource<DraftResult>(TaskCreationOptions.RunContinuationsAsynchronously);
@@ -152,42 +154,41 @@ public static partial class Verification
         internal void SaveTrade() => database.SaveTrade(trade);
     }
 
-    private sealed partial class zy
+    private sealed partial class V401UiScope
     {
         public Database db;
         public TradeFile f;
         public Window owner;
         public Action<Window, string> capture;
         public string root;
-        public Action gmz;
-        public Func<TradeEditor, Task> gna;
-        public Func<TradeReviewWindow, Task> gnb;
-        public Func<VendorComparisonWindow, Task> gnc;
-        public Action gnd;
-        public Func<TradeImportWindow, Task> gne;
-        public Action gnf;
-        public Func<FormWindow, Task> gng;
-        public Action gnh;
+        public Action openEditor;
+        public Func<TradeEditor, Task> editRequest;
+        public Func<TradeReviewWindow, Task> checkDetails;
+        public Func<VendorComparisonWindow, Task> checkComparison;
+        public Action openImport;
+        public Func<TradeImportWindow, Task> pasteRows;
+        public Action openQuickSale;
+        public Func<FormWindow, Task> fixRow;
 
-        internal async Task gni()
+        internal async Task FreeRequestScreen()
         {
-            await captureWindow<TradeEditor>(gmz ??= () => { new TradeEditor(db, f) { Owner = owner }.ShowDialog(); }, gna ??= async editor =>
+            await captureWindow<TradeEditor>(openEditor ??= () => { new TradeEditor(db, f) { Owner = owner }.ShowDialog(); }, editRequest ??= async editor =>
             {
-                await captureWindow<FormWindow>(() => b40174(editor, "󰏗  Serbest ürün aç").RaiseEvent(new RoutedEventArgs(Button.ClickEvent)), async form =>
+                await captureWindow<FormWindow>(() => FindButton(editor, "󰏗  Serbest ürün aç").RaiseEvent(new RoutedEventArgs(Button.ClickEvent)), async form =>
                 {
-                    f40174(form, "Ürün / teknik").Text = "Özel üretim malzeme";
-                    f40174(form, "Miktar").Text = "1,5";
+                    Field(form, "Ürün / teknik").Text = "Özel üretim malzeme";
+                    Field(form, "Miktar").Text = "1,5";
                     await form.Save();
-                    c40174Ui(!form.IsVisible, form.Message.Text);
+                    EnsureScreen(!form.IsVisible, form.Message.Text);
                 });
-                c40174Ui(editor.File.Lines.Count == 1 && db.Products("", 0, 50, false).Count == 0, "4.0.1 ekran kontrolü başarısız");
+                EnsureScreen(editor.File.Lines.Count == 1 && db.Products("", 0, 50, false).Count == 0, "4.0.1 ekran kontrolü başarısız");
                 capture(editor, "v401-serbest-talep"); await editor.Save();
-                c40174Ui(!editor.IsVisible, editor.Message.Text);
+                EnsureScreen(!editor.IsVisible, editor.Message.Text);
             });
-            c40174Ui(db.GetTrade(f.Id).Lines[0].Amount.Quantity == 1.5m, "4.0.1 ekran kontrolü başarısız");
+            EnsureScreen(db.GetTrade(f.Id).Lines[0].Amount.Quantity == 1.5m, "4.0.1 ekran kontrolü başarısız");
         }
 
-        internal async Task gnl()
+        internal async Task ReopenRequestScreen()
         {
             Window w = new() { Owner = owner };
             Ui.Size(w, "Teklif listesi testi", 1080, 720);
@@ -197,44 +198,44 @@ public static partial class Verification
             try
             {
                 DataGrid grid = Descendants(w).OfType<DataGrid>().Single();
-                c40174Ui(grid.Items.Count == 1, "4.0.1 ekran kontrolü başarısız");
+                EnsureScreen(grid.Items.Count == 1, "4.0.1 ekran kontrolü başarısız");
                 grid.SelectedIndex = 0;
-                await captureWindow<TradeReviewWindow>(() => b40174(w, " Ayrıntılar").RaiseEvent(new RoutedEventArgs(Button.ClickEvent)), gnb ??= async details =>
+                await captureWindow<TradeReviewWindow>(() => FindButton(w, " Ayrıntılar").RaiseEvent(new RoutedEventArgs(Button.ClickEvent)), checkDetails ??= async details =>
                 {
-                    c40174Ui(Descendants(details).OfType<DataGrid>().Single().Items.Count == 1, "4.0.1 ekran kontrolü başarısız");
+                    EnsureScreen(Descendants(details).OfType<DataGrid>().Single().Items.Count == 1, "4.0.1 ekran kontrolü başarısız");
                     capture(details, "v401-kayit-yeniden-acildi");
                     await Task.CompletedTask;
                 });
-                for (int attempt = 0; attempt < 200 && !b40174(w, "Satır işlemleri").IsEnabled; attempt++)
+                for (int attempt = 0; attempt < 200 && !FindButton(w, "Satır işlemleri").IsEnabled; attempt++)
                     await Task.Delay(15);
-                c40174Ui(b40174(w, "Satır işlemleri").IsEnabled, "Ayrıntılar kapatıldıktan sonra liste işlemi tamamlanmadı.");
+                EnsureScreen(FindButton(w, "Satır işlemleri").IsEnabled, "Ayrıntılar kapatıldıktan sonra liste işlemi tamamlanmadı.");
                 grid.SelectedIndex = 0;
-                await captureWindow<VendorComparisonWindow>(() => b40174(w, "󰀩  Teklif karşılaştır").RaiseEvent(new RoutedEventArgs(Button.ClickEvent)), gnc ??= async comparison =>
+                await captureWindow<VendorComparisonWindow>(() => FindButton(w, "󰀩  Teklif karşılaştır").RaiseEvent(new RoutedEventArgs(Button.ClickEvent)), checkComparison ??= async comparison =>
                 {
                     await Task.Delay(120);
-                    c40174Ui(Descendants(comparison).OfType<DataGrid>().Single().Items.Count == 1, "4.0.1 ekran kontrolü başarısız");
+                    EnsureScreen(Descendants(comparison).OfType<DataGrid>().Single().Items.Count == 1, "4.0.1 ekran kontrolü başarısız");
                     capture(comparison, "v401-denemede-karsilastirma");
                 });
             }
             finally { w.Close(); }
         }
 
-        internal async Task gno()
+        internal async Task ClipboardImportScreen()
         {
             IDataObject old = Clipboard.GetDataObject();
             try
             {
-                await captureWindow<TradeImportWindow>(gnd ??= () => { new TradeImportWindow(db.ReadSettings(), true, 1000, DateTime.Today) { Owner = owner }.ShowDialog(); }, gne ??= async form =>
+                await captureWindow<TradeImportWindow>(openImport ??= () => { new TradeImportWindow(db.ReadSettings(), true, 1000, DateTime.Today) { Owner = owner }.ShowDialog(); }, pasteRows ??= async form =>
                 {
                     Clipboard.SetText("Malzeme\tMiktar\tBirim\nCıvata\t-1\tAdet");
-                    b40174(form, "").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+                    FindButton(form, "").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
                     await form.Save();
-                    c40174Ui(form.IsVisible && form.Message.Text.Contains("pozitif"), "4.0.1 ekran kontrolü başarısız");
+                    EnsureScreen(form.IsVisible && form.Message.Text.Contains("pozitif"), "4.0.1 ekran kontrolü başarısız");
                     Clipboard.SetText("Malzeme\tMiktar\tBirim\nCıvata\t1,5\tAdet\nÖzel set\t2.5\tSet");
-                    b40174(form, "").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+                    FindButton(form, "").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
                     capture(form, "v401-excel-onizleme");
                     await form.Save();
-                    c40174Ui(!form.IsVisible && form.Lines.Count == 2 && form.Lines[0].Amount.Quantity == 1.5m, "4.0.1 ekran kontrolü başarısız");
+                    EnsureScreen(!form.IsVisible && form.Lines.Count == 2 && form.Lines[0].Amount.Quantity == 1.5m, "4.0.1 ekran kontrolü başarısız");
                 });
             }
             finally
@@ -244,31 +245,31 @@ public static partial class Verification
             }
         }
 
-        internal async Task gnr()
+        internal async Task QuickSalePriceScreen()
         {
             Product product = new() { Name = "Test ürünü", Sell = 100, Tax = 20 };
             db.SaveProduct(product, null, 5);
-            await captureWindow<QuickSaleWindow>(gnf ??= () => { new QuickSaleWindow(db) { Owner = owner }.ShowDialog(); }, async quick =>
+            await captureWindow<QuickSaleWindow>(openQuickSale ??= () => { new QuickSaleWindow(db) { Owner = owner }.ShowDialog(); }, async quick =>
             {
-                await (Task)typeof(QuickSaleWindow).GetMethod("Add", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!.Invoke(quick, [product])!;
+                await (Task)typeof(QuickSaleWindow).GetMethod("Add", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(quick, [product])!;
                 DataGrid grid = Descendants(quick).OfType<DataGrid>().Single();
                 grid.SelectedIndex = 0;
-                await captureWindow<FormWindow>(() => b40174(quick, "Fiyat ve KDV").RaiseEvent(new RoutedEventArgs(Button.ClickEvent)), async price =>
+                await captureWindow<FormWindow>(() => FindButton(quick, "Fiyat ve KDV").RaiseEvent(new RoutedEventArgs(Button.ClickEvent)), async price =>
                 {
-                    f40174(price, "Birim fiyat").Text = "90"; price.Fields.Children.OfType<CheckBox>().Single().IsChecked = true;
+                    Field(price, "Birim fiyat").Text = "90"; price.Fields.Children.OfType<CheckBox>().Single().IsChecked = true;
                     await price.Save();
                 });
-                await (Task)typeof(QuickSaleWindow).GetField("pending", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!.GetValue(quick)!;
+                await (Task)typeof(QuickSaleWindow).GetField("pending", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(quick)!;
                 Line line = (Line)grid.Items[0];
-                c40174Ui(line.Total == 90 && line.TaxIncluded, "4.0.1 ekran kontrolü başarısız");
+                EnsureScreen(line.Total == 90 && line.TaxIncluded, "4.0.1 ekran kontrolü başarısız");
                 capture(quick, "v401-hizli-fiyat");
                 await quick.Save();
-                c40174Ui(!quick.IsVisible && quick.Saved.Total == 90, "4.0.1 ekran kontrolü başarısız");
+                EnsureScreen(!quick.IsVisible && quick.Saved.Total == 90, "4.0.1 ekran kontrolü başarısız");
             });
-            c40174Ui(db.Products("", 0, 50, false).Rows.Single().Sell == 100, "4.0.1 ekran kontrolü başarısız");
+            EnsureScreen(db.Products("", 0, 50, false).Rows.Single().Sell == 100, "4.0.1 ekran kontrolü başarısız");
         }
 
-        internal async Task gnt()
+        internal async Task ProductImportScreen()
         {
             Database imported = new(Path.Combine(root, "v401-ui-import"), true, null, null);
             imported.Setup("Aktarım", "admin", "Test406406!", null);
@@ -279,29 +280,29 @@ public static partial class Verification
             {
                 await window.LoadFile(path);
                 DataGrid grid = Descendants(window).OfType<DataGrid>().Single();
-                c40174Ui(grid.Items.Cast<ImportRow>().Count(r => r.Error.Length > 0) == 1, "4.0.1 ekran kontrolü başarısız");
+                EnsureScreen(grid.Items.Cast<ImportRow>().Count(r => r.Error.Length > 0) == 1, "4.0.1 ekran kontrolü başarısız");
                 await window.Save();
-                c40174Ui(window.IsVisible && imported.Products("", 0, 50, false).Count == 0, "4.0.1 ekran kontrolü başarısız");
+                EnsureScreen(window.IsVisible && imported.Products("", 0, 50, false).Count == 0, "4.0.1 ekran kontrolü başarısız");
                 grid.SelectedIndex = 1;
-                await captureWindow<FormWindow>(() => b40174(window, "Satır işlemleri").RaiseEvent(new RoutedEventArgs(Button.ClickEvent)), gng ??= async edit =>
+                await captureWindow<FormWindow>(() => FindButton(window, "Satır işlemleri").RaiseEvent(new RoutedEventArgs(Button.ClickEvent)), fixRow ??= async edit =>
                 {
                     await edit.Save();
-                    c40174Ui(edit.IsVisible && edit.Message.Text.Contains("başka bir satır"), "4.0.1 ekran kontrolü başarısız");
-                    f40174(edit, "Barkod").Text = "";
+                    EnsureScreen(edit.IsVisible && edit.Message.Text.Contains("başka bir satır"), "4.0.1 ekran kontrolü başarısız");
+                    Field(edit, "Barkod").Text = "";
                     capture(edit, "v401-aktarim-satiri-duzelt"); await edit.Save();
-                    c40174Ui(!edit.IsVisible, edit.Message.Text);
+                    EnsureScreen(!edit.IsVisible, edit.Message.Text);
                 });
                 for (int attempt = 0; attempt < 200 && !window.SaveButton.IsEnabled; attempt++) await Task.Delay(15);
-                c40174Ui(grid.Items.Cast<ImportRow>().All(r => r.Error.Length == 0), "4.0.1 ekran kontrolü başarısız");
+                EnsureScreen(grid.Items.Cast<ImportRow>().All(r => r.Error.Length == 0), "4.0.1 ekran kontrolü başarısız");
                 capture(window, "v401-urun-aktarim-duzeltildi");
                 Task[] submissions = [window.Save(), window.Save()];
                 await Task.WhenAll(submissions);
-                c40174Ui(!window.IsVisible, window.Message.Text);
+                EnsureScreen(!window.IsVisible, window.Message.Text);
             });
             bool valid = imported.Products("", 0, 50, false).Count == 3
                          && imported.Products("", 0, 50, false).Rows.Count(p => p.Barcode == "") == 2
                          && imported.Products("", 0, 50, false).Rows.Sum(p => p.Stock) == 6.5m;
-            c40174Ui(valid && File.ReadAllBytes(path).SequenceEqual(before), "Ürün Excel aktarımı ekranı başarısız");
+            EnsureScreen(valid && File.ReadAllBytes(path).SequenceEqual(before), "Ürün Excel aktarımı ekranı başarısız");
         }
     }
 }

@@ -9,6 +9,7 @@ using System.Text.Json;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows;
+using System.Windows.Threading;
 
 namespace StokDepo;
 
@@ -24,7 +25,7 @@ public static partial class Verification
         }
     }
 
-    internal static void license(bool valid, string message = "Lisans doğrulaması başarısız")
+    internal static void LicenseCheck(bool valid, string message = "Lisans doğrulaması başarısız")
     {
         if (!valid) throw new Exception(message);
     }
@@ -34,28 +35,11 @@ public static partial class Verification
         if (!value) throw new Exception("Ürün stok kontrolü başarısız.");
     }
 
-    internal static void mustFail(Action action)
-    {
-        try { action(); } catch (InvalidOperationException) { return; } catch (UnauthorizedAccessException) { return; }
-        throw new Exception("İşlem reddedilmeliydi.");
-    }
-
     internal static Product product(Database db, decimal opening = 0m)
     {
         var product = new Product { Name = "Özel takım", Unit = "Takım", Buy = 12.5m, Tax = 20m };
         db.SaveProduct(product, null, opening);
         return product;
-    }
-
-    internal static void assertUi(bool value, string message = "Stok arayüz kontrolü başarısız")
-    {
-        if (!value) throw new Exception(message);
-    }
-
-    internal static TextBox TextField(FormWindow f, string prefix)
-    {
-        var label = f.Fields.Children.OfType<TextBlock>().Single(t => t.Text.StartsWith(prefix));
-        return (TextBox)f.Fields.Children[f.Fields.Children.IndexOf(label) + 1];
     }
 
     internal static async Task Drive(Func<bool> show, Func<FormWindow, Task> action)
@@ -72,14 +56,9 @@ public static partial class Verification
             }
             catch (Exception error) { done.TrySetException(error); }
             finally { if (w is { IsVisible: true, Busy: false }) w.Close(); }
-        }, System.Windows.Threading.DispatcherPriority.Background);
+        }, DispatcherPriority.Background);
         show();
         await done.Task;
-    }
-
-    internal static void assertRecovery(bool value)
-    {
-        if (!value) throw new Exception("Kurtarma doğrulaması başarısız.");
     }
 
     internal static bool Throws(Action action)
@@ -107,11 +86,6 @@ public static partial class Verification
     }
 
     internal static DateTime Day(int day) => new(2024, 1, day);
-
-    internal static void check21Ui(bool value)
-    {
-        if (!value) throw new Exception("2.1 arayüz doğrulaması başarısız.");
-    }
 
     internal static void Verify(bool b, string why = "3.0.1 kontrolü başarısız")
     {
@@ -150,26 +124,8 @@ public static partial class Verification
         if (!value) throw new Exception(message);
     }
 
-    internal static async Task ShowDialogAsync(Func<bool> show, Func<FormWindow, Task> action)
-    {
-        var done = new TaskCompletionSource();
-        Application.Current.Dispatcher.BeginInvoke(async () =>
-        {
-            FormWindow? dialog = null;
-            try
-            {
-                dialog = Application.Current.Windows.OfType<FormWindow>().Last();
-                await action(dialog);
-                done.TrySetResult();
-            }
-            catch (Exception error) { done.TrySetException(error); }
-            finally { if (dialog is { IsVisible: true, Busy: false }) dialog.Close(); }
-        }, System.Windows.Threading.DispatcherPriority.Background);
-        show();
-        await done.Task;
-    }
-
-    internal static async Task closeRecoveryCode()
+    // The next recovery-code prompt is closed without confirming it.
+    internal static async Task CancelNextPromptAsync()
     {
         var done = new TaskCompletionSource();
         Application.Current.Dispatcher.BeginInvoke(async () =>
@@ -202,19 +158,11 @@ public static partial class Verification
         if (!condition) throw new Exception("Sürüm geçişi doğrulanamadı.");
     }
 
-    static JsonDocument readAccount(string path, byte[] entropy) => JsonDocument.Parse(ProtectedData.Unprotect(File.ReadAllBytes(path), entropy, DataProtectionScope.CurrentUser));
+    static JsonDocument ReadProtected(string path, byte[] entropy) => JsonDocument.Parse(ProtectedData.Unprotect(File.ReadAllBytes(path), entropy, DataProtectionScope.CurrentUser));
 
     internal static void check30(bool value, string why = "3.0 doğrulaması başarısız")
     {
         if (!value) throw new Exception(why);
-    }
-
-    internal static void guard30(Action action)
-    {
-        try { action(); }
-        catch (InvalidOperationException) { return; }
-        catch (UnauthorizedAccessException) { return; }
-        throw new Exception("İşlem reddedilmeliydi.");
     }
 
     internal static Product product30(Database db, string name = "Ürün", decimal stock = 20m)
@@ -235,41 +183,13 @@ public static partial class Verification
         if (!value) throw new Exception(why);
     }
 
-    internal static TextBox SetField(FormWindow f, string prefix)
-    {
-        var label = f.Fields.Children.OfType<TextBlock>().Single(t => t.Text.StartsWith(prefix));
-        return (TextBox)f.Fields.Children[f.Fields.Children.IndexOf(label) + 1];
-    }
-
-    internal static async Task ConfirmVisibleDialog(Func<bool> show, Func<FormWindow, Task> action)
-    {
-        var done = new TaskCompletionSource();
-        Application.Current.Dispatcher.BeginInvoke(async () =>
-        {
-            FormWindow? f = null;
-            try
-            {
-                f = Application.Current.Windows.OfType<FormWindow>().Last();
-                await action(f);
-                done.TrySetResult();
-            }
-            catch (Exception error) { done.TrySetException(error); }
-            finally { if (f is { IsVisible: true, Busy: false }) f.Close(); }
-        }, System.Windows.Threading.DispatcherPriority.Background);
-        show();
-        await done.Task;
-    }
-
     internal static void Check(bool v, string message = "4.0 doğrulaması başarısız") { if (!v) throw new Exception(message); }
-    internal static void Fails(Action a) { try { a(); } catch (InvalidOperationException) { return; } catch (UnauthorizedAccessException) { return; } throw new Exception("İşlem reddedilmeliydi."); }
     internal static Product BaseProduct(Database d, decimal stock = 10) { var p = new Product { Name = "Çelik civata", Buy = 10, Sell = 20, Tax = 20 }; d.SaveProduct(p, null, stock); return p; }
     internal static TradeFile BaseFile(Product p) => new() { Kind = "Satın alma talebi", Title = "Bakım projesi", Project = "Proje A", Lines = [new TradeLine { Amount = new Line { ProductId = p.Id, Name = p.Name, Unit = p.Unit, Quantity = 6, Tax = 20 } }] };
 
     internal static void Ensure(bool value, string message = "4.0.1 kontrolü başarısız") { if (!value) throw new Exception(message); }
     internal static void Rejects(Action action) { try { action(); } catch (InvalidOperationException) { return; } catch (UnauthorizedAccessException) { return; } throw new Exception("İşlem reddedilmeliydi."); }
-    internal static void c40174Ui(bool b, string message = "4.0.1 ekran kontrolü başarısız") { if (!b) throw new Exception(message); }
-    internal static TextBox f40174(FormWindow f, string start) { var label = f.Fields.Children.OfType<TextBlock>().Single(t => t.Text.StartsWith(start)); return (TextBox)f.Fields.Children[f.Fields.Children.IndexOf(label) + 1]; }
-    internal static Button b40174(DependencyObject w, string text) => Descendants(w).OfType<Button>().Single(b => b.Content?.ToString() == text);
+    internal static void EnsureScreen(bool b, string message = "4.0.1 ekran kontrolü başarısız") { if (!b) throw new Exception(message); }
 
     internal static async Task captureWindow<T>(Action launch, Func<T, Task> run)
     {
@@ -280,26 +200,22 @@ public static partial class Verification
             try { var window = Application.Current.Windows.Cast<Window>().Where(w => w is T && !before.Contains(w)).DefaultIfEmpty<Window>().Last(); await run((T)(object)window!); done.TrySetResult(); }
             catch (Exception error) { done.TrySetException(error); }
             finally { if (Application.Current.Windows.Cast<Window>().LastOrDefault(w => w is T && !before.Contains(w)) is { IsVisible: true } last) last.Close(); }
-        }, System.Windows.Threading.DispatcherPriority.Background);
+        }, DispatcherPriority.Background);
         launch();
         await done.Task;
     }
 
     static LicenseToken VerifyToken(LicenseToken t, RSA rsa, string key, string device) { var b = JsonSerializer.SerializeToUtf8Bytes(t); return LicenseService.Verify(Convert.ToBase64String(b), Convert.ToBase64String(rsa.SignData(b, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)), device, key); }
-    internal static void c4003(bool b, string message = "4.0.3 ekran kontrolü başarısız") { if (!b) throw new Exception(message); }
-    internal static TextBox f4003(FormWindow f, string prefix) { var label = f.Fields.Children.OfType<TextBlock>().Single(t => t.Text.StartsWith(prefix)); return (TextBox)f.Fields.Children[f.Fields.Children.IndexOf(label) + 1]; }
-    internal static async Task c4003w(Func<bool> show, Func<FormWindow, Task> action) { var done = new TaskCompletionSource(); Application.Current.Dispatcher.BeginInvoke(async () => { FormWindow? f = null; try { f = Application.Current.Windows.OfType<FormWindow>().Last(); await action(f); done.SetResult(); } catch (Exception error) { done.SetException(error); } finally { if (f is { IsVisible: true, Busy: false }) f.Close(); } }); show(); await done.Task; }
+    internal static void ExpectScreen(bool b, string message = "4.0.3 ekran kontrolü başarısız") { if (!b) throw new Exception(message); }
+    internal static async Task DriveForm(Func<bool> show, Func<FormWindow, Task> action) { var done = new TaskCompletionSource(); Application.Current.Dispatcher.BeginInvoke(async () => { FormWindow? f = null; try { f = Application.Current.Windows.OfType<FormWindow>().Last(); await action(f); done.SetResult(); } catch (Exception error) { done.SetException(error); } finally { if (f is { IsVisible: true, Busy: false }) f.Close(); } }); show(); await done.Task; }
     internal static void clickButton(Window w, string label) { Descendants(w).OfType<Button>().Single(b => b.Content?.ToString() == label).RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent)); }
-    internal static void assertInside(Window w, FrameworkElement e) { var p = e.TranslatePoint(new Point(), w); var inside = p.X >= 0 && p.Y >= 0 && p.X + e.ActualWidth <= w.ActualWidth + 1 && p.Y + e.ActualHeight <= w.ActualHeight + 1; c4003(inside, "Düğme pencere dışında: " + (e as Button)?.Content); }
-    internal static void c400(bool b) { if (!b) throw new Exception("4.0 sınır durumu doğrulanamadı."); }
-    internal static void g400(Action a) { try { a(); } catch (InvalidOperationException) { return; } throw new Exception("İşlem reddedilmeliydi."); }
+    internal static void assertInside(Window w, FrameworkElement e) { var p = e.TranslatePoint(new Point(), w); var inside = p.X >= 0 && p.Y >= 0 && p.X + e.ActualWidth <= w.ActualWidth + 1 && p.Y + e.ActualHeight <= w.ActualHeight + 1; ExpectScreen(inside, "Düğme pencere dışında: " + (e as Button)?.Content); }
+    internal static void EdgeCheck(bool b) { if (!b) throw new Exception("4.0 sınır durumu doğrulanamadı."); }
+    internal static void EdgeRejected(Action a) { try { a(); } catch (InvalidOperationException) { return; } throw new Exception("İşlem reddedilmeliydi."); }
     internal static void Expect(bool b) { if (!b) throw new Exception("4.0.3 kontrolü başarısız."); }
     internal static void Fail(Action action) { try { action(); } catch (InvalidOperationException) { return; } catch (UnauthorizedAccessException) { return; } throw new Exception("İşlem reddedilmedi."); }
-    internal static void c400b(bool b, string message = "4.0 işlem doğrulaması başarısız") { if (!b) throw new Exception(message); }
-    internal static void g400b(Action action) { try { action(); } catch (InvalidOperationException) { return; } catch (UnauthorizedAccessException) { return; } throw new Exception("İşlem reddedilmeliydi."); }
-    internal static void c400UI(bool b, string message = "4.0 ekran doğrulaması başarısız") { if (!b) throw new Exception(message); }
-    internal static async Task c400wait(Func<bool> show, Func<FormWindow, Task> action) { var done = new TaskCompletionSource(); Application.Current.Dispatcher.BeginInvoke(async () => { FormWindow? f = null; try { f = Application.Current.Windows.OfType<FormWindow>().Last(); await action(f); done.TrySetResult(); } catch (Exception error) { done.TrySetException(error); } finally { if (f is { IsVisible: true, Busy: false }) f.Close(); } }, System.Windows.Threading.DispatcherPriority.Background); show(); await done.Task; }
-    internal static TextBox f400(FormWindow f, string start) { var label = f.Fields.Children.OfType<TextBlock>().Single(t => t.Text.StartsWith(start)); return (TextBox)f.Fields.Children[f.Fields.Children.IndexOf(label) + 1]; }
+    internal static void OperationCheck(bool b, string message = "4.0 işlem doğrulaması başarısız") { if (!b) throw new Exception(message); }
+    internal static void CheckScreen(bool b, string message = "4.0 ekran doğrulaması başarısız") { if (!b) throw new Exception(message); }
     private sealed class LicenseTransport : HttpMessageHandler
     {
         public LicenseReply Reply = new() { ok = true, price = 79m };
