@@ -136,42 +136,6 @@ public sealed partial class Database
             });
     }
 
-    private sealed class ReturnLineScope
-    {
-        public Line old = null!;
-        public decimal leftQty;
-
-        internal bool Changed(Line l) =>
-            l.ProductId != old.ProductId || l.Price != old.Price || l.Discount != old.Discount || l.Tax != old.Tax
-            || l.TaxIncluded != old.TaxIncluded || l.Lot != old.Lot || l.Serial != old.Serial || l.Expiry != old.Expiry;
-
-        internal bool CameFrom(Line l) => l.SourceLineId == old.Id;
-
-        internal decimal Share(decimal amount, ref SplitLine split) =>
-            split.line.Quantity == leftQty ? amount : decimal.Round(amount * split.line.Quantity / leftQty, 2, MidpointRounding.AwayFromZero);
-    }
-
-    private struct SplitLine
-    {
-        public Line line;
-    }
-
-    private sealed class StockCountScope
-    {
-        public IReadOnlyList<StockCountRow> rows = null!;
-        public DateTime date;
-        public string reason = "";
-        public string requestId = "";
-        public Database database = null!;
-    }
-
-    private sealed class StockCountRowScope
-    {
-        public StockCountRow row = null!;
-
-        internal bool InBin(StockBin b) => SameBin(b, row.Bin);
-    }
-
     private sealed class ProductUsageScope
     {
         public string id = "";
@@ -218,20 +182,5 @@ public sealed partial class Database
             Format(r.Balance),
             r.State
         ];
-    }
-
-    private sealed class TradeFileScope
-    {
-        public TradeFile f = null!;
-        public Func<TradeLine, bool>? removed;
-
-        internal bool IsRemoved(TradeLine l) => !f.Lines.Any(x => x.Id == l.Id);
-    }
-
-    private sealed class TradeLineScope
-    {
-        public TradeLine l = null!;
-
-        internal bool Matches(TradeLine x) => x.Id == l.Id;
     }
 }
