@@ -1,4 +1,3 @@
-using StokDepo.Theme;
 using Microsoft.Win32;
 using System.IO;
 using System.Windows.Controls;

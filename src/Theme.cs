@@ -1,4 +1,0 @@
-// App-wide look of the windows.
-namespace StokDepo.Theme
-{
-}
